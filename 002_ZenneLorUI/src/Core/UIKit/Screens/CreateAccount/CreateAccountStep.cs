@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.UI.Screens.CreateAccount
+{
+    public enum CreateAccountStep
+    {
+        Form,
+        Confirm,
+    }
+}

@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
+{
+    public enum ResetPasswordStep
+    {
+        Request,
+        Reset,
+    }
+}

@@ -1,0 +1,29 @@
+using VelvoVo.ZenneLor.Contracts.Slots;
+
+namespace VelvoVo.ZenneLor.UI.Navigation
+{
+    /// <summary>
+    ///   Pure routing decisions for the builder entry points. Centralising the
+    ///   aspect → host-screen decision keeps the entry points in agreement about
+    ///   which builder a selection belongs to.
+    /// </summary>
+    public static class BuilderRouting
+    {
+        /// <summary>
+        ///   Which screen hosts an aspect's paper-doll scene: chest/back and
+        ///   trousers/shoes own the set builder; every other aspect lives in the
+        ///   character builder.
+        /// </summary>
+        public static ScreenId ScreenForAspect(SlotAspect aspect)
+        {
+            switch (aspect)
+            {
+                case SlotAspect.ChestAndBack:
+                case SlotAspect.TrousersAndShoes:
+                    return ScreenId.SetBuilder;
+                default:
+                    return ScreenId.CharacterBuilder;
+            }
+        }
+    }
+}

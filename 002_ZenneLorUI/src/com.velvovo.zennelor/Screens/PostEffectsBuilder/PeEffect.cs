@@ -1,0 +1,10 @@
+namespace VelvoVo.ZenneLor.UI.Screens.PostEffectsBuilder
+{
+    public enum PeEffect
+    {
+        Color,
+        Bloom,
+        Distortion,
+        Vignette
+    }
+}

@@ -1,0 +1,9 @@
+namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
+{
+    public enum SbAxis
+    {
+        X,
+        Y,
+        Z
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace VelvoVo.ZenneLor.Contracts.AR;
+
+public interface IBlendshapeProvider {
+    IReadOnlyDictionary<string, float> CurrentBlendshapes { get; }
+    event Action? BlendshapesUpdated;
+}

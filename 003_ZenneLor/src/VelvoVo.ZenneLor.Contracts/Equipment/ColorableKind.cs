@@ -1,0 +1,10 @@
+namespace VelvoVo.ZenneLor.Contracts.Equipment;
+
+public enum ColorableKind {
+    Image,
+    RawImage,
+    Material,
+    MatGroupDye,
+    MatGroupRoot,
+    MatGroupTip,
+}

@@ -1,0 +1,12 @@
+namespace VelvoVo.ZenneLor.Contracts.AR
+{
+    public enum ArSessionStatus
+    {
+        Uninitialized,
+        Initializing,
+        Running,
+        Paused,
+        Stopped,
+        Error,
+    }
+}

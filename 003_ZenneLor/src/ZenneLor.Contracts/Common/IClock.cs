@@ -1,0 +1,9 @@
+using System;
+
+namespace VelvoVo.ZenneLor.Contracts.Common
+{
+    public interface IClock
+    {
+        DateTime UtcNow { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace VelvoVo.ZenneLor.Contracts.Layout
+{
+    public interface ILayoutPreferences
+    {
+        PrimaryNavSize GetPrimaryNavSize();
+        void SetPrimaryNavSize(PrimaryNavSize size);
+
+        SecondaryNavSize GetSecondaryNavSize();
+        void SetSecondaryNavSize(SecondaryNavSize size);
+    }
+}

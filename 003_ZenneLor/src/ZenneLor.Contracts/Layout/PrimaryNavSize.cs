@@ -1,0 +1,9 @@
+namespace VelvoVo.ZenneLor.Contracts.Layout
+{
+    public enum PrimaryNavSize
+    {
+        Full,
+        Minimal,
+        Hidden,
+    }
+}

@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.Contracts.Layout
+{
+    public enum SecondaryNavSize
+    {
+        Full,
+        Minimal,
+    }
+}

@@ -1,0 +1,37 @@
+namespace VelvoVo.ZenneLor.Contracts.Slots
+{
+    public enum Slot
+    {
+        Hair,
+        Eyes,
+        Features,
+        Makeup,
+        Ears,
+        FacialHair,
+        Mouth,
+        Wings,
+        Hat,
+        Mask,
+        Neck,
+        Shoulders,
+        Armor,
+        HandR,
+        HandL,
+        BackLeft,
+        BackLeftUp,
+        Back,
+        BackUp,
+        BackRight,
+        BackRightUp,
+        Overcoat,
+        Undershirt,
+        Background,
+        Furniture,
+        Foreground,
+        WallFixtures,
+        Weather,
+        Spells,
+        Auras,
+        Halo,
+    }
+}

@@ -1,0 +1,8 @@
+using VelvoVo.ZenneLor.Contracts.Common;
+
+namespace VelvoVo.ZenneLor.Contracts.Inventory;
+
+public interface IInventoryRepository
+{
+    Task<Result<IReadOnlyList<InventoryItemDto>>> LoadAsync();
+}

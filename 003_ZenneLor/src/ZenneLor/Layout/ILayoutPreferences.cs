@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.Contracts.Layout;
+
+public interface ILayoutPreferences
+{
+    PrimaryNavSize GetPrimaryNavSize();
+
+    void SetPrimaryNavSize(PrimaryNavSize size);
+}

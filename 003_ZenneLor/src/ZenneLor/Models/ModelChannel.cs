@@ -1,0 +1,9 @@
+namespace VelvoVo.ZenneLor.Contracts.Models;
+
+public enum ModelChannel
+{
+    Red,
+    Green,
+    Blue,
+    Alpha
+}

@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using VelvoVo.ZenneLor.Contracts.Common;
+using VelvoVo.ZenneLor.Contracts.Media;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
+{
+    /// <summary>
+    /// Fetches image bytes from remote URLs and caches them to disk, so repeated loads
+    /// (library thumbnails, detail popups) don't re-download. Cache files are keyed by
+    /// the URL's original filename, so Photo_01.jpg stays Photo_01.jpg on disk.
+    /// </summary>
+    public sealed class UnityImageLoader : IImageLoader
+    {
+        private readonly string _cacheDir;
+
+        public UnityImageLoader()
+        {
+            _cacheDir = Path.Combine(Application.persistentDataPath, "ImageCache");
+            try { Directory.CreateDirectory(_cacheDir); }
+            catch (Exception e) { Debug.LogWarning($"[UnityImageLoader] Failed to create cache dir '{_cacheDir}': {e.Message}"); }
+        }
+
+        public async Task<Result<byte[]>> FetchAsync(string url)
+        {
+            if (string.IsNullOrWhiteSpace(url)) { return Result<byte[]>.Fail("Empty image URL."); }
+
+            string cachePath = TryGetCachePath(url);
+            if (cachePath != null && File.Exists(cachePath))
+            {
+                try { return Result<byte[]>.Ok(await File.ReadAllBytesAsync(cachePath)); }
+                catch (Exception e) { Debug.LogWarning($"[UnityImageLoader] Cache read failed for '{cachePath}': {e.Message}"); }
+            }
+
+            Result<byte[]> network = await DownloadAsync(url);
+            if (network.IsSuccess && cachePath != null) { TryWriteCache(cachePath, network.Value); }
+            return network;
+        }
+
+        /// <summary>
+        /// Returns the cache file path for a URL, or null if the URL isn't a cacheable
+        /// remote file (e.g. file:// URLs, which are already local on disk).
+        /// </summary>
+        private string TryGetCachePath(string url)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) { return null; }
+            if (uri.IsFile) { return null; }
+
+            string fileName = Path.GetFileName(uri.LocalPath);
+            return string.IsNullOrEmpty(fileName) ? null : Path.Combine(_cacheDir, fileName);
+        }
+
+        private static void TryWriteCache(string path, byte[] bytes)
+        {
+            try { File.WriteAllBytes(path, bytes); }
+            catch (Exception e) { Debug.LogWarning($"[UnityImageLoader] Cache write failed for '{path}': {e.Message}"); }
+        }
+
+        private static Task<Result<byte[]>> DownloadAsync(string url)
+        {
+            var tcs = new TaskCompletionSource<Result<byte[]>>();
+            var request = UnityWebRequest.Get(url);
+            request.downloadHandler = new DownloadHandlerBuffer();
+
+            request.SendWebRequest().completed += _ =>
+            {
+                try
+                {
+                    if (request.result != UnityWebRequest.Result.Success)
+                    {
+                        tcs.SetResult(Result<byte[]>.Fail($"HTTP {request.responseCode}: {request.error}"));
+                        return;
+                    }
+                    tcs.SetResult(Result<byte[]>.Ok(request.downloadHandler.data));
+                }
+                finally
+                {
+                    request.Dispose();
+                }
+            };
+
+            return tcs.Task;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.Core.AssetEditing;
+
+public enum SourceSearchOutcome
+{
+    Found,
+    NotFound,
+    Ambiguous
+}

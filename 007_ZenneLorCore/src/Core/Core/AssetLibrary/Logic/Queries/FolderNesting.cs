@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.Core.AssetLibrary;
+
+public enum ModelPartState
+{
+    Left,
+    Some,
+    All
+}

@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.Core.Auth;
+
+public enum SignOutReason
+{
+    None,
+    SessionEnded,
+    OfflineTooLong
+}

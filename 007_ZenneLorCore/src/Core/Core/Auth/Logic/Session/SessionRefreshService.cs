@@ -1,0 +1,8 @@
+namespace VelvoVo.ZenneLor.Core.Auth;
+
+public enum SessionRefreshOutcome
+{
+    Refreshed,
+    Rejected,
+    Unreachable
+}

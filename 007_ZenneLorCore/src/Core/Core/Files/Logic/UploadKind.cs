@@ -1,0 +1,9 @@
+namespace VelvoVo.ZenneLor.Core.Files;
+
+public enum UploadKind
+{
+    Unsupported,
+    Image,
+    Video,
+    Model
+}

@@ -1,0 +1,9 @@
+namespace VelvoVo.ZenneLor.Core.Models;
+
+public enum ModelUploadStage
+{
+    Closed,
+    Reading,
+    Choosing,
+    Creating
+}

@@ -1,0 +1,28 @@
+using VelvoVo.ZenneLor.Contracts.Outfits;
+
+namespace VelvoVo.ZenneLor.Core.Outfits
+{
+    /// <summary>
+    /// Shows one hotbar and remembers the choice.
+    /// </summary>
+    public sealed class SelectHotbarUseCase
+    {
+        private readonly HotkeyStore _hotkeyStore;
+        private readonly IHotkeyPreferences _hotkeyPreferences;
+
+        public SelectHotbarUseCase(HotkeyStore hotkeyStore, IHotkeyPreferences hotkeyPreferences)
+        {
+            _hotkeyStore = hotkeyStore;
+            _hotkeyPreferences = hotkeyPreferences;
+        }
+
+        public void Execute(int hotbar)
+        {
+            if (hotbar < 0 || hotbar >= 8) return;
+            if (hotbar == _hotkeyStore.ShownHotbar) return;
+
+            _hotkeyStore.SetShownHotbar(hotbar);
+            _hotkeyPreferences.SaveShownHotbar(hotbar);
+        }
+    }
+}

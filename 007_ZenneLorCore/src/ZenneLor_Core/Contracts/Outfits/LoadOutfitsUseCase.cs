@@ -1,0 +1,44 @@
+using System.Threading.Tasks;
+using VelvoVo.ZenneLor.Contracts.Common;
+using VelvoVo.ZenneLor.Contracts.Logging;
+using VelvoVo.ZenneLor.Contracts.Outfits;
+
+namespace VelvoVo.ZenneLor.Core.Outfits
+{
+    /// <summary>
+    /// Downloads the user's equippable groups and loads them into <see cref="OutfitStore"/>, after
+    /// making sure the server outfits have been imported.
+    /// </summary>
+    public sealed class LoadOutfitsUseCase
+    {
+        private readonly IOutfitRepository _repository;
+        private readonly OutfitStore _store;
+        private readonly ImportServerOutfitsUseCase _importServerOutfits;
+        private readonly ILogger _logger;
+
+        public LoadOutfitsUseCase(IOutfitRepository repository, OutfitStore store,
+            ImportServerOutfitsUseCase importServerOutfits, ILogger logger)
+        {
+            _repository = repository;
+            _store = store;
+            _importServerOutfits = importServerOutfits;
+            _logger = logger;
+        }
+
+        public async Task<Result<bool>> ExecuteAsync()
+        {
+            await _importServerOutfits.EnsureImportedAsync();
+
+            Result<System.Collections.Generic.IReadOnlyList<EquippableGroupDto>> result = await _repository.ListAsync();
+            if (!result.IsSuccess)
+            {
+                _logger.LogWarning($"LoadOutfits failed: {result.Error}");
+                return Result<bool>.Fail(result.Error);
+            }
+
+            _store.SetOutfits(result.Value);
+            _logger.Log($"Loaded {result.Value.Count} outfits.");
+            return Result<bool>.Ok(true);
+        }
+    }
+}
