@@ -26,17 +26,17 @@ namespace VelvoVo.ZenneLor.Core.ItemReview
             {
                 switch (field)
                 {
-                    case RegistryItemField.IsPublished: return IsPublished;
-                    case RegistryItemField.IsActive:    return IsActive;
+                    case RegistryItemField.Published:   return IsPublished;
+                    case RegistryItemField.Active:      return IsActive;
                     default:                            return IsFree;
                 }
             }
         }
 
         public ItemFields With(RegistryItemField field, bool value) => new ItemFields(
-            field == RegistryItemField.IsPublished ? value : IsPublished,
-            field == RegistryItemField.IsActive    ? value : IsActive,
-            field == RegistryItemField.IsFree      ? value : IsFree);
+            field == RegistryItemField.Published ? value : IsPublished,
+            field == RegistryItemField.Active    ? value : IsActive,
+            field == RegistryItemField.Free      ? value : IsFree);
 
         /// <summary>
         /// The fields as the list carries them: publish and free from the item, and active always true.

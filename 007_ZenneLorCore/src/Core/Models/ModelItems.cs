@@ -17,7 +17,7 @@ public static class ModelItems
 
     public static float LongestSideIn(string slotKey) => SlotRegistry.FromKebab(slotKey) switch
     {
-        Slot.CanvasVertical or Slot.CanvasHorizontal or Slot.CanvasMask => CanvasSize,
+        Slot.Background or Slot.WallFixtures => CanvasSize,
         Slot.Furniture => FurnitureSize,
         Slot.Foreground => ForegroundSize,
         _ => TrackedSize,
@@ -25,7 +25,7 @@ public static class ModelItems
 
     public static bool IsTurnedIn(string slotKey) => SlotRegistry.FromKebab(slotKey) switch
     {
-        Slot.CanvasVertical or Slot.CanvasHorizontal or Slot.CanvasMask or Slot.Furniture or Slot.Foreground => true,
+        Slot.Background or Slot.WallFixtures or Slot.Furniture or Slot.Foreground => true,
         _ => false,
     };
 
@@ -64,7 +64,7 @@ public static class ModelItems
     }
 
     private static bool IsKept(ModelTrackDto track, ModelItemOptions options, List<int> shown) =>
-        track.Target != ModelTrackTarget.BlendWeights || (options.KeepsBlendShapes && shown.Contains(track.Object));
+        track.Target != ModelTrackTarget.BlendShape || (options.KeepsBlendShapes && shown.Contains(track.Object));
 
     internal static HashSet<int> ObjectsOf(ModelDto model, IReadOnlyCollection<int> shown)
     {

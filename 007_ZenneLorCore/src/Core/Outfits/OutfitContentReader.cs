@@ -62,10 +62,10 @@ namespace VelvoVo.ZenneLor.Core.Outfits
                     if (forSlot == null) continue;
                     switch (SlotRegistry.BaseAspectOf(forSlot.Value))
                     {
-                        case SlotAspect.Avatar: avatar = true; break;
-                        case SlotAspect.Aura: aura = true; break;
-                        case SlotAspect.Prop: props = true; break;
-                        case SlotAspect.Postfx: effects = true; break;
+                        case SlotAspect.Person: avatar = true; break;
+                        case SlotAspect.Equipment: aura = true; break;
+                        case SlotAspect.Location: props = true; break;
+                        case SlotAspect.Environment: effects = true; break;
                     }
                 }
             }
@@ -74,16 +74,16 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
         /// <summary>
         /// The kind of outfit its content describes: the <see cref="GearScope"/> when it has no
-        /// active post-effects; <see cref="SlotAspect.Venue"/> when it has gear and active
-        /// post-effects, or nothing at all; <see cref="SlotAspect.Effects"/> when it has only
+        /// active post-effects; <see cref="SlotAspect.All"/> when it has gear and active
+        /// post-effects, or nothing at all; <see cref="SlotAspect.PostFX"/> when it has only
         /// active post-effects.
         /// </summary>
         public static SlotAspect EffectiveCategory(EquippableGroupDto outfit)
         {
             var gear = GearScope(outfit);
             var effects = IsPostFxActive(PostFx(outfit));
-            if (gear == null) return effects ? SlotAspect.Effects : SlotAspect.Venue;
-            return effects ? SlotAspect.Venue : gear.Value;
+            if (gear == null) return effects ? SlotAspect.PostFX : SlotAspect.All;
+            return effects ? SlotAspect.All : gear.Value;
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
             foreach (var role in SlotRegistry.ComponentsOf(scope))
             {
-                if (role == SlotAspect.Effects && IsPostFxActive(PostFx(outfit))) return true;
+                if (role == SlotAspect.PostFX && IsPostFxActive(PostFx(outfit))) return true;
             }
 
             return false;
@@ -135,7 +135,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
             var settings = PostFx(outfit);
             foreach (var role in SlotRegistry.ComponentsOf(scope))
             {
-                if (role == SlotAspect.Effects && settings != null)
+                if (role == SlotAspect.PostFX && settings != null)
                 {
                     saved["postfx"] = new List<EquippableDto> { new EquippableDto { settings = settings } };
                 }

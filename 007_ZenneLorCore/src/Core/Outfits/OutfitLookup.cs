@@ -48,7 +48,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
         /// <summary>
         /// Whether the tracked draft outfit belongs to the category being saved: always for
-        /// <see cref="SlotAspect.Venue"/> and <see cref="SlotAspect.Animation"/>, otherwise only
+        /// <see cref="SlotAspect.All"/> and <see cref="SlotAspect.Scene"/>, otherwise only
         /// when the stored outfit has that category.
         /// </summary>
         public static bool SaveLinksDraft(
@@ -56,7 +56,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
             string draftOutfitId,
             SlotAspect category)
         {
-            if (category == SlotAspect.Venue || category == SlotAspect.Animation) return true;
+            if (category == SlotAspect.All || category == SlotAspect.Scene) return true;
             var stored = store.CategoryOf(draftOutfitId);
             return stored.HasValue && stored.Value == category;
         }
@@ -81,14 +81,14 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         }
 
         /// <summary>
-        /// Aspect names are used as they are, except Venue, World and Postfx, which get display
+        /// Aspect names are used as they are, except All, Set and Environment, which get display
         /// names.
         /// </summary>
         private static string DefaultNamePrefix(SlotAspect category) => category switch
         {
-            SlotAspect.Venue => "FaeScape",
-            SlotAspect.World => "Stage Set",
-            SlotAspect.Postfx => "Effects",
+            SlotAspect.All => "FaeScape",
+            SlotAspect.Set => "Stage Set",
+            SlotAspect.Environment => "Effects",
             _ => category.ToString()
         };
 

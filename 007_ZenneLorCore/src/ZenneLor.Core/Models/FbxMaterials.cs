@@ -37,9 +37,9 @@ internal sealed class FbxMaterials
             var index = IndexOfTexture(texture);
             if (index < 0) continue;
             material.Maps[kind.Value] = ModelMaps.MapOf(kind.Value, index, _model.Textures[index].Name);
-            if (kind == ModelMapKind.Base) { material.Tiling = TilingOf(texture); material.Offset = OffsetOf(texture); }
+            if (kind == ModelMapKind.Colour) { material.Tiling = TilingOf(texture); material.Offset = OffsetOf(texture); }
         }
-        var colour = material.Maps.ContainsKey(ModelMapKind.Base) ? Vector3.One : ColourOf(properties);
+        var colour = material.Maps.ContainsKey(ModelMapKind.Colour) ? Vector3.One : ColourOf(properties);
         material.Colour = new Vector4(colour, opacity);
         material.Alpha = opacity < 1 ? ModelAlpha.Blend : ModelAlpha.Opaque;
         material.Metallic = material.Maps.ContainsKey(ModelMapKind.Metallic) ? 1 : NumberOf(properties, 0, "|metalness", "|metallic");
@@ -78,7 +78,7 @@ internal sealed class FbxMaterials
         if (p.Contains("metal") || p.Contains("reflectionfactor")) return ModelMapKind.Metallic;
         if (p.Contains("rough") || p.Contains("shininess") || p.Contains("gloss")) return ModelMapKind.Roughness;
         if (p.Contains("ao_map") || p.Contains("occlusion")) return ModelMapKind.Occlusion;
-        if (p == "diffusecolor" || p.Contains("base_color") || p.Contains("basecolor") || p.Contains("tex_color") || p.Contains("albedo")) return ModelMapKind.Base;
+        if (p == "diffusecolor" || p.Contains("base_color") || p.Contains("basecolor") || p.Contains("tex_color") || p.Contains("albedo")) return ModelMapKind.Colour;
         return null;
     }
     /// <summary>

@@ -20,7 +20,7 @@ public static class ModelAlphas
 
     public static ModelAlpha Of(ModelDto model, int materialIndex, ModelMaterialDto material, ModelAlphaGridDto alpha)
     {
-        if (material.Colour.W < 1f) return ModelAlpha.Transparent;  //the material was tinted to glass
+        if (material.Colour.W < 1f) return ModelAlpha.Blend;  //the material was tinted to glass
         if (alpha == null) return ModelAlpha.Opaque;                //and no opinion of its own
 
         var total = 0; var between = 0; var clear = 0;
@@ -63,6 +63,6 @@ public static class ModelAlphas
 
         //a feathered edge may fade through the middle, but a channel that is mostly
         //never at all solid is one to draw through rather than one to read
-        return between > (between + clear) * MostlyBetween ? ModelAlpha.Transparent : ModelAlpha.Masked;
+        return between > (between + clear) * MostlyBetween ? ModelAlpha.Blend : ModelAlpha.Cutout;
     }
 }

@@ -170,6 +170,39 @@ public static class ModelMaps
     private static string Squash(string text)
         => new((text ?? string.Empty).ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
 
+    /// <summary>
+    /// Gives each material the maps it lacks from the textures of its stem: its colour
+    /// map's, or else the one its name points to.
+    /// </summary>
+    public static void Suggest(ModelDto model)
+    {
+        var textures = model.Textures
+            .Select((texture, index) => new MapTextureDto { Path = index.ToString(), Name = texture.Name })
+            .ToList();
+        var stems = textures.Select(texture => TextureRoles.StemOf(texture.Name)).Distinct().ToList();
+        foreach (var material in model.Materials)
+        {
+            var original = Copy(material);
+            var stem = material.Maps.TryGetValue(ModelMapKind.Colour, out var colour)
+                ? TextureRoles.StemOf(model.Textures[colour.Texture].Name)
+                : StemFor(material.Name, stems);
+            if (stem is null)
+            {
+                continue;
+            }
+
+            // A texture of the stem itself before one whose stem only begins with it.
+            foreach (var kind in Kinds)
+                Suggest(material, original, kind, textures
+                    .Where(texture => IsNamedFor(kind, texture.Name))
+                    .Where(texture => TextureRoles.StemOf(texture.Name) is var own
+                        && (own == stem || own.StartsWith(stem + "_", StringComparison.Ordinal)))
+                    .OrderBy(texture => TextureRoles.StemOf(texture.Name) == stem ? 0 : 1)
+                    .ThenBy(texture => TextureRoles.IsDirectX(texture.Name) ? 1 : 0)
+                    .FirstOrDefault());
+        }
+    }
+
     private static void Suggest(ModelMaterialDto material, ModelMaterialDto original,
         ModelMapKind kind, MapTextureDto? texture)
     {

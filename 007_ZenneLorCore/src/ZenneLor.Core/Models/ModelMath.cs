@@ -141,7 +141,7 @@ public static class ModelMath
     /// Normals that make a surface read as smooth. Faces around a corner are weighted by
     /// their size, and vertices that share a place share a normal.
     /// </summary>
-    public static Vector3[] SmoothNormals(Vector3[] positions, IEnumerable<int[]> submeshes, int[]? shared)
+    public static Vector3[] SmoothNormals(Vector3[] positions, IEnumerable<int[]> submeshes, int[]? shared = null)
     {
         shared ??= SharedPlaces(positions);
 

@@ -12,8 +12,8 @@ public sealed class BuilderSelectionStore
 {
     private readonly Dictionary<SlotAspect, Slot> _lastSlotByAspect = new();
 
-    /// <summary>The category most recently clicked — starts on Wardrobe.</summary>
-    public SlotAspect LastAspect { get; private set; } = SlotAspect.Wardrobe;
+    /// <summary>The category most recently clicked — starts on Equipment.</summary>
+    public SlotAspect LastAspect { get; private set; } = SlotAspect.Equipment;
 
     /// <summary>
     /// The last tile clicked within <paramref name="aspect"/>, or false if

@@ -25,7 +25,7 @@ public sealed class SaveDraftUseCase
 
     public void Execute()
     {
-        var snapshot = _snapshots.Build(_draftStore.SceneName, _draftStore.SceneId, SlotAspect.Builder);
+        var snapshot = _snapshots.Build(_draftStore.SceneName, _draftStore.SceneId, SlotAspect.All);
         _preferences.SaveDraft(snapshot);
     }
 }

@@ -46,7 +46,7 @@ public sealed class SaveSceneUseCase
         string name,
         byte[] thumbnailPng,
         string existingId = null,
-        SlotAspect aspect = SlotAspect.Builder,
+        SlotAspect aspect = SlotAspect.All,
         bool linkDraft = true,
         bool allowEmpty = false)
     {
@@ -112,7 +112,7 @@ public sealed class SaveSceneUseCase
         {
             _draftStore.SetScene(sceneId, name);
             _draftStore.ClearDirty();
-            _preferences.SaveDraft(_snapshots.Build(name, sceneId, SlotAspect.Builder));
+            _preferences.SaveDraft(_snapshots.Build(name, sceneId, SlotAspect.All));
         }
 
         _logger.Log($"[SaveScene] '{name}' saved ({sceneId}).");

@@ -80,7 +80,7 @@ public static partial class TextureRoles
 
         if (candidates.Count == 0) return null;
 
-        var stem = baseMap is not null && RoleOf(baseMap.Name) != TextureRole.None ? StemOf(baseMap.Name) : null;
+        var stem = baseMap is not null && RoleOf(baseMap.Name) != TextureRole.Other ? StemOf(baseMap.Name) : null;
 
         // "{stem}_{suffix}" is this material's own set of maps, whatever else is filed
         // alongside it.
@@ -122,7 +122,7 @@ public static partial class TextureRoles
         if (IsInFolder(folder, baseMap is not null ? FolderOf(baseMap.Path) : null)) return true;
         if (IsInFolder(folder, FolderOf(materialPath))) return true;
 
-        var stem = baseMap is not null && RoleOf(baseMap.Name) != TextureRole.None ? StemOf(baseMap.Name) : null;
+        var stem = baseMap is not null && RoleOf(baseMap.Name) != TextureRole.Other ? StemOf(baseMap.Name) : null;
         if (string.IsNullOrEmpty(stem)) return false;
 
         var map = StemOf(texture.Name);

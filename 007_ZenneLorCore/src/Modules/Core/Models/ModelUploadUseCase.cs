@@ -186,12 +186,12 @@ public sealed class ModelUploadUseCase
         ModelDto model, int index, ModelMaterialDto material, ModelMaterialDto original,
         string path)
     {
-        if (!material.Maps.TryGetValue(ModelMapKind.Texture, out ModelMapDto? map))
+        if (!material.Maps.TryGetValue(ModelMapKind.Colour, out ModelMapDto? map))
         {
             return original.Alpha;
         }
         if (!UploadFormats.IsFbx(path) &&
-            original.Maps.TryGetValue(ModelMapKind.Texture, out ModelMapDto? gave) &&
+            original.Maps.TryGetValue(ModelMapKind.Colour, out ModelMapDto? gave) &&
             gave.Texture == map.Texture)
         {
             return original.Alpha;
@@ -266,7 +266,7 @@ public sealed class ModelUploadUseCase
         // what the albedo now shows, so a change to it has to be
         // waited out; the preview then shows the answer rather
         // than what was just pressed.
-        if (kind == ModelMapKind.Texture)
+        if (kind == ModelMapKind.Colour)
         {
             ModelAlpha alpha = await AlphaOfAsync(model, material, copy, original, _store.SourcePath);
             if (opening != _opening || _store.Stage != ModelUploadStage.Choosing ||
@@ -560,7 +560,7 @@ public sealed class ModelUploadUseCase
             // if making it fails.
             _isAbandoned = true;
         }
-        if (_store.Stage == ModelUploadStage.Idle || _store.Stage == ModelUploadStage.Creating)
+        if (_store.Stage == ModelUploadStage.Closed || _store.Stage == ModelUploadStage.Creating)
         {
             return;
         }

@@ -5,7 +5,7 @@ using VelvoVo.ZenneLor.Contracts.Outfits;
 
 namespace VelvoVo.ZenneLor.Core.Campaign
 {
-    public sealed class CampaignStore
+    public sealed partial class CampaignStore
     {
         private readonly ICampaignPreferences _preferences;
 

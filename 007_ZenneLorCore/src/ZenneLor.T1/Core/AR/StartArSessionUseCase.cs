@@ -18,7 +18,7 @@ namespace VelvoVo.ZenneLor.Core.AR
 
         public void Execute()
         {
-            _arSessionStore.SetStatus(Contracts.AR.ArSessionStatus.Starting);
+            _arSessionStore.SetStatus(Contracts.AR.ArSessionStatus.Initializing);
             _controller.Play();
             _arSessionStore.SetStatus(Contracts.AR.ArSessionStatus.Running);
             _logger.Log("AR session started.");

@@ -17,7 +17,7 @@ namespace VelvoVo.ZenneLor.Core.Equipment
         /// own occluder.</summary>
         public static bool IsOffered(string slotKey, HairOccluderInfoDto? info) =>
             slotKey == SlotRegistry.Kebab(Slot.Hair) ||
-            slotKey == SlotRegistry.Kebab(Slot.HairBase) ||
+            slotKey == SlotRegistry.Kebab(Slot.FacialHair) ||
             info?.HasOwn == true;
 
         /// <summary>The effective settings: the chosen entry when there is one, else the

@@ -214,7 +214,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         {
             foreach (SlotAspect owned in SlotRegistry.ComponentsOf(category))
             {
-                if (owned == SlotAspect.PostEffects)
+                if (owned == SlotAspect.PostFX)
                 {
                     return true;
                 }
@@ -286,7 +286,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
             {
                 staged = string.IsNullOrEmpty(item.local_model_path)
                     ? await _mounter.StageImageFileAsync(slotKey, item.local_image_path)
-                    : await _mounter.StageGltfFileAsync(slotKey, item.local_model_path);
+                    : await _mounter.StageModelFileAsync(slotKey, item.local_model_path);
 
                 if (!staged.IsSuccess)
                 {

@@ -106,7 +106,7 @@ public static class MetallicSources
                     ?? Find(TextureRole.MetallicRoughness)
                     ?? Find(TextureRole.Metallic);
         var metalRole = metal is null
-            ? TextureRole.Unknown
+            ? TextureRole.Other
             : TextureRoles.RoleOf(metal.Name);
         var metalIsPacked = metalRole is TextureRole.MetallicSmoothness or TextureRole.MetallicRoughness;
         var occlusion = material.HasOcclusionSlot

@@ -225,7 +225,7 @@ namespace VelvoVo.ZenneLor.Core.Models
                 var extensions = new JObject();
                 var own = new JObject();
 
-                if (material.Maps.TryGetValue(ModelMapKind.Diffuse, out var colour))
+                if (material.Maps.TryGetValue(ModelMapKind.Colour, out var colour))
                     metal["baseColorTexture"] = Reference(colour, material);
                 if (material.Maps.TryGetValue(ModelMapKind.Emission, out var emissive))
                     json["emissiveTexture"] = Reference(emissive, material);
@@ -242,13 +242,13 @@ namespace VelvoVo.ZenneLor.Core.Models
                     var item = Reference(occlusion, material);
                     item["strength"] = material.OcclusionStrength;
                     json["occlusionTexture"] = item;
-                    if (occlusion.IsInverted || occlusion.Channel != ModelChannel.R) own[GltfWriter.NameOf(ModelMapKind.Occlusion)] = Own(occlusion);
+                    if (occlusion.IsInverted || occlusion.Channel != ModelChannel.Red) own[GltfWriter.NameOf(ModelMapKind.Occlusion)] = Own(occlusion);
                 }
 
                 AddMetal(material, metal, own);
 
                 if (material.Alpha != ModelAlpha.Opaque) json["alphaMode"] = material.Alpha == ModelAlpha.Blend ? "BLEND" : "MASK";
-                if (material.Alpha == ModelAlpha.Cut) json["alphaCutoff"] = material.Cutoff;
+                if (material.Alpha == ModelAlpha.Cutout) json["alphaCutoff"] = material.Cutoff;
                 if (material.IsDoubleSided) json["doubleSided"] = true;
                 if (material.IsUnlit) extensions["KHR_materials_unlit"] = new JObject();
 
@@ -272,8 +272,8 @@ namespace VelvoVo.ZenneLor.Core.Models
                 material.Maps.TryGetValue(ModelMapKind.Roughness, out var roughness);
                 if (metallic != null && roughness != null &&
                     metallic.Texture == roughness.Texture &&
-                    metallic.Channel == ModelChannel.B &&
-                    roughness.Channel == ModelChannel.G &&
+                    metallic.Channel == ModelChannel.Blue &&
+                    roughness.Channel == ModelChannel.Green &&
                     !metallic.IsInverted && !roughness.IsInverted)
                 {
                     metal["metallicRoughnessTexture"] = Reference(metallic, material);
@@ -340,7 +340,7 @@ namespace VelvoVo.ZenneLor.Core.Models
                 {
                     var tracks = group.ToList();
                     var output = tracks[0].Values;
-                    if (group.Key.Item2 == ModelTrackTarget.Weights) output = Together(tracks, _model.Objects[group.Key.Item1]);
+                    if (group.Key.Item2 == ModelTrackTarget.BlendShape) output = Together(tracks, _model.Objects[group.Key.Item1]);
                     if (!inputs.TryGetValue(tracks[0].Times, out var input))
                     {
                         input = Add(tracks[0].Times, "SCALAR", 1, hasBounds: true);
@@ -357,7 +357,7 @@ namespace VelvoVo.ZenneLor.Core.Models
                         ["input"] = input,
                         ["output"] = group.Key.Item2 == ModelTrackTarget.Rotation
                             ? Add(output, "VEC4", 4)
-                            : group.Key.Item2 == ModelTrackTarget.Weights
+                            : group.Key.Item2 == ModelTrackTarget.BlendShape
                                 ? Add(output, "SCALAR", 1)
                                 : Add(output, "VEC3", 3),
                         ["interpolation"] = tracks[0].IsStepped ? "STEP" : "LINEAR"
@@ -370,7 +370,7 @@ namespace VelvoVo.ZenneLor.Core.Models
             {
                 switch (target)
                 {
-                    case ModelTrackTarget.Translation: return "translation";
+                    case ModelTrackTarget.Position: return "translation";
                     case ModelTrackTarget.Rotation: return "rotation";
                     case ModelTrackTarget.Scale: return "scale";
                     default: return "weights";

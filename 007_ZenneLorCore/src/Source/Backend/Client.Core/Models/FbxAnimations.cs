@@ -105,7 +105,7 @@ internal sealed class FbxAnimations {
             rotation[frame * 4 + 3] = rotate.W;
         }
         float extent = Math.Max(item.Position.Length(), 1);
-        AddTrack(animation, sampler, index, ModelTrackTarget.Translation, position, new[] { item.Position.X, item.Position.Y, item.Position.Z }, extent * 1e-5f);
+        AddTrack(animation, sampler, index, ModelTrackTarget.Position, position, new[] { item.Position.X, item.Position.Y, item.Position.Z }, extent * 1e-5f);
         AddTrack(animation, sampler, index, ModelTrackTarget.Rotation, rotation, new[] { item.Rotation.X, item.Rotation.Y, item.Rotation.Z, item.Rotation.W }, 1e-5f);
         AddTrack(animation, sampler, index, ModelTrackTarget.Scale, scale, new[] { item.Scale.X, item.Scale.Y, item.Scale.Z }, 1e-5f);
     }
@@ -120,7 +120,7 @@ internal sealed class FbxAnimations {
             FbxNode geometry = _scene.ChildrenOf(o.Long(0), "Geometry").FirstOrDefault();
             int shape = geometry != null ? FbxMeshes.ChannelsOf(_scene, geometry).IndexOf(channel) : -1;
             if (shape < 0 || shape >= _model.Objects[index].BlendWeights.Length) continue;
-            AddTrack(animation, sampler, index, ModelTrackTarget.BlendShapeWeight, weights, new[] { _model.Objects[index].BlendWeights[shape] }, 0.0001f, shape);
+            AddTrack(animation, sampler, index, ModelTrackTarget.BlendShape, weights, new[] { _model.Objects[index].BlendWeights[shape] }, 0.0001f, shape);
         }
     }
 

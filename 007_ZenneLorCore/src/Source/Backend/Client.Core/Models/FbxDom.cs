@@ -33,9 +33,9 @@ public sealed class FbxNode {
         foreach (FbxNode node in Children) if (node.Name == name) yield return node;
     }
 
-    public long Long(int index) { return index < Values.Count ? Values[index] is long id ? id : Values[index] is double number ? (long)number : 0 : 0; }
-    public double Number(int index) { return index < Values.Count ? Values[index] is double number ? number : Values[index] is long number2 ? number2 : 0 : 0; }
-    public string Text(int index) { return index < Values.Count ? Values[index] as string : null; }
+    public long Long(int index = 0) { return index < Values.Count ? Values[index] is long id ? id : Values[index] is double number ? (long)number : 0 : 0; }
+    public double Number(int index = 0) { return index < Values.Count ? Values[index] is double number ? number : Values[index] is long number2 ? number2 : 0 : 0; }
+    public string Text(int index = 0) { return index < Values.Count ? Values[index] as string : null; }
 
     public int[] Ints(string name) {
         long[] longs = Longs(name);

@@ -173,8 +173,8 @@ public static class TextureBaker
     {
         var p = triangles.Positions;
         var at = triangle * 9;
-        var e1 = new[] { p[at + 3] - p[at + 0], p[at + 4] - p[at + 1], p[at + 5] - p[at + 2] };
-        var e2 = new[] { p[at + 6] - p[at + 0], p[at + 7] - p[at + 1], p[at + 8] - p[at + 2] };
+        var e1 = new double[] { p[at + 3] - p[at + 0], p[at + 4] - p[at + 1], p[at + 5] - p[at + 2] };
+        var e2 = new double[] { p[at + 6] - p[at + 0], p[at + 7] - p[at + 1], p[at + 8] - p[at + 2] };
         var n = Cross(e1, e2);
 
         if (!Normalise(n))

@@ -55,7 +55,7 @@ internal sealed class FbxPlacement
     }
 
     /// <summary>An euler angle as a rotation, with the axes combined in the file's own order.</summary>
-    public static Quaternion Turn(Vector3 degrees, int order)
+    public static Quaternion Turn(Vector3 degrees, int order = 0)
     {
         var x = Quaternion.CreateFromAxisAngle(Vector3.UnitX, degrees.X * MathF.PI / 180);
         var y = Quaternion.CreateFromAxisAngle(Vector3.UnitY, degrees.Y * MathF.PI / 180);

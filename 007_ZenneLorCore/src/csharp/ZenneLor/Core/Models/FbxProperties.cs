@@ -11,7 +11,7 @@ internal sealed class FbxProperties
     readonly Dictionary<string, FbxNode> _own = new(StringComparer.Ordinal);
     readonly Dictionary<string, FbxNode> _defaults = new(StringComparer.Ordinal);
 
-    public FbxProperties(FbxNode? own, FbxNode? defaults)
+    public FbxProperties(FbxNode? own, FbxNode? defaults = null)
     {
         Fill(_own, own);
         Fill(_defaults, defaults);

@@ -50,12 +50,12 @@ namespace VelvoVo.ZenneLor.Core.AR
             var clamped = Clamp(level);
             if (clamped == 0)
             {
-                return new BodySegmentationDto { Model = BodySegmentationModelDto.None };
+                return new BodySegmentationDto { Model = BodySegmentationModelDto.MediaPipe };
             }
 
             return new BodySegmentationDto
             {
-                Model = BodySegmentationModelDto.MODNet,
+                Model = BodySegmentationModelDto.Modnet,
                 ModnetInputShortSide = ModnetInputShortSides[clamped - 1],
             };
         }

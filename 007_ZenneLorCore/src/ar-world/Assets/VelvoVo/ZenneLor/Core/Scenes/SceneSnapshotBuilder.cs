@@ -26,7 +26,7 @@ namespace VelvoVo.ZenneLor.Core.Scenes
 
         public bool HasEquippedSlots()
         {
-            foreach (var slot in SlotRegistry.SlotsFor(SlotAspect.Avatar))
+            foreach (var slot in SlotRegistry.SlotsFor(SlotAspect.Scene))
             {
                 if (_equipment.GetEquipped(SlotRegistry.Kebab(slot)).Count > 0)
                     return true;
@@ -62,7 +62,7 @@ namespace VelvoVo.ZenneLor.Core.Scenes
 
             foreach (var component in SlotRegistry.ComponentsOf(aspect))
             {
-                if (component == SlotAspect.PostFx)
+                if (component == SlotAspect.PostFX)
                 {
                     saved["postfx"] = new List<EquippableDto>
                     {
