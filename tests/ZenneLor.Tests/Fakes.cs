@@ -48,3 +48,15 @@ sealed class MemoryCampaignPreferences : ICampaignPreferences
     public IReadOnlyList<CampaignSummaryDto> GetCampaigns() => Saved;
     public void SaveCampaigns(IReadOnlyList<CampaignSummaryDto> campaigns) => Saved = campaigns;
 }
+
+static class TestData
+{
+    // The Unity stand-in keeps its data under ZENNELOR_DATA_DIR: one fresh folder for this test run.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseFreshDataFolder() => Environment.SetEnvironmentVariable("ZENNELOR_DATA_DIR",
+        Directory.CreateTempSubdirectory("zennelor-tests-").FullName);
+
+    // A JWT-shaped token (unsigned) carrying the given claims as its payload.
+    public static string Jwt(string claimsJson) => "e30." + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(claimsJson))
+        .TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+}

@@ -75,7 +75,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
 
             public ColorTarget(Image image)
             {
-                Kind = ColorableKind.UiImage;
+                Kind = ColorableKind.Image;
                 Image = image;
                 RawImage = null;
                 Material = null;
@@ -84,7 +84,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
 
             public ColorTarget(RawImage rawImage)
             {
-                Kind = ColorableKind.UiRawImage;
+                Kind = ColorableKind.RawImage;
                 Image = null;
                 RawImage = rawImage;
                 Material = null;
@@ -93,7 +93,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
 
             public ColorTarget(Material material)
             {
-                Kind = ColorableKind.MaterialColor;
+                Kind = ColorableKind.Material;
                 Image = null;
                 RawImage = null;
                 Material = material;
@@ -1023,19 +1023,19 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
 
             switch (target.Kind)
             {
-                case ColorableKind.UiImage:
+                case ColorableKind.Image:
                     if (target.Image != null)
                     {
                         target.Image.color = value;
                     }
                     break;
-                case ColorableKind.UiRawImage:
+                case ColorableKind.RawImage:
                     if (target.RawImage != null)
                     {
                         target.RawImage.color = value;
                     }
                     break;
-                case ColorableKind.MaterialColor:
+                case ColorableKind.Material:
                     if (target.Material != null)
                     {
                         if (target.Material.HasProperty("_Color"))
@@ -1048,13 +1048,13 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                         }
                     }
                     break;
-                case ColorableKind.HairDye:
+                case ColorableKind.MatGroupDye:
                     SetMatGroup(colorSet, target.MatGroupKey, "_DyeColor", value);
                     break;
-                case ColorableKind.HairRoot:
+                case ColorableKind.MatGroupRoot:
                     SetMatGroup(colorSet, target.MatGroupKey, "_RootColor", value);
                     break;
-                case ColorableKind.HairTip:
+                case ColorableKind.MatGroupTip:
                     SetMatGroup(colorSet, target.MatGroupKey, "_TipColor", value);
                     break;
             }
@@ -1132,7 +1132,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                 var c = image.color;
                 string rawName = NameOf(image);
                 descriptors[index] = new ColorableDescriptor(index, rawName, ResolveName(rawName, colorOverrides),
-                    ColorableKind.UiImage, new Rgba(c.r, c.g, c.b, c.a), false);
+                    ColorableKind.Image, new Rgba(c.r, c.g, c.b, c.a), false);
                 targets[index] = new ColorTarget(image);
                 index++;
             }
@@ -1142,7 +1142,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                 var c = rawImage.color;
                 string rawName = NameOf(rawImage);
                 descriptors[index] = new ColorableDescriptor(index, rawName, ResolveName(rawName, colorOverrides),
-                    ColorableKind.UiRawImage, new Rgba(c.r, c.g, c.b, c.a), false);
+                    ColorableKind.RawImage, new Rgba(c.r, c.g, c.b, c.a), false);
                 targets[index] = new ColorTarget(rawImage);
                 index++;
             }
@@ -1154,7 +1154,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                 string rawName = material.name;
                 bool hdr = IsHdr(material, hasColor ? "_Color" : "_BaseColor", c);
                 descriptors[index] = new ColorableDescriptor(index, rawName, ResolveName(rawName, colorOverrides),
-                    ColorableKind.MaterialColor, new Rgba(c.r, c.g, c.b, c.a), hdr);
+                    ColorableKind.Material, new Rgba(c.r, c.g, c.b, c.a), hdr);
                 targets[index] = new ColorTarget(material);
                 index++;
             }
@@ -1170,18 +1170,18 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                 string tipName = key + " Tip";
 
                 descriptors[index] = new ColorableDescriptor(index, dyeName, ResolveNameOrDefault(dyeName, colorOverrides, "Dye"),
-                    ColorableKind.HairDye, new Rgba(dye.r, dye.g, dye.b, 1f), IsHdr(first, "_DyeColor", dye));
-                targets[index] = new ColorTarget(ColorableKind.HairDye, key);
+                    ColorableKind.MatGroupDye, new Rgba(dye.r, dye.g, dye.b, 1f), IsHdr(first, "_DyeColor", dye));
+                targets[index] = new ColorTarget(ColorableKind.MatGroupDye, key);
                 index++;
 
                 descriptors[index] = new ColorableDescriptor(index, rootName, ResolveNameOrDefault(rootName, colorOverrides, "Root"),
-                    ColorableKind.HairRoot, new Rgba(rootColor.r, rootColor.g, rootColor.b, 1f), IsHdr(first, "_RootColor", rootColor));
-                targets[index] = new ColorTarget(ColorableKind.HairRoot, key);
+                    ColorableKind.MatGroupRoot, new Rgba(rootColor.r, rootColor.g, rootColor.b, 1f), IsHdr(first, "_RootColor", rootColor));
+                targets[index] = new ColorTarget(ColorableKind.MatGroupRoot, key);
                 index++;
 
                 descriptors[index] = new ColorableDescriptor(index, tipName, ResolveNameOrDefault(tipName, colorOverrides, "Tips"),
-                    ColorableKind.HairTip, new Rgba(tip.r, tip.g, tip.b, 1f), IsHdr(first, "_TipColor", tip));
-                targets[index] = new ColorTarget(ColorableKind.HairTip, key);
+                    ColorableKind.MatGroupTip, new Rgba(tip.r, tip.g, tip.b, 1f), IsHdr(first, "_TipColor", tip));
+                targets[index] = new ColorTarget(ColorableKind.MatGroupTip, key);
                 index++;
             }
 

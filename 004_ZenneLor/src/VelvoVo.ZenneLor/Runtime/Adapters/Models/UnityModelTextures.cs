@@ -106,7 +106,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
                 int width = 0, height = 0;
 
                 // A PNG or JPEG that's small enough is kept as it comes
-                if ((isJpeg || ModelImages.IsPng(bytes)) && ModelImages.TryReadSize(bytes, ref width, ref height)
+                if ((isJpeg || ModelImages.IsPng(bytes)) && ModelImages.TryReadSize(bytes, out width, out height)
                     && Math.Max(width, height) <= LongestSide)
                 {
                     return bytes;

@@ -3,6 +3,7 @@ using VelvoVo.ZenneLor.Contracts.Slots;
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
 namespace VelvoVo.ZenneLor.Runtime.Capture
@@ -11,7 +12,7 @@ namespace VelvoVo.ZenneLor.Runtime.Capture
     /// Implements the engine-owned thumbnail contract by rendering the showroom's
     /// LIVE presentation into a square PNG, center-cropped to square (aspect-fill).
     ///
-    /// When the scope includes the camera feed (<see cref="SlotAspect.CameraPlane"/>)
+    /// When the scope includes the camera feed (<see cref="SlotAspect.PostFX"/>)
     /// the viewport texture is cropped as it is. Any other scope is a layer-masked
     /// request render into a scratch texture — never a lasting change of the
     /// camera's own <c>cullingMask</c>.
@@ -32,12 +33,12 @@ namespace VelvoVo.ZenneLor.Runtime.Capture
             _camera = camera;
         }
 
-        public byte[] CapturePng(int width = 512, int height = 512, SlotAspect scope = SlotAspect.Presentation)
+        public byte[] CapturePng(int width = 512, int height = 512, SlotAspect scope = SlotAspect.All)
         {
             var source = _sourceProvider?.Invoke();
             if (source == null) return null;
 
-            if (_camera == null || SlotRegistry.ComponentsOf(scope).Contains(SlotAspect.CameraPlane))
+            if (_camera == null || SlotRegistry.ComponentsOf(scope).Contains(SlotAspect.PostFX))
                 return AspectFillCrop.RenderPng(source, width, height, TextureFormat.RGB24);
 
             // Scoped capture: render the scoping mask into a scratch texture

@@ -45,7 +45,7 @@ namespace VelvoVo.ZenneLor.Runtime.Capture
             SlotAspect.Person => LayerMask.NameToLayer(Person),
             SlotAspect.Equipment => LayerMask.NameToLayer(Equipment),
             SlotAspect.Location => LayerMask.NameToLayer(Location),
-            SlotAspect.Effects => LayerMask.NameToLayer(Effects),
+            SlotAspect.Environment => LayerMask.NameToLayer(Effects),
             _ => -1,
         };
 
@@ -66,7 +66,7 @@ namespace VelvoVo.ZenneLor.Runtime.Capture
             }
             if (members.Contains(SlotAspect.Person))
                 mask |= LayerMask.GetMask(Subject); // avatar renderers
-            if (scope == SlotAspect.Uniform || scope == SlotAspect.Presentation)
+            if (scope == SlotAspect.Scene || scope == SlotAspect.All)
                 mask |= LayerMask.GetMask(CameraPlane); // the live feed joins the photo
             return mask;
         }

@@ -63,7 +63,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Inventory
 
         private static string FieldName(RegistryItemField field) => field switch
         {
-            RegistryItemField.IsPublished => "is_published",
+            RegistryItemField.Published => "is_published",
             RegistryItemField.Active => "active",
             _ => "is_free"
         };

@@ -140,7 +140,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
         }
 
         /// <summary>What every map but colour and emission is: the surface's response to light, which gamma would distort.</summary>
-        private static bool IsLinear(ModelMapKind kind) => kind != ModelMapKind.Color && kind != ModelMapKind.Emission;
+        private static bool IsLinear(ModelMapKind kind) => kind != ModelMapKind.Colour && kind != ModelMapKind.Emission;
 
         private Material MakeMaterial(ModelMaterialDto source, Dictionary<(int, bool), Texture> textures)
         {
@@ -164,7 +164,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
 
                 switch (kind)
                 {
-                    case ModelMapKind.Color:
+                    case ModelMapKind.Colour:
                         material.SetTexture(BaseMap, texture);
                         break;
                     case ModelMapKind.Normal:
@@ -197,7 +197,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
         /// <summary>Blended materials draw in the transparent queue without depth writes or shadows; cut-out ones draw after the opaques.</summary>
         private static void SetAlpha(Material material, ModelMaterialDto source)
         {
-            bool blended = source.Alpha == ModelAlpha.Blend, cut = source.Alpha == ModelAlpha.Mask;
+            bool blended = source.Alpha == ModelAlpha.Blend, cut = source.Alpha == ModelAlpha.Cutout;
 
             material.SetFloat(Cutoff, cut ? source.Cutoff : -1);
             material.SetFloat(Transparent, blended ? 1 : 0);
@@ -397,7 +397,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
 
                 switch (track.Target)
                 {
-                    case ModelTrackTarget.Translation:
+                    case ModelTrackTarget.Position:
                         SetCurves(clip, path, typeof(Transform), nameof(Transform.localPosition), "xyz", track);
                         break;
                     case ModelTrackTarget.Rotation:
@@ -406,7 +406,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
                     case ModelTrackTarget.Scale:
                         SetCurves(clip, path, typeof(Transform), nameof(Transform.localScale), "xyz", track);
                         break;
-                    case ModelTrackTarget.Weights:
+                    case ModelTrackTarget.BlendShape:
                         if (renderers[track.Object] is SkinnedMeshRenderer skinned && track.BlendShape < skinned.sharedMesh.blendShapeCount)
                         {
                             var shape = skinned.sharedMesh.GetBlendShapeName(track.BlendShape);
@@ -481,7 +481,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
             // A shape the clip animates is already moved by the clip; the driver would fight it.
             var animated = new HashSet<(int, int)>(model.Animations
                 .SelectMany(animation => animation.Tracks)
-                .Where(track => track.Target == ModelTrackTarget.Weights)
+                .Where(track => track.Target == ModelTrackTarget.BlendShape)
                 .Select(track => (track.Object, track.BlendShape)));
 
             FaceShapesDriver driver = null;

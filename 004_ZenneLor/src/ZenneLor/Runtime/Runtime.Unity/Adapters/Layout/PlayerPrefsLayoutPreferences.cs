@@ -13,9 +13,9 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Layout
     {
         private const string PrimaryKey = "Layout.PrimaryNavSize";
 
-        public PrimaryNavSize GetPrimaryNavSize() => PlayerPrefs.GetInt(PrimaryKey, (int)PrimaryNavSize.Compact) != 0
-            ? PrimaryNavSize.Comfortable
-            : PrimaryNavSize.Compact;
+        public PrimaryNavSize GetPrimaryNavSize() => PlayerPrefs.GetInt(PrimaryKey, (int)PrimaryNavSize.Full) != 0
+            ? PrimaryNavSize.Minimal
+            : PrimaryNavSize.Full;
 
         public void SetPrimaryNavSize(PrimaryNavSize size)
         {
