@@ -78,11 +78,11 @@ namespace VelvoVo.ZenneLor.UI.Components
             card.Add(bottomRow);
 
             bottomRow.Add(PopupButton.Build(cancelLabel, "picker-cancel-btn",
-                                             () => Cancelled?.Invoke(), primary: true));
+                                             () => Cancelled?.Invoke(), darker: true));
             if (actionLabel != null)
             {
                 bottomRow.Add(PopupButton.Build(actionLabel, "picker-action-btn",
-                                                 () => ActionClicked?.Invoke(), primary: false));
+                                                 () => ActionClicked?.Invoke(), darker: false));
             }
 
             RegisterCallback<PointerDownEvent>(evt =>

@@ -68,7 +68,7 @@ namespace VelvoVo.ZenneLor.UI.Components
             void Go()
             {
                 _settingsEntry.RequestAbout();
-                _router.Show(ScreenId.Settings, addToHistory: true);
+                _router.Show(ScreenId.Settings, recordHistory: true);
             }
             if (_navigationGuard == null || !_navigationGuard.Intercept(Go))
                 Go();

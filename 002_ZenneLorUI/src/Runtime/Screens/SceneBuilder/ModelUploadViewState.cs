@@ -51,6 +51,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         /// <summary>Short suffix for mixed groups, e.g. "2 of 5 in".</summary>
         public string Info { get; init; }
+
+        /// <summary>The part's size, e.g. "1,204 triangles".</summary>
+        public string Triangles { get; init; }
     }
 
     public sealed class ModelUploadMaterialState

@@ -29,7 +29,7 @@ public static class NewScenePrompt
             languageStore.Translate("New Scene - Would you like to save the changes on your current scene before clearing?"),
             languageStore.Translate("Yes"),
             languageStore.Translate("No"),
-            cancelLabel: languageStore.Translate("Cancel"));
+            dismissLabel: languageStore.Translate("Cancel"));
         confirm.Confirmed += () =>
         {
             confirm.RemoveFromHierarchy();

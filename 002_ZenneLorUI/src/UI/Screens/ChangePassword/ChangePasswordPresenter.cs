@@ -57,7 +57,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.ChangePassword
                 return;
             }
 
-            _router.Show(ScreenId.Settings, addToHistory: true);
+            _router.Show(ScreenId.Settings, recordHistory: true);
         }
 
         private async Task HandleChangePasswordAsync(string username, string oldPassword, string newPassword)
@@ -80,7 +80,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.ChangePassword
                 return;
             }
 
-            _router.Show(ScreenId.Login, addToHistory: true);
+            _router.Show(ScreenId.Login, recordHistory: true);
         }
     }
 }

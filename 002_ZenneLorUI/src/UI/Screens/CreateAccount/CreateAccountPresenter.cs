@@ -134,11 +134,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.CreateAccount
             if (!_sessionStore.HasAcceptedAgreements)
             {
                 _authEntry.Set(true);
-                _router.Show(ScreenId.Login, addToHistory: true);
+                _router.Show(ScreenId.Login, recordHistory: true);
                 return;
             }
 
-            _router.Show(_sessionStore.HasAccess ? ScreenId.Licenses : ScreenId.Landing, addToHistory: true);
+            _router.Show(_sessionStore.HasAccess ? ScreenId.Play : ScreenId.EnterKey, recordHistory: true);
         }
 
         private void OnChangeEmailClicked()
@@ -148,7 +148,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.CreateAccount
 
         private void OnSignInClicked()
         {
-            _router.Show(ScreenId.Login, addToHistory: true);
+            _router.Show(ScreenId.Login, recordHistory: true);
         }
 
         private sealed class SubmittedForm

@@ -60,7 +60,7 @@ namespace VelvoVo.ZenneLor.UI.Navigation
         }
 
         /// <summary>Sets the pending scene target plus the slot to pre-select on arrival.</summary>
-        public void Request(SlotAspect aspect, Slot slot, int subslot)
+        public void Request(SlotAspect aspect, Slot slot, int subslot = 0)
         {
             _pendingScene = new SceneTarget { Aspect = aspect, Slot = slot, Subslot = subslot };
         }

@@ -10,16 +10,16 @@ namespace VelvoVo.ZenneLor.UI.Navigation
     public static class BuilderRouting
     {
         /// <summary>
-        ///   Which screen hosts an aspect's paper-doll scene: chest/back and
-        ///   trousers/shoes own the set builder; every other aspect lives in the
+        ///   Which screen hosts an aspect's paper-doll scene: location and
+        ///   effects own the set builder; every other aspect lives in the
         ///   character builder.
         /// </summary>
         public static ScreenId ScreenForAspect(SlotAspect aspect)
         {
             switch (aspect)
             {
-                case SlotAspect.ChestAndBack:
-                case SlotAspect.TrousersAndShoes:
+                case SlotAspect.Location:
+                case SlotAspect.Environment:
                     return ScreenId.SetBuilder;
                 default:
                     return ScreenId.CharacterBuilder;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using VelvoVo.ZenneLor.Contracts.Media;
+using VelvoVo.ZenneLor.Core.Localization;
 using VelvoVo.ZenneLor.UI.Components;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -115,6 +116,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
 
         public event Action<int> TabSelected;
 
+        /// <summary>The same modal with its default empty text in the current language.</summary>
+        public ImportLibraryModal(LanguageStore languageStore, string title, string sectionLabel, IImageLoader imageLoader, string emptyText = null)
+            : this(title, sectionLabel, imageLoader, emptyText ?? languageStore.Translate("Nothing to import here yet."))
+        {
+        }
+
         public ImportLibraryModal(string title, string sectionLabel, IImageLoader imageLoader, string emptyText = "Nothing to import here yet.")
         {
             _thumbnails = new ThumbnailLoader(imageLoader);
@@ -227,6 +234,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             _empty.AddToClassList("import-empty");
             _empty.style.display = DisplayStyle.None;
             base.Add(_empty);
+        }
+
+        // Takes focus a tick after it opens, so Escape reaches it.
+        private void OnAttachToPanel(AttachToPanelEvent evt)
+        {
+            schedule.Execute(() => Focus());
         }
 
         /// Builds the section tabs, or hides the row when there are none.

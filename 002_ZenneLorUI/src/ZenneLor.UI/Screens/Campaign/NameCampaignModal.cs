@@ -1,4 +1,5 @@
 using System;
+using VelvoVo.ZenneLor.Core.Localization;
 using VelvoVo.ZenneLor.UI.Components;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -7,6 +8,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
 {
     public sealed class NameCampaignModal : VisualElement
     {
+        private readonly Label _status;
+
         public event Action<string> Confirmed;
 
         public event Action Cancelled;
@@ -15,6 +18,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         {
             get;
             private set;
+        }
+
+        /// <summary>The same modal with its default texts in the current language.</summary>
+        public NameCampaignModal(LanguageStore languageStore, string title = null, string confirmLabel = null, string cancelLabel = null,
+            string name = "", string placeholder = "", string checkboxLabel = null, bool checkboxOn = true)
+            : this(title ?? languageStore.Translate("Name your campaign"), confirmLabel ?? languageStore.Translate("Create"),
+                cancelLabel ?? languageStore.Translate("Cancel"), name, placeholder, checkboxLabel, checkboxOn)
+        {
         }
 
         public NameCampaignModal(string message = "Name your campaign", string confirmLabel = "Create", string cancelLabel = "Cancel", string initial = "", string placeholder = "", string checkboxLabel = null, bool checkboxValue = true)
@@ -97,6 +108,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             {
                 visualElement.Add(BuildCheckboxRow(checkboxLabel, checkboxValue));
             }
+            _status = new Label
+            {
+                name = "name-campaign-status"
+            };
+            _status.AddToClassList("popup-status");
+            visualElement.Add(_status);
             VisualElement visualElement6 = new VisualElement();
             visualElement6.AddToClassList("popup-row");
             visualElement6.AddToClassList("popup-row--between");
@@ -105,12 +122,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             visualElement6.Add(PopupButton.Build(cancelLabel, "name-campaign-cancel-btn", delegate
             {
                 this.Cancelled?.Invoke();
-            }, secondary: true));
+            }, darker: true));
             visualElement6.Add(PopupButton.Build(confirmLabel, "name-campaign-ok-btn", delegate
             {
                 Confirm(textField);
             }));
-            schedule.Execute(delegate
+            schedule.Execute(delegate ()
             {
                 textField.Focus();
                 textField.SelectAll();
@@ -128,6 +145,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                     evt.StopPropagation();
                 }
             });
+        }
+
+        public void ShowError(string message)
+        {
+            _status.text = message;
+            _status.style.display = DisplayStyle.Flex;
         }
 
         private void Confirm(TextField input)

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using VelvoVo.ZenneLor.Contracts.Common;
 using VelvoVo.ZenneLor.Core.Auth;
+using VelvoVo.ZenneLor.Core.Localization;
 using VelvoVo.ZenneLor.UI.Navigation;
 
 namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
@@ -8,6 +9,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
     public sealed class ResetPasswordPresenter
     {
         private readonly ResetPasswordView _view;
+        private readonly LanguageStore _languageStore;
         private readonly RequestPasswordResetUseCase _requestPasswordResetUseCase;
         private readonly ResetPasswordUseCase _resetPasswordUseCase;
         private readonly ScreenRouter _router;
@@ -17,12 +19,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
 
         public ResetPasswordPresenter(
             ResetPasswordView view,
+            LanguageStore languageStore,
             RequestPasswordResetUseCase requestPasswordResetUseCase,
             ResetPasswordUseCase resetPasswordUseCase,
             ScreenRouter router,
             PasswordResetIntent passwordResetIntent)
         {
             _view = view;
+            _languageStore = languageStore;
             _requestPasswordResetUseCase = requestPasswordResetUseCase;
             _resetPasswordUseCase = resetPasswordUseCase;
             _router = router;
@@ -61,14 +65,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
             var result = await _requestPasswordResetUseCase.ExecuteAsync(email);
             if (!result.IsSuccess)
             {
-                _view.Render(new ResetPasswordViewState { Step = fromStep, ErrorMessage = result.Error, NoticeMessage = notice });
+                _view.Render(new ResetPasswordViewState { Step = fromStep, ErrorMessage = _languageStore.Translate(result.Error), NoticeMessage = notice });
                 return;
             }
 
             _email = email.Trim();
             _notice = fromStep == ResetPasswordStep.Request
-                ? "If there's an account for " + _email + ", we've sent it a code. Enter it below with a new password."
-                : "If there's an account for " + _email + ", we've sent it a new code. Only the newest code works.";
+                ? _languageStore.Translate("If there's an account for {0}, we've sent it a code. Enter it below with a new password.", _email)
+                : _languageStore.Translate("If there's an account for {0}, we've sent it a new code. Only the newest code works.", _email);
             _view.Render(new ResetPasswordViewState { Step = ResetPasswordStep.Reset, NoticeMessage = _notice });
         }
 
@@ -84,12 +88,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
 
             if (!result.IsSuccess)
             {
-                _view.Render(new ResetPasswordViewState { Step = ResetPasswordStep.Reset, ErrorMessage = result.Error, NoticeMessage = _notice });
+                _view.Render(new ResetPasswordViewState { Step = ResetPasswordStep.Reset, ErrorMessage = _languageStore.Translate(result.Error), NoticeMessage = _notice });
                 return;
             }
 
             _passwordResetIntent.ReportReset(_email);
-            _router.Show(ScreenId.Login, addToHistory: true);
+            _router.Show(ScreenId.Login, recordHistory: true);
         }
 
         private void OnChangeEmailClicked()
@@ -99,7 +103,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
 
         private void OnSignInClicked()
         {
-            _router.Show(ScreenId.Login, addToHistory: true);
+            _router.Show(ScreenId.Login, recordHistory: true);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using VelvoVo.ZenneLor.Core.Auth;
+using VelvoVo.ZenneLor.Core.Localization;
+using VelvoVo.ZenneLor.UI.Localization;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -34,9 +36,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.ResetPassword
         public event Action ChangeEmailClicked;
         public event Action SignInClicked;
 
-        public ResetPasswordView(VisualTreeAsset template)
+        public ResetPasswordView(VisualTreeAsset template, LanguageStore languageStore)
         {
             template.CloneTree(this);
+            UxmlText.Translate(this, languageStore);
             style.flexGrow = 1;
 
             _requestStep = this.Q<VisualElement>("request-step");

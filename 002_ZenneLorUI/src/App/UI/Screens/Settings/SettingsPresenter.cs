@@ -279,17 +279,17 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
 
             return _updateStore.Status switch
             {
-                UpdateStatus.None => new SettingsAboutViewState
+                UpdateStatus.UpToDate => new SettingsAboutViewState
                 {
                     VersionText = versionText,
                     StatusText = _languageStore.Translate("ZenneLor is up to date.")
                 },
-                UpdateStatus.Failed => new SettingsAboutViewState
+                UpdateStatus.CheckFailed => new SettingsAboutViewState
                 {
                     VersionText = versionText,
                     StatusText = _languageStore.Translate(_updateStore.Error)
                 },
-                UpdateStatus.Available => new SettingsAboutViewState
+                UpdateStatus.UpdateAvailable => new SettingsAboutViewState
                 {
                     VersionText = versionText,
                     StatusText = _languageStore.Translate("Version {0} is available. ZenneLor will restart to install it.", availableVersion),
@@ -304,7 +304,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
                         : _languageStore.Translate("Downloading version {0}... {1}%", availableVersion, (int)(_updateStore.DownloadProgress * 100f)),
                     ShowUpdateButton = true
                 },
-                UpdateStatus.Installing => new SettingsAboutViewState
+                UpdateStatus.Restarting => new SettingsAboutViewState
                 {
                     VersionText = versionText,
                     StatusText = _languageStore.Translate("Restarting to install version {0}...", availableVersion),

@@ -128,7 +128,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             var row = new VisualElement();
             row.AddToClassList("popup-row");
             card.Add(row);
-            _cancelBtn = PopupButton.Build("Cancel", "add-note-cancel-btn", () => Cancelled?.Invoke(), secondary: true);
+            _cancelBtn = PopupButton.Build("Cancel", "add-note-cancel-btn", () => Cancelled?.Invoke(), darker: true);
             _confirmBtn = PopupButton.Build("Save", "add-note-confirm-btn", OnSubmit);
             row.Add(_cancelBtn);
             row.Add(_confirmBtn);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VelvoVo.ZenneLor.Contracts.Equipment;
 using VelvoVo.ZenneLor.Contracts.PostEffects;
+using VelvoVo.ZenneLor.Contracts.Layout;
 using VelvoVo.ZenneLor.Core.Layout;
 using VelvoVo.ZenneLor.Core.Localization;
 using VelvoVo.ZenneLor.UI.Components;
@@ -235,7 +236,7 @@ public sealed class PostEffectsBuilderView : VisualElement, IDisposable
 
     void ApplyLibraryVisibility()
     {
-        var show = _forceLibraryVisible || _layoutStore.PrimaryNavSize != PrimaryNavSize.Compact;
+        var show = _forceLibraryVisible || _layoutStore.PrimaryNavSize != PrimaryNavSize.Hidden;
         _headerLibrary.style.display = show ? DisplayStyle.Flex : DisplayStyle.None;
     }
 

@@ -282,7 +282,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             root.Add(name);
 
             // Info ignores the pointer, so clicks on it reach the row beneath.
-            Label info = new Label(state.Info ?? string.Empty) { pickingMode = PickingMode.Ignore };
+            Label info = new Label(state.Info ?? state.Triangles ?? string.Empty) { pickingMode = PickingMode.Ignore };
             info.AddToClassList("model-upload__summary");
             root.Add(info);
 

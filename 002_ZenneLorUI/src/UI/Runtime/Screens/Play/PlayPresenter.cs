@@ -34,15 +34,15 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
     {
         private static readonly SlotAspect[] AllSavesSections = new[]
         {
-            SlotAspect.FaeScape,
-            SlotAspect.Canvas,
+            SlotAspect.All,
+            SlotAspect.Scene,
             SlotAspect.Character,
-            SlotAspect.People,
+            SlotAspect.Person,
             SlotAspect.Equipment,
             SlotAspect.Set,
             SlotAspect.Location,
-            SlotAspect.Effects,
-            SlotAspect.PostFx,
+            SlotAspect.Environment,
+            SlotAspect.PostFX,
         };
         private readonly PlayView _view;
         private readonly LanguageStore _languageStore;
@@ -245,7 +245,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         private IReadOnlyList<EverythingEquippedEntry> BuildEquippedItems()
         {
             var entries = new List<EverythingEquippedEntry>();
-            foreach (var slot in SlotRegistry.SlotsFor(SlotAspect.Canvas))
+            foreach (var slot in SlotRegistry.SlotsFor(SlotAspect.Scene))
             {
                 var equipped = _equipmentStore.GetEquipped(SlotRegistry.Kebab(slot));
                 for (var subslot = 0; subslot < equipped.Count; subslot++)
@@ -383,9 +383,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         {
             IEnumerable<ICampaignItem> items = scope switch
             {
-                SlotAspect.People or SlotAspect.Equipment or SlotAspect.Character => campaign.characters,
-                SlotAspect.Location or SlotAspect.Effects or SlotAspect.Set => campaign.locations,
-                SlotAspect.PostFx => campaign.post_fx,
+                SlotAspect.Person or SlotAspect.Equipment or SlotAspect.Character => campaign.characters,
+                SlotAspect.Location or SlotAspect.Environment or SlotAspect.Set => campaign.locations,
+                SlotAspect.PostFX => campaign.post_fx,
                 _ => null,
             };
             return items ?? Array.Empty<ICampaignItem>();
@@ -592,7 +592,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         {
             // On an All-Saves section there is no "the category", so it clears the
             // FaeScape category, as it does when no category is picked.
-            ClearCategory(_showAllSaves ? SlotAspect.FaeScape : _selectedCategory ?? SlotAspect.FaeScape);
+            ClearCategory(_showAllSaves ? SlotAspect.All : _selectedCategory ?? SlotAspect.All);
         }
 
         /// <summary>
@@ -611,12 +611,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                 }
             }
 
-            if (category == SlotAspect.FaeScape || category == SlotAspect.PostFx)
+            if (category == SlotAspect.All || category == SlotAspect.PostFX)
             {
                 _resetPostEffects.Execute();
             }
 
-            if (category == SlotAspect.FaeScape)
+            if (category == SlotAspect.All)
             {
                 _selectedOutfit = null;
                 _selectDraftScene.Execute(null, null);
@@ -631,7 +631,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         // current items, Cancel stays here.
         private void OnNewOutfitRequested()
         {
-            var category = _selectedCategory ?? SlotAspect.FaeScape;
+            var category = _selectedCategory ?? SlotAspect.All;
             if (!_draftStore.IsDirty)
             {
                 PromptNewOutfit(category, clearByDefault: true);
@@ -729,7 +729,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                 null,
                 "",
                 defaultName,
-                category == SlotAspect.PostFx
+                category == SlotAspect.PostFX
                     ? _languageStore.Translate("Reset current effects")
                     : _languageStore.Translate("Clear current items"),
                 clearByDefault);
@@ -807,21 +807,21 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         // The naming modal's one-line prompt, worded for the category.
         private string NewOutfitMessage(SlotAspect category) => category switch
         {
-            SlotAspect.FaeScape => _languageStore.Translate("Name your FaeScape"),
-            SlotAspect.Canvas => _languageStore.Translate("Name your scene"),
+            SlotAspect.All => _languageStore.Translate("Name your FaeScape"),
+            SlotAspect.Scene => _languageStore.Translate("Name your scene"),
             SlotAspect.Character => _languageStore.Translate("Name your character"),
-            SlotAspect.People => _languageStore.Translate("Name your person"),
+            SlotAspect.Person => _languageStore.Translate("Name your person"),
             SlotAspect.Equipment => _languageStore.Translate("Name your equipment"),
             SlotAspect.Set => _languageStore.Translate("Name your stage set"),
             SlotAspect.Location => _languageStore.Translate("Name your location"),
-            SlotAspect.Effects => _languageStore.Translate("Name your effects"),
-            SlotAspect.PostFx => _languageStore.Translate("Name your PostFX"),
+            SlotAspect.Environment => _languageStore.Translate("Name your effects"),
+            SlotAspect.PostFX => _languageStore.Translate("Name your PostFX"),
             _ => _languageStore.Translate("Name your PostFX"),
         };
 
         private void OpenBuilderFor(SlotAspect category)
         {
-            if (category == SlotAspect.PostFx)
+            if (category == SlotAspect.PostFX)
             {
                 _router.Show(ScreenId.PostEffectsBuilder, recordHistory: true);
                 return;
@@ -832,8 +832,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             {
                 SlotAspect.Equipment => SlotAspect.Equipment,
                 SlotAspect.Set or SlotAspect.Location => SlotAspect.Location,
-                SlotAspect.Effects => SlotAspect.Effects,
-                _ => SlotAspect.People,
+                SlotAspect.Environment => SlotAspect.Environment,
+                _ => SlotAspect.Person,
             };
             _builderEntry.Request(target);
             _router.Show(BuilderRouting.ScreenForAspect(target), recordHistory: true);
@@ -969,6 +969,15 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
             _view.ShowSidebarOverlay(modal);
             Refresh();
+        }
+
+        // The saved categories whose presets can hold the scope: its own first, then the wider ones.
+        private static IReadOnlyList<SlotAspect> PickerSectionsFor(SlotAspect scope)
+        {
+            var parts = SlotRegistry.ComponentsOf(scope);
+            return Enumerable.Reverse(AllSavesSections)
+                .Where(section => parts.All(SlotRegistry.ComponentsOf(section).Contains))
+                .ToList();
         }
 
         private IReadOnlyList<LibraryGroup> HotkeyLibraryGroups(
@@ -1183,7 +1192,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                 _languageStore,
                 existingName,
                 null,
-                OutfitLookup.CategoryOf(_outfitStore, _draftStore.SceneId) ?? SlotAspect.FaeScape);
+                OutfitLookup.CategoryOf(_outfitStore, _draftStore.SceneId) ?? SlotAspect.All);
             var saving = false;
 
             async Task SaveAsync(
@@ -1453,7 +1462,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             var png = _thumbnailCapture?.CapturePng(
                 1920,
                 1080,
-                SlotAspect.FaeScape);
+                SlotAspect.All);
             if (png == null)
             {
                 _logger.LogWarning("[Play] Screenshot failed: no capture available.");

@@ -2581,9 +2581,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             footer.AddToClassList("campaign-notes-footer");
             footer.Add(editing
                 ? PopupButton.Build(_languageStore.Translate("Save"), "campaign-notes-save-btn",
-                    () => SaveNotesEdit(rebuild: true), rebuildOnClick: false)
+                    () => SaveNotesEdit(rebuild: true), darker: false)
                 : PopupButton.Build(_languageStore.Translate("Edit"), "campaign-notes-edit-btn",
-                    () => BeginNotesEdit(campaign.id), rebuildOnClick: false));
+                    () => BeginNotesEdit(campaign.id), darker: false));
             section.Add(footer);
 
             if (editing)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using UnityEngine.Events;
 using UnityEngine.UIElements;
 using VelvoVo.ZenneLor.Contracts.AR;
 using VelvoVo.ZenneLor.Contracts.Campaign;
@@ -174,11 +173,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             CampaignEditUseCase campaignEdit,
             NavigationGuard navigationGuard,
             BackNavigator backNavigator,
-            SlotAspect initialAspect = SlotAspect.Body,
+            SlotAspect initialAspect = SlotAspect.Person,
             Slot? initialSlot = null,
             int? initialSubslot = null,
             bool showEverythingEquipped = false,
-            bool openOnAdd = false)
+            bool addFlow = false)
         {
             _view = view;
             _languageStore = languageStore;
@@ -245,7 +244,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             Slot resolvedSlot = initialSlot ?? SlotRegistry.DefaultFor(initialAspect);
             Slot primary = SlotRegistry.PrimarySlotFor(initialAspect, resolvedSlot);
             _recordBuilderSelection.Execute(initialAspect, primary);
-            if (openOnAdd)
+            if (addFlow)
             {
                 _selectedSubslot = CategoryEquippedCount(initialAspect, primary);
             }
@@ -541,7 +540,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private IReadOnlyList<EverythingEquippedEntry> BuildAllEquippedItems()
         {
             var entries = new List<EverythingEquippedEntry>();
-            IReadOnlyList<Slot> allSlots = SlotRegistry.SlotsFor(SlotAspect.Everything);
+            IReadOnlyList<Slot> allSlots = SlotRegistry.SlotsFor(SlotAspect.All);
             foreach (Slot slot in allSlots)
             {
                 string key = SlotRegistry.Kebab(slot);
@@ -830,7 +829,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         {
             if (_hairRegionCell is { } region)
             {
-                _setSubslotHairOccluder.ShowRegion(region.SlotKey, region.Index, shown: true);
+                _setSubslotHairOccluder.ShowRegion(region.SlotKey, region.Index, show: true);
                 _hairTintShown = true;
                 return;
             }
@@ -838,7 +837,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             {
                 return;
             }
-            _setSubslotHairOccluder.ShowRegion(null, 0, shown: false);
+            _setSubslotHairOccluder.ShowRegion(null, 0, show: false);
             _hairTintShown = false;
         }
 
@@ -1553,8 +1552,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private void EnterCampaignMode()
         {
             bool stageSet = _campaignBuild.Kind == CampaignBuildKind.StageSet;
-            _view.SetAspectTabsVisible(allowBody: !stageSet, allowGear: !stageSet, allowTerrain: stageSet,
-                allowBackground: stageSet, allowCategories: false);
+            _view.SetAspectTabsVisible(person: !stageSet, equipment: !stageSet, location: stageSet,
+                environment: stageSet, postFx: false);
             _view.SetCampaignBuildTheme(true);
             _view.SetLibraryLabel(" - " + _campaignBuild.CampaignName);
             _navigationGuard.Set(PromptLeaveCampaignBuild);
@@ -1563,7 +1562,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             _selectedColorable = -1;
             _searchQuery = string.Empty;
             _lastSelectedSubslotBySlot.Clear();
-            SlotAspect aspect = stageSet ? SlotAspect.Terrain : SlotAspect.Body;
+            SlotAspect aspect = stageSet ? SlotAspect.Location : SlotAspect.Person;
             Slot primary = SlotRegistry.DefaultFor(aspect);
             _recordBuilderSelection.Execute(aspect, primary);
             _state = BuildState(aspect, primary, SbTransformMode.Position);
@@ -1598,7 +1597,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 }
                 else
                 {
-                    _router.Show(ScreenId.Campaign, addToHistory: true);
+                    _router.Show(ScreenId.Campaign, recordHistory: true);
                 }
             };
             modal.Cancelled += () => modal.RemoveFromHierarchy();
@@ -1640,12 +1639,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             bool stageSet = _campaignBuild.Kind == CampaignBuildKind.StageSet;
             string campaignId = _campaignBuild.CampaignId;
             string encounterId = _campaignBuild.EncounterId;
-            string cover = CaptureCampaignCover(name, stageSet ? SlotAspect.StageSet : SlotAspect.Character);
+            string cover = CaptureCampaignCover(name, stageSet ? SlotAspect.Set : SlotAspect.Character);
             if (stageSet)
             {
-                EquippableGroupDto stageOutfit = _sceneSnapshots.Build(name, snapshotId: null, SlotAspect.StageSet);
-                List<CampaignItemDto> terrain = CollectCampaignItems(SlotAspect.Terrain);
-                List<CampaignItemDto> stageBackground = CollectCampaignItems(SlotAspect.Background);
+                EquippableGroupDto stageOutfit = _sceneSnapshots.Build(name, id: null, SlotAspect.Set);
+                List<CampaignItemDto> terrain = CollectCampaignItems(SlotAspect.Location);
+                List<CampaignItemDto> stageBackground = CollectCampaignItems(SlotAspect.Environment);
                 if (forEncounter)
                 {
                     _campaignEdit.SaveStageSetForEncounter(campaignId, encounterId, _campaignBuild.TargetId,
@@ -1658,9 +1657,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 }
                 return;
             }
-            EquippableGroupDto outfit = _sceneSnapshots.Build(name, snapshotId: null, SlotAspect.Character);
-            List<CampaignItemDto> clothing = CollectCampaignItems(SlotAspect.Body);
-            List<CampaignItemDto> gear = CollectCampaignItems(SlotAspect.Gear);
+            EquippableGroupDto outfit = _sceneSnapshots.Build(name, id: null, SlotAspect.Character);
+            List<CampaignItemDto> clothing = CollectCampaignItems(SlotAspect.Person);
+            List<CampaignItemDto> gear = CollectCampaignItems(SlotAspect.Equipment);
             if (forEncounter)
             {
                 _campaignEdit.SaveCharacterForEncounter(campaignId, encounterId, _campaignBuild.TargetId,
@@ -1706,7 +1705,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         {
             _campaignBuild.End();
             _navigationGuard.Clear();
-            _view.SetAspectTabsVisible(allowBody: true, allowGear: true, allowTerrain: true, allowBackground: true, allowCategories: true);
+            _view.SetAspectTabsVisible(person: true, equipment: true, location: true, environment: true, postFx: true);
             _view.SetCampaignBuildTheme(false);
             _view.SetLibraryLabel(" - " + _languageStore.Translate("Main Library"));
         }
@@ -1715,7 +1714,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         {
             string prefill = _draftStore.SceneName ?? _state.CharacterName;
             SlotAspect? existingScope = OutfitLookup.CategoryOf(_outfitStore, _draftStore.SceneId);
-            var modal = new SaveSceneModal(_languageStore, prefill, initialAspect: null, existingScope: existingScope.GetValueOrDefault());
+            var modal = new SaveSceneModal(_languageStore, prefill, quickTitle: null, initialScope: existingScope.GetValueOrDefault());
             bool saving = false;
             async Task HandleConfirmed(string name, SlotAspect aspect, string overwriteId)
             {
@@ -1744,7 +1743,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 }
                 SaveOverwritePrompt.Run(_view, _languageStore, _outfitStore, name, aspect,
                     match => _ = HandleConfirmed(name, aspect, match?.id),
-                    modal, externalScope: null, drafts: _draftStore);
+                    modal, cancelled: null, draft: _draftStore);
             };
             modal.Cancelled += () => modal.RemoveFromHierarchy();
             _view.Add(modal);
@@ -1906,8 +1905,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             _selectedColorable = -1;
             _searchQuery = string.Empty;
             _lastSelectedSubslotBySlot.Clear();
-            Slot primary = SlotRegistry.DefaultFor(SlotAspect.Body);
-            _state = BuildState(SlotAspect.Body, primary, SbTransformMode.Position);
+            Slot primary = SlotRegistry.DefaultFor(SlotAspect.Person);
+            _state = BuildState(SlotAspect.Person, primary, SbTransformMode.Position);
             RenderState();
         }
 
@@ -1923,7 +1922,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
             byte[] thumbnailPng = _thumbnailCapture?.CapturePng(512, 512, aspect);
             Result<string> result = await _saveScene.ExecuteAsync(name, thumbnailPng, overwriteId, aspect,
-                ownThumbnail: restamped, composePreview: false);
+                linkDraft: restamped, allowEmpty: false);
             LogSaveResult(result, $"Saved '{name}' as {aspect}", "Save");
             return result;
         }
@@ -1961,7 +1960,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private void OnPostEffectsRequested()
         {
             _logger.Log("[SceneBuilder] Post Effects — routing to PostEffectsBuilder.");
-            _router.Show(ScreenId.PostEffectsBuilder, addToHistory: true);
+            _router.Show(ScreenId.PostEffectsBuilder, recordHistory: true);
         }
 
         private void OnBackRequested()
@@ -1984,7 +1983,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                     message = _languageStore.Translate("Would you like to save your Character before leaving?");
                     break;
             }
-            var confirm = new ConfirmModal(message, _languageStore.Translate("Save"), _languageStore.Translate("Discard"), dismissible: true);
+            var confirm = new ConfirmModal(message, _languageStore.Translate("Save"), _languageStore.Translate("Discard"), campaignStyle: true);
             confirm.Confirmed += () =>
             {
                 confirm.RemoveFromHierarchy();

@@ -78,10 +78,29 @@ public sealed class EncounterMoveRequest
     public int To { get; init; }
 }
 
+public sealed class EncounterDetailsRequest
+{
+    public String CampaignId { get; init; }
+    public String EncounterId { get; init; }
+    public String Name { get; init; }
+    public String Description { get; init; }
+    public String Notes { get; init; }
+}
+
+public sealed class ChapterDetailsRequest
+{
+    public String CampaignId { get; init; }
+    public String ChapterId { get; init; }
+    public String Name { get; init; }
+    public String Description { get; init; }
+    public String Notes { get; init; }
+}
+
 public sealed class CampaignViewState
 {
     public IReadOnlyList<CampaignSummaryDto> Campaigns { get; init; } = Array.Empty<CampaignSummaryDto>();
     public String ActiveCampaignId { get; init; }
     public CampaignSelection Selection { get; init; } = new CampaignSelection();
     public String SearchQuery { get; init; } = String.Empty;
+    public IReadOnlyCollection<String> ActiveItemIds { get; init; } = Array.Empty<String>();
 }

@@ -3,6 +3,7 @@ using VelvoVo.ZenneLor.Contracts.Equipment;
 using VelvoVo.ZenneLor.Contracts.Inventory;
 using VelvoVo.ZenneLor.Contracts.Media;
 using VelvoVo.ZenneLor.Contracts.Slots;
+using VelvoVo.ZenneLor.Contracts.Layout;
 using VelvoVo.ZenneLor.Core.Layout;
 using VelvoVo.ZenneLor.Core.Localization;
 using VelvoVo.ZenneLor.UI.Components;
@@ -65,7 +66,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private readonly Label _hairStatus;
         private readonly Toggle _scaleLinkToggle;
         // Slider curve used while the controls are on Scale.
-        private static readonly MultiplierSliderCurve ScaleCurve = new(low: 0.1f, middle: 0.5f, high: 2.0f, stepsDown: 100);
+        private static readonly MultiplierSliderCurve ScaleCurve = new(low: 0.1f, quarter: 0.5f, threeQuarter: 1.4142135f, high: 2.0f);
         private SbTransformMode _renderedMode = SbTransformMode.Position;
         private readonly VisualElement _colorablesList;
         private readonly HsvColorPicker _hsvPicker;
@@ -177,7 +178,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             foreach (var (aspect, key) in new[]
             {
                 (SlotAspect.Person, "person"), (SlotAspect.Equipment, "equipment"),
-                (SlotAspect.Location, "location"), (SlotAspect.Effects, "effects"),
+                (SlotAspect.Location, "location"), (SlotAspect.Environment, "effects"),
             })
             {
                 _paperDollSections[aspect] = this.Q<VisualElement>($"sb-paper-doll-section-{key}");
@@ -248,7 +249,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             _uploadBox = this.Q<VisualElement>("sb-upload");
             _uploadHint = this.Q<Label>("sb-upload-hint");
             _uploadBox.Add(PopupButton.Build(_languageStore.Translate("Upload File"), "sb-upload-btn",
-                () => UploadRequested?.Invoke(), playSound: false));
+                () => UploadRequested?.Invoke(), darker: false));
             _searchContainer.RegisterCallback<FocusInEvent>(_ => _searchContainer.AddToClassList("sb-search--active"));
             _searchContainer.RegisterCallback<FocusOutEvent>(_ => _searchContainer.RemoveFromClassList("sb-search--active"));
             _searchInput.RegisterValueChangedCallback(evt => SearchChanged?.Invoke(evt.newValue));
@@ -273,11 +274,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             _featurePerson.clicked += () => AspectSelected?.Invoke(SlotAspect.Person);
             _featureGear.clicked += () => AspectSelected?.Invoke(SlotAspect.Equipment);
             _featureLocation.clicked += () => AspectSelected?.Invoke(SlotAspect.Location);
-            _featureEnvironment.clicked += () => AspectSelected?.Invoke(SlotAspect.Effects);
+            _featureEnvironment.clicked += () => AspectSelected?.Invoke(SlotAspect.Environment);
             _featurePostfx.clicked += () => PostEffectsRequested?.Invoke();
             _featureBarDots = new FeatureBarDots(_languageStore, _tooltip,
-                paperDoll: _paperDollLogoBtn,
-                person: _featurePerson, equipment: _featureGear, location: _featureLocation, effects: _featureEnvironment, postFx: _featurePostfx);
+                logo: _paperDollLogoBtn,
+                person: _featurePerson, equipment: _featureGear, location: _featureLocation, environment: _featureEnvironment, postFx: _featurePostfx);
             _transformScale.clicked += () => TransformModeSelected?.Invoke(SbTransformMode.Scale);
             _tooltip.Attach(_transformScale, _languageStore.Translate("Scale"));
             _transformPosition.clicked += () => TransformModeSelected?.Invoke(SbTransformMode.Position);
@@ -332,7 +333,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         // The library label shows while the primary nav is shown, or when forced on in campaign build mode.
         private void ApplyLibraryVisibility()
         {
-            bool show = _forceLibraryVisible || _layoutStore.PrimaryNavSize != EButtonSize.None;
+            bool show = _forceLibraryVisible || _layoutStore.PrimaryNavSize != PrimaryNavSize.Hidden;
             _characterLibrary.style.display = show ? DisplayStyle.Flex : DisplayStyle.None;
         }
 
@@ -344,7 +345,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             SetActive(_featurePerson, "feature-btn--active", state.ActiveAspect == SlotAspect.Person);
             SetActive(_featureGear, "feature-btn--active", state.ActiveAspect == SlotAspect.Equipment);
             SetActive(_featureLocation, "feature-btn--active", state.ActiveAspect == SlotAspect.Location);
-            SetActive(_featureEnvironment, "feature-btn--active", state.ActiveAspect == SlotAspect.Effects);
+            SetActive(_featureEnvironment, "feature-btn--active", state.ActiveAspect == SlotAspect.Environment);
             if (_renderedTabsAspect != state.ActiveAspect)
             {
                 RebuildSlotTabs(state.ActiveAspect);

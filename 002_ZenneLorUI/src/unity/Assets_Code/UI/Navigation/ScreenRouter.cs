@@ -36,7 +36,9 @@ namespace VelvoVo.ZenneLor.UI.Navigation
         /// which <see cref="BackNavigator"/> pops. System-initiated navigation and back-nav's
         /// own re-display pass <c>false</c> so the stack is not polluted with destinations
         /// the user never asked to leave or revisit.</param>
-        public void Show(ScreenId id, bool recordHistory = true)
+        /// <param name="animate">Marks the new screen <c>screen--animate-in</c> for one tick, so the
+        /// stylesheet's transition plays as it comes in.</param>
+        public void Show(ScreenId id, bool recordHistory = true, bool animate = false)
         {
             if (!_factories.TryGetValue(id, out var factory))
             {
@@ -61,7 +63,13 @@ namespace VelvoVo.ZenneLor.UI.Navigation
 
             _current = id;
             _screenLayer.Clear();
-            _screenLayer.Add(factory());
+            var screen = factory();
+            _screenLayer.Add(screen);
+            if (animate)
+            {
+                screen.AddToClassList("screen--animate-in");
+                screen.schedule.Execute(() => screen.RemoveFromClassList("screen--animate-in"));
+            }
 
             // Restore primary-nav visibility; the incoming screen may change it afterwards.
             PrimaryNavVisibilityChanged?.Invoke(true);

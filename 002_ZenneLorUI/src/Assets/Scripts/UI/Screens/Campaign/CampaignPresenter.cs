@@ -220,10 +220,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             switch (section)
             {
                 case CampaignNodeKind.AllCharacters:
-                    _sceneGear.ClearCategory(SlotAspect.CHARACTER);
+                    _sceneGear.ClearCategory(SlotAspect.Character);
                     break;
                 case CampaignNodeKind.AllLocations:
-                    _sceneGear.ClearCategory(SlotAspect.LOCATION);
+                    _sceneGear.ClearCategory(SlotAspect.Set);
                     break;
                 case CampaignNodeKind.AllPostFx:
                     _resetPostEffects.Execute();
@@ -365,7 +365,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
 
         private async void OnScreenshotRequested()
         {
-            const SlotAspect screenshotAspect = SlotAspect.FAESCAPE;
+            const SlotAspect screenshotAspect = SlotAspect.All;
             byte[] png = _thumbnailCapture?.CapturePng(1920, 1080, screenshotAspect);
             if (png == null)
             {
@@ -452,10 +452,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             switch (kind)
             {
                 case CampaignBuildKind.Character:
-                    _sceneGear.ClearCategory(SlotAspect.CHARACTER);
+                    _sceneGear.ClearCategory(SlotAspect.Character);
                     break;
                 case CampaignBuildKind.StageSet:
-                    _sceneGear.ClearCategory(SlotAspect.LOCATION);
+                    _sceneGear.ClearCategory(SlotAspect.Set);
                     break;
                 case CampaignBuildKind.PostFx:
                     _resetPostEffects.Execute();
@@ -472,11 +472,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             switch (kind)
             {
                 case CampaignBuildKind.Character:
-                    _builderEntry.Request(SlotAspect.WEARABLE);
+                    _builderEntry.Request(SlotAspect.Person);
                     _router.Show(ScreenId.CharacterBuilder, true);
                     break;
                 case CampaignBuildKind.StageSet:
-                    _builderEntry.Request(SlotAspect.SET_PIECE);
+                    _builderEntry.Request(SlotAspect.Location);
                     _router.Show(ScreenId.SetBuilder, true);
                     break;
                 case CampaignBuildKind.PostFx:
@@ -683,8 +683,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 if (string.IsNullOrEmpty(outfit.id)) continue;
                 SlotAspect category = OutfitContent.EffectiveCategory(outfit);
                 List<LibraryCard> destination = category == scope ? characters
-                    : category == SlotAspect.PRESET ? scenes
-                    : category == SlotAspect.FAESCAPE ? faeScapes : null;
+                    : category == SlotAspect.Scene ? scenes
+                    : category == SlotAspect.All ? faeScapes : null;
                 if (destination == null || !OutfitContentReader.HasContent(outfit, scope)) continue;
 
                 EquippableGroupDto source = outfit;
@@ -775,9 +775,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         {
             switch (entity)
             {
-                case CampaignEntity.Location: return SlotAspect.LOCATION;
-                case CampaignEntity.PostFx: return SlotAspect.POSTFX;
-                default: return SlotAspect.CHARACTER;
+                case CampaignEntity.Location: return SlotAspect.Set;
+                case CampaignEntity.PostFx: return SlotAspect.PostFX;
+                default: return SlotAspect.Character;
             }
         }
 
@@ -903,10 +903,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                         };
                         switch (aspect.Value)
                         {
-                            case SlotAspect.WEARABLE: wearables.Add(dto); break;
-                            case SlotAspect.ITEM: items.Add(dto); break;
-                            case SlotAspect.SET_PIECE: stageWearables.Add(dto); break;
-                            case SlotAspect.EFFECT: stageEffects.Add(dto); break;
+                            case SlotAspect.Person: wearables.Add(dto); break;
+                            case SlotAspect.Equipment: items.Add(dto); break;
+                            case SlotAspect.Location: stageWearables.Add(dto); break;
+                            case SlotAspect.Environment: stageEffects.Add(dto); break;
                         }
                     }
                 }

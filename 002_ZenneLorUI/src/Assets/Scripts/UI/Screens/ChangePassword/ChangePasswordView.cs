@@ -1,5 +1,7 @@
 using System;
 using VelvoVo.ZenneLor.Core.Auth;
+using VelvoVo.ZenneLor.Core.Localization;
+using VelvoVo.ZenneLor.UI.Localization;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -31,13 +33,15 @@ namespace VelvoVo.ZenneLor.UI.Screens.ChangePassword
         private readonly VisualElement[] _strengthBars = new VisualElement[5];
 
         private bool _usernameRequired = true;
+        private bool _isBusy;
 
         public event Action<string, string, string>? SubmitClicked;
         public event Action? BackClicked;
 
-        public ChangePasswordView(VisualTreeAsset template)
+        public ChangePasswordView(VisualTreeAsset template, LanguageStore languageStore)
         {
             template.CloneTree(this);
+            UxmlText.Translate(this, languageStore);
             style.flexGrow = 1;
 
             _usernameRow = this.Q<VisualElement>("username-row");
@@ -101,6 +105,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.ChangePassword
         public void Render(ChangePasswordViewState state)
         {
             _usernameRequired = !state.HideUsernameField;
+            _isBusy = state.IsBusy;
             if (_usernameRow != null)
             {
                 _usernameRow.style.display = state.HideUsernameField ? DisplayStyle.None : DisplayStyle.Flex;
@@ -113,6 +118,31 @@ namespace VelvoVo.ZenneLor.UI.Screens.ChangePassword
             var hasError = !string.IsNullOrEmpty(state.ErrorMessage);
             _errorLabel.text = state.ErrorMessage ?? string.Empty;
             _errorLabel.style.display = hasError ? DisplayStyle.Flex : DisplayStyle.None;
+        }
+
+        private void ValidatePasswords()
+        {
+            var passedChecks = PasswordRules.PassedChecks(_newPasswordField.value);
+            for (var index = 0; index < _strengthBars.Length; index++)
+            {
+                _strengthBars[index]?.EnableInClassList("password-strength-bar--filled", index < passedChecks);
+            }
+
+            _passwordRulesText?.EnableInClassList("password-rules-text--valid", IsNewPasswordValid());
+            _changeButton.SetEnabled(!_isBusy && IsFormValid());
+        }
+
+        private bool IsNewPasswordValid()
+        {
+            var password = _newPasswordField.value ?? string.Empty;
+            return PasswordRules.IsAcceptable(password) && password == (_confirmPasswordField.value ?? string.Empty);
+        }
+
+        private bool IsFormValid()
+        {
+            return (!_usernameRequired || !string.IsNullOrWhiteSpace(_usernameField.value))
+                && !string.IsNullOrEmpty(_oldPasswordField.value)
+                && IsNewPasswordValid();
         }
 
         private void OnChangeClicked()

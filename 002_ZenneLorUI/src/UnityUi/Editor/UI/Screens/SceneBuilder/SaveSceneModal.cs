@@ -25,7 +25,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             new ScopeNode
             {
                 Label  = Localizable.Text("Save All"),
-                Aspect = SlotAspect.FaeScape,
+                Aspect = SlotAspect.All,
                 Children = new[]
                 {
                     new ScopeNode
@@ -45,16 +45,16 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                             },
                             new ScopeNode
                             {
-                                Label = Localizable.Text("Save Stage Set"), Aspect = SlotAspect.StageSet,
+                                Label = Localizable.Text("Save Stage Set"), Aspect = SlotAspect.Set,
                                 Children = new[]
                                 {
-                                    new ScopeNode { Label = Localizable.Text("Save Effects"), Aspect = SlotAspect.Effect },
+                                    new ScopeNode { Label = Localizable.Text("Save Effects"), Aspect = SlotAspect.Environment },
                                     new ScopeNode { Label = Localizable.Text("Save Location"), Aspect = SlotAspect.Location },
                                 },
                             },
                         },
                     },
-                    new ScopeNode { Label = Localizable.Text("Save PostFX"), Aspect = SlotAspect.PostFx, GapAbove = true },
+                    new ScopeNode { Label = Localizable.Text("Save PostFX"), Aspect = SlotAspect.PostFX, GapAbove = true },
                 },
             },
         };
@@ -72,7 +72,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private readonly LanguageStore _languageStore;
 
         public SaveSceneModal(LanguageStore languageStore, string initialName = null, string quickTitle = null,
-            SlotAspect initialScope = SlotAspect.FaeScape)
+            SlotAspect initialScope = SlotAspect.All)
         {
             _languageStore = languageStore;
             _quickTitle = quickTitle ?? languageStore.Translate("FaeScape");
@@ -155,7 +155,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             card.Add(buttonRow);
 
             ScopeNode node = FindScopeNode(ScopeTree, initialScope);
-            if (node != null && initialScope != SlotAspect.FaeScape)
+            if (node != null && initialScope != SlotAspect.All)
             {
                 SelectScope(node);
                 SetExpanded(true);
@@ -316,7 +316,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 return;
             }
             ClearStatus();
-            SlotAspect aspect = _expanded ? _selectedAspect : SlotAspect.FaeScape;
+            SlotAspect aspect = _expanded ? _selectedAspect : SlotAspect.All;
             Confirmed?.Invoke(name, aspect);
         }
 

@@ -51,15 +51,15 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         // the same panel group indented one level (Label, category icon name, indent, category)
         static readonly (string Label, string Icon, int Indent, SlotAspect Category)[] HotkeyMenuCategories =
         {
-            (Localizable.Text("FaeScape"), "quick-save", 0, SlotAspect.QuickSave),
-            (Localizable.Text("Scene"), "scene", 0, SlotAspect.SceneLibrary),
-            (Localizable.Text("Character"), "character", 0, SlotAspect.CharacterLibrary),
-            (Localizable.Text("Person"), "person", 1, SlotAspect.PersonLibrary),
-            (Localizable.Text("Equipment"), "equipment", 1, SlotAspect.EquipmentLibrary),
-            (Localizable.Text("Stage Set"), "stage-set", 0, SlotAspect.StageSetLibrary),
-            (Localizable.Text("Location"), "location", 1, SlotAspect.LocationLibrary),
-            (Localizable.Text("Effects"), "effects", 1, SlotAspect.PostAvatarLibrary),
-            (Localizable.Text("Post Effects"), "post-effects", 0, SlotAspect.PostProcessingLibrary)
+            (Localizable.Text("FaeScape"), "quick-save", 0, SlotAspect.All),
+            (Localizable.Text("Scene"), "scene", 0, SlotAspect.Scene),
+            (Localizable.Text("Character"), "character", 0, SlotAspect.Character),
+            (Localizable.Text("Person"), "person", 1, SlotAspect.Person),
+            (Localizable.Text("Equipment"), "equipment", 1, SlotAspect.Equipment),
+            (Localizable.Text("Stage Set"), "stage-set", 0, SlotAspect.Set),
+            (Localizable.Text("Location"), "location", 1, SlotAspect.Location),
+            (Localizable.Text("Effects"), "effects", 1, SlotAspect.Environment),
+            (Localizable.Text("Post Effects"), "post-effects", 0, SlotAspect.PostFX)
         };
 
         readonly Button _saveBtn;
@@ -173,14 +173,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             _featureButtons = new (Button Button, SlotAspect? Category)[]
             {
                 (this.Q<Button>("play-feature-everything"), null),
-                (this.Q<Button>("play-feature-scene"), SlotAspect.SceneLibrary),
-                (this.Q<Button>("play-feature-character"), SlotAspect.CharacterLibrary),
-                (this.Q<Button>("play-feature-person"), SlotAspect.PersonLibrary),
-                (this.Q<Button>("play-feature-equipment"), SlotAspect.EquipmentLibrary),
-                (this.Q<Button>("play-feature-set"), SlotAspect.StageSetLibrary),
-                (this.Q<Button>("play-feature-location"), SlotAspect.LocationLibrary),
-                (this.Q<Button>("play-feature-effects"), SlotAspect.PostAvatarLibrary),
-                (this.Q<Button>("play-feature-postfx"), SlotAspect.PostProcessingLibrary)
+                (this.Q<Button>("play-feature-scene"), SlotAspect.Scene),
+                (this.Q<Button>("play-feature-character"), SlotAspect.Character),
+                (this.Q<Button>("play-feature-person"), SlotAspect.Person),
+                (this.Q<Button>("play-feature-equipment"), SlotAspect.Equipment),
+                (this.Q<Button>("play-feature-set"), SlotAspect.Set),
+                (this.Q<Button>("play-feature-location"), SlotAspect.Location),
+                (this.Q<Button>("play-feature-effects"), SlotAspect.Environment),
+                (this.Q<Button>("play-feature-postfx"), SlotAspect.PostFX)
             };
             foreach (var (button, category) in _featureButtons)
             {
@@ -249,10 +249,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
             foreach (var (aspect, key) in new[]
             {
-                (SlotAspect.PersonLibrary, "person"),
-                (SlotAspect.EquipmentLibrary, "equipment"),
-                (SlotAspect.LocationLibrary, "location"),
-                (SlotAspect.PostAvatarLibrary, "effects")
+                (SlotAspect.Person, "person"),
+                (SlotAspect.Equipment, "equipment"),
+                (SlotAspect.Location, "location"),
+                (SlotAspect.Environment, "effects")
             })
             {
                 var list = this.Q<ScrollView>("play-equipped-list-" + key);
@@ -710,9 +710,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
         string EquippedAddTooltip(SlotAspect aspect) => aspect switch
         {
-            SlotAspect.PersonLibrary => _languageStore.Translate("Add to Person"),
-            SlotAspect.EquipmentLibrary => _languageStore.Translate("Add Equipment"),
-            SlotAspect.LocationLibrary => _languageStore.Translate("Add to Location"),
+            SlotAspect.Person => _languageStore.Translate("Add to Person"),
+            SlotAspect.Equipment => _languageStore.Translate("Add Equipment"),
+            SlotAspect.Location => _languageStore.Translate("Add to Location"),
             _ => _languageStore.Translate("Add Effects")
         };
 
@@ -1118,13 +1118,13 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         string NewOutfitLabel(SlotAspect? category) => category switch
         {
             null => _languageStore.Translate("New FaeScape"),
-            SlotAspect.SceneLibrary => _languageStore.Translate("New Scene"),
-            SlotAspect.CharacterLibrary => _languageStore.Translate("New Character"),
-            SlotAspect.PersonLibrary => _languageStore.Translate("New Person"),
-            SlotAspect.EquipmentLibrary => _languageStore.Translate("New Equipment"),
-            SlotAspect.StageSetLibrary => _languageStore.Translate("New Stage Set"),
-            SlotAspect.LocationLibrary => _languageStore.Translate("New Location"),
-            SlotAspect.PostAvatarLibrary => _languageStore.Translate("New Effects"),
+            SlotAspect.Scene => _languageStore.Translate("New Scene"),
+            SlotAspect.Character => _languageStore.Translate("New Character"),
+            SlotAspect.Person => _languageStore.Translate("New Person"),
+            SlotAspect.Equipment => _languageStore.Translate("New Equipment"),
+            SlotAspect.Set => _languageStore.Translate("New Stage Set"),
+            SlotAspect.Location => _languageStore.Translate("New Location"),
+            SlotAspect.Environment => _languageStore.Translate("New Effects"),
             _ => _languageStore.Translate("New PostFX")
         };
 
@@ -1158,14 +1158,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         static string FeatureTooltip(SlotAspect? category) => category switch
         {
             null => Localizable.Text("FaeScapes"),
-            SlotAspect.SceneLibrary => Localizable.Text("Scene"),
-            SlotAspect.CharacterLibrary => Localizable.Text("Character"),
-            SlotAspect.PersonLibrary => Localizable.Text("Person"),
-            SlotAspect.EquipmentLibrary => Localizable.Text("Equipment"),
-            SlotAspect.StageSetLibrary => Localizable.Text("Stage Set"),
-            SlotAspect.LocationLibrary => Localizable.Text("Location"),
-            SlotAspect.PostAvatarLibrary => Localizable.Text("Effects"),
-            SlotAspect.PostProcessingLibrary => Localizable.Text("Post FX"),
+            SlotAspect.Scene => Localizable.Text("Scene"),
+            SlotAspect.Character => Localizable.Text("Character"),
+            SlotAspect.Person => Localizable.Text("Person"),
+            SlotAspect.Equipment => Localizable.Text("Equipment"),
+            SlotAspect.Set => Localizable.Text("Stage Set"),
+            SlotAspect.Location => Localizable.Text("Location"),
+            SlotAspect.Environment => Localizable.Text("Effects"),
+            SlotAspect.PostFX => Localizable.Text("Post FX"),
             _ => category.ToString()
         };
 

@@ -33,7 +33,7 @@ namespace VelvoVo.ZenneLor.UI.Components
                 Location = equipment.CountEquipped(SlotRegistry.SlotsFor(SlotAspect.Location)),
                 Environment = equipment.CountEquipped(SlotRegistry.SlotsFor(SlotAspect.Environment)),
                 PostFx = postEffects.ActiveEffectCount,
-                Total = equipment.CountEquipped(SlotRegistry.SlotsFor(SlotAspect.Loadout))
+                Total = equipment.CountEquipped(SlotRegistry.SlotsFor(SlotAspect.Scene))
             };
         }
     }

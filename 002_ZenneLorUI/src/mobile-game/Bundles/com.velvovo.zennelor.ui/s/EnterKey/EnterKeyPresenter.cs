@@ -104,7 +104,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.EnterKey
             }
 
             _continued = true;
-            _router.Show(ScreenId.Play, addToHistory: true);
+            _router.Show(ScreenId.Play, recordHistory: true);
             return true;
         }
 

@@ -65,7 +65,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         private void OnStoreChanged()
         {
-            if (_store.Stage == ModelUploadStage.Idle)
+            if (_store.Stage == ModelUploadStage.Closed)
             {
                 Close();
                 return;
@@ -112,7 +112,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         private ModelUploadViewState BuildState()
         {
-            var ready = _store.Stage == ModelUploadStage.Ready;
+            var ready = _store.Stage == ModelUploadStage.Choosing;
             return new ModelUploadViewState
             {
                 Title = _store.Name,
@@ -120,7 +120,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 Error = _store.Error == null ? null : _languageStore.Translate(_store.Error),
                 CanChoose = ready,
                 CanCreate = ready && _store.Objects.Count > 0,
-                CanCancel = _store.Stage != ModelUploadStage.Saving,
+                CanCancel = _store.Stage != ModelUploadStage.Creating,
                 Parts = BuildParts(),
                 PartsSummary = PartsSummary(),
                 Animation = AnimationQuestion(),
@@ -134,7 +134,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private string StatusNow()
         {
             if (_store.Stage == ModelUploadStage.Reading) { return _languageStore.Translate("Reading the model…"); }
-            if (_store.Stage == ModelUploadStage.Saving) { return _languageStore.Translate("Making the item…"); }
+            if (_store.Stage == ModelUploadStage.Creating) { return _languageStore.Translate("Making the item…"); }
             return _store.IsPreviewing ? _languageStore.Translate("Updating the view…") : null;
         }
 
@@ -248,7 +248,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 Tooltip = texture < 0 ? PurposeOf(kind) : $"{PurposeOf(kind)}\n{_store.Model.Textures[texture].Name}",
                 HasTexture = texture >= 0,
                 Thumbnail = ThumbnailOf(texture),
-                Colour = kind == ModelMapKind.Color ? new Color(colour.X, colour.Y, colour.Z) : (Color?)null
+                Colour = kind == ModelMapKind.Colour ? new Color(colour.X, colour.Y, colour.Z) : (Color?)null
             };
         }
 
@@ -256,7 +256,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         {
             return kind switch
             {
-                ModelMapKind.Color => _languageStore.Translate("Color"),
+                ModelMapKind.Colour => _languageStore.Translate("Color"),
                 ModelMapKind.Normal => _languageStore.Translate("Normal"),
                 ModelMapKind.Metallic => _languageStore.Translate("Metallic"),
                 ModelMapKind.Roughness => _languageStore.Translate("Roughness"),
@@ -269,7 +269,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         {
             return kind switch
             {
-                ModelMapKind.Color => _languageStore.Translate("Its colors"),
+                ModelMapKind.Colour => _languageStore.Translate("Its colors"),
                 ModelMapKind.Normal => _languageStore.Translate("Its small bumps and folds"),
                 ModelMapKind.Metallic => _languageStore.Translate("Where it's metal"),
                 ModelMapKind.Roughness => _languageStore.Translate("Where it's dull and where it shines"),
@@ -291,7 +291,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         private void OnMapClicked(int shownMaterial, int map)
         {
-            if (_store.Stage == ModelUploadStage.Ready)
+            if (_store.Stage == ModelUploadStage.Choosing)
             {
                 OpenPicker(_store.ShownMaterials[shownMaterial], ModelMaps.Kinds[map]);
             }
@@ -366,7 +366,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             var path = await _fileBrowser.OpenSingleFileAsync(
                 _languageStore.Translate("Choose a Texture"),
                 ModelImages.Extensions.ToArray());
-            if (string.IsNullOrEmpty(path) || _store.Stage != ModelUploadStage.Ready) { return; }
+            if (string.IsNullOrEmpty(path) || _store.Stage != ModelUploadStage.Choosing) { return; }
 
             ClosePicker();
             var texture = await _upload.AddTextureAsync(path);

@@ -49,10 +49,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             row.AddToClassList("popup-row--between");
             row.AddToClassList("popup-row--bottom");
             modal.Add(row);
-            row.Add(PopupButton.Build(cancelLabel, "confirm-cancel-btn", () => Cancelled?.Invoke(), secondary: true));
+            row.Add(PopupButton.Build(cancelLabel, "confirm-cancel-btn", () => Cancelled?.Invoke(), darker: true));
             if (dismissLabel != null)
             {
-                var dismiss = PopupButton.Build(dismissLabel, "confirm-dismiss-btn", () => Dismissed?.Invoke(), secondary: true);
+                var dismiss = PopupButton.Build(dismissLabel, "confirm-dismiss-btn", () => Dismissed?.Invoke(), darker: true);
                 dismiss.AddToClassList("popup-action-btn--middle");
                 row.Add(dismiss);
             }

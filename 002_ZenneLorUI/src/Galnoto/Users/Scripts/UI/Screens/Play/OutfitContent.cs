@@ -17,7 +17,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
     {
         public static SlotAspect EffectiveCategory(EquippableGroupDto outfit) => OutfitContentReader.SavedCategory(outfit);
 
-        public static bool IsFaeScape(EquippableGroupDto outfit) => outfit != null && EffectiveCategory(outfit) == SlotAspect.FaeScape;
+        public static bool IsFaeScape(EquippableGroupDto outfit) => outfit != null && EffectiveCategory(outfit) == SlotAspect.All;
 
         // The short caption on an outfit tile: what the preset contains, plus the layered
         // PostFX when one is saved.
@@ -35,7 +35,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             if (scope == null)
             {
                 SlotAspect category = EffectiveCategory(outfit);
-                return !HasPostFx(outfit) && category != SlotAspect.PostFx
+                return !HasPostFx(outfit) && category != SlotAspect.PostFX
                     ? languageStore.Translate(ScopeName(category))
                     : languageStore.Translate("PostFX");
             }
@@ -49,7 +49,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         public static bool ReplacesWholeScene(EquippableGroupDto outfit, EquipmentStore equipment)
         {
             SlotAspect category = EffectiveCategory(outfit);
-            if (category == SlotAspect.PostFx)
+            if (category == SlotAspect.PostFX)
             {
                 return false; // a look layers over the scene; it never replaces it
             }
@@ -58,7 +58,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             {
                 covered.Add(SlotRegistry.Kebab(slot));
             }
-            foreach (Slot slot in SlotRegistry.SlotsFor(SlotAspect.FaeScape))
+            foreach (Slot slot in SlotRegistry.SlotsFor(SlotAspect.All))
             {
                 string key = SlotRegistry.Kebab(slot);
                 if (!covered.Contains(key) && equipment.GetEquipped(key).Count > 0)
@@ -106,7 +106,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             {
                 return false;
             }
-            if (!SlotRegistry.ComponentsOf(category).Contains(SlotAspect.PostFx))
+            if (!SlotRegistry.ComponentsOf(category).Contains(SlotAspect.PostFX))
             {
                 return presetItems.Count > 0;
             }
@@ -143,15 +143,15 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         {
             string source = category switch
             {
-                SlotAspect.FaeScape => Localizable.Text("FaeScapes"),
+                SlotAspect.All => Localizable.Text("FaeScapes"),
                 SlotAspect.Scene => Localizable.Text("Scenes"),
                 SlotAspect.Character => Localizable.Text("Characters"),
                 SlotAspect.Person => Localizable.Text("Person"),
                 SlotAspect.Equipment => Localizable.Text("Equipment"),
-                SlotAspect.StageSet => Localizable.Text("Stage Sets"),
+                SlotAspect.Set => Localizable.Text("Stage Sets"),
                 SlotAspect.Location => Localizable.Text("Locations"),
-                SlotAspect.Effects => Localizable.Text("Effects"),
-                SlotAspect.PostFx => Localizable.Text("PostFX"),
+                SlotAspect.Environment => Localizable.Text("Effects"),
+                SlotAspect.PostFX => Localizable.Text("PostFX"),
                 _ => category.ToString(),
             };
             return languageStore.Translate(source);
@@ -165,11 +165,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         {
             SlotAspect.Scene => Localizable.Text("Scene"),
             SlotAspect.Character => Localizable.Text("Character"),
-            SlotAspect.StageSet => Localizable.Text("Stage Set"),
+            SlotAspect.Set => Localizable.Text("Stage Set"),
             SlotAspect.Person => Localizable.Text("Person"),
             SlotAspect.Equipment => Localizable.Text("Equipment"),
             SlotAspect.Location => Localizable.Text("Location"),
-            SlotAspect.Effects => Localizable.Text("Effects"),
+            SlotAspect.Environment => Localizable.Text("Effects"),
             _ => aspect.ToString(),
         };
     }

@@ -99,8 +99,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
         {
             var message = _sessionStore.SignOutReason switch
             {
-                SignOutReason.SessionLost   => _languageStore.Translate("Your session has ended. Please sign in again."),
-                SignOutReason.OfflineExpiry => _languageStore.Translate("You need to go online to keep using ZenneLor. " +
+                SignOutReason.SessionEnded  => _languageStore.Translate("Your session has ended. Please sign in again."),
+                SignOutReason.OfflineTooLong => _languageStore.Translate("You need to go online to keep using ZenneLor. " +
                                                "Connect to the internet and sign in."),
                 _                           => null,
             };
@@ -127,7 +127,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
                 return;
             }
 
-            _router.Show(_sessionStore.HasAccess ? ScreenId.Play : ScreenId.EnterKey, addToHistory: true);
+            _router.Show(_sessionStore.HasAccess ? ScreenId.Play : ScreenId.EnterKey, recordHistory: true);
         }
 
         private void ShowAgreementGate(IReadOnlyList<string> documents)
@@ -170,13 +170,13 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
 
         private void OnCreateAccountClicked()
         {
-            _router.Show(ScreenId.CreateAccount, addToHistory: true);
+            _router.Show(ScreenId.CreateAccount, recordHistory: true);
         }
 
         private void OnForgotPasswordClicked(string email)
         {
             _passwordResetIntent.RequestReset(email);
-            _router.Show(ScreenId.ResetPassword, addToHistory: true);
+            _router.Show(ScreenId.ResetPassword, recordHistory: true);
         }
     }
 }

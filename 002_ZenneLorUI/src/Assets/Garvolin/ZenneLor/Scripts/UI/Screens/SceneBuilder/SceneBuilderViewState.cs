@@ -61,7 +61,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         public Slot ActiveSlot { get; init; }
         public string AspectLabel { get; init; } = string.Empty;
         public string SlotLabel { get; init; } = string.Empty;
-        public SlotAspect ActiveAspect { get; init; } = SlotAspect.Direct;
+        public SlotAspect ActiveAspect { get; init; } = SlotAspect.Person;
         public bool SortDescending { get; init; }
         public bool TagsAvailable { get; init; }
         public InventoryCategoryDto SelectedTag { get; init; }

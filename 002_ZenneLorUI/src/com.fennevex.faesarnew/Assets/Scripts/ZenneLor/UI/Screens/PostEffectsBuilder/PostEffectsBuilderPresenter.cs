@@ -158,7 +158,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.PostEffectsBuilder
                         break;
                     }
                 case PeFeature.Person: OpenBuilderOn(SlotAspect.Character); break;
-                case PeFeature.Gear: OpenBuilderOn(SlotAspect.Gear); break;
+                case PeFeature.Gear: OpenBuilderOn(SlotAspect.Equipment); break;
                 case PeFeature.Location: OpenBuilderOn(SlotAspect.Location); break;
                 case PeFeature.Environment: OpenBuilderOn(SlotAspect.Environment); break;
                 case PeFeature.PostFx: break; // already here
@@ -266,7 +266,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.PostEffectsBuilder
         {
             var confirm = new ConfirmModal(_languageStore.Translate("Would you like to save your PostFX before leaving?"),
                 _languageStore.Translate("Save"), _languageStore.Translate("Discard"),
-                dimmed: true);
+                campaignStyle: true);
             confirm.Confirmed += () => { confirm.RemoveFromHierarchy(); OpenCampaignSaveModal(navigate); };
             confirm.Cancelled += () => { confirm.RemoveFromHierarchy(); ExitCampaignMode(); navigate(); };
             _view.Add(confirm);
@@ -310,7 +310,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.PostEffectsBuilder
             modal.Confirmed += name =>
             {
                 var campaignId = _campaignBuild.CampaignId;
-                var snapshot = _sceneSnapshots.Build(name);
+                var snapshot = _sceneSnapshots.Build(name, null, SlotAspect.All);
                 var coverImagePath = CaptureCampaignCover(name);
 
                 if (forEncounter)
