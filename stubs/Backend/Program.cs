@@ -287,9 +287,17 @@ user.MapGet("/v1/assetbundles/{id}/download", (HttpContext context, string id) =
         ? Results.Json(new { url = Link(context.Request, id), expires_in = (int)linkTtl.TotalSeconds })
         : Error(404, "No such asset bundle.")));
 
-// Encrypted bundles are not stood in: every bundle is plain, which the client reads from 409.
-user.MapPost("/v1/assetbundles/{id}/grant", (string id) => Locked(() =>
-    state.Bundles.ContainsKey(id) ? Error(409, "This asset bundle is not encrypted.") : Error(404, "No such asset bundle.")));
+// An encrypted bundle's content key, wrapped under the caller's account secret; a plain bundle answers 409.
+user.MapPost("/v1/assetbundles/{id}/grant", (HttpContext context, string id) => Locked(() =>
+    !state.Bundles.TryGetValue(id, out var bundle) ? Error(404, "No such asset bundle.")
+    : bundle.Cek == null ? Error(409, "This asset bundle is not encrypted.")
+    : Results.Json(new
+    {
+        bundle_id = id,
+        content_hash = bundle.ContentHash,
+        wrap_mode = "account",
+        wrapped_cek = Tokens.WrapCek(Convert.FromBase64String(Me(context).Secret), id, bundle.Cek),
+    })));
 
 // The "presigned" storage link the download route hands out.
 app.MapGet("/files/assetbundles/{id}", (HttpRequest request, string id) =>

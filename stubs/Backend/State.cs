@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using VelvoVo.ZenneLor.Runtime.Adapters.Security;
 
 namespace ZenneLor.Backend.StandIn;
 
@@ -63,6 +64,9 @@ sealed class Bundle
     public JsonNode DefaultPosition;
     public Dictionary<string, string> ColorOverrides = new();
     public byte[] Bytes;
+
+    // The content key of a bundle stored encrypted (its grant hands it out); null for a plain bundle.
+    public byte[] Cek;
 
     // Applies the form fields the client sends (bools as "true"/"false", overrides and position as JSON); an error or null.
     public string Apply(IFormCollection form)
@@ -163,6 +167,10 @@ sealed class State
             "assets/zennelor/hand/short_sword.prefab");
         Seed("item-starfield", "Starfield", "A night sky backdrop.", "BG", 3, "starfield",
             "assets/zennelor/background/starfield.prefab");
+        Encrypt(Seed("item-crystal-crown", "Crystal Crown", "A crown of cut crystal.", "HAT", 1, "crystal_crown",
+            "assets/zennelor/hat/crystal_crown.prefab", "assets/zennelor/hat/crystal_crown.mat"));
+        Encrypt(Seed("item-velvet-cape", "Velvet Cape", "A long velvet cape.", "BS", 2, "velvet_cape",
+            "assets/zennelor/back/velvet_cape.prefab"));
     }
 
     public Account ByEmail(string email) =>
@@ -222,14 +230,14 @@ sealed class State
         active = bundle.Active,
         item_id = bundle.ItemId,
         created_date = bundle.Created,
-        url,
+        url = bundle.Cek == null ? url : null,
         is_mac = bundle.IsMac,
         is_win = bundle.IsWin,
         is_urp = bundle.IsUrp,
         is_builtin = bundle.IsBuiltin,
         s3_path = $"assetbundles/{bundle.Id}/{bundle.BundleId}",
         content_hash = bundle.ContentHash,
-        requires_grant = false,
+        requires_grant = bundle.Cek != null,
         apply_overrides = bundle.ApplyOverrides,
         default_position = bundle.DefaultPosition?.DeepClone(),
         color_overrides = new Dictionary<string, string>(bundle.ColorOverrides),
@@ -312,11 +320,19 @@ sealed class State
         return () => set(list.Distinct().ToList());
     }
 
-    // Seeded items carry one plain bundle each (every platform, URP) whose bytes name its assets, one per line.
-    private void Seed(string id, string name, string description, string slot, int category, string bundleName, params string[] assets)
+    // Seeded items carry one bundle each (every platform, URP) whose bytes name its assets, one per line.
+    private Bundle Seed(string id, string name, string description, string slot, int category, string bundleName, params string[] assets)
     {
         Items[id] = new Item { Id = id, Name = name, Description = description, Slots = { slot }, Categories = { category } };
         var bundle = new Bundle { Id = "bundle-" + bundleName.Replace('_', '-'), BundleId = bundleName, ItemId = id, IsMac = true, IsWin = true, IsUrp = true };
-        AddBundle(bundle, Encoding.UTF8.GetBytes(string.Join("\n", assets) + "\n"));
+        return AddBundle(bundle, Encoding.UTF8.GetBytes(string.Join("\n", assets) + "\n"));
+    }
+
+    // Stores the bundle as a FAESAB container under a new content key; its content_hash stays the plaintext's.
+    private static void Encrypt(Bundle bundle)
+    {
+        bundle.Cek = RandomNumberGenerator.GetBytes(32);
+        bundle.Bytes = FaesabFormat.WriteContainer(
+            new FaesabHeader { bundle_id = bundle.Id, content_hash = bundle.ContentHash }, bundle.Cek, bundle.Bytes);
     }
 }

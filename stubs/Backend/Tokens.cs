@@ -1,4 +1,5 @@
-// Stand-in for the ZenneLor backend: JWT-shaped HS256 access tokens, opaque refresh tokens, e-mail codes and signed links.
+// Stand-in for the ZenneLor backend: JWT-shaped HS256 access tokens, opaque refresh tokens, e-mail codes, signed links
+// and bundle key wraps.
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
@@ -78,6 +79,18 @@ sealed class Tokens
     public static bool SameCode(string expected, string given) => given != null && Compact(expected) == Compact(given);
 
     private static string Compact(string code) => new string(code.Where(char.IsAsciiLetterOrDigit).ToArray()).ToUpperInvariant();
+
+    // A grant's wrapped_cek, as the client's BundleKeyProvider unwraps it: AES-256-GCM under
+    // HKDF-SHA256(secret, info "zennelor-bundle:" + bundle id), base64(nonce | ciphertext | tag).
+    public static string WrapCek(byte[] secret, string bundleId, byte[] cek)
+    {
+        byte[] key = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, null, Encoding.UTF8.GetBytes("zennelor-bundle:" + bundleId));
+        var wrapped = new byte[12 + cek.Length + 16];
+        RandomNumberGenerator.Fill(wrapped.AsSpan(0, 12));
+        using var gcm = new AesGcm(key, 16);
+        gcm.Encrypt(wrapped.AsSpan(0, 12), cek, wrapped.AsSpan(12, cek.Length), wrapped.AsSpan(12 + cek.Length));
+        return Convert.ToBase64String(wrapped);
+    }
 
     private static string Encode(string json) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json));
 }

@@ -107,7 +107,7 @@ namespace UnityEngine.UIElements
 
         public ResolvedStyle(VisualElement owner) => _owner = owner;
 
-        public DisplayStyle display => _owner.style.display.keyword == StyleKeyword.Undefined ? _owner.style.display.value : DisplayStyle.Flex;
+        public DisplayStyle display => StyleSheet.Display(_owner);
         public float width => _owner.layout.width;
         public float height => _owner.layout.height;
     }

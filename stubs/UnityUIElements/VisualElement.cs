@@ -31,6 +31,7 @@ namespace UnityEngine.UIElements
         private bool _enabledSelf = true;
         private InlineStyle _style;
         internal Rect? ReportedLayout;
+        internal List<StyleSheet> StyleSheets;
 
         public string name { get; set; }
         public object userData { get; set; }

@@ -16,6 +16,7 @@ namespace UnityEngine.UIElements
         private XElement _root;
         private string _directory;
         private readonly Dictionary<string, VisualTreeAsset> _templates = new Dictionary<string, VisualTreeAsset>();
+        private readonly Dictionary<string, StyleSheet> _sheets = new Dictionary<string, StyleSheet>();
 
         // Stand-in only: the loader, in place of Unity's asset import. Reads the .uxml at path.
         public static VisualTreeAsset FromFile(string path)
@@ -26,11 +27,25 @@ namespace UnityEngine.UIElements
             asset._directory = Path.GetDirectoryName(Path.GetFullPath(path));
             foreach (XElement template in asset._root.Elements().Where(e => e.Name.LocalName == "Template"))
             {
-                string src = ((string)template.Attribute("src") ?? string.Empty).Split('?')[0].Replace("project://database/", string.Empty);
-                string file = Path.Combine(asset._directory, src);
-                asset._templates[(string)template.Attribute("name")] = FromFile(File.Exists(file) ? file : Path.Combine(asset._directory, Path.GetFileName(src)));
+                asset._templates[(string)template.Attribute("name")] = FromFile(asset.Resolve((string)template.Attribute("src")));
+            }
+            foreach (XElement style in asset._root.Descendants().Where(e => e.Name.LocalName == "Style"))
+            {
+                string src = (string)style.Attribute("src") ?? string.Empty;
+                if (!asset._sheets.ContainsKey(src))
+                {
+                    asset._sheets[src] = StyleSheet.FromFile(asset.Resolve(src));
+                }
             }
             return asset;
+        }
+
+        // src is relative to the .uxml (project:// form too); when missing there, the file of that name beside it.
+        private string Resolve(string src)
+        {
+            src = (src ?? string.Empty).Split('?')[0].Replace("project://database/", string.Empty);
+            string file = Path.Combine(_directory, src);
+            return File.Exists(file) ? file : Path.Combine(_directory, Path.GetFileName(src));
         }
 
         public TemplateContainer Instantiate() => CloneTree();
@@ -42,27 +57,33 @@ namespace UnityEngine.UIElements
             return container;
         }
 
-        public void CloneTree(VisualElement target)
+        public void CloneTree(VisualElement target) => AddChildren(_root, target);
+
+        // Builds the child elements into parent; a <Style> child attaches its sheet to parent.
+        private void AddChildren(XElement node, VisualElement parent)
         {
-            foreach (XElement child in _root.Elements())
+            foreach (XElement child in node.Elements())
             {
-                VisualElement element = Build(child);
-                if (element != null)
+                if (child.Name.LocalName == "Style")
                 {
-                    target.Add(element);
+                    StyleSheet sheet = _sheets[(string)child.Attribute("src") ?? string.Empty];
+                    parent.StyleSheets ??= new List<StyleSheet>();
+                    if (!parent.StyleSheets.Contains(sheet))
+                    {
+                        parent.StyleSheets.Add(sheet);
+                    }
+                }
+                else if (child.Name.LocalName != "Template")
+                {
+                    parent.Add(Build(child));
                 }
             }
         }
 
         private VisualElement Build(XElement node)
         {
-            string tag = node.Name.LocalName;
-            if (tag is "Style" or "Template")
-            {
-                return null;
-            }
             VisualElement element;
-            if (tag == "Instance")
+            if (node.Name.LocalName == "Instance")
             {
                 string id = (string)node.Attribute("template");
                 element = _templates[id].CloneTree();
@@ -75,14 +96,7 @@ namespace UnityEngine.UIElements
             {
                 Apply(element, attribute.Name.LocalName, attribute.Value);
             }
-            foreach (XElement child in node.Elements())
-            {
-                VisualElement built = Build(child);
-                if (built != null)
-                {
-                    element.Add(built);
-                }
-            }
+            AddChildren(node, element);
             return element;
         }
 
@@ -116,9 +130,10 @@ namespace UnityEngine.UIElements
                     }
                     return;
                 case "style":
-                    if (text.Replace(" ", string.Empty).Contains("display:none"))
+                    string inline = text.Replace(" ", string.Empty);
+                    if (inline.Contains("display:none") || inline.Contains("display:flex"))
                     {
-                        element.style.display = DisplayStyle.None;
+                        element.style.display = inline.Contains("display:none") ? DisplayStyle.None : DisplayStyle.Flex;
                     }
                     return;
                 case "enabled":

@@ -134,6 +134,33 @@ namespace VelvoVo.ZenneLor.AR
       _poseController.SmoothingFactor = value;
     }
 
+    // Hair segmentation runs while it is enabled and at least one holder (an item's body occluder) wants the hair.
+    public void SetHairSegmentationEnabled(bool enabled)
+    {
+      if (_hairSegmentationEnabled == enabled) return;
+
+      _hairSegmentationEnabled = enabled;
+      UpdateHairSegmentation();
+    }
+
+    public void SetHairWanted(object holder, bool wanted)
+    {
+      if (holder == null) return;
+
+      bool changed = wanted ? _hairHolders.Add(holder) : _hairHolders.Remove(holder);
+      if (changed) UpdateHairSegmentation();
+    }
+
+    // WantsHairRun starts the segmenter on the next frame that needs it; once none does, it is stopped and its
+    // mask taken off the body, so no hair stays hidden.
+    private void UpdateHairSegmentation()
+    {
+      if (_hairSegmentationEnabled && _hairHolders.Count > 0) return;
+
+      StopHairSegmentation();
+      if (_segmentationController != null) _segmentationController.ClearHairMask();
+    }
+
     private IEnumerator Start()
     {
       yield return InitializeAr();
@@ -272,9 +299,9 @@ namespace VelvoVo.ZenneLor.AR
     {
       var sourceType = type switch
       {
-        ImageSourceTypeDto.Webcam => ImageSourceType.Webcam,
-        ImageSourceTypeDto.Animation => ImageSourceType.Animation,
-        ImageSourceTypeDto.File => ImageSourceType.File,
+        ImageSourceTypeDto.WebCamera => ImageSourceType.WebCamera,
+        ImageSourceTypeDto.Video => ImageSourceType.Video,
+        ImageSourceTypeDto.Image => ImageSourceType.Image,
         _ => throw new ArgumentException($"Unsupported image source type: {type}")
       };
 
@@ -410,7 +437,7 @@ namespace VelvoVo.ZenneLor.AR
       SetupMeshController(_poseController, imageSource);
       SetupMeshController(_segmentationController, imageSource);
 
-      _segmentationController.InitMask(keepTexture: modnet);
+      _segmentationController.InitMask(maskOnGpu: modnet);
       _segmentationController.SelectMask(0);
 
       var imageTransformationOptions = imageSource.GetTransformationOptions();

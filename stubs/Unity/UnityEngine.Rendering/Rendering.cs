@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.Rendering (Core RP) types (Unity is not on this machine). They hold values; nothing renders.
 using System;
 using System.Collections.Generic;
+using UnityEngine.StandIn;
 
 namespace UnityEngine.Rendering
 {
@@ -94,17 +95,21 @@ namespace UnityEngine.Rendering
         RenderTexture Destination { get; }
     }
 
+    // As a GPU's, a read-back is done from the frame after its request on (the texture is already in memory here).
     public struct AsyncGPUReadbackRequest
     {
-        public bool done { get; internal set; }
+        internal bool Requested;
+        internal int RequestFrame;
+
+        public bool done => Requested && Player.FrameCount > RequestFrame;
 
         public bool hasError { get; internal set; }
     }
 
     public static class AsyncGPUReadback
     {
-        // The texture is already in memory here, so the read-back is done at once.
-        public static AsyncGPUReadbackRequest Request(Texture src) => new AsyncGPUReadbackRequest { done = true, hasError = src == null };
+        public static AsyncGPUReadbackRequest Request(Texture src) =>
+            new AsyncGPUReadbackRequest { Requested = true, RequestFrame = Player.FrameCount, hasError = src == null };
     }
 
     public enum GraphicsDeviceType

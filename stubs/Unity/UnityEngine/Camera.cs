@@ -100,11 +100,33 @@ namespace UnityEngine
     }
 
     // The cameras are the names in the setting ZENNELOR_WEBCAMS (comma-separated; default one camera "Camera 0").
+    // No camera is on this machine: a playing webcam texture has the requested size and shows black.
     public sealed class WebCamTexture : Texture
     {
-        private WebCamTexture()
+        private readonly int _requestedWidth;
+        private readonly int _requestedHeight;
+
+        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight)
         {
+            _requestedWidth = requestedWidth;
+            _requestedHeight = requestedHeight;
         }
+
+        public bool isPlaying { get; private set; }
+
+        public void Play()
+        {
+            isPlaying = true;
+            width = _requestedWidth;
+            height = _requestedHeight;
+        }
+
+        public void Stop()
+        {
+            isPlaying = false;
+        }
+
+        internal override Color ReadTexel(int x, int y) => Color.black;
 
         public static WebCamDevice[] devices
         {

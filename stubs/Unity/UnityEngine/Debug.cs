@@ -11,7 +11,7 @@ namespace UnityEngine
 
         public static void LogError(object message) => Write("Error", message);
 
-        public static void LogException(Exception exception) => Write("Exception", $"{exception.GetType().FullName}: {exception.Message}");
+        public static void LogException(Exception exception) => Write("Exception", exception);
 
         // One line per message; stdout is kept for the host's screen text.
         private static void Write(string level, object message)

@@ -171,9 +171,10 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
 
+        // As in Unity, reading it gives the filter a new mesh when it has none.
         public Mesh mesh
         {
-            get => sharedMesh;
+            get => sharedMesh ??= new Mesh();
             set => sharedMesh = value;
         }
     }

@@ -81,10 +81,10 @@ namespace UnityEngine.UIElements.StandIn
 
         private static string Name(VisualElement e) => string.IsNullOrEmpty(e.name) ? string.Empty : " #" + e.name;
 
-        // Tree order, skipping subtrees hidden by display: none or visible = false.
+        // Tree order, skipping subtrees hidden by display: none (inline or from a style sheet) or visible = false.
         private static IEnumerable<VisualElement> Shown(VisualElement e)
         {
-            if (e.style.display == DisplayStyle.None || !e.visible)
+            if (e.resolvedStyle.display == DisplayStyle.None || !e.visible)
             {
                 yield break;
             }

@@ -5,6 +5,7 @@ using Mediapipe;
 using Mediapipe.Tasks.Components.Containers;
 using Mediapipe.Tasks.Vision.FaceLandmarker;
 using UnityEngine;
+using NormalizedLandmark = Mediapipe.Tasks.Components.Containers.NormalizedLandmark;
 
 namespace VelvoVo.ZenneLor.AR
 {

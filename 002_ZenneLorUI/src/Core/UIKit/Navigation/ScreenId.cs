@@ -20,12 +20,6 @@ namespace VelvoVo.ZenneLor.UI.Navigation
         Screenshots = 17,
         Campaign = 18,
 
-        PostARScreens = 90,
-
-        // Names the bootstrapper uses for the screens and the bound above.
-        UnlockAccess = EnterKey,
-        BuilderImage = CharacterBuilder,
-        BuilderVideo = SetBuilder,
-        ManualErrorReport = PostARScreens
+        PostARScreens = 90
     }
 }

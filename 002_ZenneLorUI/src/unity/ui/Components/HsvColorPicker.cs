@@ -589,7 +589,7 @@ namespace VelvoVo.ZenneLor.UI.Components
             {
                 HsvToRgb(_hue, _saturation, _value, out var r, out var g, out var b);
                 _hexField.SetValueWithoutNotify(
-                    $"{(int)(r * 255f):X2}{(int)(g * 255f):X2}{(int)(b * 255f):X2}");
+                    $"{Mathf.RoundToInt(r * 255f):X2}{Mathf.RoundToInt(g * 255f):X2}{Mathf.RoundToInt(b * 255f):X2}");
                 _alphaField.SetValueWithoutNotify($"{(int)Mathf.Round(_alpha * 100f)}");
                 _intensityField.SetValueWithoutNotify(FormatIntensity(_intensity));
             }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using VelvoVo.ZenneLor.Contracts.Common;
 using VelvoVo.ZenneLor.Contracts.Media;
 using UnityEngine;
-using UnityEngine.Networking;
+using VelvoVo.ZenneLor.Runtime.Adapters.Http;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
 {
@@ -35,7 +35,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
                 catch (Exception e) { Debug.LogWarning($"[UnityImageLoader] Cache read failed for '{cachePath}': {e.Message}"); }
             }
 
-            Result<byte[]> network = await DownloadAsync(url);
+            Result<byte[]> network = await UnityHttpBytes.GetAsync(url);
             if (network.IsSuccess && cachePath != null) { TryWriteCache(cachePath, network.Value); }
             return network;
         }
@@ -57,32 +57,6 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
         {
             try { File.WriteAllBytes(path, bytes); }
             catch (Exception e) { Debug.LogWarning($"[UnityImageLoader] Cache write failed for '{path}': {e.Message}"); }
-        }
-
-        private static Task<Result<byte[]>> DownloadAsync(string url)
-        {
-            var tcs = new TaskCompletionSource<Result<byte[]>>();
-            var request = UnityWebRequest.Get(url);
-            request.downloadHandler = new DownloadHandlerBuffer();
-
-            request.SendWebRequest().completed += _ =>
-            {
-                try
-                {
-                    if (request.result != UnityWebRequest.Result.Success)
-                    {
-                        tcs.SetResult(Result<byte[]>.Fail($"HTTP {request.responseCode}: {request.error}"));
-                        return;
-                    }
-                    tcs.SetResult(Result<byte[]>.Ok(request.downloadHandler.data));
-                }
-                finally
-                {
-                    request.Dispose();
-                }
-            };
-
-            return tcs.Task;
         }
     }
 }

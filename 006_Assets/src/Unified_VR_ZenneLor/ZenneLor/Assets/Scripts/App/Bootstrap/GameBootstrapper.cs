@@ -103,7 +103,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
             var logger = new UnityLogger("ZenneLor");
             new ProductRenameMigration(logger).Run();
             var clock = new SystemClock();
-            var keyStore = AppSecureKeyStore.Create(logger);
+            var keyStore = SecureKeyStoreFactory.Create(logger);
             var sessionTokenStore = new SessionTokenStore(keyStore, logger);
             var installId = InstallIdentity.Resolve(keyStore, logger);
             var languageStore = new LanguageStore();
@@ -113,7 +113,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
                 new UnityApiClient(_appConfig.BaseUrl, sessionTokenStore, installId,
                     () => languageStore.Language),
                 sessionTokenStore,
-                async () => await refreshSessionUseCase.ExecuteAsync() == SessionRefreshOutcome.Succeeded,
+                async () => await refreshSessionUseCase.ExecuteAsync() == SessionRefreshOutcome.Refreshed,
                 () => _sessionReconnector.ReportUnreachable());
             var authService = new AuthService(api);
             var jwtClaimsReader = new JwtClaimsReader();
@@ -495,23 +495,23 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
             CreateAccountScreenModule.Register(ctx);
             EnterKeyScreenModule.Register(ctx);
             ResetPasswordScreenModule.Register(ctx);
-            SceneBuilderScreenModule.Register(ctx, ScreenId.BuilderImage, SlotAspect.Portrait);
-            SceneBuilderScreenModule.Register(ctx, ScreenId.BuilderVideo, SlotAspect.Landscape);
+            SceneBuilderScreenModule.Register(ctx, ScreenId.CharacterBuilder, SlotAspect.Person);
+            SceneBuilderScreenModule.Register(ctx, ScreenId.SetBuilder, SlotAspect.Location);
             PostEffectsBuilderScreenModule.Register(ctx);
             PlayScreenModule.Register(ctx);
             SettingsScreenModule.Register(ctx);
             CampaignScreenModule.Register(ctx);
 
-            // The AR session runs only while a screen past Play and before the error report is shown.
+            // The AR session runs only while a screen between the account screens and the end of the in-app ones is shown.
             if (startArSessionUseCase != null && stopArSessionUseCase != null)
             {
                 router.ScreenChanged += screenId =>
                 {
-                    if (arSessionStore.Status == ArSessionStatus.Playing || arSessionStore.Status == ArSessionStatus.Paused)
+                    if (arSessionStore.Status == ArSessionStatus.Running || arSessionStore.Status == ArSessionStatus.Paused)
                     {
-                        if (screenId < ScreenId.Play || screenId > ScreenId.ManualErrorReport) stopArSessionUseCase.Execute();
+                        if (screenId < ScreenId.PreARScreens || screenId > ScreenId.PostARScreens) stopArSessionUseCase.Execute();
                     }
-                    else if (screenId > ScreenId.Play && screenId < ScreenId.ManualErrorReport)
+                    else if (screenId > ScreenId.PreARScreens && screenId < ScreenId.PostARScreens)
                     {
                         startArSessionUseCase.Execute();
                     }
@@ -590,11 +590,11 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
             else if (!sessionStore.HasAccess)
             {
                 // Logged in and agreements in order, but without access yet.
-                router.Show(ScreenId.UnlockAccess, animate: true);
+                router.Show(ScreenId.EnterKey, animate: true);
             }
             else
             {
-                router.Show(ScreenId.BuilderImage, animate: true);
+                router.Show(ScreenId.CharacterBuilder, animate: true);
             }
 
             var wasLoggedIn = sessionStore.IsLoggedIn;
@@ -604,7 +604,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
                 wasLoggedIn = sessionStore.IsLoggedIn;
                 if (justLoggedOut)
                 {
-                    if (sessionStore.SignOutReason == SignOutReason.UserChoice)
+                    if (sessionStore.SignOutReason == SignOutReason.None)
                     {
                         // The player chose to sign out, so the next one starts with a fresh character.
                         StartNewCharacter();
@@ -632,7 +632,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
 
             void RestoreOnGameScreen(ScreenId screenId)
             {
-                if (screenId < ScreenId.Play) return;
+                if (screenId < ScreenId.PreARScreens) return;
                 router.ScreenChanged -= RestoreOnGameScreen;
                 RestoreStartingOutfit();
             }
