@@ -46,6 +46,9 @@ namespace ZenneLor.Example
         public static ExampleScene Load(string repositoryRoot, string baseUrl)
         {
             string At(string path) => Path.Combine(repositoryRoot, path);
+            // The player's StreamingAssets: the App part's folder, unless a setting names another.
+            Environment.SetEnvironmentVariable("ZENNELOR_STREAMING_ASSETS",
+                Environment.GetEnvironmentVariable("ZENNELOR_STREAMING_ASSETS") ?? At(AppFolder + "/StreamingAssets"));
             var scene = new ExampleScene();
             var world = new GameObject("Scene");
             world.SetActive(false);

@@ -19,8 +19,6 @@ namespace ZenneLor.Example
         public static int Main()
         {
             string root = RepositoryRoot();
-            Environment.SetEnvironmentVariable("ZENNELOR_STREAMING_ASSETS",
-                Environment.GetEnvironmentVariable("ZENNELOR_STREAMING_ASSETS") ?? Path.Combine(root, "006_Assets/src/Assets/StreamingAssets"));
             Player.Install();
             var scene = ExampleScene.Load(root,
                 Environment.GetEnvironmentVariable("ZENNELOR_BASE_URL") ?? "http://127.0.0.1:8000");

@@ -3,6 +3,9 @@ using VelvoVo.ZenneLor.Contracts.Campaign;
 using VelvoVo.ZenneLor.Contracts.Common;
 using VelvoVo.ZenneLor.Contracts.Logging;
 
+// The program's tests share the Unity stand-in's process-wide state (frame loop, data folder, PlayerPrefs): one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZenneLor.Tests;
 
 // Test doubles for the Core's ports, where a rule is tested apart from the adapters.

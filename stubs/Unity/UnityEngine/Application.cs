@@ -77,6 +77,8 @@ namespace UnityEngine
 
         internal static void RaiseFocusChanged(bool focused) => focusChanged?.Invoke(focused);
 
+        internal static void ClearFocusHandlers() => focusChanged = null;
+
         private static string Folder(string path)
         {
             Directory.CreateDirectory(path);

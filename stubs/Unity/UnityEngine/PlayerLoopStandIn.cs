@@ -85,6 +85,22 @@ namespace UnityEngine.StandIn
 
         internal static void RequestQuit() => IsQuitting = true;
 
+        // Ends the run, if any, and starts a new one in this process, as a fresh player would: no objects,
+        // nothing queued, and PlayerPrefs read again from the data folder. Tests run one player per test.
+        public static void Restart()
+        {
+            Quit();
+            while (s_context.HasQueued) s_context.Drop();
+            s_pendingStart.Clear();
+            s_waiting.Clear();
+            s_endOfFrame.Clear();
+            IsQuitting = false;
+            s_quitDone = false;
+            Application.ClearFocusHandlers();
+            PlayerPrefs.Reload();
+            Install();
+        }
+
         public static void SetPaused(bool paused) => Broadcast("OnApplicationPause", paused);
 
         public static void SetFocus(bool focused)
@@ -324,6 +340,10 @@ namespace UnityEngine.StandIn
             public override void Send(SendOrPostCallback d, object state) => d(state);
 
             public override SynchronizationContext CreateCopy() => this;
+
+            public bool HasQueued => !_queue.IsEmpty;
+
+            public void Drop() => _queue.TryDequeue(out _);
 
             public void RunQueued()
             {

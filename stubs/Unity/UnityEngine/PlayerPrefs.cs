@@ -48,6 +48,15 @@ namespace UnityEngine
             }
         }
 
+        // A new run reads the file again (the data folder may be another one).
+        internal static void Reload()
+        {
+            lock (s_lock)
+            {
+                s_values = null;
+            }
+        }
+
         public static void Save()
         {
             lock (s_lock)
