@@ -36,6 +36,9 @@ namespace ZenneLor.Example
 
         private const string AppFolder = "006_Assets/src/Assets";
 
+        private static readonly Slot[] HeadSlots =
+            { Slot.Hair, Slot.Eyes, Slot.Features, Slot.Makeup, Slot.Ears, Slot.FacialHair, Slot.Mouth, Slot.Hat, Slot.Mask };
+
         public UIDocument Document { get; private set; }
         public GameBootstrapper Bootstrapper { get; private set; }
 
@@ -59,6 +62,10 @@ namespace ZenneLor.Example
             scene.Document = new GameObject("UIDocument").AddComponent<UIDocument>();
             scene.Document.transform.SetParent(world.transform);
 
+            // The avatar's head and body, which the face and pose trackers move: a head-worn slot's anchor
+            // hangs on the head, the rest of a character's on the body; the set's slots stay in the scene.
+            var head = Child("Head", world);
+            var body = Child("Body", world);
             var anchors = new GameObject("SlotAnchors").AddComponent<SlotAnchors>();
             anchors.transform.SetParent(world.transform);
             var entries = new SlotAnchors.Entry[Enum.GetValues(typeof(Slot)).Length];
@@ -66,7 +73,9 @@ namespace ZenneLor.Example
             foreach (Slot slot in Enum.GetValues(typeof(Slot)))
             {
                 var anchor = new GameObject(SlotRegistry.Kebab(slot)).transform;
-                anchor.SetParent(anchors.transform);
+                anchor.SetParent(Array.IndexOf(HeadSlots, slot) >= 0 ? head.transform
+                    : SlotRegistry.BaseAspectOf(slot) is SlotAspect.Person or SlotAspect.Equipment ? body.transform
+                    : anchors.transform);
                 entries[i++] = new SlotAnchors.Entry { SlotKey = SlotRegistry.Kebab(slot), Anchor = anchor };
             }
             Set(anchors, "_entries", entries);
@@ -90,9 +99,9 @@ namespace ZenneLor.Example
             Set(settings, "_webCamWidth", 320);
             Set(settings, "_webCamHeight", 180);
             var face = Tracker<FaceController, FaceLandmarkListMeshGeneration>("Face", world);
-            Set(face, "_headTransform", Child("Head", world).transform);
+            Set(face, "_headTransform", head.transform);
             var pose = Tracker<PoseController, PoseLandmarkListMeshGeneration>("Pose", world);
-            Set(pose, "_bodyTransform", Child("Body", world).transform);
+            Set(pose, "_bodyTransform", body.transform);
             var segmentation = Tracker<SegmentationController, SegmentationMeshGeneration>("Segmentation", world);
             var ar = Child("AR Session", world).AddComponent<ArSessionController>();
             Set(ar, "_appSettings", settings);

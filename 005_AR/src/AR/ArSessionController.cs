@@ -290,7 +290,10 @@ namespace VelvoVo.ZenneLor.AR
     public void SelectCamera(int index)
     {
       Stop();
-      _imageSourceService?.CurrentSource?.SelectSource(index);
+      // The index is into GetAvailableInputCameraNames, which leaves out the output camera; the source takes the device's.
+      var names = GetAvailableInputCameraNames();
+      int device = index >= 0 && index < names.Count ? Array.FindIndex(WebCamTexture.devices, d => d.name == names[index]) : index;
+      _imageSourceService?.CurrentSource?.SelectSource(device);
       // Restart the session so the newly selected webcam is played.
       Play();
     }

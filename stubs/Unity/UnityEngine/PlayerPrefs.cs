@@ -110,7 +110,7 @@ namespace UnityEngine
                 return e.ValueKind == JsonValueKind.String ? e.GetString() : e.GetRawText();
             }
             string raw = e.GetRawText();
-            return raw.IndexOfAny(new[] { '.', 'e', 'E' }) >= 0 ? e.GetSingle() : e.GetInt32();
+            return raw.IndexOfAny(new[] { '.', 'e', 'E' }) >= 0 ? (object)e.GetSingle() : e.GetInt32();
         }
 
         private static void Write()

@@ -50,9 +50,12 @@ public sealed class AppHost : IDisposable
         }
     }
 
-    public void Frames(int count)
+    public void Frames(int count) => Frames(count, 1f / 60f);
+
+    // Frames of a given length in seconds: the time the program's per-frame work (Time.unscaledDeltaTime) sees pass.
+    public void Frames(int count, float seconds)
     {
-        for (int i = 0; i < count; i++) Player.Frame(1f / 60f);
+        for (int i = 0; i < count; i++) Player.Frame(seconds);
     }
 
     public void Click(string name)

@@ -18,7 +18,8 @@ public sealed class BackendStandIn : IDisposable
     {
     }
 
-    internal BackendStandIn(int? accessTtlSeconds)
+    // Settings are the stand-in's own (e.g. ZENNELOR_BACKEND_ADMINS, ZENNELOR_BACKEND_RELEASE_VERSION), read at its start.
+    internal BackendStandIn(int? accessTtlSeconds, IReadOnlyDictionary<string, string> settings = null)
     {
         int port = FreePort();
         BaseUrl = "http://127.0.0.1:" + port;
@@ -32,6 +33,10 @@ public sealed class BackendStandIn : IDisposable
         if (accessTtlSeconds != null)
         {
             start.Environment["ZENNELOR_BACKEND_ACCESS_TTL"] = accessTtlSeconds.ToString();
+        }
+        foreach (var (name, value) in settings ?? new Dictionary<string, string>())
+        {
+            start.Environment[name] = value;
         }
         _process = Process.Start(start);
         _process.OutputDataReceived += (_, line) => { lock (_output) _output.Add(line.Data); };
@@ -53,23 +58,38 @@ public sealed class BackendStandIn : IDisposable
         return code;
     }
 
+    // The password reset code the stand-in printed for this address.
+    public string ResetCode(string email)
+    {
+        string code = null;
+        Until(() =>
+        {
+            lock (_output) code = _output.LastOrDefault(line => line?.Contains($"password reset code for {email}: ") == true)?.Split(": ")[^1];
+            return code != null;
+        });
+        return code;
+    }
+
     // Everything the stand-in logged: a line per request ("POST /v1/auth/refresh -> 200") and the codes it sent.
     public string Requests { get { lock (_output) return string.Join("\n", _output); } }
 
-    // A new account with both agreements accepted, made over the stand-in's API; returns its e-mail.
-    public string CreateAccount(string password)
+    // A new account with both agreements accepted (or none), made over the stand-in's API; returns its e-mail.
+    public string CreateAccount(string password, bool agreements = true, string email = null)
     {
-        string email = Guid.NewGuid().ToString("N")[..10] + "@example.com";
+        email ??= Guid.NewGuid().ToString("N")[..10] + "@example.com";
         object Body(string code) => new
         {
             email, password, confirm_password = password, email_code = code,
-            agreements = new[] { new { document = "eula", version = "1.0.0" }, new { document = "biometric_consent", version = "1.0.0" } },
+            agreements = agreements ? new[] { new { document = "eula", version = "1.0.0" }, new { document = "biometric_consent", version = "1.0.0" } } : null,
         };
         using var http = new HttpClient { BaseAddress = new Uri(BaseUrl) };
         http.PostAsJsonAsync("/v1/auth/register/code", Body(null)).Result.EnsureSuccessStatusCode();
         http.PostAsJsonAsync("/v1/auth/register", Body(SignUpCode(email))).Result.EnsureSuccessStatusCode();
         return email;
     }
+
+    // Holds the stand-in still (SIGSTOP) or lets it go on (SIGCONT): its answers wait meanwhile, as a slow server's would.
+    public void Suspend(bool suspended) => Process.Start("kill", $"-{(suspended ? "STOP" : "CONT")} {_process.Id}").WaitForExit();
 
     public void Dispose() => _process.Kill(entireProcessTree: true);
 

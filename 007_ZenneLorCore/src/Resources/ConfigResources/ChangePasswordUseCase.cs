@@ -60,7 +60,7 @@ namespace VelvoVo.ZenneLor.Core.Auth
             if (!changeResult.IsSuccess)
             {
                 _logger.LogWarning("Change password failed: " + changeResult.Error);
-                return Result<bool>.Fail(changeResult.Error);
+                return Result<bool>.Fail(changeResult.ServerMessage ?? changeResult.Error, changeResult.StatusCode);
             }
 
             _logger.Log("Password changed successfully.");

@@ -157,7 +157,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.PostEffectsBuilder
                         _router.Show(craft);
                         break;
                     }
-                case PeFeature.Person: OpenBuilderOn(SlotAspect.Character); break;
+                case PeFeature.Person: OpenBuilderOn(SlotAspect.Person); break;
                 case PeFeature.Gear: OpenBuilderOn(SlotAspect.Equipment); break;
                 case PeFeature.Location: OpenBuilderOn(SlotAspect.Location); break;
                 case PeFeature.Environment: OpenBuilderOn(SlotAspect.Environment); break;
