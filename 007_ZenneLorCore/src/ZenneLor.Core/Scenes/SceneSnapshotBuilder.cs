@@ -31,7 +31,7 @@ public sealed class SceneSnapshotBuilder
     /// </summary>
     public bool HasEquippedSlots()
     {
-        foreach (var slot in SlotRegistry.SlotsFor(SlotAspect.Builder))
+        foreach (var slot in SlotRegistry.SlotsFor(SlotAspect.All))
         {
             if (_equipment.GetEquipped(SlotRegistry.Kebab(slot)).Count > 0)
             {
@@ -77,7 +77,7 @@ public sealed class SceneSnapshotBuilder
 
         foreach (var component in SlotRegistry.ComponentsOf(aspect))
         {
-            if (component == SlotAspect.PostFx)
+            if (component == SlotAspect.PostFX)
             {
                 slots["postfx"] = new List<EquippableDto>
                 {

@@ -392,6 +392,13 @@ namespace VelvoVo.ZenneLor.Core.Outfits
             _mounter.ApplyTransform(slotKey, subslotIndex, delta);
 
             ApplyColors(slotKey, subslotIndex, adjustments.colors);
+
+            HairOccluderSettingsDto hairOccluder = HairOccluderSettings.FromSaved(adjustments.hairOccluder);
+            if (hairOccluder != null)
+            {
+                _store.SetHairOccluder(slotKey, subslotIndex, hairOccluder);
+                _mounter.ApplyHairOccluder(slotKey, subslotIndex, hairOccluder);
+            }
         }
 
         private void ApplyColors(string slotKey, int subslotIndex, List<float[]> colors)
@@ -425,30 +432,17 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
             AxisVec3 rotation = new AxisVec3(adj.xRot, adj.yRot, adj.zRot);
 
-            AxisVec3 scale = new AxisVec3(
-                MultiplierToScaleFactor(adj.xScale),
-                MultiplierToScaleFactor(adj.yScale),
-                MultiplierToScaleFactor(adj.zScale));
+            AxisVec3 scale = new AxisVec3(adj.xScale, adj.yScale, adj.zScale);
 
-            return new TransformDelta(position, rotation, scale);
+            AxisVec3 shoulders = new AxisVec3(
+                MetersToPercent(adj.xShoulders), MetersToPercent(adj.yShoulders), MetersToPercent(adj.zShoulders));
+
+            return new TransformDelta(position, rotation, scale, shoulders);
         }
 
         private static float MetersToPercent(float meters)
         {
             return meters / 100f * 100f;
-        }
-
-        private static float MultiplierToScaleFactor(float multiplier)
-        {
-            if (multiplier > 1f)
-            {
-                return multiplier;
-            }
-            if (multiplier > 0f && multiplier < 1f)
-            {
-                return -1f / multiplier;
-            }
-            return 1f;
         }
     }
 }
