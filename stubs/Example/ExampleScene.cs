@@ -94,23 +94,7 @@ namespace ZenneLor.Example
             var resultCamera = new GameObject("Result Camera").AddComponent<Camera>();
             resultCamera.transform.SetParent(world.transform);
 
-            // The AR rig: the session, its three trackers with their meshes, the avatar's head and body.
-            var settings = ScriptableObject.CreateInstance<ArSettings>();
-            Set(settings, "_webCamWidth", 320);
-            Set(settings, "_webCamHeight", 180);
-            var face = Tracker<FaceController, FaceLandmarkListMeshGeneration>("Face", world);
-            Set(face, "_headTransform", head.transform);
-            var pose = Tracker<PoseController, PoseLandmarkListMeshGeneration>("Pose", world);
-            Set(pose, "_bodyTransform", body.transform);
-            var segmentation = Tracker<SegmentationController, SegmentationMeshGeneration>("Segmentation", world);
-            var ar = Child("AR Session", world).AddComponent<ArSessionController>();
-            Set(ar, "_appSettings", settings);
-            Set(ar, "_faceController", face);
-            Set(ar, "_poseController", pose);
-            Set(ar, "_segmentationController", segmentation);
-            var avatarFace = Child("Avatar Face", world);
-            avatarFace.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh(); // the avatar's art is not here: a blank mesh
-            avatarFace.AddComponent<FaceBlendshapeController>();
+            AddArRig(world, head.transform, body.transform);
             Child("AR View", world).AddComponent<GardaVoeraWin>().targetTexture = new RenderTexture(1280, 720, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
 
             scene.Bootstrapper = new GameObject("Bootstrap").AddComponent<GameBootstrapper>();
@@ -133,6 +117,32 @@ namespace ZenneLor.Example
 
             world.SetActive(true);
             return scene;
+        }
+
+        /// <summary>
+        /// The AR rig, under a scene object that is still inactive: the session with its settings, its three
+        /// trackers with their meshes (the face on <paramref name="head"/>, the pose on <paramref name="body"/>),
+        /// and the avatar's face that the blend shapes drive.
+        /// </summary>
+        public static ArSessionController AddArRig(GameObject world, Transform head, Transform body)
+        {
+            var settings = ScriptableObject.CreateInstance<ArSettings>();
+            Set(settings, "_webCamWidth", 320);
+            Set(settings, "_webCamHeight", 180);
+            var face = Tracker<FaceController, FaceLandmarkListMeshGeneration>("Face", world);
+            Set(face, "_headTransform", head);
+            var pose = Tracker<PoseController, PoseLandmarkListMeshGeneration>("Pose", world);
+            Set(pose, "_bodyTransform", body);
+            var segmentation = Tracker<SegmentationController, SegmentationMeshGeneration>("Segmentation", world);
+            var ar = Child("AR Session", world).AddComponent<ArSessionController>();
+            Set(ar, "_appSettings", settings);
+            Set(ar, "_faceController", face);
+            Set(ar, "_poseController", pose);
+            Set(ar, "_segmentationController", segmentation);
+            var avatarFace = Child("Avatar Face", world);
+            avatarFace.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh(); // the avatar's art is not here: a blank mesh
+            avatarFace.AddComponent<FaceBlendshapeController>();
+            return ar;
         }
 
         private static GameObject Child(string name, GameObject parent)

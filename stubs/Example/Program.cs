@@ -53,29 +53,15 @@ namespace ZenneLor.Example
         private static void Run(ExampleScene scene, string command, ref string shown)
         {
             string[] parts = command.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-            bool done = parts.Length switch
-            {
-                0 => true,
-                _ when parts[0] == "quit" => Quit(),
-                _ when parts[0] == "show" => (shown = null) == null,
-                2 when parts[0] == "click" => ScreenText.Click(scene.Root, parts[1]),
-                >= 2 when parts[0] == "type" => ScreenText.Type(scene.Root, parts[1], parts.Length > 2 ? parts[2] : ""),
-                2 when parts[0] == "key" && Enum.TryParse(parts[1], true, out KeyCode key) => Press(scene, key),
-                _ => false,
-            };
+            string verb = parts.Length > 0 ? parts[0] : "";
+            bool done = true;
+            if (verb == "quit") Application.Quit();
+            else if (verb == "show") shown = null;
+            else if (verb == "click" && parts.Length == 2) done = ScreenText.Click(scene.Root, parts[1]);
+            else if (verb == "type" && parts.Length >= 2) done = ScreenText.Type(scene.Root, parts[1], parts.Length > 2 ? parts[2] : "");
+            else if (verb == "key" && parts.Length == 2 && Enum.TryParse(parts[1], true, out KeyCode key)) ScreenText.PressKey(scene.Root, key);
+            else done = verb == "";
             if (!done) Console.WriteLine($"? {command}");
-        }
-
-        private static bool Quit()
-        {
-            Application.Quit();
-            return true;
-        }
-
-        private static bool Press(ExampleScene scene, KeyCode key)
-        {
-            ScreenText.PressKey(scene.Root, key);
-            return true;
         }
 
         private static string RepositoryRoot()
