@@ -130,25 +130,8 @@ public class LaunchTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         }
     }
 
-    [Fact] // 89
-    public void Saved_preferences_are_applied_at_the_next_launch()
-    {
-        string email = server.CreateAccount(Password);
-        string dataDir;
-        using (var app = SignedIn(server.BaseUrl, email))
-        {
-            dataDir = app.DataDir;
-            app.Show(ScreenId.Settings);
-            app.Click("settings-language-btn");
-            ClickText(app, "Deutsch");
-            app.Click("settings-save-btn");
-            app.WaitFor("Button #nav-item-settings \"Einstellungen\"");
-        }
-
-        using var again = new AppHost(server.BaseUrl, dataDir);
-
-        again.WaitFor("Button #sign-out-button \"Abmelden\"", $"Angemeldet als {email}.");
-    }
+    // 89, saved preferences applied at launch: the restarts in SettingsTests (language, segmentation, Edit Mode),
+    // NavigationChromeTests (the navigation's size) and PlayAndPostEffectsTests (hotkeys) take that path.
 
     [Fact] // 90
     public void The_accounts_uploads_are_loaded_at_launch()
@@ -301,20 +284,7 @@ public class LaunchTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         Assert.Equal(1.5f, DraftIntensity(app));
     }
 
-    [Fact] // 95
-    public void The_update_check_at_launch_shows_the_update_capsule_on_in_app_screens()
-    {
-        using var releasing = new BackendStandIn(null, new Dictionary<string, string> { ["ZENNELOR_BACKEND_RELEASE_VERSION"] = "9.9.9" });
-        string email = releasing.CreateAccount(Password);
-        using var app = SignedIn(releasing.BaseUrl, email);
-        Assert.DoesNotContain("#update-notice", app.Screen);
-
-        app.Show(ScreenId.Play);
-
-        app.WaitFor("Button #update-notice \"Update available\"");
-        app.Click("update-notice");
-        app.WaitFor("Version 9.9.9 is available.");
-    }
+    // 95, the update check at launch feeding the capsule: NavigationChromeTests' update-capsule test (81) takes that path.
 
     [Fact] // 96
     public void AR_tracking_runs_on_in_app_screens_and_stops_on_leaving_them()
@@ -339,24 +309,5 @@ public class LaunchTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         Assert.Equal(stopped, faces);
     }
 
-    [Fact] // 97
-    public void Changing_the_language_reloads_the_inventory()
-    {
-        string email = server.CreateAccount(Password);
-        using var app = SignedIn(server.BaseUrl, email);
-        int before = Count(server.Requests, "GET /v1/inventory");
-        app.Show(ScreenId.Play);
-        app.Until(() => Count(server.Requests, "GET /v1/inventory") > before, () => "the inventory");
-        app.Show(ScreenId.Settings);
-        app.Frames(5);
-        int loads = Count(server.Requests, "GET /v1/inventory");
-
-        app.Click("settings-language-btn");
-        ClickText(app, "Deutsch");
-        app.Click("settings-save-btn");
-
-        // Save also opens the builder, whose own load asks for the inventory too: this cannot tell the two apart.
-        app.WaitFor("Button #nav-item-settings \"Einstellungen\"");
-        app.Until(() => Count(server.Requests, "GET /v1/inventory") > loads, () => "the inventory reloaded:\n" + server.Requests);
-    }
+    // 97, a language change reloading the inventory: SettingsTests' language test takes that path.
 }

@@ -141,7 +141,7 @@ public class NavigationChromeTests(BackendStandIn server) : IClassFixture<Backen
         Assert.Equal(new[] { "[Log] OpenURL: https://www.homepage.example/", "[Log] OpenURL: https://discord.com/invite/DISCORD_INVITE_CODE", "[Log] OpenURL: https://www.homepage.example/presale-faq" }, Opened("nav-icon"));
     }
 
-    [Fact]
+    [Fact] // 81, and 95: the update check at launch feeds the capsule
     public void A_newer_release_shows_the_update_capsule_which_opens_Settings_on_About()
     {
         using var newer = new BackendStandIn(null, new Dictionary<string, string> { ["ZENNELOR_BACKEND_RELEASE_VERSION"] = "9.9.9" });

@@ -97,7 +97,7 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
         app.WaitFor("couldn't be uploaded. Video Uploads are switched off");
     }
 
-    [Fact]
+    [Fact] // 57, and 97: a language change reloads the inventory
     public void A_new_language_is_shown_kept_and_reloads_the_inventory()
     {
         var app = OpenSettings(server);
