@@ -147,6 +147,17 @@ public partial class PlayAndPostEffectsTests
         return app;
     }
 
+    // Play, with the Knight save worn from its card.
+    static AppHost WearingKnight(BackendStandIn server)
+    {
+        string email = server.CreateAccount(Password);
+        Knight(server, email);
+        var app = OnPlay(server, email, "play-feature-equipment", "Knight");
+        Press(app, Card(app, "Knight"));
+        app.WaitFor("Label \"Crystal Crown\"");
+        return app;
+    }
+
     // The mounts switched on under a slot's anchor.
     static int Worn(AppHost app, string slot)
     {

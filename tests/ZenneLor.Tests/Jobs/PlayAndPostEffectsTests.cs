@@ -205,11 +205,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
     [Fact]
     public void A_save_deleted_after_the_confirmation_is_gone_and_what_it_put_on_stays()
     {
-        string email = server.CreateAccount(Password);
-        Knight(server, email);
-        using var app = OnPlay(server, email, "play-feature-equipment", "Knight");
-        Press(app, Card(app, "Knight"));
-        app.WaitFor("Label \"Crystal Crown\"");
+        using var app = WearingKnight(server);
 
         Press(app, Card(app, "Knight").Q(className: "side-card-action--delete"));
         app.WaitFor("Label #confirm-message \"Are you sure you want to delete \"Knight\"?\"");
@@ -283,11 +279,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
     [Fact]
     public void Clearing_a_category_takes_off_what_it_wears_and_changes_no_save()
     {
-        string email = server.CreateAccount(Password);
-        Knight(server, email);
-        using var app = OnPlay(server, email, "play-feature-equipment", "Knight");
-        Press(app, Card(app, "Knight"));
-        app.WaitFor("Label \"Crystal Crown\"");
+        using var app = WearingKnight(server);
         string before = Saves(app).Single(save => save.Category == "Equipment").Record.ToJsonString();
 
         Press(app, app.Root.Q("side-clear-all"));
@@ -347,11 +339,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
     [Fact]
     public void Everything_Equipped_removes_a_piece_and_opens_the_builder_to_edit_one_or_add()
     {
-        string email = server.CreateAccount(Password);
-        Knight(server, email);
-        using var app = OnPlay(server, email, "play-feature-equipment", "Knight");
-        Press(app, Card(app, "Knight"));
-        app.WaitFor("Label \"Crystal Crown\"");
+        using var app = WearingKnight(server);
 
         Press(app, Equipped(app, "Crystal Crown").Q(className: "play-equipped-action--delete"));
         app.Until(() => !app.Screen.Contains("Label \"Crystal Crown\""), () => app.Screen);
