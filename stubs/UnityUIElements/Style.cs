@@ -94,6 +94,7 @@ namespace UnityEngine.UIElements
         private void Layout<T>(ref T field, T value)
         {
             field = value;
+            VisualElement.LayoutChanged();
             if (_owner.panel != null)
             {
                 UiLoop.QueueGeometry(_owner);

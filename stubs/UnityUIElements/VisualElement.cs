@@ -90,6 +90,7 @@ namespace UnityEngine.UIElements
             {
                 parent._children.Remove(this);
                 parent._children.Add(this);
+                LayoutChanged();
             }
         }
 
@@ -132,6 +133,7 @@ namespace UnityEngine.UIElements
             child.RemoveFromHierarchy();
             child.parent = this;
             _children.Insert(index, child);
+            LayoutChanged();
             child.SetPanel(panel);
         }
 
@@ -141,6 +143,7 @@ namespace UnityEngine.UIElements
             child.SetPanel(null);
             _children.RemoveAt(index);
             child.parent = null;
+            LayoutChanged();
         }
 
         // Attach/Detach events go to every element whose panel changes, parent first.
@@ -175,14 +178,25 @@ namespace UnityEngine.UIElements
 
         // ---- Classes ----
 
-        public void AddToClassList(string className) => _classes.Add(className);
+        public void AddToClassList(string className)
+        {
+            _classes.Add(className);
+            LayoutChanged();
+        }
 
-        public void RemoveFromClassList(string className) => _classes.Remove(className);
+        public void RemoveFromClassList(string className)
+        {
+            _classes.Remove(className);
+            LayoutChanged();
+        }
 
         public bool ClassListContains(string cls) => _classes.Contains(cls);
 
+        internal IEnumerable<string> Classes => _classes;
+
         public void EnableInClassList(string className, bool enable)
         {
+            LayoutChanged();
             if (enable)
             {
                 _classes.Add(className);
@@ -208,7 +222,18 @@ namespace UnityEngine.UIElements
             }
         }
 
-        // ---- Layout: plain values taken from the inline style; nothing is laid out ----
+        // ---- Layout, plainly: on a panel, elements stack in a column in tree order, each as wide as its parent; a
+        // leaf is a 20 px line, a parent as high as its shown children; an inline left or top places an element over
+        // the column, and an inline width or height wins. The panel's root is a 1920 x 1080 screen. Off a panel,
+        // only the inline values count. ----
+
+        private const float LineHeight = 20f;
+        private static int s_layoutVersion;
+        private int _layoutVersion = -1;
+        private Rect _flow;
+
+        // Any change to the tree, a class or an inline position, size or display lays the panel out again when next read.
+        internal static void LayoutChanged() => s_layoutVersion++;
 
         public Rect layout
         {
@@ -218,8 +243,39 @@ namespace UnityEngine.UIElements
                 {
                     return default;
                 }
-                return new Rect(Px(style.left), Px(style.top), Px(style.width), Px(style.height));
+                if (panel == null)
+                {
+                    return new Rect(Px(style.left), Px(style.top), Px(style.width), Px(style.height));
+                }
+                if (_layoutVersion != s_layoutVersion)
+                {
+                    VisualElement root = panel.visualTree;
+                    root.Flow(Px(root.style.top), 1920f, false);
+                    if (root.style.height.keyword != StyleKeyword.Undefined)
+                    {
+                        root._flow.height = 1080f;
+                    }
+                }
+                return _flow;
             }
+        }
+
+        // Lays this element out at that top and its subtree under it; returns the height it takes in its parent's column.
+        private float Flow(float top, float parentWidth, bool hidden)
+        {
+            _layoutVersion = s_layoutVersion;
+            hidden |= resolvedStyle.display == DisplayStyle.None;
+            float width = style.width.keyword == StyleKeyword.Undefined ? Px(style.width) : parentWidth;
+            float height = 0f;
+            foreach (VisualElement child in _children)
+            {
+                bool placed = child.style.left.keyword == StyleKeyword.Undefined || child.style.top.keyword == StyleKeyword.Undefined;
+                float taken = child.Flow(placed ? Px(child.style.top) : height, width, hidden);
+                height += placed ? 0f : taken;
+            }
+            height = style.height.keyword == StyleKeyword.Undefined ? Px(style.height) : height > 0f ? height : LineHeight;
+            _flow = hidden ? default : new Rect(Px(style.left), top, width, height);
+            return hidden ? 0f : height;
         }
 
         public Rect worldBound
@@ -289,6 +345,13 @@ namespace UnityEngine.UIElements
             bool trickle = useTrickleDown == TrickleDown.TrickleDown;
             _callbacks?.RemoveAll(c => c.Original.Equals(callback) && c.Trickle == trickle);
         }
+
+        // Whether a click, pointer, key or change callback listens here: what a user can act on.
+        internal bool Listens => _callbacks != null && _callbacks.Exists(c =>
+            c.Type == typeof(ClickEvent) || c.Type == typeof(PointerDownEvent) || c.Type == typeof(PointerUpEvent)
+            || c.Type == typeof(PointerMoveEvent) || c.Type == typeof(PointerEnterEvent) || c.Type == typeof(PointerLeaveEvent)
+            || c.Type == typeof(KeyDownEvent) || c.Type == typeof(KeyUpEvent)
+            || (c.Type.IsGenericType && c.Type.GetGenericTypeDefinition() == typeof(ChangeEvent<>)));
 
         public override void SendEvent(EventBase e)
         {
@@ -416,6 +479,8 @@ namespace UnityEngine.UIElements
         {
             return handler != null && s_captures.TryGetValue(pointerId, out IEventHandler e) && e == handler;
         }
+
+        internal static IEventHandler Holder(int pointerId) => s_captures.TryGetValue(pointerId, out IEventHandler e) ? e : null;
 
         internal static void ReleaseAll(IEventHandler handler)
         {

@@ -58,16 +58,44 @@ public sealed class AppHost : IDisposable
         for (int i = 0; i < count; i++) Player.Frame(seconds);
     }
 
-    public void Click(string name)
+    // One of the example's commands, as the user types it at its prompt (README: Start).
+    public void Do(string command)
     {
-        Assert.True(ScreenText.Click(Root, name), $"No shown, enabled {name} to click on:\n{Screen}");
+        Assert.True(Program.Run(Root, command), $"'{command}' acts on nothing shown:\n{Screen}");
         Frames(1);
     }
 
-    public void Type(string name, string text)
+    // The number of the screen's line that shows the element: what the user names it by when it has no name.
+    public int Line(VisualElement element)
     {
-        Assert.True(ScreenText.Type(Root, name, text), $"No field {name} to type into:\n{Screen}");
-        Frames(1);
+        int line = ScreenText.Lines(Root).IndexOf(element) + 1;
+        Assert.True(line > 0, $"Not on the screen:\n{Screen}");
+        return line;
+    }
+
+    public void Click(string name) => Do("click " + name);
+
+    public void Type(string name, string text) => Do($"type {name} {text}");
+
+    public void Press(VisualElement element) => Do($"click {Line(element)}");
+
+    public void RightClick(VisualElement element) => Do($"rclick {Line(element)}");
+
+    public void Type(VisualElement field, string text) => Do($"type {Line(field)} {text}");
+
+    public void Key(KeyCode key, EventModifiers modifiers = EventModifiers.None) =>
+        Do(modifiers == EventModifiers.None ? $"key {key}" : $"key {key} {modifiers}");
+
+    public void Hover(VisualElement element) => Do($"hover {Line(element)}");
+
+    public void Drag(VisualElement from, VisualElement to) => Do($"drag {Line(from)} {Line(to)}");
+
+    // A press on the first shown text (a label, a button's caption) that reads so.
+    public void ClickText(string text)
+    {
+        TextElement shown = ScreenText.Lines(Root).OfType<TextElement>().FirstOrDefault(e => e.text == text);
+        Assert.True(shown != null, $"No \"{text}\" shown:\n{Screen}");
+        Press(shown);
     }
 
     // Opens a screen on the program's own router, as its routes do; for screens behind the product-key gate.

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UnityEngine.StandIn;
-using UnityEngine.UIElements.StandIn;
 using VelvoVo.ZenneLor.UI.Navigation;
 using ZenneLor.Tests.App;
 using ZenneLor.Tests.Runtime;
@@ -28,7 +26,7 @@ public class AuthTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         SignIn(app, email, "Wrong-pass1");
         app.WaitFor("Label #error-label \"Incorrect email or password.\"");
         app.Type("password-field", Password);
-        ScreenText.PressKey(app.Root, KeyCode.Return);
+        app.Key(KeyCode.Return);
 
         app.WaitFor($"Signed in as {email}.", "#activate-button");
         Assert.True(File.Exists(Path.Combine(app.DataDir, "persistent/Secure/zennelor_refresh_token.txt")));
@@ -101,7 +99,7 @@ public class AuthTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         using var app = SignedIn(email);
         ResetOverTheApi(email, "Other-pass1"); // e.g. from another device: the stand-in revokes the refresh tokens
 
-        Player.SetFocus(true);
+        app.Do("focus on");
 
         app.WaitFor("#login-button", "Label #error-label \"Your session has ended. Please sign in again.\"");
     }
@@ -237,7 +235,7 @@ public class AuthTests(BackendStandIn server) : IClassFixture<BackendStandIn>
 
         app.Type("product-key-field", "ABCD-1234");
         Assert.Contains("Button #activate-button \"Activate\" (disabled)", app.Screen);
-        ScreenText.PressKey(app.Root, KeyCode.Return);
+        app.Key(KeyCode.Return);
         app.Frames(10);
         Assert.Equal(redeems, Count("/v1/users/me/product-keys"));
         app.Type("product-key-field", "ABCD-EFGH-JKLM-NPQR-STUV");
@@ -253,7 +251,7 @@ public class AuthTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         using var app = SignedIn(server.CreateAccount(Password));
         int refreshes = Count("POST /v1/auth/refresh -> 200");
 
-        Player.SetFocus(true);
+        app.Do("focus on");
 
         app.Until(() => Count("POST /v1/auth/refresh -> 200") > refreshes, () => "a refresh after the focus");
         app.WaitFor("#activate-button");
@@ -309,7 +307,7 @@ public class AuthTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         Assert.Contains("Button #reset-button \"Reset Password\" (disabled)", app.Screen);
         FillReset(app, code, "Reset-pass1", "Reset-pass2");
         Assert.Contains("Button #reset-button \"Reset Password\" (disabled)", app.Screen);
-        ScreenText.PressKey(app.Root, KeyCode.Return);
+        app.Key(KeyCode.Return);
         app.Frames(10);
         Assert.Equal(resets, Count("POST /v1/auth/reset-password"));
         FillReset(app, code, "Reset-pass1", "Reset-pass1");

@@ -18,19 +18,19 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         using var app = OpenCampaign(server);
         app.WaitFor("Label \"Campaign 01\"", "Label \"Campaign 02\"");
 
-        ClickText(app, "Campaign 01");
+        app.ClickText("Campaign 01");
         app.WaitFor("Label #campaign-section-title \"Campaign 01\"", "Label \"Encounter 01\"", "Label \"Encounter 02\"", "Label \"+ New Chapter\"");
         Assert.DoesNotContain("Campaign 02", app.Screen);
-        ClickText(app, "Libraries");
-        ClickText(app, "All Characters");
+        app.ClickText("Libraries");
+        app.ClickText("All Characters");
         app.WaitFor("Label #campaign-section-title \"All Characters\"", "Label \"Character 1\"", "Label \"Character 3\"");
-        ClickText(app, "All StageSets");
-        ClickText(app, "All PostFX");
+        app.ClickText("All StageSets");
+        app.ClickText("All PostFX");
         app.WaitFor("Label \"Stage Set 2\"", "Label \"PostFX 1\"");
-        ClickText(app, "PostFX 1");
+        app.ClickText("PostFX 1");
         app.WaitFor("Label #campaign-section-title \"PostFX 1\"", "Label \"Bloom\"", "Label \"Intensity 4.2\"");
 
-        ClickText(app, "..");
+        app.ClickText("..");
         app.WaitFor("Label \"Campaign 01\"", "Label \"Campaign 02\"");
         app.Type("campaign-search-input", "Stage Set 2");
         app.WaitFor("Label \"Campaign 01\"", "Label \"Stage Set 2\"");
@@ -47,11 +47,11 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         app.Click("campaign-add-btn");
         app.Type("name-campaign-input", "Saga");
         app.Click("name-campaign-ok-btn");
-        ClickText(app, "Saga");
-        ClickText(app, "+ New Chapter");
+        app.ClickText("Saga");
+        app.ClickText("+ New Chapter");
         app.WaitFor("Label \"Chapter 1\"");
         app.Click("name-campaign-ok-btn");
-        ClickText(app, "+ New Encounter");
+        app.ClickText("+ New Encounter");
         app.Type("name-campaign-input", "Ambush");
         app.Click("name-campaign-ok-btn");
         app.WaitFor("Label \"Chapter 1\"", "Label \"Ambush\"");
@@ -62,7 +62,7 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         next.WaitFor("#activate-button");
         next.Show(ScreenId.Campaign);
         next.WaitFor("Label \"Saga\"");
-        ClickText(next, "Saga");
+        next.ClickText("Saga");
         next.WaitFor("Label \"Chapter 1\"", "Label \"Ambush\"");
     }
 
@@ -92,24 +92,24 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
     public void Campaign_notes_and_encounter_details_are_saved()
     {
         using var app = OpenCampaign(server);
-        ClickText(app, "Campaign 01");
+        app.ClickText("Campaign 01");
         app.Click("campaign-notes-edit-btn");
-        TypeInto(app, app.Root.Q<TextField>(className: "campaign-notes-field"), "Bring dice.");
+        app.Type(app.Root.Q<TextField>(className: "campaign-notes-field"), "Bring dice.");
         app.Click("campaign-notes-save-btn");
         app.WaitFor("Label \"Bring dice.\"");
 
-        ClickText(app, "Encounter 01");
-        ClickOn(app, app.Root.Q(className: "campaign-encounter-details-btn"));
+        app.ClickText("Encounter 01");
+        app.Press(app.Root.Q(className: "campaign-encounter-details-btn"));
         var description = app.Root.Q(className: "campaign-encounter-field--description");
-        ClickOn(app, description.Q(className: "campaign-encounter-field__edit"));
-        TypeInto(app, description.Q<TextField>(), "A wagon on the road.");
-        ClickText(app, "Encounter 02");
+        app.Press(description.Q(className: "campaign-encounter-field__edit"));
+        app.Type(description.Q<TextField>(), "A wagon on the road.");
+        app.ClickText("Encounter 02");
 
         var saved = SavedCampaigns(app)[0];
         Assert.Equal("Bring dice.", (string)saved["notes"]);
         Assert.Equal("A wagon on the road.", (string)saved["encounters"][0]["description"]);
-        ClickText(app, "Encounter 01");
-        ClickOn(app, app.Root.Q(className: "campaign-encounter-details-btn"));
+        app.ClickText("Encounter 01");
+        app.Press(app.Root.Q(className: "campaign-encounter-details-btn"));
         Assert.Equal("A wagon on the road.", app.Root.Q(className: "campaign-encounter-field--description").Q<TextField>().value);
     }
 
@@ -117,18 +117,14 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
     public void Dragging_reorders_the_campaigns_and_an_encounters_characters()
     {
         using var app = OpenCampaign(server);
-        LayOutTree(app);
-        var first = Row(app, "Campaign 01");
-        Drag(app, Row(app, "Campaign 02"), new Vector2(10f, first.worldBound.yMin + 2f));
+        app.Drag(Text(app, "Campaign 02"), Text(app, "Campaign 01"));
         Assert.Equal(new[] { "Campaign 02", "Campaign 01" }, SavedCampaigns(app).Select(c => (string)c["name"]));
         Assert.True(app.Screen.IndexOf("Campaign 02") < app.Screen.IndexOf("Campaign 01"), app.Screen);
 
-        ClickText(app, "Campaign 01");
-        ClickText(app, "Encounter 01");
+        app.ClickText("Campaign 01");
+        app.ClickText("Encounter 01");
         var tiles = app.Root.Query(className: "campaign-encounter-roster__item").ToList();
-        tiles[0].style.width = tiles[0].style.height = tiles[1].style.width = tiles[1].style.height = 40f;
-        tiles[1].style.left = 50f;
-        Drag(app, tiles[1], Centre(tiles[0]));
+        app.Drag(tiles[1], tiles[0]);
         var encounter = SavedCampaigns(app)[1]["encounters"][0];
         Assert.Equal(new[] { "Character 2", "Character 1" }, encounter["characters"].AsArray().Select(c => (string)c["name"]));
     }
@@ -137,10 +133,10 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
     public void Elements_are_removed_from_a_character_and_from_an_encounter_after_confirming()
     {
         using var app = OpenCampaign(server);
-        ClickText(app, "Campaign 01");
-        ClickText(app, "Libraries");
-        ClickText(app, "All Characters");
-        ClickText(app, "Character 1");
+        app.ClickText("Campaign 01");
+        app.ClickText("Libraries");
+        app.ClickText("All Characters");
+        app.ClickText("Character 1");
         app.WaitFor("Label #campaign-section-title \"Character 1\"", "Label \"Sword\"", "Label \"Shield\"");
         ClickAction(app, "Shield", "campaign-thumb__remove", "campaign-thumb");
         app.WaitFor("Label #confirm-message \"Are you sure you want to remove \"Shield\" from the campaign?\"");
@@ -148,9 +144,9 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         Assert.DoesNotContain("Shield", app.Screen);
         Assert.Equal(new[] { "Sword" }, SavedCampaigns(app)[0]["characters"][0]["equipment"].AsArray().Select(e => (string)e["name"]));
 
-        ClickOn(app, Row(app, "Encounter 01").Q(className: "tree-node__toggle"));
+        app.Press(Row(app, "Encounter 01").Q(className: "tree-node__toggle"));
         var encounter = Row(app, "Encounter 01").parent;
-        ClickOn(app, Row(app, "Character 2", within: encounter).Q(className: "campaign-node__delete"));
+        app.Press(Row(app, "Character 2", within: encounter).Q(className: "campaign-node__delete"));
         app.WaitFor("Label #confirm-message \"Are you sure you want to remove \"Character 2\" from the encounter?\"");
         app.Click("confirm-ok-btn");
         var saved = SavedCampaigns(app)[0];
@@ -170,23 +166,23 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         app.Click("save-scene-confirm-btn");
         app.Click("nav-item-campaign");
 
-        ClickText(app, "Campaign 02");
-        ClickText(app, "Libraries");
+        app.ClickText("Campaign 02");
+        app.ClickText("Libraries");
         ClickAction(app, "All Characters", "campaign-node__icon--import");
-        ClickText(app, "Other Campaigns");
-        ClickText(app, "Campaign 01");
-        ClickText(app, "Character 3");
-        ClickText(app, "All Characters");
+        app.ClickText("Other Campaigns");
+        app.ClickText("Campaign 01");
+        app.ClickText("Character 3");
+        app.ClickText("All Characters");
         app.WaitFor("Label \"Character 3\"");
         Assert.Equal(new[] { "Character 3" }, SavedCampaigns(app)[1]["characters"].AsArray().Select(c => (string)c["name"]));
 
-        ClickText(app, "..");
-        ClickText(app, "Campaign 01");
-        ClickOn(app, Row(app, "Encounter 02").Q(className: "tree-node__toggle"));
-        ClickText(app, "+ Add Character");
-        ClickText(app, "Main Library");
+        app.ClickText("..");
+        app.ClickText("Campaign 01");
+        app.Press(Row(app, "Encounter 02").Q(className: "tree-node__toggle"));
+        app.ClickText("+ Add Character");
+        app.ClickText("Main Library");
         app.WaitFor("Label \"FaeScapes\"", "Label \"Crowned\"");
-        ClickText(app, "Crowned");
+        app.ClickText("Crowned");
         var encounter = SavedCampaigns(app)[0]["encounters"][1];
         var imported = encounter["characters"].AsArray().Single(c => (string)c["name"] == "Crowned");
         Assert.Equal("Crystal Crown", (string)imported["equipment"][0]["name"]);
@@ -199,9 +195,9 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         BuildCharacter(app, "Hero");
 
         app.WaitFor("Label #campaign-section-title \"Campaign 01\"");
-        ClickText(app, "Libraries");
-        ClickText(app, "All Characters");
-        ClickText(app, "Hero");
+        app.ClickText("Libraries");
+        app.ClickText("All Characters");
+        app.ClickText("Hero");
         app.WaitFor("Label #campaign-section-title \"Hero\"", "Label \"Crystal Crown\"");
         var hero = SavedCampaigns(app)[0]["characters"].AsArray().Single(c => (string)c["name"] == "Hero");
         Assert.Equal("item-crystal-crown", (string)hero["equipment"][0]["item_id"]);
@@ -213,14 +209,14 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
     {
         using var app = OpenCampaign(server);
         BuildCharacter(app, "Hero");
-        ClickText(app, "Libraries");
-        ClickText(app, "All Characters");
-        ClickOn(app, app.Root.Q(className: "campaign-cluster-add__half"));
+        app.ClickText("Libraries");
+        app.ClickText("All Characters");
+        app.Press(app.Root.Q(className: "campaign-cluster-add__half"));
         Assert.Empty(Worn(app, "hat"));
 
-        ClickOn(app, Row(app, "Hero", "campaign-thumb"));
+        app.Press(Row(app, "Hero", "campaign-thumb"));
         app.Until(() => Worn(app, "hat").Any(), () => "the preset put on");
-        ClickText(app, "Hero");
+        app.ClickText("Hero");
         ClickAction(app, "Crystal Crown", "campaign-thumb__action", "campaign-thumb");
         Assert.False(Worn(app, "hat").Single().activeInHierarchy);
         Assert.True(Row(app, "Crystal Crown", "campaign-thumb").ClassListContains("campaign-thumb--hidden"));
@@ -261,7 +257,7 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
     public void Filter_does_nothing_but_note_that_it_is_not_there_yet()
     {
         using var app = OpenCampaign(server);
-        ClickText(app, "Campaign 01");
+        app.ClickText("Campaign 01");
         string before = app.Screen;
         app.Click("campaign-filter-btn");
 

@@ -10,7 +10,7 @@ using ZenneLor.Tests.Runtime;
 
 namespace ZenneLor.Tests.Jobs;
 
-// Steps the launch tests share: a signed-in app, a session as the key store files hold it, clicks on texts.
+// Steps the launch tests share: a signed-in app, a session as the key store files hold it.
 static class LaunchSteps
 {
     public const string Password = "Launch-pass1";
@@ -65,17 +65,6 @@ static class LaunchSteps
     // A base URL nothing answers on: the server is unreachable.
     public static string Unreachable() => "http://127.0.0.1:" + BackendStandIn.FreePort();
 
-    // Clicks the first shown element with exactly this text (menu rows, tiles: what has no name).
-    public static void ClickText(AppHost app, string text)
-    {
-        var target = app.Root.Query<VisualElement>().ToList().FirstOrDefault(e => Text(e) == text && Shown(e));
-        Assert.True(target != null, $"Nothing shown reads \"{text}\":\n{app.Screen}");
-        using var click = ClickEvent.GetPooled();
-        click.target = target;
-        target.SendEvent(click);
-        app.Frames(1);
-    }
-
     // The draft as PlayerPrefs keeps it ("Scene.Draft").
     public static JsonNode Draft(AppHost app)
     {
@@ -89,17 +78,6 @@ static class LaunchSteps
         (float?)Draft(app)?["saved_auras"]?["postfx"]?[0]?["settings"]?["color"]?["intensity"];
 
     public static int Count(string log, string line) => log.Split('\n').Count(each => each.Contains(line));
-
-    static string Text(VisualElement e) => e is TextElement t ? t.text : null;
-
-    static bool Shown(VisualElement e)
-    {
-        for (; e != null; e = e.parent)
-        {
-            if (e.resolvedStyle.display == DisplayStyle.None || !e.visible) return false;
-        }
-        return true;
-    }
 }
 
 // The line between the app and the stand-in, cut for an outage and restored: a TCP relay in front of it.

@@ -34,9 +34,9 @@ public class NavigationChromeTests(BackendStandIn server) : IClassFixture<Backen
         app.WaitFor("#sb-character-aspect \"Location,\"");
 
         app.Click("nav-item-campaign");
-        ClickOn(app, e => e is Label { text: "Campaign 01" });
-        ClickOn(app, e => e is Label { text: "Libraries" });
-        ClickOn(app, e => e.ClassListContains("campaign-node__icon--add")); // All Characters: New Character
+        app.ClickText("Campaign 01");
+        app.ClickText("Libraries");
+        app.Press(CampaignSteps.Row(app, "All Characters").Q(className: "campaign-node__icon--add")); // New Character
         app.Click("name-campaign-ok-btn");
         app.WaitFor("#sb-character-library \" - Campaign 01\"");
         app.Click("nav-item-play");
@@ -169,7 +169,7 @@ public class NavigationChromeTests(BackendStandIn server) : IClassFixture<Backen
         app.Show(ScreenId.Play);
         var indicator = app.Root.Q("offline-indicator");
         Assert.True(indicator.ClassListContains("offline-indicator--visible"));
-        using (var enter = PointerEnterEvent.GetPooled()) { enter.target = indicator; indicator.SendEvent(enter); }
+        app.Hover(indicator);
         string tip = app.WaitFor("Connect by ").Split('\n').Single(line => line.Contains("Connect by "));
 
         // The refresh token the stand-in issued at sign-in lasts 30 days.
@@ -229,25 +229,5 @@ public class NavigationChromeTests(BackendStandIn server) : IClassFixture<Backen
         try { act(); }
         finally { Console.SetError(was); }
         return log.ToString();
-    }
-
-    // Clicks the first shown element that matches, for rows and icons the screen gives no name.
-    static void ClickOn(AppHost app, Func<VisualElement, bool> which)
-    {
-        var target = app.Root.Query<VisualElement>().ToList().FirstOrDefault(e => which(e) && Shown(e));
-        Assert.True(target != null, "Nothing such to click on:\n" + app.Screen);
-        using var click = ClickEvent.GetPooled();
-        click.target = target;
-        target.SendEvent(click);
-        app.Frames(1);
-    }
-
-    static bool Shown(VisualElement e)
-    {
-        for (; e != null; e = e.parent)
-        {
-            if (e.resolvedStyle.display == DisplayStyle.None || !e.visible) return false;
-        }
-        return true;
     }
 }

@@ -14,8 +14,8 @@ using ZenneLor.Tests.Runtime;
 
 namespace ZenneLor.Tests.Jobs;
 
-// The user's steps on the Play and Post Effects screens that the screen text has no name for: a row's keypad,
-// a card's action buttons, a right click, a key held with a modifier.
+// The user's steps on the Play and Post Effects screens on what has no name: a row's keypad, a card's action
+// buttons, a hotbar's menu.
 public partial class PlayAndPostEffectsTests
 {
     const string Password = "Play-pass1";
@@ -38,39 +38,11 @@ public partial class PlayAndPostEffectsTests
         return app;
     }
 
-    // A press of the left (0) or right (1) button on an element: pointer down, up and, for the left, the click.
-    static void Press(AppHost app, VisualElement target, int button = 0)
-    {
-        Assert.True(target != null && target.enabledInHierarchy, $"Nothing enabled to press:\n{app.Screen}");
-        target.Focus();
-        using (var down = PointerDownEvent.GetPooled()) { down.target = target; down.button = button; down.pressedButtons = 1 << button; target.SendEvent(down); }
-        using (var up = PointerUpEvent.GetPooled()) { up.target = target; up.button = button; target.SendEvent(up); }
-        if (button == 0)
-        {
-            using var click = ClickEvent.GetPooled();
-            click.target = target;
-            click.clickCount = 1;
-            target.SendEvent(click);
-        }
-        app.Frames(1);
-    }
-
     // Types into a field and, as Enter does, commits it.
     static void TypeInto(AppHost app, TextField field, string text)
     {
-        Assert.NotNull(field);
-        field.Focus();
-        field.value = text;
-        Key(app, KeyCode.Return);
-    }
-
-    // A key pressed and let go where the focus is, with the modifiers held.
-    static void Key(AppHost app, KeyCode key, EventModifiers modifiers = EventModifiers.None)
-    {
-        var target = app.Root.focusController?.focusedElement is VisualElement { panel: not null } focused ? focused : app.Root;
-        using (var down = KeyDownEvent.GetPooled(key == KeyCode.Return ? '\n' : '\0', key, modifiers)) { down.target = target; target.SendEvent(down); }
-        using (var up = KeyUpEvent.GetPooled('\0', key, modifiers)) { up.target = target; target.SendEvent(up); }
-        app.Frames(1);
+        app.Type(field, text);
+        app.Key(KeyCode.Return);
     }
 
     // A frame that takes that long, as when the user waits: the draft autosave writes after two quiet seconds.
@@ -153,7 +125,7 @@ public partial class PlayAndPostEffectsTests
         string email = server.CreateAccount(Password);
         Knight(server, email);
         var app = OnPlay(server, email, "play-feature-equipment", "Knight");
-        Press(app, Card(app, "Knight"));
+        app.Press(Card(app, "Knight"));
         app.WaitFor("Label \"Crystal Crown\"");
         return app;
     }
@@ -193,9 +165,9 @@ public partial class PlayAndPostEffectsTests
     // A right click on a Quick Save Key, a category in its menu, and a save in the picker that opens.
     static void Bind(AppHost app, int key, string category, string save)
     {
-        Press(app, Hotkey(app, key), button: 1);
-        Press(app, MenuItem(app, category));
-        Press(app, PickerCard(app, save));
+        app.RightClick(Hotkey(app, key));
+        app.Press(MenuItem(app, category));
+        app.Press(PickerCard(app, save));
     }
 
     // An Everything Equipped piece, by the name it shows.

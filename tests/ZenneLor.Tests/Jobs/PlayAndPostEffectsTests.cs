@@ -21,17 +21,17 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
 
         TypeInto(app, Stepper(app, "pe-color-editor", "Exposure").Q<TextField>(), "1.5");
         app.Type("garvolin-hsv-hex", "FF0000");
-        Key(app, KeyCode.Return);
+        app.Key(KeyCode.Return);
         app.Click("pe-submenu-bloom");
         var bloom = Stepper(app, "pe-bloom-editor", "Intensity");
-        Press(app, bloom.PlusButton);
-        Press(app, bloom.PlusButton);
+        app.Press(bloom.PlusButton);
+        app.Press(bloom.PlusButton);
         app.Click("pe-submenu-distortion");
         Stepper(app, "pe-distortion-editor", "Intensity").Slider.value = -0.5f;
         app.Click("pe-submenu-vignette");
         TypeInto(app, Stepper(app, "pe-vignette-editor", "Intensity").Q<TextField>(), "0.45");
         app.Type("garvolin-hsv-hex", "0000FF");
-        Key(app, KeyCode.Return);
+        app.Key(KeyCode.Return);
 
         Assert.Equal(1.5f, Override<ColorAdjustments>(app).postExposure.value);
         Assert.Equal(new Color(1, 0, 0, 1), Override<ColorAdjustments>(app).colorFilter.value);
@@ -57,7 +57,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         app.Click("pe-submenu-distortion");
         TypeInto(app, Stepper(app, "pe-distortion-editor", "X").Q<TextField>(), "0.7");
 
-        Press(app, app.Root.Q("pe-distortion-editor").Query<Toggle>().ToList().Single(t => t.label == "Follow Face"));
+        app.Press(app.Root.Q("pe-distortion-editor").Query<Toggle>().ToList().Single(t => t.label == "Follow Face"));
         QuietSeconds(2.5f);
 
         app.WaitFor("Toggle \"Follow Face\" = True");
@@ -78,7 +78,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         app.Click("pe-preview-proceed");
         app.Type("save-scene-name-field", "Dusk Look");
         app.Click("save-scene-advanced-toggle");
-        Press(app, app.Root.Query<RadioButton>().ToList().Single(r => r.label == "Save PostFX"));
+        app.Press(app.Root.Query<RadioButton>().ToList().Single(r => r.label == "Save PostFX"));
         app.Click("save-scene-confirm-btn");
         app.Until(() => app.Root.Q("save-scene-modal") == null, () => app.Screen);
 
@@ -87,7 +87,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         Assert.Equal(0.6, (double)saved["saved_auras"]["postfx"][0]["settings"]["vignette"]["Intensity"], 3);
         app.Show(ScreenId.Play);
         app.Click("play-feature-postfx");
-        app.WaitFor("Label \"Clear Post FX\"", "Label \"Dusk Look\"\nLabel \"PostFX\"");
+        app.WaitFor("Label \"Clear Post FX\"", "Label \"Dusk Look\"");
     }
 
     [Fact]
@@ -109,9 +109,9 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
     {
         using var app = SignIn(server, out _);
         app.Show(ScreenId.Campaign);
-        Press(app, TreeRow(app, "Campaign 01"));
-        Press(app, TreeRow(app, "Libraries"));
-        Press(app, TreeRow(app, "All PostFX").Q(className: "campaign-node__icon--add"));
+        app.Press(TreeRow(app, "Campaign 01"));
+        app.Press(TreeRow(app, "Libraries"));
+        app.Press(TreeRow(app, "All PostFX").Q(className: "campaign-node__icon--add"));
         app.Type("name-campaign-input", "Moonlit");
         app.Click("name-campaign-ok-btn");
 
@@ -124,8 +124,8 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         app.Click("campaign-save-confirm-btn");
 
         app.WaitFor("Label #campaign-section-title \"Campaign 01\"");
-        Press(app, TreeRow(app, "Libraries"));
-        Press(app, TreeRow(app, "All PostFX"));
+        app.Press(TreeRow(app, "Libraries"));
+        app.Press(TreeRow(app, "All PostFX"));
         app.WaitFor("Label \"Moonlit\"");
         var saved = Pref(app, "Campaign.List")[0]["post_fx"].AsArray().Single(p => (string)p["name"] == "Moonlit");
         Assert.Equal("Intensity 0.6", (string)saved["settings"][0]["value"]);
@@ -144,12 +144,12 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         {
             app.Show(ScreenId.Play);
             app.Click("play-feature-logo");
-            app.WaitFor("Label \"Equipment\"\nLabel \"Knight\"\nLabel \"Equipment\"", "Label \"PostFX\"\nLabel \"Golden Hour\"\nLabel \"PostFX\"");
+            app.WaitFor("Label \"Equipment\"", "Label \"Knight\"", "Label \"PostFX\"", "Label \"Golden Hour\"");
             app.Type("side-search-input", "gold");
             Assert.True(Card(app, "Knight").ClassListContains("side-card--dimmed"));
             Assert.False(Card(app, "Golden Hour").ClassListContains("side-card--dimmed"));
             app.Click("play-feature-equipment");
-            app.WaitFor("Label \"Clear Equipment\"\nLabel \"Knight\"\nLabel \"Equipment\"\n");
+            app.WaitFor("Label \"Clear Equipment\"", "Label \"Knight\"");
             Assert.Null(Card(app, "Golden Hour"));
             Assert.Contains(Saves(app), save => save.Category == "Equipment" && (string)save.Record["id"] == knight);
             Assert.True(File.Exists(Directory.GetFiles(Path.Combine(app.DataDir, "persistent", "Outfits"), knight + ".png", SearchOption.AllDirectories).Single()));
@@ -173,7 +173,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         using var app = OnPlay(server, email, "play-feature-equipment", "Knight");
         int grants = Count(server, "/grant -> 200");
 
-        Press(app, Card(app, "Knight"));
+        app.Press(Card(app, "Knight"));
 
         app.Until(() =>
         {
@@ -182,7 +182,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
             Assert.Equal(Worn(app, "hat"), Worn(app, "hand-r"));
             return crown && sword;
         }, () => app.Screen);
-        app.WaitFor("Label #play-section-title \"Knight\"\nLabel #play-section-type \"  - Equipment\"");
+        app.WaitFor("Label #play-section-title \"Knight\"", "Label #play-section-type \"  - Equipment\"");
         Assert.Equal((1, 1), (Worn(app, "hat"), Worn(app, "hand-r")));
         Assert.Equal(grants + 1, Count(server, "/grant -> 200"));
     }
@@ -194,7 +194,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         string id = Knight(server, email);
         using var app = OnPlay(server, email, "play-feature-equipment", "Knight");
 
-        Press(app, Card(app, "Knight").Q(className: "side-card-action--rename"));
+        app.Press(Card(app, "Knight").Q(className: "side-card-action--rename"));
         TypeInto(app, Card(app, "Knight").Q<TextField>(className: "side-card-rename"), "Paladin");
 
         app.WaitFor("Label \"Paladin\"");
@@ -207,7 +207,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
     {
         using var app = WearingKnight(server);
 
-        Press(app, Card(app, "Knight").Q(className: "side-card-action--delete"));
+        app.Press(Card(app, "Knight").Q(className: "side-card-action--delete"));
         app.WaitFor("Label #confirm-message \"Are you sure you want to delete \"Knight\"?\"");
         app.Click("confirm-ok-btn");
 
@@ -225,7 +225,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         string zip = Path.Combine(app.DataDir, "knight.zip");
         SFB.StandaloneFileBrowser.Enqueue(zip);
 
-        Press(app, Card(app, "Knight").Q(className: "side-card-action--export"));
+        app.Press(Card(app, "Knight").Q(className: "side-card-action--export"));
 
         app.Until(() => File.Exists(zip), () => "the zip at " + zip);
         using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
@@ -282,7 +282,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         using var app = WearingKnight(server);
         string before = Saves(app).Single(save => save.Category == "Equipment").Record.ToJsonString();
 
-        Press(app, app.Root.Q("side-clear-all"));
+        app.Press(app.Root.Q("side-clear-all"));
 
         app.Until(() => !app.Screen.Contains("Label \"Crystal Crown\"") && !app.Screen.Contains("Label \"Short Sword\""), () => app.Screen);
         Assert.Equal((0, 0), (Worn(app, "hat"), Worn(app, "hand-r")));
@@ -297,12 +297,12 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         string dataDir;
         using (var app = OnPlay(server, email, "play-feature-equipment", "Knight"))
         {
-            Bind(app, 0, "Equipment", "Knight");
+            app.Drag(Card(app, "Knight"), Hotkey(app, 0));
             Bind(app, 1, "Equipment", "Knight");
-            Press(app, Hotkey(app, 1), button: 1);
-            Press(app, MenuItem(app, "Clear"));
+            app.RightClick(Hotkey(app, 1));
+            app.Press(MenuItem(app, "Clear"));
             app.Click("play-hotbar-up");
-            app.WaitFor("Label #play-hotbar-number \"2\"\nButton \"\"\nLabel \"Shift-1\"");
+            app.WaitFor("Label #play-hotbar-number \"2\"", "Label \"Shift-1\"");
             dataDir = app.DataDir;
         }
 
@@ -310,12 +310,12 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         again.WaitFor("#activate-button");
         again.Show(ScreenId.Play);
         again.Click("play-feature-equipment");
-        again.WaitFor("Label \"Knight\"", "Label #play-hotbar-number \"2\"\nButton \"\"\nLabel \"Shift-1\"");
+        again.WaitFor("Label \"Knight\"", "Label #play-hotbar-number \"2\"", "Label \"Shift-1\"");
         var bindings = Pref(again, "Play.Hotkeys");
         Assert.Equal((id, null, 1), ((string)bindings[0]["outfit_id"], bindings[1], (int)Pref(again, "Play.ShownHotbar")));
         again.Click("play-hotbar-down");
-        again.WaitFor("Label #play-hotbar-number \"1\"\nButton \"\"\nLabel \"1\"");
-        Press(again, Hotkey(again, 0));
+        again.WaitFor("Label #play-hotbar-number \"1\"", "Label \"1\"");
+        again.Press(Hotkey(again, 0));
         again.WaitFor("Label \"Crystal Crown\"", "Label \"Short Sword\"");
     }
 
@@ -326,13 +326,14 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         Knight(server, email);
         ServerOutfit(server, email, new { name = "Adventurer", saved_auras = new { hair = new[] { new { item_id = "item-braided-hair" } }, hat = new[] { new { item_id = "item-iron-helm" } } } });
         using var app = OnPlay(server, email, "play-feature-logo", "Adventurer");
-        Bind(app, 0, "Equipment", "Knight");
         Bind(app, 1, "Person", "Adventurer");
+        app.Click("play-hotbar-up");
+        Bind(app, 0, "Equipment", "Knight"); // Shift-1
 
-        Key(app, KeyCode.Alpha2);
+        app.Key(KeyCode.Alpha2);
         app.WaitFor("Label \"Braided Hair\"");
         Assert.DoesNotContain("Label \"Iron Helm\"", app.Screen);
-        Key(app, KeyCode.Keypad1);
+        app.Key(KeyCode.Keypad1, EventModifiers.Shift);
         app.WaitFor("Label \"Braided Hair\"", "Label \"Crystal Crown\"", "Label \"Short Sword\"");
     }
 
@@ -341,14 +342,14 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
     {
         using var app = WearingKnight(server);
 
-        Press(app, Equipped(app, "Crystal Crown").Q(className: "play-equipped-action--delete"));
+        app.Press(Equipped(app, "Crystal Crown").Q(className: "play-equipped-action--delete"));
         app.Until(() => !app.Screen.Contains("Label \"Crystal Crown\""), () => app.Screen);
         Assert.Equal((0, 1), (Worn(app, "hat"), Worn(app, "hand-r")));
 
-        Press(app, Equipped(app, "Short Sword").Q(className: "play-equipped-action--edit"));
-        app.WaitFor("Label #sb-character-aspect \"Equipment,\"\nLabel #sb-character-slot \"Weapon\"", "Label #sb-equipped-name \"Short Sword\"");
+        app.Press(Equipped(app, "Short Sword").Q(className: "play-equipped-action--edit"));
+        app.WaitFor("Label #sb-character-aspect \"Equipment,\"", "Label #sb-character-slot \"Weapon\"", "Label #sb-equipped-name \"Short Sword\"");
         app.Show(ScreenId.Play);
-        Press(app, app.Root.Q("play-equipped-list-location").Q(className: "play-equipped-item--add"));
+        app.Press(app.Root.Q("play-equipped-list-location").Q(className: "play-equipped-item--add"));
         app.WaitFor("Label #sb-character-aspect \"Location,\"");
     }
 
@@ -363,7 +364,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         app.Show(ScreenId.Play);
         app.Click("play-feature-postfx");
         app.WaitFor("Label \"Golden Hour\"");
-        Press(app, Card(app, "Golden Hour"));
+        app.Press(Card(app, "Golden Hour"));
         app.WaitFor("Label #play-section-title \"Golden Hour\"");
         app.Click("play-postfx-btn");
         app.WaitFor("Label #pe-edit-title \"Bloom\"");

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UnityEngine.UIElements.StandIn;
 using UnityEngine.Video;
 using VelvoVo.ZenneLor.Runtime.Adapters.Equipment;
 using VelvoVo.ZenneLor.UI.Navigation;
@@ -22,6 +21,9 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
 
         Assert.Contains("Label #sb-character-aspect \"Equipment,\"", app.Screen);
         Assert.Equal(new[] { "item-crystal-crown", "item-iron-helm" }, app.Listed());
+        Assert.DoesNotContain("Iron Helm", app.Screen);
+        app.Hover(app.Root.Q("sb-item-item-iron-helm")); // its name shows only in the hover card
+        app.WaitFor("Label \"Iron Helm\"");
         app.Click("sb-sort-btn");
         Assert.Equal(new[] { "item-iron-helm", "item-crystal-crown" }, app.Listed());
         Assert.Contains("Button #sb-sort-btn \"Z–A\"", app.Screen);
@@ -108,12 +110,13 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
 
         app.Click("sb-transform-position");
         app.Type("stepper-slider-value", "50");
+        app.Type(app.Root.Q("sb-transform-vector3").Query<TextField>("stepper-slider-value").ToList()[1], "20"); // the y row
         app.Click("sb-transform-rotate");
         app.Type("stepper-slider-value", "30");
         app.Click("sb-transform-scale");
         app.Type("stepper-slider-value", "0.5");
 
-        Assert.Equal(new Vector3(50f, 0f, 0f), helm.localPosition);
+        Assert.Equal(new Vector3(50f, 20f, 0f), helm.localPosition);
         Assert.Equal(30f, helm.localEulerAngles.x, 3);
         Assert.Equal(new Vector3(0.5f, 0.5f, 0.5f), helm.localScale);
         app.Until(() => app.Prefs().Contains("xScale\\u0022:0.5"), () => "the draft autosave:\n" + app.Prefs());
@@ -129,7 +132,7 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
 
         app.Click("sb-colorable-0");
         app.Type("garvolin-hsv-hex", "3366CC");
-        ScreenText.PressKey(app.Root, KeyCode.Return);
+        app.Key(KeyCode.Return);
         app.Frames(1);
 
         Assert.Contains("TextField #garvolin-hsv-hex \"\" = \"3366CC\"", app.Screen);
@@ -316,7 +319,7 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
         app.Show(ScreenId.Campaign);
         app.ClickText("Campaign 01");
         app.ClickText("Libraries");
-        app.Press(app.Root.Query<Label>().ToList().First(label => label.text == "All Characters").parent.Q(className: "campaign-node__icon--add"));
+        app.Press(CampaignSteps.Row(app, "All Characters").Q(className: "campaign-node__icon--add"));
         app.Type("name-campaign-input", "Hero");
         app.Click("name-campaign-ok-btn");
         app.WaitFor("Label #sb-character-name \"Hero\"", "Label #sb-character-library \" - Campaign 01\"");
@@ -415,8 +418,8 @@ public class SceneBuilderAdminTests(BuilderAdminBackend backend) : IClassFixture
 
             app.Click("sb-transform-toggle-btn");
             var panel = app.Root.Q(className: "admin-xform");
-            app.Enter(panel.Q<TextField>(className: "admin-xform__text"), "Steel Sword");
-            app.Enter(panel.Q<FloatField>(className: "admin-xform__field"), 0.25f);
+            app.Type(panel.Q<TextField>(className: "admin-xform__text"), "Steel Sword");
+            app.Type(panel.Q<FloatField>(className: "admin-xform__field"), "0.25");
             Assert.Equal(0.25f, sword.localPosition.x);
             app.Click("admin-xform-save");
 

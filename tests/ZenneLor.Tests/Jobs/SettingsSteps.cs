@@ -7,14 +7,12 @@ using System.Text.Json.Nodes;
 using Mediapipe.Unity;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UnityEngine.UIElements.StandIn;
 using VelvoVo.ZenneLor.AR;
 using VelvoVo.ZenneLor.Runtime.Adapters.Updates;
 using VelvoVo.ZenneLor.UI.Navigation;
 using Xunit;
 using ZenneLor.Tests.App;
 using ZenneLor.Tests.Runtime;
-using static ZenneLor.Tests.Jobs.CampaignSteps;
 
 namespace ZenneLor.Tests.Jobs;
 
@@ -54,16 +52,12 @@ static class SettingsSteps
     {
         var row = app.Root.Query(className: "popup-menu__item").ToList().FirstOrDefault(r => r.Q<Label>().text == choice);
         Assert.True(row != null, $"No \"{choice}\" in the menu:\n{app.Screen}");
-        using (var click = ClickEvent.GetPooled()) { click.target = row; click.clickCount = 1; row.SendEvent(click); }
-        app.Frames(1);
+        app.Press(row);
     }
 
     // Types a step into the slider's value box in the named host (e.g. "settings-smoothing-host").
-    public static void SetStep(AppHost app, string host, int step)
-    {
-        Assert.True(ScreenText.Type(app.Root.Q(host), "stepper-slider-value", step.ToString()), $"No slider in {host}:\n{app.Screen}");
-        app.Frames(1);
-    }
+    public static void SetStep(AppHost app, string host, int step) =>
+        app.Type(app.Root.Q(host).Q<TextField>("stepper-slider-value"), step.ToString());
 
     public static Toggle Feature(AppHost app, string label) =>
         app.Root.Query<Toggle>(className: "settings-experimental-toggle").ToList().Single(t => t.label == label);

@@ -85,8 +85,8 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
     public void Switched_off_experimental_features_are_what_the_builder_follows()
     {
         using var app = OpenSettings(server);
-        ClickOn(app, Feature(app, "Video Uploads"));
-        ClickOn(app, Feature(app, "Hair Segmentation"));
+        app.Press(Feature(app, "Video Uploads"));
+        app.Press(Feature(app, "Hair Segmentation"));
         app.Click("settings-save-btn");
 
         app.WaitFor("#sb-upload-btn");
@@ -240,7 +240,7 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
         Assert.DoesNotContain("settings-edit-mode-toggle", app.Screen); // a player is no admin
         SetStep(app, "settings-smoothing-host", 2);
         SetStep(app, "settings-segmentation-host", 6);
-        ClickOn(app, Feature(app, "Model Uploads"));
+        app.Press(Feature(app, "Model Uploads"));
         app.Click("settings-restore-defaults-btn");
 
         Assert.Equal("7.00", ScreenTextValue(app, "settings-smoothing-host"));
