@@ -58,6 +58,9 @@ namespace ZenneLor.Example
 
             var config = ScriptableObject.CreateInstance<AppConfig>();
             Set(config, "_baseUrl", baseUrl);
+            // The update-signing key the build ships with: the PEM file a setting names (unset: none).
+            string signingKey = Environment.GetEnvironmentVariable("ZENNELOR_RELEASE_SIGNING_KEY");
+            if (!string.IsNullOrEmpty(signingKey)) Set(config, "_releaseSigningPublicKey", File.ReadAllText(signingKey));
 
             scene.Document = new GameObject("UIDocument").AddComponent<UIDocument>();
             scene.Document.transform.SetParent(world.transform);

@@ -2,8 +2,9 @@
 // until the app quits, shows the open screen as text whenever it changes, and takes the user's input
 // from standard input, one command a line:
 //   click NAME | type NAME TEXT | key KEYCODE | show | quit
-// Settings: ZENNELOR_BASE_URL (the backend, default http://127.0.0.1:8000) and the Unity stand-in's
-// (ZENNELOR_DATA_DIR, ...). Command-line arguments reach the app as they would in a player (--token T).
+// Settings: ZENNELOR_BASE_URL (the backend, default http://127.0.0.1:8000), ZENNELOR_RELEASE_SIGNING_KEY (the
+// update-signing key's PEM file) and the Unity stand-in's (ZENNELOR_DATA_DIR, ...). Command-line arguments
+// reach the app as they would in a player (--token T).
 using System;
 using System.Collections.Concurrent;
 using System.IO;

@@ -182,8 +182,7 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
     [Fact]
     public void Installing_an_update_on_Linux_is_refused_as_the_installer_says_and_the_app_is_left_as_it_is()
     {
-        using var app = OpenSettings(release.Server);
-        SetReleaseKey(app, release.Key.ExportSubjectPublicKeyInfoPem());
+        using var app = OpenSettingsWithReleaseKey();
         app.Click("settings-tab-about");
         app.WaitFor("#settings-update-btn");
         app.Click("settings-update-btn");
@@ -197,10 +196,10 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
     [Fact]
     public async Task An_update_package_is_downloaded_and_refused_when_its_hash_or_signature_is_wrong()
     {
-        using var app = OpenSettings(release.Server);
-        string key = release.Key.ExportSubjectPublicKeyInfoPem();
-        SetReleaseKey(app, key);
-        var installer = new UnityAppUpdateInstaller((AppConfig)SettingsSteps.Field(app.Scene.Bootstrapper, "_appConfig"), new NullLogger());
+        using var app = OpenSettingsWithReleaseKey();
+        var config = (AppConfig)SettingsSteps.Field(app.Scene.Bootstrapper, "_appConfig");
+        string key = config.ReleaseSigningPublicKey; // the example's setting: the key of the release the backend serves
+        var installer = new UnityAppUpdateInstaller(config, new NullLogger());
         string package = Path.Combine(app.DataDir, "package.zip");
         var download = (Task<Result<bool>>)Invoke(installer, "DownloadAsync", release.PackageUrl, package, 0L, null);
         app.Until(() => download.IsCompleted, () => "the download");
@@ -217,6 +216,35 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
             Verify(package, new AppReleaseDto { version = genuine.version, sha256 = release.Sha256, signature = SettingsReleaseBackend.Sign(other, release.Sha256) }, key));
         Assert.Equal("The update isn't signed by VelvoVo, so ZenneLor won't install it.",
             Verify(package, genuine, other.ExportSubjectPublicKeyInfoPem()));
+    }
+
+    // The macOS updater as StartMacHelper runs it: from the staging folder, with the plan.sh it writes, ZenneLor gone.
+    [Fact]
+    public void The_macOS_updater_puts_the_new_app_in_place_of_the_installed_one_writes_ok_and_starts_it()
+    {
+        string dir = Directory.CreateTempSubdirectory("zennelor-update-").FullName, staging = Path.Combine(dir, "staging");
+        string installed = Path.Combine(dir, "Applications", "ZenneLor.app"), payload = Path.Combine(staging, "payload", "ZenneLor.app");
+        foreach (var (app, build) in new[] { (installed, "the old build"), (payload, "the new build") })
+        {
+            Directory.CreateDirectory(Path.Combine(app, "Contents", "MacOS"));
+            File.WriteAllText(Path.Combine(app, "Contents", "MacOS", "ZenneLor"), build);
+        }
+        File.Copy(Path.Combine(AppHost.RepositoryRoot, "006_Assets/src/Assets/StreamingAssets/Updater/apply-update.sh"), Path.Combine(staging, "apply-update.sh"));
+        using var quit = System.Diagnostics.Process.Start("true");
+        quit.WaitForExit();
+        File.WriteAllText(Path.Combine(staging, "plan.sh"), $"parent_pid={quit.Id}\napp_path='{installed}'\npayload_app='{payload}'\nversion='9.9.9'\n" +
+            $"staging_dir='{staging}'\nresult_path='{dir}/last-update-result.txt'\nlog_path='{dir}/update.log'\n");
+        File.WriteAllText(Path.Combine(dir, "open"), "#!/bin/sh\necho \"$1\" > \"$(dirname \"$0\")/opened\"\n"); // macOS's open, which starts the app
+        File.SetUnixFileMode(Path.Combine(dir, "open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var helper = new System.Diagnostics.ProcessStartInfo("/bin/bash", "apply-update.sh plan.sh") { WorkingDirectory = staging };
+        helper.Environment["PATH"] = dir + ":" + Environment.GetEnvironmentVariable("PATH");
+        using (var run = System.Diagnostics.Process.Start(helper)) Assert.True(run.WaitForExit(30000), "the updater finished");
+
+        Assert.Equal("the new build", File.ReadAllText(Path.Combine(installed, "Contents", "MacOS", "ZenneLor")));
+        Assert.Equal(new[] { "ZenneLor.app" }, Directory.GetFileSystemEntries(Path.GetDirectoryName(installed)).Select(Path.GetFileName));
+        Assert.Equal("ok 9.9.9\n", File.ReadAllText(Path.Combine(dir, "last-update-result.txt")));
+        Assert.Equal(installed + "\n", File.ReadAllText(Path.Combine(dir, "opened")));
     }
 
     [Fact]
@@ -254,10 +282,20 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
         Assert.Null(Pref(app, "ExperimentalModelUploads"));
     }
 
-    static void SetReleaseKey(AppHost app, string pem)
+    // Settings with the release's public key as the build's update-signing key, from the example's setting (a PEM file).
+    AppHost OpenSettingsWithReleaseKey()
     {
-        var config = SettingsSteps.Field(app.Scene.Bootstrapper, "_appConfig");
-        config.GetType().GetField("_releaseSigningPublicKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(config, pem);
+        string pem = Path.Combine(Directory.CreateTempSubdirectory("zennelor-key-").FullName, "release.pem");
+        File.WriteAllText(pem, release.Key.ExportSubjectPublicKeyInfoPem());
+        Environment.SetEnvironmentVariable("ZENNELOR_RELEASE_SIGNING_KEY", pem);
+        try
+        {
+            return OpenSettings(release.Server);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ZENNELOR_RELEASE_SIGNING_KEY", null);
+        }
     }
 
     static string Verify(string package, AppReleaseDto release, string key) =>
