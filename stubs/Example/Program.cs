@@ -3,8 +3,9 @@
 // from standard input, one command a line (a TARGET is an element's name or its line number on the screen):
 //   click TARGET | rclick TARGET | type TARGET TEXT | key KEYCODE [MODIFIERS] | hover TARGET
 //   | drag FROM TO | focus on|off | show | quit
-// Settings: ZENNELOR_BASE_URL (the backend, default http://127.0.0.1:8000) and the Unity stand-in's
-// (ZENNELOR_DATA_DIR, ...). Command-line arguments reach the app as they would in a player (--token T).
+// Settings: ZENNELOR_BASE_URL (the backend, default http://127.0.0.1:8000), ZENNELOR_RELEASE_SIGNING_KEY (the
+// update-signing key's PEM file) and the Unity stand-in's (ZENNELOR_DATA_DIR, ...). Command-line arguments
+// reach the app as they would in a player (--token T).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
