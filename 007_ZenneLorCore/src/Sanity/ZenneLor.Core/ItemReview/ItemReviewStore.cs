@@ -651,7 +651,7 @@ public sealed class ItemReviewStore
     }
 
     private bool IsClearedTag(int flagId) =>
-        RunAssetAuditUseCase.HasCode(Catalog.Where(flag => flag is not null && flag.id == flagId), "CLR");
+        Catalog.Any(flag => flag is not null && flag.id == flagId && string.Equals(flag.code?.Trim(), "CLR", StringComparison.OrdinalIgnoreCase));
 
     private int _lastShownIndex = -1;
 }
