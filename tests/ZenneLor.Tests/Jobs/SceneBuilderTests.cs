@@ -159,26 +159,46 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
     }
 
     [Fact]
-    public void An_image_and_a_video_upload_are_copied_into_the_users_content_and_worn()
+    public void An_image_and_a_video_upload_are_copied_into_the_users_content_and_worn_again_from_a_save_and_after_a_restart()
     {
-        using var app = server.OpenBuilder();
-        string folder = SceneBuilderSteps.Folder();
-        PlayerPrefs.SetInt("ExperimentalVideoUploads", 1);
-        PlayerPrefs.Save();
+        string dataDir;
+        using (var app = server.OpenBuilder())
+        {
+            dataDir = app.DataDir;
+            string folder = SceneBuilderSteps.Folder();
+            PlayerPrefs.SetInt("ExperimentalVideoUploads", 1);
+            PlayerPrefs.Save();
 
-        app.Choose(SceneBuilderSteps.WritePng(folder, "Sunset"), "sb-upload-btn");
-        app.WaitFor("Label #sb-equipped-name \"Sunset\"");
-        app.Click("sb-equipped-add");
-        app.Choose(SceneBuilderSteps.WriteMp4(folder, "Waves", 640, 360), "sb-upload-btn");
-        app.WaitFor("Label #sb-equipped-name \"Waves\"");
+            app.Choose(SceneBuilderSteps.WritePng(folder, "Sunset"), "sb-upload-btn");
+            app.WaitFor("Label #sb-equipped-name \"Sunset\"");
+            app.Click("sb-equipped-add");
+            app.Choose(SceneBuilderSteps.WriteMp4(folder, "Waves", 640, 360), "sb-upload-btn");
+            app.WaitFor("Label #sb-equipped-name \"Waves\"");
 
-        string content = Path.Combine(app.DataDir, "persistent", "UserContent");
-        Assert.Single(Directory.GetFiles(content, "*.png", SearchOption.AllDirectories), path => path.Contains("Images"));
-        Assert.Single(Directory.GetFiles(content, "*.mp4", SearchOption.AllDirectories));
-        Transform hat = SceneBuilderSteps.Anchor("hat");
-        Assert.Equal(2, SceneBuilderSteps.Worn("hat").Length);
-        RenderTexture video = hat.GetChild(1).GetComponent<VideoPlayer>().targetTexture;
-        Assert.Equal((640, 360), (video.width, video.height));
+            string content = Path.Combine(app.DataDir, "persistent", "UserContent");
+            Assert.Single(Directory.GetFiles(content, "*.png", SearchOption.AllDirectories), path => path.Contains("Images"));
+            Assert.Single(Directory.GetFiles(content, "*.mp4", SearchOption.AllDirectories));
+            Transform hat = SceneBuilderSteps.Anchor("hat");
+            Assert.Equal(2, SceneBuilderSteps.Worn("hat").Length);
+            RenderTexture video = hat.GetChild(1).GetComponent<VideoPlayer>().targetTexture;
+            Assert.Equal((640, 360), (video.width, video.height));
+
+            app.Click("sb-preview-proceed");
+            app.Type("save-scene-name-field", "Beach");
+            app.Click("save-scene-confirm-btn");
+            app.Until(() => !app.Screen.Contains("#save-scene-confirm-btn"), () => "the save:\n" + app.Screen);
+            app.Click("sb-new-scene-btn");
+            Assert.Empty(SceneBuilderSteps.Worn("hat"));
+            app.Click("nav-item-play");
+            app.WaitFor("\"Beach\"");
+            app.ClickText("Beach");
+            app.Until(() => SceneBuilderSteps.Worn("hat").Length == 2, () => "the save's image and video: " + string.Join(", ", SceneBuilderSteps.Worn("hat")));
+        }
+
+        using var again = new AppHost(server.BaseUrl, dataDir);
+        again.WaitFor("#activate-button");
+        again.ShowBuilder();
+        again.Until(() => SceneBuilderSteps.Worn("hat").Length == 2, () => "the draft's image and video: " + string.Join(", ", SceneBuilderSteps.Worn("hat")));
     }
 
     [Fact]
@@ -201,6 +221,7 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
         Assert.Equal(new[] { itemId }, SceneBuilderSteps.Worn("hat"));
         Assert.Contains(itemId, app.Listed());
         Assert.Contains("Label #sb-equipped-description \"Uploaded from Triangle.glb\"", app.Screen);
+        app.Until(() => app.Root.Q("sb-item-" + itemId).style.backgroundImage.value.texture != null, () => "the tile's icon");
     }
 
     [Fact]

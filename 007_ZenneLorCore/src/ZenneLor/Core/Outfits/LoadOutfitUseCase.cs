@@ -284,9 +284,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
             if (item.is_local_upload)
             {
-                staged = string.IsNullOrEmpty(item.local_model_path)
-                    ? await _mounter.StageImageFileAsync(slotKey, item.local_image_path)
-                    : await _mounter.StageModelFileAsync(slotKey, item.local_model_path);
+                staged = await EquipUploadedItemUseCase.StageAsync(_mounter, slotKey, item);
 
                 if (!staged.IsSuccess)
                 {
