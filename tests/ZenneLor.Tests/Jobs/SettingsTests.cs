@@ -154,6 +154,22 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
     }
 
     [Fact]
+    public void Offline_the_Account_tab_says_the_password_can_be_changed_once_back_online()
+    {
+        string email = Guid.NewGuid().ToString("N")[..10] + "@example.com";
+        string dataDir;
+        using (var online = OpenSettings(server, email)) dataDir = online.DataDir;
+
+        using var app = new AppHost("http://127.0.0.1:" + BackendStandIn.FreePort(), dataDir);
+        app.WaitFor("#activate-button");
+        app.Show(ScreenId.Settings);
+        app.Click("settings-tab-account");
+
+        app.WaitFor($"Label #settings-account-email \"{email}\"",
+            "Label #settings-account-offline \"Your account is offline. You can change your password once you're back online.\"");
+    }
+
+    [Fact]
     public void Signing_out_shows_Login_and_forgets_the_session()
     {
         var app = OpenSettings(server);
