@@ -171,22 +171,17 @@ public class LaunchTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         {
             dataDir = app.DataDir;
             app.Show(ScreenId.PostEffectsBuilder);
-            var intensity = app.Root.Q<Slider>("stepper-slider-slider");
-
-            intensity.value = 1.5f;
-            app.Frames(1);
+            app.Type("stepper-slider-value", "1.5");
             Assert.NotEqual(1.5f, DraftIntensity(app)); // not before the scene has been quiet a while
             app.Frames(1, 2.5f);
             Assert.Equal(1.5f, DraftIntensity(app));
 
-            intensity.value = 2f;
-            app.Frames(1);
+            app.Type("stepper-slider-value", "2");
             Player.SetPaused(true);
             Assert.Equal(2f, DraftIntensity(app));
             Player.SetPaused(false);
 
-            intensity.value = 2.5f;
-            app.Frames(1);
+            app.Type("stepper-slider-value", "2.5");
         }
 
         using var again = new AppHost(server.BaseUrl, dataDir);
@@ -254,7 +249,7 @@ public class LaunchTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         string email = server.CreateAccount(Password);
         using var app = SignedIn(server.BaseUrl, email);
         app.Show(ScreenId.PostEffectsBuilder);
-        app.Root.Q<Slider>("stepper-slider-slider").value = 1.5f;
+        app.Type("stepper-slider-value", "1.5");
         app.Frames(1, 2.5f);
         Assert.Equal(1.5f, DraftIntensity(app));
 
@@ -273,8 +268,7 @@ public class LaunchTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         string email = shortLived.CreateAccount(Password);
         using var app = SignedIn(shortLived.BaseUrl, email);
         app.Show(ScreenId.PostEffectsBuilder);
-        app.Root.Q<Slider>("stepper-slider-slider").value = 1.5f;
-        app.Frames(1);
+        app.Type("stepper-slider-value", "1.5");
         Refresh(shortLived.BaseUrl, File.ReadAllText(SecureFile(app, "zennelor_refresh_token"))); // used up elsewhere
         Thread.Sleep(2100);
 

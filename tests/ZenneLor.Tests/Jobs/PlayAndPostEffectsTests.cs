@@ -27,7 +27,7 @@ public partial class PlayAndPostEffectsTests(BackendStandIn server) : IClassFixt
         app.Press(bloom.PlusButton);
         app.Press(bloom.PlusButton);
         app.Click("pe-submenu-distortion");
-        Stepper(app, "pe-distortion-editor", "Intensity").Slider.value = -0.5f;
+        app.Type(Stepper(app, "pe-distortion-editor", "Intensity").Q<TextField>(), "-0.5");
         app.Click("pe-submenu-vignette");
         TypeInto(app, Stepper(app, "pe-vignette-editor", "Intensity").Q<TextField>(), "0.45");
         app.Type("garvolin-hsv-hex", "0000FF");
