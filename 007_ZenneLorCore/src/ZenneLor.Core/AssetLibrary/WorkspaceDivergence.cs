@@ -121,7 +121,7 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                 {
                     Folder = folder,
                     Pointer = pointer,
-                    State = changed.Count + added.Count > 0 ? FolderSyncState.Changed : FolderSyncState.Current,
+                    State = changed.Count + added.Count > 0 ? FolderSyncState.Changed : FolderSyncState.Same,
                     Changed = changed,
                     Added = added,
                     Unchanged = unchanged,

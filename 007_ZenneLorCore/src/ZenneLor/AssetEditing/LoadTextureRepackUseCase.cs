@@ -84,7 +84,7 @@ public sealed class LoadTextureRepackUseCase
         foreach (var material in analysis.Materials)
         {
             // Full resolution, dropping the see-through layer where the material has one.
-            var choice = new RepackChoice(1, DropSeeThrough: material.SeeThrough > 0);
+            var choice = new RepackChoice(1, dropSeeThrough: material.SeeThrough > 0);
             choices[material.Id] = choice;
 
             var layout = TextureRepack.Layout(analysis, material, choice);

@@ -91,8 +91,8 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                         ItemId = item.Id,
                         FileName = built.BundleName,
                         File = bytes.Value,
-                        IsMac = file.Platform == BundlePlatform.Mac,
-                        IsWin = file.Platform == BundlePlatform.Win,
+                        IsMac = file.Platform == BundlePlatform.MacUniversal,
+                        IsWin = file.Platform == BundlePlatform.Windows,
                         IsUrp = true,
                         IsBuiltin = false,
                         ColorOverrides = overrides,
@@ -205,8 +205,8 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                 return false;
             }
 
-            return (!bundle.is_mac || platforms.Contains(BundlePlatform.Mac))
-                && (!bundle.is_win || platforms.Contains(BundlePlatform.Win));
+            return (!bundle.is_mac || platforms.Contains(BundlePlatform.MacUniversal))
+                && (!bundle.is_win || platforms.Contains(BundlePlatform.Windows));
         }
 
         private async Task RefreshAsync(bool registryChanged)
@@ -218,6 +218,6 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
             }
         }
 
-        private static string PlatformName(BundlePlatform platform) => platform == BundlePlatform.Mac ? "Mac" : "Windows";
+        private static string PlatformName(BundlePlatform platform) => platform == BundlePlatform.MacUniversal ? "Mac" : "Windows";
     }
 }
