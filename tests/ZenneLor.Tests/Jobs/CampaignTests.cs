@@ -86,6 +86,18 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
         app.WaitFor("Label \"Campaign 01 Copy\"");
         Assert.DoesNotContain("Side Quest", app.Screen);
         Assert.Equal(new[] { "Campaign 01", "Campaign 01 Copy" }, SavedCampaigns(app).Select(c => (string)c["name"]));
+
+        app.ClickText("Campaign 01"); // a PostFX renamed in the library is renamed in the encounter using it
+        app.Press(Row(app, "Encounter 01").Q(className: "tree-node__toggle"));
+        app.ClickText("+ Add Post Effects");
+        app.ClickText("PostFX 1");
+        app.ClickText("Libraries");
+        app.ClickText("All PostFX");
+        app.Press(Row(app, "PostFX 1", within: Row(app, "All PostFX").parent).Q(className: "campaign-node__edit"));
+        TypeInPlace(app, "campaign-node__rename", "Silver Moon");
+        app.ClickText("Encounter 01");
+        Row(app, "Silver Moon", within: Row(app, "Encounter 01").parent);
+        Assert.Equal("Silver Moon", (string)SavedCampaigns(app)[0]["encounters"][0]["post_fx"][0]["name"]);
     }
 
     [Fact]

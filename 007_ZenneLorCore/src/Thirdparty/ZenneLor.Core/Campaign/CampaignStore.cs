@@ -790,16 +790,22 @@ namespace VelvoVo.ZenneLor.Core.Campaign
             {
                 return;
             }
-            MutateCampaign(campaignId, campaign => WithPostFx(campaign,
-                MapById(campaign.post_fx, postFxId, i => i.id,
-                    item => new CampaignPostFxDto
-                    {
-                        id = item.id,
-                        name = name,
-                        icon_url = item.icon_url,
-                        settings = item.settings,
-                        preset = item.preset,
-                    })));
+            Func<CampaignPostFxDto, CampaignPostFxDto> renamed = item => new CampaignPostFxDto
+            {
+                id = item.id,
+                name = name,
+                icon_url = item.icon_url,
+                settings = item.settings,
+                preset = item.preset,
+            };
+            MutateCampaign(campaignId, campaign =>
+            {
+                CampaignSummaryDto renamedCampaign = WithPostFx(campaign,
+                    MapById(campaign.post_fx, postFxId, i => i.id, renamed));
+                return WithEncounters(renamedCampaign, MapEncounters(renamedCampaign.encounters,
+                    encounter => WithEncounterPostFx(encounter,
+                        MapById(encounter.post_fx, postFxId, p => p.id, renamed))));
+            });
         }
 
         internal void ImportCharacter(string campaignId, string encounterId, string name, string iconUrl,
