@@ -65,6 +65,7 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
         app.Click("settings-save-btn");
 
         Assert.Equal(0.925f, (float)Pref(app, "ArSmoothingFactor"), 3);
+        Assert.Equal(0.925f, pose.SmoothingFactor, 3); // leaving Settings keeps the saved step
     }
 
     [Fact]
@@ -281,6 +282,7 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
     public void Restore_defaults_only_previews_and_Cancel_leaves_without_saving()
     {
         using var app = OpenSettings(server);
+        var pose = app.Scene.Bootstrapper.transform.parent.gameObject.GetComponentInChildren<PoseController>();
         Assert.DoesNotContain("settings-edit-mode-toggle", app.Screen); // a player is no admin
         SetStep(app, "settings-smoothing-host", 2);
         SetStep(app, "settings-segmentation-host", 6);
@@ -293,6 +295,7 @@ public class SettingsTests(BackendStandIn server, SettingsReleaseBackend release
         SetStep(app, "settings-smoothing-host", 2);
         app.Click("settings-cancel-btn");
         app.WaitFor("#sb-upload-btn");
+        Assert.Equal(0.875f, pose.SmoothingFactor, 3); // the saved (default) step again, not the cancelled preview
         Assert.Null(Pref(app, "ArSmoothingFactor"));
         Assert.Null(Pref(app, "ArBodySegmentationLevel"));
         Assert.Null(Pref(app, "ExperimentalModelUploads"));

@@ -242,6 +242,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
             // Navigating away (not saving) must not leak the preview to other screens.
             if (_pendingCamera != _savedCamera)
                 PreviewCamera(_savedCamera);
+            if (_pendingSmoothingStep != _savedSmoothingStep)
+                _setArTuningUseCase?.PreviewSmoothingStep(_savedSmoothingStep);
         }
 
         private void OnAboutOpened() => _checkForUpdateUseCase.ExecuteAsync();
