@@ -90,10 +90,13 @@ public sealed class AppHost : IDisposable
 
     public void Drag(VisualElement from, VisualElement to) => Do($"drag {Line(from)} {Line(to)}");
 
-    // A press on the first shown text (a label, a button's caption) that reads so.
+    // The first shown text (a label, a button's caption) that reads so.
+    public TextElement Text(string text) => ScreenText.Lines(Root).OfType<TextElement>().FirstOrDefault(e => e.text == text);
+
+    // A press on the first shown text that reads so.
     public void ClickText(string text)
     {
-        TextElement shown = ScreenText.Lines(Root).OfType<TextElement>().FirstOrDefault(e => e.text == text);
+        TextElement shown = Text(text);
         Assert.True(shown != null, $"No \"{text}\" shown:\n{Screen}");
         Press(shown);
     }

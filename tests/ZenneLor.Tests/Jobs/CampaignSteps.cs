@@ -63,10 +63,6 @@ static class CampaignSteps
         app.WaitFor("#campaign-add-btn");
     }
 
-    // The shown element with that text: a label, or a button whose text it is.
-    public static TextElement Text(AppHost app, string text) =>
-        ScreenText.Lines(app.Root).OfType<TextElement>().FirstOrDefault(e => e.text == text);
-
     // The tree row (or thumb, by its class) holding that label.
     public static VisualElement Row(AppHost app, string label, string rowClass = "tree-node__row", VisualElement within = null)
     {

@@ -129,7 +129,7 @@ public class CampaignTests(BackendStandIn server) : IClassFixture<BackendStandIn
     public void Dragging_reorders_the_campaigns_and_an_encounters_characters()
     {
         using var app = OpenCampaign(server);
-        app.Drag(Text(app, "Campaign 02"), Text(app, "Campaign 01"));
+        app.Drag(app.Text("Campaign 02"), app.Text("Campaign 01"));
         Assert.Equal(new[] { "Campaign 02", "Campaign 01" }, SavedCampaigns(app).Select(c => (string)c["name"]));
         Assert.True(app.Screen.IndexOf("Campaign 02") < app.Screen.IndexOf("Campaign 01"), app.Screen);
 
