@@ -60,6 +60,14 @@ public class HttpClientTests(BackendStandIn server) : IClassFixture<BackendStand
     }
 
     [Fact]
+    public void A_logged_body_masks_a_credential_field_whole_even_when_it_holds_an_escaped_quote()
+    {
+        string logged = LogRedaction.Body("/v1/users/me", "{\"api_token\":\"ab\\\"cd\",\"name\":\"Ann\"}");
+
+        Assert.Equal("{\"api_token\":\"(redacted)\",\"name\":\"Ann\"}", logged);
+    }
+
+    [Fact]
     public void An_encrypted_bundle_is_granted_fetched_and_opened_and_a_plain_one_is_told_apart()
     {
         var client = new Client(server.BaseUrl);

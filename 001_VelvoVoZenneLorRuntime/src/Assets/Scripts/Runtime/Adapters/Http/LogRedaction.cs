@@ -23,7 +23,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Http
         // Any JSON string field whose name reads like a credential is masked
         // wherever a body is logged.
         private static readonly Regex SensitiveFieldPattern = new Regex(
-            "\"(?<field>[A-Za-z0-9_]*(password|passwd|token|secret|credential|cek|product_?key)[A-Za-z0-9_]*)\"\\s*:\\s*\"[^\"]*\"",
+            "\"(?<field>[A-Za-z0-9_]*(password|passwd|token|secret|credential|cek|product_?key)[A-Za-z0-9_]*)\"\\s*:\\s*\"(?:[^\"\\\\]|\\\\.)*\"",
             RegexOptions.IgnoreCase);
 
         public static string Body(string path, string json)
