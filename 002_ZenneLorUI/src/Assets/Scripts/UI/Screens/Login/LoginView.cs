@@ -68,7 +68,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
                 if (evt.keyCode == KeyCode.Return || (int)evt.keyCode == 271)
                 {
                     evt.StopPropagation();
-                    OnLoginClicked();
+                    if (_loginButton.enabledSelf)
+                        OnLoginClicked();
                 }
             }, TrickleDown.TrickleDown);
         }
