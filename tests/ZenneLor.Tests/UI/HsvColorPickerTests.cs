@@ -59,4 +59,23 @@ public class HsvColorPickerTests
         Assert.Equal("0000FF", Hex);
         Assert.Equal(1f, _picker.CurrentColor.B, 4);
     }
+
+    [Fact]
+    public void A_colour_added_to_a_full_saved_row_replaces_the_oldest_and_the_edited_swatch_stays_the_edited_one()
+    {
+        _picker.MaxSavedColors = 2;
+        List<Button> Swatches() => _picker.Query<Button>(className: "garvolin-hsv-saved-swatch").ToList();
+        void Press(VisualElement e) => ScreenText.Click(_picker, (ScreenText.Lines(_picker).IndexOf(e) + 1).ToString());
+        foreach (string hex in new[] { "FF0000", "00FF00" })
+        {
+            TypeHex(hex);
+            Press(_picker.Q<Button>(className: "garvolin-hsv-saved-add-btn"));
+        }
+        Press(Swatches()[1]); // edits the green one
+        TypeHex("0000FF");
+        Press(_picker.Q<Button>(className: "garvolin-hsv-saved-add-btn"));
+
+        TypeHex("FFFF00"); // the edited green one becomes yellow
+        Assert.Equal(new[] { new UnityEngine.Color(1f, 1f, 0f), new UnityEngine.Color(0f, 0f, 1f) }, Swatches().Select(b => b.style.backgroundColor.value));
+    }
 }

@@ -552,8 +552,10 @@ namespace VelvoVo.ZenneLor.UI.Components
         {
             if (_savedColors.Count >= MaxSavedColors)
             {
-                _savedColors.RemoveAt(_savedColors.Count - 1);
-                _savedColors.Insert(0, CurrentColor);
+                _savedColors.RemoveAt(0);
+                _savedColors.Add(CurrentColor);
+                if (_editingColorIndex >= 0)
+                    _editingColorIndex--;
             }
             else
             {
