@@ -250,6 +250,19 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
             {
                 PreviewCamera(_savedCamera);
             }
+
+            // Previewed-but-unsaved AR tuning values revert to the last-saved values on leave.
+            if (_pendingSmoothingFactor != _savedSmoothingFactor)
+            {
+                _pendingSmoothingFactor = _savedSmoothingFactor;
+                _setArTuningUseCase?.PreviewSmoothingFactor(_savedSmoothingFactor);
+            }
+
+            if (_pendingBodyMaterialThreshold != _savedBodyMaterialThreshold)
+            {
+                _pendingBodyMaterialThreshold = _savedBodyMaterialThreshold;
+                _setArTuningUseCase?.PreviewBodyMaterialThreshold(_savedBodyMaterialThreshold);
+            }
         }
 
         private void OnAboutOpened()
@@ -389,7 +402,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
             _view.Render(BuildState(isPasswordBusy: true));
 
             var result = await _changePasswordUseCase.ExecuteAsync(
-                email: string.Empty,
+                email: _sessionStore.Email,
                 currentPassword: currentPassword,
                 newPassword: newPassword);
 
