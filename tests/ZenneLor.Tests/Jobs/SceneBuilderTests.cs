@@ -453,4 +453,21 @@ public class SceneBuilderAdminTests(BuilderAdminBackend backend) : IClassFixture
         next.Wear("item-short-sword", "Steel Sword");
         Assert.Equal(0.25f, SceneBuilderSteps.Anchor("hand-r").GetChild(0).localPosition.x);
     }
+
+    [Fact]
+    public void Details_typed_after_another_item_is_worn_in_the_edited_cell_are_saved_to_that_item()
+    {
+        using var app = OpenInEditMode();
+        app.Wear("item-iron-helm", "Iron Helm");
+        app.Click("sb-transform-toggle-btn");
+        app.Wear("item-crystal-crown", "Crystal Crown");
+
+        var description = app.Root.Q(className: "admin-xform").Query<TextField>(className: "admin-xform__text").ToList()[1];
+        app.Type(description, "Cut from one crystal.");
+        app.Click("admin-xform-save");
+
+        app.WaitFor("Label #admin-xform-status \"Saved to registry.\"");
+        Assert.Equal("Cut from one crystal.", (string)Server.RegistryItem(BuilderAdminBackend.Admin, "item-crystal-crown")["description"]);
+        Assert.Equal("A plain iron helmet.", (string)Server.RegistryItem(BuilderAdminBackend.Admin, "item-iron-helm")["description"]);
+    }
 }

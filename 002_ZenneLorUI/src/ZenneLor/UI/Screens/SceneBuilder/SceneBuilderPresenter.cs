@@ -886,6 +886,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             {
                 EndEditSession(revert: true);
             }
+            else if (_liveEditActive && _liveEditItemId != _state.EquippedItems[index].id)
+            {
+                EndEditSession(revert: false);
+            }
 
             if (!_transformPanelOpen)
             {
