@@ -756,8 +756,9 @@ namespace VelvoVo.ZenneLor.UI.Components
         {
             if (_savedColors.Count >= MaxSavedColors)
             {
-                _savedColors.RemoveAt(_savedColors.Count - 1);
-                _savedColors.Insert(0, CurrentColor);
+                _savedColors.RemoveAt(0);
+                _savedColors.Add(PickedColor);
+                _editingColorIndex = _editingColorIndex > 0 ? _editingColorIndex - 1 : -1;
             }
             else
             {
