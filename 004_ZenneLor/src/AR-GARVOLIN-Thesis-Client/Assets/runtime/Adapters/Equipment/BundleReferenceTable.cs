@@ -47,6 +47,14 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                 return result;
             }
             handle.Bundle = result.Value;
+            if (handle.RefCount <= 0)
+            {
+                // Every holder let go while the load was pending.
+                if (_handles.TryGetValue(bundleId, out var current) && current == handle) _handles.Remove(bundleId);
+                if (handle.Bundle != null) handle.Bundle.Unload(true);
+                handle.Bundle = null;
+                return Result<AssetBundle>.Fail("Bundle was released before its load completed.");
+            }
             return result;
         }
 
@@ -59,6 +67,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
 
             handle.RefCount--;
             if (handle.RefCount > 0) return;
+            if (handle.Load != null && !handle.Load.IsCompleted) return;
 
             _handles.Remove(bundleId);
             if (handle.Bundle != null) handle.Bundle.Unload(true);
