@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using VelvoVo.ZenneLor.Contracts.Files;
@@ -33,8 +34,15 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Files
                     return;
                 }
 
-                File.WriteAllBytes(path, data);
-                tcs.SetResult(path);
+                try
+                {
+                    File.WriteAllBytes(path, data);
+                    tcs.SetResult(path);
+                }
+                catch (Exception e)
+                {
+                    tcs.SetException(e);
+                }
             });
             return tcs.Task;
         }
