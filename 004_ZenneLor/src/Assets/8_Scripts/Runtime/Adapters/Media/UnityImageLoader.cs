@@ -1,4 +1,6 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using VelvoVo.ZenneLor.Contracts.Common;
 using VelvoVo.ZenneLor.Contracts.Media;
@@ -58,7 +60,18 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
             if (uri.IsFile) { return null; }
             var fileName = Path.GetFileName(uri.LocalPath);
             if (string.IsNullOrEmpty(fileName)) { return null; }
-            return Path.Combine(_cacheDir, fileName);
+            return Path.Combine(_cacheDir, HashUrl(uri.AbsoluteUri) + Path.GetExtension(fileName));
+        }
+
+        private static string HashUrl(string url)
+        {
+            using (var sha = SHA256.Create())
+            {
+                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(url));
+                var sb = new StringBuilder(hash.Length * 2);
+                foreach (var b in hash) { sb.Append(b.ToString("x2")); }
+                return sb.ToString();
+            }
         }
 
         private static void TryWriteCache(string path, byte[] bytes)
