@@ -480,6 +480,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
 
             // A shape the clip animates is already moved by the clip; the driver would fight it.
             var animated = new HashSet<(int, int)>(model.Animations
+                .Where(animation => animation.Duration > 0 && animation.Tracks.Count > 0).Take(1)
                 .SelectMany(animation => animation.Tracks)
                 .Where(track => track.Target == ModelTrackTarget.BlendShape)
                 .Select(track => (track.Object, track.BlendShape)));
