@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using VelvoVo.ZenneLor.Contracts.Common;
 using VelvoVo.ZenneLor.Contracts.Media;
@@ -11,7 +13,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
     /// <summary>
     /// Fetches image bytes from remote URLs and caches them to disk, so repeated loads
     /// (library thumbnails, detail popups) don't re-download. Cache files are keyed by
-    /// the URL's original filename, so Photo_01.jpg stays Photo_01.jpg on disk.
+    /// a hash of the full URL followed by its original filename, so Photo_01.jpg stays recognisable on disk.
     /// </summary>
     public sealed class UnityImageLoader : IImageLoader
     {
@@ -50,7 +52,16 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Media
             if (uri.IsFile) { return null; }
 
             string fileName = Path.GetFileName(uri.LocalPath);
-            return string.IsNullOrEmpty(fileName) ? null : Path.Combine(_cacheDir, fileName);
+            return string.IsNullOrEmpty(fileName) ? null : Path.Combine(_cacheDir, HashUrl(url) + "_" + fileName);
+        }
+
+        private static string HashUrl(string url)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(url));
+                return BitConverter.ToString(hash, 0, 16).Replace("-", "");
+            }
         }
 
         private static void TryWriteCache(string path, byte[] bytes)
