@@ -233,7 +233,14 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                     return Result<bool>.Fail("AssetBundle contains no GameObject.");
                 }
 
-                var instance = UnityEngine.Object.Instantiate(template, prep.Value.Anchor);
+                // The slot may have changed while the bundle was awaited; check the subslot again.
+                var placed = PrepareMount(slotKey, subslotIndex);
+                if (!placed.IsSuccess)
+                {
+                    return Result<bool>.Fail(placed.Error);
+                }
+
+                var instance = UnityEngine.Object.Instantiate(template, placed.Value.Anchor);
 
                 ApplyInitialOverride(instance.transform, initialOverride);
 
