@@ -16,7 +16,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Security
         // editor secrets must never land on the store a shipped app would read.
         private const string KeychainServiceEditor = "co.velvovo.zennelor.editor";
 
-        public static ISecureKeyStore Create(ILogger logger)
+        public static ISecureKeyStore Create(VelvoVo.ZenneLor.Contracts.Logging.ILogger logger)
         {
             switch (Application.platform)
             {
