@@ -478,7 +478,8 @@ namespace VelvoVo.ZenneLor.AR
 
           if (!_textureFramePool.TryGetTextureFrame(out var textureFrame))
           {
-            yield break;
+            yield return new WaitForEndOfFrame();
+            continue;
           }
 
           // Segmentation, pose and hair run only in LIVE_STREAM, each on its own interval.
@@ -502,11 +503,13 @@ namespace VelvoVo.ZenneLor.AR
             if (wantsSegmentation) segmentationImage = textureFrame.BuildGPUImage(glContext);
             if (wantsPose) poseImage = textureFrame.BuildGPUImage(glContext);
             if (wantsHair) hairImage = textureFrame.BuildGPUImage(glContext);
+            // The frame's pixels are copied on the GPU into a pooled texture, so they outlive the texture frame.
             if (liveStream)
             {
               framePixels = AcquireTimedTexture(
                 imageSource.textureWidth,
                 imageSource.textureHeight);
+              CopyFrameOnGPU(imageSource.GetCurrentTexture(), framePixels, flipHorizontally, flipVertically);
             }
           }
           else
@@ -949,6 +952,16 @@ namespace VelvoVo.ZenneLor.AR
       }
 
       return new Texture2D(width, height);
+    }
+
+    private static void CopyFrameOnGPU(Texture source, Texture2D destination, bool flipHorizontally, bool flipVertically)
+    {
+      var scale = new Vector2(flipHorizontally ? -1f : 1f, flipVertically ? -1f : 1f);
+      var offset = new Vector2(flipHorizontally ? 1f : 0f, flipVertically ? 1f : 0f);
+      var renderTexture = RenderTexture.GetTemporary(destination.width, destination.height, 0, destination.graphicsFormat);
+      Graphics.Blit(source, renderTexture, scale, offset);
+      Graphics.CopyTexture(renderTexture, destination);
+      RenderTexture.ReleaseTemporary(renderTexture);
     }
 
     private void ReleaseTimedTexture(Texture2D texture)

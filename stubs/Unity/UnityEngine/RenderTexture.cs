@@ -1,6 +1,7 @@
-// Stand-in for Unity's UnityEngine.RenderTexture and Graphics.Blit (Unity is not on this machine).
+// Stand-in for Unity's UnityEngine.RenderTexture, Graphics.Blit and Graphics.CopyTexture (Unity is not on this machine).
 // A render texture keeps CPU pixels so Blit (a bilinear copy; materials are not run) and ReadPixels give real pictures.
 using System;
+using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
@@ -40,6 +41,9 @@ namespace UnityEngine
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
             new RenderTexture(new RenderTextureDescriptor(width, height, format, depthBuffer) { sRGB = true });
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, GraphicsFormat format) =>
+            new RenderTexture(new RenderTextureDescriptor(width, height, RenderTextureFormat.ARGB32, depthBuffer) { sRGB = GraphicsFormatUtility.IsSRGBFormat(format) });
 
         public static void ReleaseTemporary(RenderTexture temp)
         {
@@ -127,6 +131,18 @@ namespace UnityEngine
                     float u = (x + 0.5f) / dest.width * scale.x + offset.x;
                     pixels[y * dest.width + x] = source.Sample(u, v);
                 }
+            }
+        }
+
+        // A whole render texture into a Texture2D of its size.
+        public static void CopyTexture(Texture src, Texture dst)
+        {
+            if (src is RenderTexture from && dst is Texture2D to)
+            {
+                RenderTexture previous = RenderTexture.active;
+                RenderTexture.active = from;
+                to.ReadPixels(new Rect(0, 0, from.width, from.height), 0, 0);
+                RenderTexture.active = previous;
             }
         }
     }
