@@ -154,6 +154,8 @@ namespace VelvoVo.ZenneLor.AR
 
         public long SyncResults(long ts, Dictionary<long, Texture2D> textures)
         {
+            lock (_currentTargetLock)
+            {
             if (_lastResult > ts)
             {
                 // lastResult can be in textures for frame there wasn't any mask provided
@@ -169,6 +171,7 @@ namespace VelvoVo.ZenneLor.AR
                 UpdateFaceAnchor();
                 UpdateBlendshapes();
                 return _lastResult;
+            }
             }
 
             return ts; // nothing new
