@@ -357,6 +357,12 @@ namespace VelvoVo.ZenneLor.AR
                     if (isLiveStream)
                     {
                         pooledTexture = AcquireTimedTexture(imageSource.textureWidth, imageSource.textureHeight);
+                        var copyTarget = RenderTexture.GetTemporary(imageSource.textureWidth, imageSource.textureHeight, 0, RenderTextureFormat.ARGB32);
+                        Graphics.Blit(imageSource.GetCurrentTexture(), copyTarget,
+                            new Vector2(options.flipHorizontally ? -1 : 1, options.flipVertically ? -1 : 1),
+                            new Vector2(options.flipHorizontally ? 1 : 0, options.flipVertically ? 1 : 0));
+                        Graphics.CopyTexture(copyTarget, 0, 0, pooledTexture, 0, 0);
+                        RenderTexture.ReleaseTemporary(copyTarget);
                     }
                 }
                 else
