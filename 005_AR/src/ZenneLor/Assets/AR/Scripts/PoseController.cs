@@ -85,14 +85,17 @@ namespace VelvoVo.ZenneLor.AR
 
         public long SyncResults(long ts)
         {
-            if (_lastResult > ts)
+            lock (_currentTargetLock)
             {
-                PositionBody();
-                UpdateBodyMesh();
-                return _lastResult;
-            }
+                if (_lastResult > ts)
+                {
+                    PositionBody();
+                    UpdateBodyMesh();
+                    return _lastResult;
+                }
 
-            return ts; // nothing new
+                return ts; // nothing new
+            }
         }
 
         protected override void SyncNow()
@@ -107,7 +110,7 @@ namespace VelvoVo.ZenneLor.AR
                 // Perform a deep copy to ensure persisted properties
                 newTarget.CloneTo(ref _currentTarget);
 
-                if (_currentTarget.segmentationMasks != null)
+                if (_currentTarget.segmentationMasks != null && _currentTarget.segmentationMasks.Count > 0)
                 {
                     ReadMask(_currentTarget.segmentationMasks[0], true);
                     foreach (var mask in _currentTarget.segmentationMasks) mask.Dispose();
