@@ -78,13 +78,16 @@ namespace VelvoVo.ZenneLor.AR
 
     public long SyncResults(long ts)
     {
-      if (_lastResult > ts)
+      lock (_currentTargetLock)
       {
-        PositionBody();
-        UpdateBodyMesh();
-        return _lastResult;
+        if (_lastResult > ts)
+        {
+          PositionBody();
+          UpdateBodyMesh();
+          return _lastResult;
+        }
+        return ts;
       }
-      return ts;
     }
 
     protected override void SyncNow()
@@ -100,7 +103,7 @@ namespace VelvoVo.ZenneLor.AR
       {
         newTarget.CloneTo(ref _currentTarget);
 
-        if (_currentTarget.segmentationMasks != null)
+        if (_currentTarget.segmentationMasks != null && _currentTarget.segmentationMasks.Count > 0)
         {
           ReadMask(_currentTarget.segmentationMasks[0], true);
           foreach (var mask in _currentTarget.segmentationMasks)
