@@ -238,6 +238,7 @@ namespace VelvoVo.ZenneLor.AR
             if (faceLandmarks.landmarks == null ||
                 faceLandmarks.landmarks.Count < LandmarkVertexCount)
             {
+                _hasFace = false;
                 return;
             }
 
@@ -322,33 +323,39 @@ namespace VelvoVo.ZenneLor.AR
                         _newVertices = translatedVertices;
                         _lastResult = t;
                     }
+                    else
+                    {
+                        _hasFace = false;
+                    }
                 }
             }
         }
 
         private void UpdateBlendshapes()
         {
-            if (_isHolisticSource)
+            lock (_currentTargetLock)
             {
-                foreach (KeyValuePair<string, float> score in _stagedBlendshapes)
+                if (_isHolisticSource)
                 {
-                    _blendshapes[score.Key] = score.Value;
+                    foreach (KeyValuePair<string, float> score in _stagedBlendshapes)
+                    {
+                        _blendshapes[score.Key] = score.Value;
+                    }
                 }
+                else
+                {
+                    if (_currentTarget.faceBlendshapes == null || _currentTarget.faceBlendshapes.Count == 0)
+                    {
+                        return;
+                    }
 
-                BlendshapesUpdated?.Invoke();
-                return;
-            }
-
-            if (_currentTarget.faceBlendshapes == null || _currentTarget.faceBlendshapes.Count == 0)
-            {
-                return;
-            }
-
-            Classifications targetBlendshapes = _currentTarget.faceBlendshapes[0];
-            for (var i = 0; i < targetBlendshapes.categories.Count; i++)
-            {
-                _blendshapes[targetBlendshapes.categories[i].categoryName] =
-                    targetBlendshapes.categories[i].score * 100;
+                    Classifications targetBlendshapes = _currentTarget.faceBlendshapes[0];
+                    for (var i = 0; i < targetBlendshapes.categories.Count; i++)
+                    {
+                        _blendshapes[targetBlendshapes.categories[i].categoryName] =
+                            targetBlendshapes.categories[i].score * 100;
+                    }
+                }
             }
 
             BlendshapesUpdated?.Invoke();
