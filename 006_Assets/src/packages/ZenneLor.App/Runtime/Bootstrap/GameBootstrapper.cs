@@ -474,10 +474,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
 
             await _loadUserContentUseCase.EnsureLoadedAsync();
 
-            if (authenticated)
-                _router.ScreenChanged += OnFirstAuthenticatedScreen;
-            else
-                ResumeDraftAutosave();
+            _router.ScreenChanged += OnFirstAuthenticatedScreen;
 
             if (!authenticated || !_sessionStore.HasAcceptedAgreements)
             {
