@@ -77,8 +77,17 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
 
             // What was saved is what the file now holds - reading it back is
             // the cheap way to be certain, rather than trusting the write.
-            var read = _prefabEditor.Read(draft.PrefabPath);
-            var result = read.IsSuccess ? read.Value : draft;
+            var result = draft;
+            try
+            {
+                var read = _prefabEditor.Read(draft.PrefabPath);
+                if (read.IsSuccess)
+                    result = read.Value;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError($"[PrefabEdit] Reading back {draft.PrefabPath} failed: {ex}");
+            }
 
             var warnings = saved.Value.Warnings ?? Array.Empty<string>();
             _store.SaveDone(result, warnings.Count > 0 ? string.Join(" ", warnings) : Localizable.Text("Saved to the prefab."));
