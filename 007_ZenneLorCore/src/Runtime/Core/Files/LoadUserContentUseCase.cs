@@ -100,7 +100,7 @@ namespace VelvoVo.ZenneLor.Core.Files
             if (!result.IsSuccess)
             {
                 _logger.LogWarning("LoadUserContent failed: " + result.Error);
-                _store.SetItems(account, System.Array.Empty<Contracts.Inventory.InventoryItemDto>());
+                _store.SetItems(null, System.Array.Empty<Contracts.Inventory.InventoryItemDto>());
                 return Result<bool>.Fail(result.Error);
             }
 
