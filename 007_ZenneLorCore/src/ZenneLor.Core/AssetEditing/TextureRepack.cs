@@ -243,7 +243,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             {
                 var (mesh, a, b, c) = info.Corners[triangle];
                 var uvs = meshes[mesh].Uvs;
-                if (uvs == null || uvs.Length == 0) continue;
+                if (uvs == null || uvs.Length == 0 || uvs.Length < meshes[mesh].Positions.Length / 3 * 2) continue;
 
                 var (ax, ay) = Sample(info.Main, uvs, a);
                 var (bx, by) = Sample(info.Main, uvs, b);
@@ -284,7 +284,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             {
                 var (mesh, a, b, c) = info.Corners[triangle];
                 var uvs = meshes[mesh].Uvs;
-                if (uvs == null || uvs.Length == 0) continue;
+                if (uvs == null || uvs.Length == 0 || uvs.Length < meshes[mesh].Positions.Length / 3 * 2) continue;
                 var (ax, ay) = Sample(main, uvs, a);
                 var (bx, by) = Sample(main, uvs, b);
                 var (cx, cy) = Sample(main, uvs, c);
