@@ -46,7 +46,7 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
     {
         public const string PrefabExtension = ".prefab";
 
-        private static readonly Regex BundleNamePattern = new(@"^\s*assetBundleName:[ \t]*(?<name>[^\r\n]*)$", RegexOptions.Multiline | RegexOptions.Compiled);
+        private static readonly Regex BundleNamePattern = new(@"^\s*assetBundleName:[ \t]*(?<name>[^\r\n]*)\r?$", RegexOptions.Multiline | RegexOptions.Compiled);
 
         //  Model file extensions.
         private static readonly HashSet<string> ModelExtensions = new(StringComparer.OrdinalIgnoreCase) { ".fbx", ".glb" };
