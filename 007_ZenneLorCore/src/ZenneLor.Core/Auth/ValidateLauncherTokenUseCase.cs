@@ -43,6 +43,14 @@ public sealed class ValidateLauncherTokenUseCase
             return Result<bool>.Fail(result.Error, result.StatusCode, result.ServerMessage);
         }
 
+        if (result.Value == null
+            || string.IsNullOrEmpty(result.Value.access_token)
+            || string.IsNullOrEmpty(result.Value.refresh_token))
+        {
+            _logger.LogWarning("Launcher token validation returned no usable tokens.");
+            return Result<bool>.Ok(false);
+        }
+
         _sessionTokenStore.SaveIssued(result.Value!, _clock.UtcNow);
         _sessionStore.SetLoggedIn(SessionClaims.Read(_claimsReader, result.Value!.access_token));
         _logger.Log("Launcher token validated successfully.");
