@@ -113,7 +113,7 @@ internal sealed class FbxMaterials
             return IndexOf($"inside:{video!.Long(0)}", new ModelTextureDto { Name = ModelImages.NameOf(stem), Bytes = embedded });
         foreach (var name in names)
         {
-            var path = _folder!.Find(name);
+            var path = _folder?.Find(name);
             if (path != null && ModelImages.IsReadable(path)) return IndexOf(path, new ModelTextureDto { Name = ModelImages.NameOf(path), Path = path });
         }
         var missing = Path.GetFileName(stem.Replace('\\', '/'));
