@@ -250,6 +250,11 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                 _logger.Log($"[DVC] Pushed {plan.PointerFile}.");
                 return await FinishAsync(plan, sent: true);
             }
+            catch (Exception exception)
+            {
+                _logger.LogError($"[DVC] Pushing {plan.PointerFile} failed: {exception}");
+                return Fail("Pushing failed: " + exception.Message);
+            }
             finally
             {
                 _cancellation?.Dispose();
