@@ -107,8 +107,9 @@ namespace VelvoVo.ZenneLor.Core.Files
                 _logger.LogWarning("LoadUserContent failed: " + result.Error);
                 // Publish an empty list rather than keeping whatever was there:
                 // after a rejected request "the last thing we loaded" is no longer
-                // answerable for this account at all.
-                _store.SetItems(account, System.Array.Empty<InventoryItemDto>());
+                // answerable for this account at all. It is not filed under this
+                // account, so a later EnsureLoadedAsync asks the server again.
+                _store.SetItems(null, System.Array.Empty<InventoryItemDto>());
                 return Result<bool>.Fail(result.Error);
             }
 
