@@ -19,7 +19,7 @@ namespace VelvoVo.ZenneLor.Core.Inventory
                 return null;
             }
 
-            return bundles.FirstOrDefault(bundle => bundle.is_urp) ?? bundles.FirstOrDefault(bundle => !bundle.is_builtin);
+            return bundles.FirstOrDefault(bundle => bundle.is_urp) ?? bundles.FirstOrDefault(bundle => bundle.is_builtin);
         }
 
         public static string SlotKeyOf(InventoryItemDto item)
