@@ -103,7 +103,7 @@ public static class Tinting
 
         var sorted = used.Select(i => luminance[i]).OrderBy(v => v).ToArray();
         float luminanceScale = Math.Max(sorted[(int)(BulkPercentile * (sorted.Length - 1))], 1e-3f);
-        float toOnePointZero = 1f / luminanceScale;
+        float toOnePointZero = Knee / luminanceScale;
 
         var greyValues = new float[count];
         for (int i = 0; i < count; i++)
