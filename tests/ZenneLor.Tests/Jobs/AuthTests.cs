@@ -26,9 +26,15 @@ public class AuthTests(BackendStandIn server) : IClassFixture<BackendStandIn>
         SignIn(app, email, "Wrong-pass1");
         app.WaitFor("Label #error-label \"Incorrect email or password.\"");
         app.Type("password-field", Password);
+        int logins = Regex.Count(server.Requests, "POST /v1/auth/login ");
+        server.Suspend(true); // the sign-in stays busy
         app.Key(KeyCode.Return);
+        app.Key(KeyCode.Return);
+        server.Suspend(false);
 
         app.WaitFor($"Signed in as {email}.", "#activate-button");
+        app.Until(() => server.Requests.Contains("GET /v1/auth/account-secret"), () => server.Requests); // asked after signing in
+        Assert.Equal(logins + 1, Regex.Count(server.Requests, "POST /v1/auth/login "));
         Assert.True(File.Exists(Path.Combine(app.DataDir, "persistent/Secure/zennelor_refresh_token.txt")));
     }
 

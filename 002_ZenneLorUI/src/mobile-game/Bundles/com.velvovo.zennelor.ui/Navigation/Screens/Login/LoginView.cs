@@ -87,7 +87,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
                     if (evt.keyCode is KeyCode.Return or KeyCode.KeypadEnter)
                     {
                         evt.StopPropagation();
-                        OnLoginClicked();
+                        if (_loginButton.enabledSelf)
+                            OnLoginClicked();
                     }
                 }, TrickleDown.TrickleDown);
         }
