@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -38,8 +39,15 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Files
             StandaloneFileBrowser.SaveFilePanelAsync(title, "", defaultName, extension, path =>
             {
                 if (string.IsNullOrEmpty(path)) { tcs.SetResult(null); return; }
-                File.WriteAllBytes(path, data);
-                tcs.SetResult(path);
+                try
+                {
+                    File.WriteAllBytes(path, data);
+                    tcs.SetResult(path);
+                }
+                catch (Exception e)
+                {
+                    tcs.SetException(e);
+                }
             });
             return tcs.Task;
         }
