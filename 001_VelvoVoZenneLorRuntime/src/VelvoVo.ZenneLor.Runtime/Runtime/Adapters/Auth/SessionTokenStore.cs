@@ -90,6 +90,8 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Auth
             _secureKeyStore.Delete(KeyRefresh);
             _secureKeyStore.Delete(KeyRefreshExpiresAt);
             _secureKeyStore.Delete(KeyLastSeen);
+
+            ClearPlayerPrefsTokens();
         }
 
         private static string FormatTime(DateTime utc)
