@@ -335,7 +335,8 @@ namespace VelvoVo.ZenneLor.AR
 
                 if (!_textureFramePool.TryGetTextureFrame(out var textureFrame))
                 {
-                    yield break;
+                    yield return new WaitForEndOfFrame();
+                    continue;
                 }
 
                 var isLiveStream = runningMode == Mediapipe.Tasks.Vision.Core.RunningMode.LIVE_STREAM;
