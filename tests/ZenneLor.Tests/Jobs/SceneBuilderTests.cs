@@ -125,6 +125,24 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
     }
 
     [Fact]
+    public void A_draft_left_when_the_session_ended_is_worn_again_after_signing_in_on_the_next_start()
+    {
+        string email = server.CreateAccount(SceneBuilderSteps.Password);
+        string dataDir;
+        using (var app = server.OpenBuilder(email))
+        {
+            app.Wear("item-iron-helm", "Iron Helm");
+            app.Until(() => app.Prefs().Contains("item-iron-helm"), () => "the draft autosave:\n" + app.Prefs());
+            dataDir = app.DataDir;
+        }
+        Directory.Delete(Path.Combine(dataDir, "persistent", "Secure"), recursive: true); // the stored session is gone
+
+        using var again = SceneBuilderSteps.SignIn(server.BaseUrl, email, dataDir);
+        again.ShowBuilder();
+        again.Until(() => SceneBuilderSteps.Worn("hat").Length == 1, () => "the draft's helm:\n" + again.Prefs());
+    }
+
+    [Fact]
     public void A_worn_item_is_recoloured_with_the_colour_picker()
     {
         using var app = server.OpenBuilder();

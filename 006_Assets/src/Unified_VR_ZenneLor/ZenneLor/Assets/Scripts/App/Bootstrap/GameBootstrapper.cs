@@ -574,12 +574,8 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
             await loadUserContentUseCase.EnsureLoadedAsync();
 
             // The saved draft is restored the first time a game screen opens.
-            if (authenticated) router.ScreenChanged += RestoreOnGameScreen;
+            router.ScreenChanged += RestoreOnGameScreen;
 
-            if (!authenticated)
-            {
-                ResumeAutosave();
-            }
             if (!authenticated || !sessionStore.HasAcceptedAgreements)
             {
                 // Not logged in, or the EULA or biometric notice hasn't been accepted
