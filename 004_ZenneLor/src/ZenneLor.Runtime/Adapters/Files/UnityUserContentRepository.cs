@@ -11,6 +11,7 @@ using VelvoVo.ZenneLor.Runtime.Adapters.Media;
 using VelvoVo.ZenneLor.Runtime.Capture;
 using Newtonsoft.Json;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Files
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Object = UnityEngine.Object;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.PostEffects
 {

@@ -5,6 +5,7 @@ using System.Text;
 using VelvoVo.ZenneLor.Contracts.Logging;
 using VelvoVo.ZenneLor.Contracts.Security;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Security
 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using VelvoVo.ZenneLor.Contracts.Logging;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Storage
 {

@@ -4,6 +4,7 @@ using VelvoVo.ZenneLor.Contracts.Auth;
 using VelvoVo.ZenneLor.Contracts.Logging;
 using VelvoVo.ZenneLor.Contracts.Security;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Auth
 {

@@ -13,6 +13,7 @@ using VelvoVo.ZenneLor.Runtime.Config;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
 {

@@ -1,5 +1,6 @@
 using VelvoVo.ZenneLor.Contracts.Logging;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Logging
 {

@@ -9,6 +9,7 @@ using VelvoVo.ZenneLor.Contracts.Inventory;
 using VelvoVo.ZenneLor.Contracts.Logging;
 using Newtonsoft.Json;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Inventory
 {

@@ -5,6 +5,7 @@ using VelvoVo.ZenneLor.Contracts.Localization;
 using VelvoVo.ZenneLor.Contracts.Logging;
 using Newtonsoft.Json;
 using UnityEngine;
+using ILogger = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.Runtime.Adapters.Localization
 {
