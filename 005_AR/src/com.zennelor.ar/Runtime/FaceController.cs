@@ -280,13 +280,13 @@ namespace VelvoVo.ZenneLor.AR
         {
             if (_lastResult > ts)
             {
-                Texture2D hasKey = null;
+                Texture2D texture = null;
                 if (textures.ContainsKey(_lastResult))
                 {
-                    hasKey = textures[_lastResult];
+                    texture = textures[_lastResult];
                 }
 
-                UpdateFaceMesh(hasKey);
+                UpdateFaceMesh(texture);
                 PositionHead();
                 UpdateFaceAnchor();
                 UpdateBlendshapes();
@@ -427,9 +427,9 @@ namespace VelvoVo.ZenneLor.AR
                 return;
             }
 
-            Vector3 bridge = _newVertices[1];
-            _faceCenterX = Mathf.Clamp01(1.0f - bridge.x);
-            _faceCenterY = Mathf.Clamp01(bridge.y);
+            Vector3 noseTip = _newVertices[1];
+            _faceCenterX = Mathf.Clamp01(1.0f - noseTip.x);
+            _faceCenterY = Mathf.Clamp01(noseTip.y);
             _hasFace = true;
             FaceAnchorUpdated?.Invoke();
         }

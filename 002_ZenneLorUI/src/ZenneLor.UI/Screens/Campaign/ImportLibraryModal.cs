@@ -141,51 +141,51 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 _thumbnails.Dispose();
             });
             RegisterCallback<AttachToPanelEvent>(OnAttachToPanel);
-            VisualElement visualElement = new VisualElement();
-            visualElement.AddToClassList("play-section-title-row");
-            base.Add(visualElement);
-            Label label = new Label(title);
-            label.AddToClassList("scene-title");
-            label.AddToClassList("play-section-title");
-            visualElement.Add(label);
-            Label label2 = new Label("  - " + sectionLabel);
-            label2.AddToClassList("scene-subtitle");
-            visualElement.Add(label2);
+            VisualElement titleRow = new VisualElement();
+            titleRow.AddToClassList("play-section-title-row");
+            base.Add(titleRow);
+            Label titleLabel = new Label(title);
+            titleLabel.AddToClassList("scene-title");
+            titleLabel.AddToClassList("play-section-title");
+            titleRow.Add(titleLabel);
+            Label subtitleLabel = new Label("  - " + sectionLabel);
+            subtitleLabel.AddToClassList("scene-subtitle");
+            titleRow.Add(subtitleLabel);
             // The sections this modal switches between, under the heading rather than above it,
             // and hidden until tabs are set.
             _tabs = new VisualElement();
             _tabs.AddToClassList("import-tabs");
             _tabs.style.display = DisplayStyle.None;
             base.Add(_tabs);
-            Button button = new Button();
-            button.AddToClassList("nav-icon-btn");
-            button.AddToClassList("import-close");
-            button.clicked += delegate
+            Button closeButton = new Button();
+            closeButton.AddToClassList("nav-icon-btn");
+            closeButton.AddToClassList("import-close");
+            closeButton.clicked += delegate
             {
                 Cancelled?.Invoke();
             };
-            base.Add(button);
-            VisualElement visualElement2 = new VisualElement();
-            visualElement2.AddToClassList("side-panel-top");
+            base.Add(closeButton);
+            VisualElement topPanel = new VisualElement();
+            topPanel.AddToClassList("side-panel-top");
             VisualElement search = new VisualElement();
             search.AddToClassList("play-search");
             search.AddToClassList("side-search");
-            VisualElement visualElement3 = new VisualElement
+            VisualElement searchGlow = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            visualElement3.AddToClassList("play-search-glow");
-            search.Add(visualElement3);
-            VisualElement visualElement4 = new VisualElement
+            searchGlow.AddToClassList("play-search-glow");
+            search.Add(searchGlow);
+            VisualElement searchIcon = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            visualElement4.AddToClassList("play-search-icon");
-            search.Add(visualElement4);
-            TextField textField = new TextField();
-            textField.AddToClassList("play-search-input");
-            search.Add(textField);
-            textField.RegisterValueChangedCallback(delegate (ChangeEvent<string> evt)
+            searchIcon.AddToClassList("play-search-icon");
+            search.Add(searchIcon);
+            TextField searchInput = new TextField();
+            searchInput.AddToClassList("play-search-input");
+            search.Add(searchInput);
+            searchInput.RegisterValueChangedCallback(delegate (ChangeEvent<string> evt)
             {
                 _query = evt.newValue ?? string.Empty;
                 RebuildCards();
@@ -198,16 +198,16 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             {
                 search.RemoveFromClassList("play-search--active");
             });
-            visualElement2.Add(search);
-            base.Add(visualElement2);
-            Button button2 = new Button();
-            button2.AddToClassList("side-cards-arrow");
-            button2.AddToClassList("side-cards-arrow--up");
-            button2.clicked += delegate
+            topPanel.Add(search);
+            base.Add(topPanel);
+            Button upButton = new Button();
+            upButton.AddToClassList("side-cards-arrow");
+            upButton.AddToClassList("side-cards-arrow--up");
+            upButton.clicked += delegate
             {
                 ScrollCards(-1);
             };
-            base.Add(button2);
+            base.Add(upButton);
             _cardsScroll = new ScrollView(ScrollViewMode.Vertical);
             _cardsScroll.AddToClassList("side-panel-cards");
             base.Add(_cardsScroll);
@@ -222,14 +222,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                     CentreLoneCard(_cards, evt.newRect.width, 380f);
                 }
             });
-            Button button3 = new Button();
-            button3.AddToClassList("side-cards-arrow");
-            button3.AddToClassList("side-cards-arrow--down");
-            button3.clicked += delegate
+            Button downButton = new Button();
+            downButton.AddToClassList("side-cards-arrow");
+            downButton.AddToClassList("side-cards-arrow--down");
+            downButton.clicked += delegate
             {
                 ScrollCards(1);
             };
-            base.Add(button3);
+            base.Add(downButton);
             _empty = new Label(emptyText);
             _empty.AddToClassList("import-empty");
             _empty.style.display = DisplayStyle.None;
@@ -349,19 +349,19 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 anyShown = true;
                 if (!_grouped)
                 {
-                    foreach (LibraryCard card2 in shown)
+                    foreach (LibraryCard card in shown)
                     {
-                        _cards.Add(BuildCard(card2));
+                        _cards.Add(BuildCard(card));
                     }
                     continue;
                 }
                 bool expanded = !group.Collapsible || searching || _expandedGroups.Contains(GroupKey(group));
-                VisualElement visualElement = new VisualElement();
-                visualElement.AddToClassList("import-group");
-                _cards.Add(visualElement);
+                VisualElement groupElement = new VisualElement();
+                groupElement.AddToClassList("import-group");
+                _cards.Add(groupElement);
                 if (!string.IsNullOrEmpty(group.Title))
                 {
-                    visualElement.Add(BuildGroupHeader(group, expanded, searching));
+                    groupElement.Add(BuildGroupHeader(group, expanded, searching));
                 }
                 if (!expanded)
                 {
@@ -369,9 +369,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 }
                 if (shown.Count == 0)
                 {
-                    Label label = new Label(group.EmptyText ?? "Nothing here.");
-                    label.AddToClassList("import-group-empty");
-                    visualElement.Add(label);
+                    Label emptyLabel = new Label(group.EmptyText ?? "Nothing here.");
+                    emptyLabel.AddToClassList("import-group-empty");
+                    groupElement.Add(emptyLabel);
                     continue;
                 }
                 VisualElement cards = new VisualElement();
@@ -382,10 +382,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 {
                     CentreLoneCard(cards, evt.newRect.width, TwoCardsInSection);
                 });
-                visualElement.Add(cards);
-                foreach (LibraryCard card3 in shown)
+                groupElement.Add(cards);
+                foreach (LibraryCard card in shown)
                 {
-                    cards.Add(BuildCard(card3));
+                    cards.Add(BuildCard(card));
                 }
             }
             _empty.style.display = (anyShown ? DisplayStyle.None : DisplayStyle.Flex);
@@ -407,33 +407,33 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
 
         private VisualElement BuildGroupHeader(LibraryGroup group, bool expanded, bool searching)
         {
-            VisualElement visualElement = new VisualElement();
-            visualElement.AddToClassList("import-group-header");
+            VisualElement header = new VisualElement();
+            header.AddToClassList("import-group-header");
             if (group.Collapsible)
             {
-                visualElement.AddToClassList("import-group-header--collapsible");
-                visualElement.EnableInClassList("import-group-header--collapsed", !expanded);
-                VisualElement visualElement2 = new VisualElement
+                header.AddToClassList("import-group-header--collapsible");
+                header.EnableInClassList("import-group-header--collapsed", !expanded);
+                VisualElement chevron = new VisualElement
                 {
                     pickingMode = PickingMode.Ignore
                 };
-                visualElement2.AddToClassList("import-group-header__chevron");
-                visualElement.Add(visualElement2);
+                chevron.AddToClassList("import-group-header__chevron");
+                header.Add(chevron);
                 if (!searching)
                 {
-                    visualElement.RegisterCallback<ClickEvent>(delegate
+                    header.RegisterCallback<ClickEvent>(delegate
                     {
                         ToggleGroup(GroupKey(group));
                     });
                 }
             }
-            Label label = new Label(group.Title)
+            Label titleLabel = new Label(group.Title)
             {
                 pickingMode = PickingMode.Ignore
             };
-            label.AddToClassList("import-group-header__label");
-            visualElement.Add(label);
-            return visualElement;
+            titleLabel.AddToClassList("import-group-header__label");
+            header.Add(titleLabel);
+            return header;
         }
 
         private void ToggleGroup(string key)
@@ -449,62 +449,62 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         private VisualElement BuildCard(LibraryCard item)
         {
             LibraryCard captured = item;
-            VisualElement visualElement = new VisualElement
+            VisualElement card = new VisualElement
             {
                 tooltip = item.Title
             };
-            visualElement.AddToClassList("side-card");
-            VisualElement visualElement2 = new VisualElement
+            card.AddToClassList("side-card");
+            VisualElement fill = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            visualElement2.AddToClassList("side-card-fill");
+            fill.AddToClassList("side-card-fill");
             if (item.IsCreate)
             {
-                visualElement.AddToClassList("import-card--create");
-                Label label = new Label("+")
+                card.AddToClassList("import-card--create");
+                Label plus = new Label("+")
                 {
                     pickingMode = PickingMode.Ignore
                 };
-                label.AddToClassList("import-card__plus");
-                visualElement2.Add(label);
+                plus.AddToClassList("import-card__plus");
+                fill.Add(plus);
             }
             else
             {
-                _thumbnails.Apply(visualElement2, item.IconUrl);
+                _thumbnails.Apply(fill, item.IconUrl);
             }
-            VisualElement visualElement3 = new VisualElement
+            VisualElement caption = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            visualElement3.AddToClassList("side-card-caption");
-            Label label2 = new Label(item.Title)
+            caption.AddToClassList("side-card-caption");
+            Label titleLabel = new Label(item.Title)
             {
                 pickingMode = PickingMode.Ignore
             };
-            label2.AddToClassList("side-card-title");
-            visualElement3.Add(label2);
-            Label label3 = new Label(item.Subtitle ?? string.Empty)
+            titleLabel.AddToClassList("side-card-title");
+            caption.Add(titleLabel);
+            Label subtitleLabel = new Label(item.Subtitle ?? string.Empty)
             {
                 pickingMode = PickingMode.Ignore
             };
-            label3.AddToClassList("side-card-subtitle");
-            visualElement3.Add(label3);
-            visualElement2.Add(visualElement3);
-            visualElement.Add(visualElement2);
-            VisualElement visualElement4 = new VisualElement
+            subtitleLabel.AddToClassList("side-card-subtitle");
+            caption.Add(subtitleLabel);
+            fill.Add(caption);
+            card.Add(fill);
+            VisualElement frame = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            visualElement4.AddToClassList("gradient-frame");
-            visualElement4.AddToClassList("gradient-frame--sliced");
-            visualElement4.AddToClassList("side-card-frame");
-            visualElement.Add(visualElement4);
-            visualElement.RegisterCallback<ClickEvent>(delegate
+            frame.AddToClassList("gradient-frame");
+            frame.AddToClassList("gradient-frame--sliced");
+            frame.AddToClassList("side-card-frame");
+            card.Add(frame);
+            card.RegisterCallback<ClickEvent>(delegate
             {
                 this.Picked?.Invoke(captured);
             });
-            return visualElement;
+            return card;
         }
     }
 }

@@ -32,98 +32,98 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         {
             AddToClassList("popup-scrim");
             pickingMode = PickingMode.Position;
-            VisualElement visualElement = new VisualElement
+            VisualElement card = new VisualElement
             {
                 name = "name-campaign-modal"
             };
-            visualElement.AddToClassList("popup-card");
-            visualElement.AddToClassList("popup-card--full");
-            Add(visualElement);
+            card.AddToClassList("popup-card");
+            card.AddToClassList("popup-card--full");
+            Add(card);
             // Wide popup-card whose gradient border is set in code rather than in USS.
-            visualElement.style.backgroundImage = new StyleBackground(PanelGradient.FeatureBarBorder());
-            VisualElement visualElement2 = new VisualElement
+            card.style.backgroundImage = new StyleBackground(PanelGradient.FeatureBarBorder());
+            VisualElement fill = new VisualElement
             {
                 name = "name-campaign-fill"
             };
-            visualElement2.AddToClassList("popup-card-fill");
-            visualElement2.pickingMode = PickingMode.Ignore;
-            visualElement.Add(visualElement2);
-            VisualElement visualElement3 = new VisualElement
+            fill.AddToClassList("popup-card-fill");
+            fill.pickingMode = PickingMode.Ignore;
+            card.Add(fill);
+            VisualElement frame = new VisualElement
             {
                 name = "name-campaign-frame"
             };
-            visualElement3.AddToClassList("popup-frame");
-            visualElement3.AddToClassList("popup-frame--full");
-            visualElement3.pickingMode = PickingMode.Ignore;
-            visualElement.Add(visualElement3);
-            Label label = new Label(message)
+            frame.AddToClassList("popup-frame");
+            frame.AddToClassList("popup-frame--full");
+            frame.pickingMode = PickingMode.Ignore;
+            card.Add(frame);
+            Label messageLabel = new Label(message)
             {
                 name = "name-campaign-message"
             };
-            label.AddToClassList("popup-message");
-            visualElement.Add(label);
+            messageLabel.AddToClassList("popup-message");
+            card.Add(messageLabel);
             // A .search-styled row the TextField sits inside.
-            VisualElement visualElement4 = new VisualElement
+            VisualElement searchBox = new VisualElement
             {
                 name = "name-campaign-search"
             };
-            visualElement4.AddToClassList("search");
-            visualElement4.AddToClassList("campaign-name-search");
-            visualElement.Add(visualElement4);
-            VisualElement visualElement5 = new VisualElement
+            searchBox.AddToClassList("search");
+            searchBox.AddToClassList("campaign-name-search");
+            card.Add(searchBox);
+            VisualElement glow = new VisualElement
             {
                 name = "name-campaign-glow",
                 pickingMode = PickingMode.Ignore
             };
-            visualElement5.AddToClassList("search-glow");
-            visualElement4.Add(visualElement5);
+            glow.AddToClassList("search-glow");
+            searchBox.Add(glow);
             TextField textField = new TextField
             {
                 name = "name-campaign-input"
             };
             textField.AddToClassList("campaign-name-field");
             textField.SetValueWithoutNotify(initial ?? string.Empty);
-            visualElement4.Add(textField);
+            searchBox.Add(textField);
             // A label overlay whose visibility follows whether the field is empty.
-            Label label2 = new Label(placeholder ?? string.Empty)
+            Label placeholderLabel = new Label(placeholder ?? string.Empty)
             {
                 pickingMode = PickingMode.Ignore
             };
-            label2.AddToClassList("campaign-name-placeholder");
-            label2.style.display = ((!string.IsNullOrEmpty(textField.value)) ? DisplayStyle.None : DisplayStyle.Flex);
-            visualElement4.Add(label2);
+            placeholderLabel.AddToClassList("campaign-name-placeholder");
+            placeholderLabel.style.display = ((!string.IsNullOrEmpty(textField.value)) ? DisplayStyle.None : DisplayStyle.Flex);
+            searchBox.Add(placeholderLabel);
             textField.RegisterCallback<FocusInEvent>(delegate
             {
-                visualElement4.AddToClassList("search--active");
+                searchBox.AddToClassList("search--active");
             });
             textField.RegisterCallback<FocusOutEvent>(delegate
             {
-                visualElement4.RemoveFromClassList("search--active");
+                searchBox.RemoveFromClassList("search--active");
             });
             textField.RegisterValueChangedCallback(delegate (ChangeEvent<string> evt)
             {
-                label2.style.display = ((!string.IsNullOrEmpty(evt.newValue)) ? DisplayStyle.None : DisplayStyle.Flex);
+                placeholderLabel.style.display = ((!string.IsNullOrEmpty(evt.newValue)) ? DisplayStyle.None : DisplayStyle.Flex);
             });
             if (!string.IsNullOrEmpty(checkboxLabel))
             {
-                visualElement.Add(BuildCheckboxRow(checkboxLabel, checkboxValue));
+                card.Add(BuildCheckboxRow(checkboxLabel, checkboxValue));
             }
             _status = new Label
             {
                 name = "name-campaign-status"
             };
             _status.AddToClassList("popup-status");
-            visualElement.Add(_status);
-            VisualElement visualElement6 = new VisualElement();
-            visualElement6.AddToClassList("popup-row");
-            visualElement6.AddToClassList("popup-row--between");
-            visualElement6.AddToClassList("popup-row--bottom");
-            visualElement.Add(visualElement6);
-            visualElement6.Add(PopupButton.Build(cancelLabel, "name-campaign-cancel-btn", delegate
+            card.Add(_status);
+            VisualElement buttonRow = new VisualElement();
+            buttonRow.AddToClassList("popup-row");
+            buttonRow.AddToClassList("popup-row--between");
+            buttonRow.AddToClassList("popup-row--bottom");
+            card.Add(buttonRow);
+            buttonRow.Add(PopupButton.Build(cancelLabel, "name-campaign-cancel-btn", delegate
             {
                 this.Cancelled?.Invoke();
             }, darker: true));
-            visualElement6.Add(PopupButton.Build(confirmLabel, "name-campaign-ok-btn", delegate
+            buttonRow.Add(PopupButton.Build(confirmLabel, "name-campaign-ok-btn", delegate
             {
                 Confirm(textField);
             }));
@@ -174,18 +174,18 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             box.AddToClassList("eula-checkbox");
             box.EnableInClassList("eula-checkbox--checked", IsChecked);
             row.Add(box);
-            Label label2 = new Label("✓")
+            Label mark = new Label("✓")
             {
                 pickingMode = PickingMode.Ignore
             };
-            label2.AddToClassList("eula-checkbox-mark");
-            box.Add(label2);
-            Label label3 = new Label(label)
+            mark.AddToClassList("eula-checkbox-mark");
+            box.Add(mark);
+            Label text = new Label(label)
             {
                 pickingMode = PickingMode.Ignore
             };
-            label3.AddToClassList("eula-checkbox-label");
-            row.Add(label3);
+            text.AddToClassList("eula-checkbox-label");
+            row.Add(text);
             row.RegisterCallback<ClickEvent>(delegate
             {
                 IsChecked = !IsChecked;

@@ -20,7 +20,7 @@ namespace VelvoVo.ZenneLor.UI.Components
         private readonly VisualElement _hueThumb;
         private readonly VisualElement _alphaTrack;
         private readonly VisualElement _alphaThumb;
-        private readonly Button _swatch;
+        private readonly Button _resetButton;
         private readonly TextField _hexField;
         private readonly TextField _alphaField;
         private readonly VisualElement _intensityRow;
@@ -128,9 +128,9 @@ namespace VelvoVo.ZenneLor.UI.Components
             alphaRow.Add(_alphaField);
             alphaRow.Add(alphaSuffix);
 
-            _swatch = new Button { name = "garvolin-hsv-reset-btn", text = Localizable.Text("Reset") };
-            _swatch.AddToClassList("garvolin-hsv-reset-btn");
-            _swatch.clicked += () =>
+            _resetButton = new Button { name = "garvolin-hsv-reset-btn", text = Localizable.Text("Reset") };
+            _resetButton.AddToClassList("garvolin-hsv-reset-btn");
+            _resetButton.clicked += () =>
             {
                 SetColor(_defaultColor);
                 ColorChanged?.Invoke(_defaultColor);
@@ -142,7 +142,7 @@ namespace VelvoVo.ZenneLor.UI.Components
             var svCol = new VisualElement();
             svCol.AddToClassList("garvolin-hsv-sv-col");
             svCol.Add(_svBox);
-            svCol.Add(_swatch);
+            svCol.Add(_resetButton);
 
             _rightCol = new VisualElement();
             _rightCol.AddToClassList("garvolin-hsv-right-col");
@@ -187,16 +187,16 @@ namespace VelvoVo.ZenneLor.UI.Components
             _intensityThumb.pickingMode = PickingMode.Ignore;
             _intensityTrack.Add(_intensityThumb);
 
-            var intensityRow = new VisualElement();
-            intensityRow.AddToClassList("garvolin-hsv-field");
-            intensityRow.AddToClassList("garvolin-hsv-field--intensity");
+            var intensityValueRow = new VisualElement();
+            intensityValueRow.AddToClassList("garvolin-hsv-field");
+            intensityValueRow.AddToClassList("garvolin-hsv-field--intensity");
             _intensityField = new TextField { name = "garvolin-hsv-intensity-value", maxLength = 4 };
             _intensityField.AddToClassList("garvolin-hsv-field-input");
-            intensityRow.Add(_intensityField);
+            intensityValueRow.Add(_intensityField);
 
             _intensityRow.Add(intensityLabel);
             _intensityRow.Add(_intensityTrack);
-            _intensityRow.Add(intensityRow);
+            _intensityRow.Add(intensityValueRow);
             Add(_intensityRow);
 
             BuildHueTexture();

@@ -1034,8 +1034,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                     {
                         continue;
                     }
-                    var formKey = campaign.id + "/" + item.id;
-                    picks[formKey] = new HotkeyBindingDto
+                    var key = campaign.id + "/" + item.id;
+                    picks[key] = new HotkeyBindingDto
                     {
                         campaign_id = campaign.id,
                         campaign_item_id = item.id,
@@ -1043,7 +1043,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                     };
                     cards.Add(new LibraryCard
                     {
-                        Id = formKey,
+                        Id = key,
                         Title = item.name,
                         Subtitle = campaign.name,
                         IconUrl = item.icon_url,
@@ -1167,7 +1167,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         private void OnNewSceneRequested()
         {
             NewScenePrompt.Run(_view, _languageStore, _draftStore,
-                saveModal => OpenSaveModal(onSaved: saveModal),
+                onSaved => OpenSaveModal(onSaved: onSaved),
                 ResetForNewScene);
         }
 

@@ -1195,10 +1195,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                     break;
 
                 case CampaignNodeKind.Chapter:
-                    var ch2 = FindById(campaign.chapters, sel.ItemId, c => c.id);
-                    if (ch2 == null) { _title.text = campaign.name; AddHint(_languageStore.Translate("This chapter no longer exists.")); break; }
-                    _title.text = ch2.name;
-                    AddChapterPanel(campaign, ch2);
+                    var chapter = FindById(campaign.chapters, sel.ItemId, c => c.id);
+                    if (chapter == null) { _title.text = campaign.name; AddHint(_languageStore.Translate("This chapter no longer exists.")); break; }
+                    _title.text = chapter.name;
+                    AddChapterPanel(campaign, chapter);
                     break;
             }
         }
@@ -1215,11 +1215,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         }
 
         /// <summary>One box for a single-category cluster, laid out as a four-column grid.</summary>
-        private void AddSingleBoxCluster(string title, string iconModifier, CampaignAddRequest slot,
+        private void AddSingleBoxCluster(string title, string iconModifier, CampaignAddRequest addRequest,
             List<VisualElement> thumbs, ClusterAdd addMode = ClusterAdd.ImportOnly,
             CampaignEditRequest editRequest = null)
         {
-            AddCluster(BuildClusterBox(title, iconModifier, null, slot, thumbs, gridCols: 4, addMode: addMode, editRequest: editRequest));
+            AddCluster(BuildClusterBox(title, iconModifier, null, addRequest, thumbs, gridCols: 4, addMode: addMode, editRequest: editRequest));
         }
 
         /// <summary>
@@ -1974,7 +1974,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         /// with the category icon and title below it.
         /// </summary>
         private VisualElement BuildClusterBox(string title, string iconModifier, string sideModifier,
-            CampaignAddRequest slot, List<VisualElement> thumbs, int gridCols = 0, int gridRows = 0,
+            CampaignAddRequest addRequest, List<VisualElement> thumbs, int gridCols = 0, int gridRows = 0,
             ClusterAdd addMode = ClusterAdd.ImportOnly, CampaignEditRequest editRequest = null)
         {
             var column = new VisualElement();
@@ -1993,7 +1993,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             var box = new ScrollView(ScrollViewMode.Vertical);
             box.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
             box.AddToClassList("campaign-cluster-box");
-            box.Add(NewClusterAddTile(slot, addMode, editRequest));
+            box.Add(NewClusterAddTile(addRequest, addMode, editRequest));
             foreach (var thumb in thumbs) box.Add(thumb);
             if (gridCols > 0) ApplyGridSizing(box, gridCols, gridRows);
 
@@ -2462,7 +2462,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             public DetailField Notes { get; init; }
         }
 
-        private VisualElement NewClusterAddTile(CampaignAddRequest slot, ClusterAdd mode,
+        private VisualElement NewClusterAddTile(CampaignAddRequest addRequest, ClusterAdd mode,
             CampaignEditRequest editRequest = null)
         {
             var tile = new VisualElement();
@@ -2472,7 +2472,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             {
                 var importBtn = new Button();
                 importBtn.AddToClassList("campaign-cluster-add__half");
-                importBtn.clicked += () => ImportRequested?.Invoke(slot);
+                importBtn.clicked += () => ImportRequested?.Invoke(addRequest);
                 _tooltip.Attach(importBtn, _languageStore.Translate("Import"));
                 var importIcon = new VisualElement { pickingMode = PickingMode.Ignore };
                 importIcon.AddToClassList("campaign-cluster-add__icon");
@@ -2493,7 +2493,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             }
             else if (mode == ClusterAdd.Clear)
             {
-                var kind = SectionKindFor(slot.Entity);
+                var kind = SectionKindFor(addRequest.Entity);
                 var clearBtn = new Button();
                 clearBtn.AddToClassList("campaign-cluster-add__half");
                 var clearIcon = new VisualElement { pickingMode = PickingMode.Ignore };

@@ -1263,10 +1263,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             {
                 return;
             }
-            string name = string.IsNullOrEmpty(item.name)
+            string message = string.IsNullOrEmpty(item.name)
                 ? _languageStore.Translate("Delete this upload? It also comes off wherever it's worn, and saved outfits will load without it.")
                 : _languageStore.Translate("Delete “{0}”? It also comes off wherever it's worn, and saved outfits will load without it.", item.name);
-            var confirm = new ConfirmModal(name,
+            var confirm = new ConfirmModal(message,
                 _languageStore.Translate("Delete"), _languageStore.Translate("Cancel"));
             confirm.Confirmed += () => { confirm.RemoveFromHierarchy(); DeleteUpload(item); };
             confirm.Cancelled += () => confirm.RemoveFromHierarchy();
@@ -1647,31 +1647,31 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             if (stageSet)
             {
                 EquippableGroupDto stageOutfit = _sceneSnapshots.Build(name, id: null, SlotAspect.Set);
-                List<CampaignItemDto> terrain = CollectCampaignItems(SlotAspect.Location);
-                List<CampaignItemDto> stageBackground = CollectCampaignItems(SlotAspect.Environment);
+                List<CampaignItemDto> locationItems = CollectCampaignItems(SlotAspect.Location);
+                List<CampaignItemDto> effectItems = CollectCampaignItems(SlotAspect.Environment);
                 if (forEncounter)
                 {
                     _campaignEdit.SaveStageSetForEncounter(campaignId, encounterId, _campaignBuild.TargetId,
-                        name, cover, terrain, stageBackground, stageOutfit);
+                        name, cover, locationItems, effectItems, stageOutfit);
                 }
                 else
                 {
                     _campaignEdit.SaveStageSet(campaignId, _campaignBuild.TargetId, name, cover,
-                        terrain, stageBackground, stageOutfit, encounterId);
+                        locationItems, effectItems, stageOutfit, encounterId);
                 }
                 return;
             }
             EquippableGroupDto outfit = _sceneSnapshots.Build(name, id: null, SlotAspect.Character);
-            List<CampaignItemDto> clothing = CollectCampaignItems(SlotAspect.Person);
-            List<CampaignItemDto> gear = CollectCampaignItems(SlotAspect.Equipment);
+            List<CampaignItemDto> personItems = CollectCampaignItems(SlotAspect.Person);
+            List<CampaignItemDto> equipmentItems = CollectCampaignItems(SlotAspect.Equipment);
             if (forEncounter)
             {
                 _campaignEdit.SaveCharacterForEncounter(campaignId, encounterId, _campaignBuild.TargetId,
-                    name, cover, clothing, gear, outfit);
+                    name, cover, personItems, equipmentItems, outfit);
             }
             else
             {
-                _campaignEdit.SaveCharacter(campaignId, _campaignBuild.TargetId, name, cover, clothing, gear,
+                _campaignEdit.SaveCharacter(campaignId, _campaignBuild.TargetId, name, cover, personItems, equipmentItems,
                     outfit, encounterId);
             }
         }
@@ -1916,8 +1916,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         private async Task<Result<string>> SaveAsync(string name, SlotAspect aspect, string overwriteId = null)
         {
-            bool restamped = OutfitLookup.SaveLinksDraft(_outfitStore, _draftStore.SceneId, aspect);
-            if (restamped || _draftStore.SceneId == null)
+            bool linksDraft = OutfitLookup.SaveLinksDraft(_outfitStore, _draftStore.SceneId, aspect);
+            if (linksDraft || _draftStore.SceneId == null)
             {
                 _setDraftName.Execute(name);
                 _state = BuildState(_state.ActiveAspect, _state.ActiveSlot, _state.TransformMode);
@@ -1926,7 +1926,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
             byte[] thumbnailPng = _thumbnailCapture?.CapturePng(512, 512, aspect);
             Result<string> result = await _saveScene.ExecuteAsync(name, thumbnailPng, overwriteId, aspect,
-                linkDraft: restamped, allowEmpty: false);
+                linkDraft: linksDraft, allowEmpty: false);
             LogSaveResult(result, $"Saved '{name}' as {aspect}", "Save");
             return result;
         }

@@ -384,9 +384,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             _transformToggleBtn.style.display = state.ShowTransformToggle ? DisplayStyle.Flex : DisplayStyle.None;
             RenderColorables(state.Colorables, state.ColorableValues, state.ColorableNames, state.SelectedColorable, state.IsAdmin);
             // With no item in the selected subslot, the upload box shows and the edit panel takes its empty look.
-            bool showEditPanel = !hasItem;
-            _uploadBox.EnableInClassList("sb-upload--visible", showEditPanel);
-            _editPanel.EnableInClassList("sb-edit-panel--no-item", showEditPanel);
+            bool noItem = !hasItem;
+            _uploadBox.EnableInClassList("sb-upload--visible", noItem);
+            _editPanel.EnableInClassList("sb-edit-panel--no-item", noItem);
         }
 
         private void RenderEquippedDots(SceneBuilderViewState state)
@@ -666,39 +666,39 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             {
                 int capturedIndex = i;
                 var entry = equipped[i];
-                var btn = new VisualElement { name = $"sb-equipped-{i}" };
-                btn.AddToClassList("sb-equipped-box");
+                var box = new VisualElement { name = $"sb-equipped-{i}" };
+                box.AddToClassList("sb-equipped-box");
                 if (i == selectedSubslot)
                 {
-                    btn.AddToClassList("sb-equipped-box--selected");
+                    box.AddToClassList("sb-equipped-box--selected");
                 }
                 if (entry != null && !string.IsNullOrEmpty(entry.icon_url))
                 {
-                    ApplyIcon(btn, entry.icon_url);
+                    ApplyIcon(box, entry.icon_url);
                 }
-                btn.RegisterCallback<ClickEvent>(_ => SubslotSelected?.Invoke(capturedIndex));
+                box.RegisterCallback<ClickEvent>(_ => SubslotSelected?.Invoke(capturedIndex));
                 var removeBtn = new Button { text = "x" };
                 removeBtn.AddToClassList("sb-equipped-box__remove");
                 // The remove button unequips its subslot without the click also selecting the box.
                 removeBtn.clicked += () => SubslotUnequipRequested?.Invoke(capturedIndex);
                 removeBtn.RegisterCallback<ClickEvent>(evt => evt.StopPropagation());
-                btn.Add(removeBtn);
-                _equippedRow.Add(btn);
+                box.Add(removeBtn);
+                _equippedRow.Add(box);
             }
             if (!canEquipMore)
             {
                 return;
             }
             int addIndex = equipped.Count;
-            var addBtn = new Label("+") { name = "sb-equipped-add" };
-            addBtn.AddToClassList("sb-equipped-box");
-            addBtn.AddToClassList("sb-equipped-box--add");
+            var addBox = new Label("+") { name = "sb-equipped-add" };
+            addBox.AddToClassList("sb-equipped-box");
+            addBox.AddToClassList("sb-equipped-box--add");
             if (addIndex == selectedSubslot)
             {
-                addBtn.AddToClassList("sb-equipped-box--selected");
+                addBox.AddToClassList("sb-equipped-box--selected");
             }
-            addBtn.RegisterCallback<ClickEvent>(_ => SubslotSelected?.Invoke(addIndex));
-            _equippedRow.Add(addBtn);
+            addBox.RegisterCallback<ClickEvent>(_ => SubslotSelected?.Invoke(addIndex));
+            _equippedRow.Add(addBox);
         }
 
         // The sort, tag and other-slots tools hide while the everything-equipped view is open.
@@ -740,8 +740,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                     Chosen = () => TagSelected?.Invoke(tag),
                 });
             }
-            var btn = _tagBtn.worldBound;
-            _tagMenu.Show(new Vector2(btn.xMin, btn.yMax), items);
+            var bounds = _tagBtn.worldBound;
+            _tagMenu.Show(new Vector2(bounds.xMin, bounds.yMax), items);
         }
 
         private void RenderItems(IReadOnlyList<InventoryItemDto> items, IReadOnlyList<InventoryItemDto> otherSlotItems, bool filtered, bool isAdmin)
@@ -872,24 +872,24 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             // Each action button stops its click so the card's own click doesn't fire as well.
             var actions = new VisualElement();
             actions.AddToClassList("sb-paper-doll-actions");
-            var closeBtn = new Button { tooltip = _languageStore.Translate("Delete") };
-            closeBtn.AddToClassList("sb-paper-doll-action");
-            closeBtn.AddToClassList("sb-paper-doll-action--delete");
-            closeBtn.RegisterCallback<ClickEvent>(evt =>
+            var deleteBtn = new Button { tooltip = _languageStore.Translate("Delete") };
+            deleteBtn.AddToClassList("sb-paper-doll-action");
+            deleteBtn.AddToClassList("sb-paper-doll-action--delete");
+            deleteBtn.RegisterCallback<ClickEvent>(evt =>
             {
                 evt.StopPropagation();
                 PaperDollItemDeleteRequested?.Invoke(entry);
             });
-            var gearBtn = new Button { tooltip = _languageStore.Translate("Edit") };
-            gearBtn.AddToClassList("sb-paper-doll-action");
-            gearBtn.AddToClassList("sb-paper-doll-action--edit");
-            gearBtn.RegisterCallback<ClickEvent>(evt =>
+            var editBtn = new Button { tooltip = _languageStore.Translate("Edit") };
+            editBtn.AddToClassList("sb-paper-doll-action");
+            editBtn.AddToClassList("sb-paper-doll-action--edit");
+            editBtn.RegisterCallback<ClickEvent>(evt =>
             {
                 evt.StopPropagation();
                 PaperDollItemSelected?.Invoke(entry);
             });
-            actions.Add(closeBtn);
-            actions.Add(gearBtn);
+            actions.Add(deleteBtn);
+            actions.Add(editBtn);
             card.Add(actions);
             card.RegisterCallback<ClickEvent>(_ => PaperDollItemSelected?.Invoke(entry));
             return card;
@@ -956,11 +956,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             return btn;
         }
 
-        private async void ApplyIcon(VisualElement card, string url)
+        private async void ApplyIcon(VisualElement target, string url)
         {
             if (_iconCache.TryGetValue(url, out var cached))
             {
-                card.style.backgroundImage = new StyleBackground(cached);
+                target.style.backgroundImage = new StyleBackground(cached);
                 return;
             }
             if (_imageLoader == null)
@@ -970,11 +970,11 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             Result<byte[]> result = await _imageLoader.FetchAsync(url);
             if (_disposed || !result.IsSuccess || result.Value == null)
             {
-                return;  // the card keeps its stylesheet art
+                return;  // the target keeps its stylesheet art
             }
             if (_iconCache.TryGetValue(url, out cached))
             {
-                card.style.backgroundImage = new StyleBackground(cached);
+                target.style.backgroundImage = new StyleBackground(cached);
                 return;
             }
             var tex = new Texture2D(2, 2);
@@ -984,24 +984,24 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 return;
             }
             _iconCache[url] = tex;
-            card.style.backgroundImage = new StyleBackground(tex);
+            target.style.backgroundImage = new StyleBackground(tex);
         }
 
         // Shows or hides each feature tab, its group, and the dividers between visible groups.
         public void SetAspectTabsVisible(bool person, bool equipment, bool location, bool environment, bool postFx = true)
         {
-            bool somethingFirst = person || equipment;
-            bool somethingElse = location || environment;
+            bool showCharacterGroup = person || equipment;
+            bool showSetGroup = location || environment;
             SetDisplayed(_featurePerson, person);
             SetDisplayed(_featureGear, equipment);
             SetDisplayed(_featureLocation, location);
             SetDisplayed(_featureEnvironment, environment);
             SetDisplayed(_featurePostfx, postFx);
-            SetDisplayed(_featureGroupCharacter, somethingFirst);
-            SetDisplayed(_featureGroupSet, somethingElse);
+            SetDisplayed(_featureGroupCharacter, showCharacterGroup);
+            SetDisplayed(_featureGroupSet, showSetGroup);
             SetDisplayed(_featureGroupPostfx, postFx);
-            SetDisplayed(_featureDividerCharacterSet, somethingFirst && somethingElse);
-            SetDisplayed(_featureDividerSetPostfx, somethingElse && postFx);
+            SetDisplayed(_featureDividerCharacterSet, showCharacterGroup && showSetGroup);
+            SetDisplayed(_featureDividerSetPostfx, showSetGroup && postFx);
         }
 
         private static void SetDisplayed(VisualElement element, bool shown)

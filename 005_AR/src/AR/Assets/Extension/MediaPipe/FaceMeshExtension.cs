@@ -190,8 +190,8 @@ namespace VelvoVo.ZenneLor.AR
     void WalkOutward(Vector3[] ring, int index, Vector3 ringCentre, float rowSpacing)
     {
       var count = ring.Length;
-      var visitor = ring[index];
-      var point = visitor;
+      var start = ring[index];
+      var point = start;
       var size = HeadSize(point);
       var direction = Vector3.Cross(ring[(index + 1) % count] - ring[(index + count - 1) % count],
                                     HeadNormal(point)).normalized;
@@ -215,7 +215,7 @@ namespace VelvoVo.ZenneLor.AR
           walked += step.magnitude;
           point = next;
         }
-        _offsets[row * count + index] = point - visitor;
+        _offsets[row * count + index] = point - start;
       }
     }
 
@@ -295,8 +295,8 @@ namespace VelvoVo.ZenneLor.AR
       for (var index = 0; index < ringCount; index++)
       {
         var next = (index + 1) % ringCount;
-        var offset = ring[next] + _offsets[next];
-        facingSum += Vector3.Dot(Vector3.Cross(ring[next] - ring[index], offset - ring[index]),
+        var firstRowPoint = ring[next] + _offsets[next];
+        facingSum += Vector3.Dot(Vector3.Cross(ring[next] - ring[index], firstRowPoint - ring[index]),
                                  HeadNormal(ring[index]));
       }
       var flip = facingSum < 0f;

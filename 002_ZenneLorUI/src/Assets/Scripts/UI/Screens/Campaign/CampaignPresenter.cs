@@ -674,7 +674,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         private IReadOnlyList<LibraryGroup> LibraryImportGroups(CampaignAddRequest request, Dictionary<string, Action> picks)
         {
             SlotAspect scope = ImportScopeFor(request.Entity);
-            List<LibraryCard> characters = new List<LibraryCard>();
+            List<LibraryCard> inScope = new List<LibraryCard>();
             List<LibraryCard> faeScapes = new List<LibraryCard>();
             List<LibraryCard> scenes = new List<LibraryCard>();
 
@@ -682,7 +682,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             {
                 if (string.IsNullOrEmpty(outfit.id)) continue;
                 SlotAspect category = OutfitContent.EffectiveCategory(outfit);
-                List<LibraryCard> destination = category == scope ? characters
+                List<LibraryCard> destination = category == scope ? inScope
                     : category == SlotAspect.Scene ? scenes
                     : category == SlotAspect.All ? faeScapes : null;
                 if (destination == null || !OutfitContentReader.HasContent(outfit, scope)) continue;
@@ -700,7 +700,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
 
             return new[]
             {
-                new LibraryGroup { Title = _languageStore.Translate(ImportSectionTitle(request.Entity)), Cards = characters },
+                new LibraryGroup { Title = _languageStore.Translate(ImportSectionTitle(request.Entity)), Cards = inScope },
                 new LibraryGroup { Title = _languageStore.Translate("FaeScapes"), Cards = faeScapes },
                 new LibraryGroup { Title = _languageStore.Translate("Scenes"), Cards = scenes }
             };
@@ -737,14 +737,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         {
             // Import only what is needed
             EquippableGroupDto scoped = OutfitContentReader.ScopedTo(outfit, scope);
-            (List<CampaignItemDto> wearables, List<CampaignItemDto> items, List<CampaignItemDto> stageWearables, List<CampaignItemDto> stageEffects) = ExtractItems(scoped);
+            (List<CampaignItemDto> personItems, List<CampaignItemDto> equipmentItems, List<CampaignItemDto> locationItems, List<CampaignItemDto> effectItems) = ExtractItems(scoped);
             switch (request.Entity)
             {
                 case CampaignEntity.Character:
-                    _edit.ImportCharacter(request.CampaignId, request.EncounterId, outfit.name, outfit.url, wearables, items, scoped);
+                    _edit.ImportCharacter(request.CampaignId, request.EncounterId, outfit.name, outfit.url, personItems, equipmentItems, scoped);
                     break;
                 case CampaignEntity.Location:
-                    _edit.ImportLocation(request.CampaignId, request.EncounterId, outfit.name, outfit.url, stageWearables, stageEffects, scoped);
+                    _edit.ImportLocation(request.CampaignId, request.EncounterId, outfit.name, outfit.url, locationItems, effectItems, scoped);
                     break;
                 case CampaignEntity.PostFx:
                     _edit.ImportPostFx(request.CampaignId, request.EncounterId, outfit.name, outfit.url, ExtractPostFxSettings(scoped), scoped);
@@ -872,12 +872,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         }
 
         // Pull the imported item types from an outfit's saved auras
-        private (List<CampaignItemDto> Wearables, List<CampaignItemDto> Items, List<CampaignItemDto> StageWearables, List<CampaignItemDto> StageEffects) ExtractItems(EquippableGroupDto preset)
+        private (List<CampaignItemDto> PersonItems, List<CampaignItemDto> EquipmentItems, List<CampaignItemDto> LocationItems, List<CampaignItemDto> EffectItems) ExtractItems(EquippableGroupDto preset)
         {
-            List<CampaignItemDto> wearables = new List<CampaignItemDto>();
-            List<CampaignItemDto> items = new List<CampaignItemDto>();
-            List<CampaignItemDto> stageWearables = new List<CampaignItemDto>();
-            List<CampaignItemDto> stageEffects = new List<CampaignItemDto>();
+            List<CampaignItemDto> personItems = new List<CampaignItemDto>();
+            List<CampaignItemDto> equipmentItems = new List<CampaignItemDto>();
+            List<CampaignItemDto> locationItems = new List<CampaignItemDto>();
+            List<CampaignItemDto> effectItems = new List<CampaignItemDto>();
             if (preset?.saved_auras != null)
             {
                 foreach (KeyValuePair<string, List<EquippableDto>> entry in preset.saved_auras)
@@ -903,15 +903,15 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                         };
                         switch (aspect.Value)
                         {
-                            case SlotAspect.Person: wearables.Add(dto); break;
-                            case SlotAspect.Equipment: items.Add(dto); break;
-                            case SlotAspect.Location: stageWearables.Add(dto); break;
-                            case SlotAspect.Environment: stageEffects.Add(dto); break;
+                            case SlotAspect.Person: personItems.Add(dto); break;
+                            case SlotAspect.Equipment: equipmentItems.Add(dto); break;
+                            case SlotAspect.Location: locationItems.Add(dto); break;
+                            case SlotAspect.Environment: effectItems.Add(dto); break;
                         }
                     }
                 }
             }
-            return (wearables, items, stageWearables, stageEffects);
+            return (personItems, equipmentItems, locationItems, effectItems);
         }
 
         private InventoryItemDto FindInventoryItem(string id)

@@ -502,16 +502,16 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
                 var previousIcon = row.Icons[keyIndex];
                 previousIcon?.RemoveFromHierarchy();
-                var net = new VisualElement { pickingMode = PickingMode.Ignore };
-                net.AddToClassList("play-hotkey-icon");
-                row.Hotkeys[keyIndex].Insert(0, net);
-                row.Icons[keyIndex] = net;
+                var icon = new VisualElement { pickingMode = PickingMode.Ignore };
+                icon.AddToClassList("play-hotkey-icon");
+                row.Hotkeys[keyIndex].Insert(0, icon);
+                row.Icons[keyIndex] = icon;
                 if (string.IsNullOrEmpty(hotkey?.IconUrl))
                 {
                     continue;
                 }
 
-                ApplyThumbnail(net, hotkey.IconUrl);
+                ApplyThumbnail(icon, hotkey.IconUrl);
             }
         }
 
@@ -1419,10 +1419,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                 _ghost = new VisualElement { pickingMode = PickingMode.Ignore };
                 _ghost.AddToClassList("play-hotkey-ghost");
                 _ghost.style.backgroundImage = picture.style.backgroundImage;
-                var shade = new VisualElement { pickingMode = PickingMode.Ignore };
-                shade.AddToClassList("gradient-frame");
-                shade.AddToClassList("play-hotkey-frame");
-                _ghost.Add(shade);
+                var frame = new VisualElement { pickingMode = PickingMode.Ignore };
+                frame.AddToClassList("gradient-frame");
+                frame.AddToClassList("play-hotkey-frame");
+                _ghost.Add(frame);
                 _ghostLayer.Add(_ghost);
             }
 

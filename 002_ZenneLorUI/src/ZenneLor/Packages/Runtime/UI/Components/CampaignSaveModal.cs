@@ -58,9 +58,9 @@ namespace VelvoVo.ZenneLor.UI.Components
             close.AddToClassList("popup-close");
             titleRow.Add(close);
 
-            Label statement = new Label(subtitle ?? string.Empty) { name = "campaign-save-subtitle" };
-            statement.AddToClassList("campaign-save-modal__subtitle");
-            card.Add(statement);
+            Label subtitleLabel = new Label(subtitle ?? string.Empty) { name = "campaign-save-subtitle" };
+            subtitleLabel.AddToClassList("campaign-save-modal__subtitle");
+            card.Add(subtitleLabel);
 
             VisualElement nameRow = new VisualElement { name = "campaign-save-name-row" };
             nameRow.AddToClassList("save-modal__name-row");
@@ -91,11 +91,11 @@ namespace VelvoVo.ZenneLor.UI.Components
             _status.AddToClassList("popup-status");
             card.Add(_status);
 
-            VisualElement save = new VisualElement();
-            save.AddToClassList("popup-row");
-            save.AddToClassList("save-modal__save-row");
-            save.Add(PopupButton.Build(languageStore.Translate("Save"), "campaign-save-confirm-btn", OnSaveClicked));
-            card.Add(save);
+            VisualElement saveRow = new VisualElement();
+            saveRow.AddToClassList("popup-row");
+            saveRow.AddToClassList("save-modal__save-row");
+            saveRow.Add(PopupButton.Build(languageStore.Translate("Save"), "campaign-save-confirm-btn", OnSaveClicked));
+            card.Add(saveRow);
 
             schedule.Execute(() => _nameField.Focus());
             RegisterCallback<KeyDownEvent>(evt =>

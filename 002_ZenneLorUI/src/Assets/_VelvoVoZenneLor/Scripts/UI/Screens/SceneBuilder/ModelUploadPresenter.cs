@@ -153,9 +153,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         private string PartsSummary()
         {
-            var noisy = _store.Parts.Where(part => part.Triangles > 0).ToList();
-            var kept = noisy.Where(part => _store.Objects.Contains(part.Object)).Sum(part => part.Triangles);
-            return _languageStore.Translate("{0} of {1} · {2} triangles", _store.Objects.Count, noisy.Count, kept.ToString("N0"));
+            var withTriangles = _store.Parts.Where(part => part.Triangles > 0).ToList();
+            var kept = withTriangles.Where(part => _store.Objects.Contains(part.Object)).Sum(part => part.Triangles);
+            return _languageStore.Translate("{0} of {1} · {2} triangles", _store.Objects.Count, withTriangles.Count, kept.ToString("N0"));
         }
 
         private void OnPartToggled(int index, bool isIn)

@@ -149,12 +149,12 @@ namespace VelvoVo.ZenneLor.UI.Screens.PostEffectsBuilder
             {
                 case PeFeature.Everything:
                     {
-                        // Home = your most recently used craft: route there and stage the
+                        // Home = your most recently used builder: route there and stage the
                         // Everything Equipped intent.
-                        var craft = BuilderRouting.ScreenForAspect(_builderSelectionStore.LastAspect);
-                        _logger.Log($"[PostEffectsBuilder] Feature Everything — routing to {craft}'s Everything Equipped.");
+                        var screen = BuilderRouting.ScreenForAspect(_builderSelectionStore.LastAspect);
+                        _logger.Log($"[PostEffectsBuilder] Feature Everything — routing to {screen}'s Everything Equipped.");
                         _builderEntry.RequestEverythingEquipped();
-                        _router.Show(craft);
+                        _router.Show(screen);
                         break;
                     }
                 case PeFeature.Person: OpenBuilderOn(SlotAspect.Person); break;
