@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using VelvoVo.ZenneLor.Contracts.Logging;
 using VelvoVo.ZenneLor.Core.Auth;
 using VelvoVo.ZenneLor.Core.Legal;
 using VelvoVo.ZenneLor.Core.Localization;
 using VelvoVo.ZenneLor.UI.Components;
 using VelvoVo.ZenneLor.UI.Navigation;
-using VelvoVoLog = VelvoVo.ZenneLor.Contracts.Logging.ILogger;
 
 namespace VelvoVo.ZenneLor.UI.Screens.Login
 {
@@ -19,7 +19,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
         private readonly LoginUseCase            _loginUseCase;
         private readonly SessionStore            _sessionStore;
         private readonly ScreenRouter            _router;
-        private readonly VelvoVoLog               _logger;
+        private readonly ILogger                 _logger;
         private readonly CheckBiometricAgeUseCase _checkBiometricAgeUseCase;
         private readonly AcceptAgreementUseCase  _acceptAgreementUseCase;
         private readonly LogoutUseCase           _logoutUseCase;
@@ -33,7 +33,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Login
             LoginUseCase              loginUseCase,
             SessionStore              sessionStore,
             ScreenRouter              router,
-            VelvoVoLog                 logger,
+            ILogger                   logger,
             CheckBiometricAgeUseCase  checkBiometricAgeUseCase,
             AcceptAgreementUseCase    acceptAgreementUseCase,
             LogoutUseCase             logoutUseCase,
