@@ -141,8 +141,7 @@ namespace VelvoVo.ZenneLor.UI.Components
         private void Step(int direction)
         {
             var delta = _stepOverride ?? Mathf.Max(0.0001f, _slider.highValue / 50f);
-            var next = Mathf.Clamp(_slider.value + direction * delta, _slider.lowValue, _slider.highValue);
-            _slider.value = next;
+            _slider.value = Mathf.Clamp(_slider.value + direction * delta, _slider.lowValue, _slider.highValue);
         }
 
         private void CommitTypedValue(string text)

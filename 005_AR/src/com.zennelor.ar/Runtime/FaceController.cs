@@ -300,8 +300,7 @@ namespace VelvoVo.ZenneLor.AR
 
         private void UpdateCurrentTarget(FaceLandmarkerResult newTarget, long t)
         {
-            var updated = IsTargetChanged(newTarget, _currentTarget);
-            if (updated)
+            if (IsTargetChanged(newTarget, _currentTarget))
             {
                 lock (_currentTargetLock)
                 {

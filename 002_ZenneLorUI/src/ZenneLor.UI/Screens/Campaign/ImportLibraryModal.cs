@@ -308,7 +308,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         private void ScrollCards(int direction)
         {
             Scroller verticalScroller = _cardsScroll.verticalScroller;
-            verticalScroller.value = Mathf.Clamp(verticalScroller.value + (float)direction * 170f, verticalScroller.lowValue, verticalScroller.highValue);
+            verticalScroller.value = Mathf.Clamp(verticalScroller.value + direction * 170f, verticalScroller.lowValue, verticalScroller.highValue);
         }
 
         private void RebuildCards()
@@ -448,7 +448,6 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
 
         private VisualElement BuildCard(LibraryCard item)
         {
-            LibraryCard captured = item;
             VisualElement card = new VisualElement
             {
                 tooltip = item.Title
@@ -502,7 +501,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             card.Add(frame);
             card.RegisterCallback<ClickEvent>(delegate
             {
-                this.Picked?.Invoke(captured);
+                this.Picked?.Invoke(item);
             });
             return card;
         }

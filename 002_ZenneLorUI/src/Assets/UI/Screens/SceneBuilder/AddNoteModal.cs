@@ -209,8 +209,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             {
                 if (_selected.Contains(f.id)) continue;   // skip ones already applied
                 shown++;
-                var captured = f;
-                var option = new Button(() => { _selected.Add(captured.id); RenderTags(); }) { text = f.name ?? f.code ?? $"#{f.id}" };
+                var option = new Button(() => { _selected.Add(f.id); RenderTags(); }) { text = f.name ?? f.code ?? $"#{f.id}" };
                 option.AddToClassList("add-note__tag-option");
                 _tagMenu.Add(option);
             }
@@ -234,8 +233,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                 var label = new Label(chipLabel) { pickingMode = PickingMode.Ignore };
                 label.AddToClassList("add-note__tag-label");
                 chip.Add(label);
-                int removeId = id;
-                var remove = new Button(() => { _selected.Remove(removeId); RenderTags(); }) { text = "×" };
+                var remove = new Button(() => { _selected.Remove(id); RenderTags(); }) { text = "×" };
                 remove.AddToClassList("add-note__tag-remove");
                 chip.Add(remove);
                 _tagsChips.Add(chip);

@@ -189,8 +189,7 @@ public sealed class PostEffectsBuilderView : VisualElement, IDisposable
 
         foreach (var (effect, button) in _submenuButtons)
         {
-            var captured = effect;
-            button.clicked += () => EffectSelected?.Invoke(captured);
+            button.clicked += () => EffectSelected?.Invoke(effect);
         }
         _featureLogo.clicked += () => FeatureSelected?.Invoke(PeFeature.Everything);
         _featurePerson.clicked += () => FeatureSelected?.Invoke(PeFeature.Person);

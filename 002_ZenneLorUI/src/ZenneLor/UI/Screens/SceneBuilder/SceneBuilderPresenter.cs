@@ -540,8 +540,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
         private IReadOnlyList<EverythingEquippedEntry> BuildAllEquippedItems()
         {
             var entries = new List<EverythingEquippedEntry>();
-            IReadOnlyList<Slot> allSlots = SlotRegistry.SlotsFor(SlotAspect.All);
-            foreach (Slot slot in allSlots)
+            foreach (Slot slot in SlotRegistry.SlotsFor(SlotAspect.All))
             {
                 string key = SlotRegistry.Kebab(slot);
                 IReadOnlyList<string> ids = _equipmentStore.GetEquipped(key);
@@ -1150,8 +1149,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             {
                 return;
             }
-            string slotKey = SlotRegistry.Kebab(entry.Slot);
-            _unequipItem.Execute(slotKey, entry.Subslot);
+            _unequipItem.Execute(SlotRegistry.Kebab(entry.Slot), entry.Subslot);
         }
 
         private void OnTransformModeSelected(SbTransformMode mode)
@@ -1841,8 +1839,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         private void BeginImportOfDroppedFile(string path)
         {
-            ImportOutfitModal modal = OpenImportModal();
-            modal.SetBusy(true);
+            OpenImportModal().SetBusy(true);
             _ = ImportAsync(path);
         }
 

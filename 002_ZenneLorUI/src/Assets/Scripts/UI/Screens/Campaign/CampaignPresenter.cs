@@ -687,8 +687,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                     : category == SlotAspect.All ? faeScapes : null;
                 if (destination == null || !OutfitContentReader.HasContent(outfit, scope)) continue;
 
-                EquippableGroupDto source = outfit;
-                picks[outfit.id] = () => ImportLibraryItem(request, source, scope);
+                picks[outfit.id] = () => ImportLibraryItem(request, outfit, scope);
                 destination.Add(new LibraryCard
                 {
                     Id = outfit.id,
@@ -717,8 +716,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 foreach (ICampaignItem item in RosterItems(campaign, request.Entity))
                 {
                     string key = campaign.id + "/" + item.id;
-                    ICampaignItem source = item;
-                    picks[key] = () => CopyIntoEncounter(request, source);
+                    picks[key] = () => CopyIntoEncounter(request, item);
                     cards.Add(new LibraryCard { Id = key, Title = item.name, Subtitle = campaign.name, IconUrl = item.icon_url });
                 }
                 groups.Add(new LibraryGroup

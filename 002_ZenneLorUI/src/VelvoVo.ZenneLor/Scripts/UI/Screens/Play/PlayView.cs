@@ -500,8 +500,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                     continue;
                 }
 
-                var previousIcon = row.Icons[keyIndex];
-                previousIcon?.RemoveFromHierarchy();
+                row.Icons[keyIndex]?.RemoveFromHierarchy();
                 var icon = new VisualElement { pickingMode = PickingMode.Ignore };
                 icon.AddToClassList("play-hotkey-icon");
                 row.Hotkeys[keyIndex].Insert(0, icon);

@@ -379,7 +379,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             _picker.RemoveFromHierarchy();
             _picker = null;
             _pickable = Array.Empty<int>();
-            (_modal as Focusable)?.Focus();
+            _modal?.Focus();
         }
 
         private async void OnCreateClicked()

@@ -223,9 +223,8 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
                 clock, logger);
             var requestPasswordResetUseCase = new RequestPasswordResetUseCase(authService, logger);
             var resetPasswordUseCase = new ResetPasswordUseCase(authService, logger);
-            SessionStore inventorySessionStore = sessionStore;
             var loadInventoryUseCase =
-                new LoadInventoryUseCase(inventoryRepository, inventoryCache, inventoryStore, inventorySessionStore,
+                new LoadInventoryUseCase(inventoryRepository, inventoryCache, inventoryStore, sessionStore,
                     logger);
             _sessionReconnector = new SessionReconnector(sessionStore, refreshSessionUseCase, loadInventoryUseCase,
                 logger);
