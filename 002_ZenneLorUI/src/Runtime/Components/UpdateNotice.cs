@@ -52,7 +52,7 @@ namespace VelvoVo.ZenneLor.UI.Components
         private void OnScreenChanged(ScreenId screen)
         {
             _screenAllowsNotice =
-                (int)screen > 9 && (int)screen < 90
+                screen > ScreenId.PreARScreens && screen < ScreenId.PostARScreens
                 && screen != ScreenId.Settings;
             Apply();
         }

@@ -233,7 +233,7 @@ namespace VelvoVo.ZenneLor.AR
     {
       Vector3 normal = Vector3.Cross(_leftShoulder - _leftHip, _leftShoulder - _rightShoulder);
       Quaternion q = Quaternion.FromToRotation(Vector3.back, normal);
-      float zAngle = -57.29578f * Mathf.Asin((_leftShoulder - _rightShoulder).normalized.y);
+      float zAngle = -Mathf.Rad2Deg * Mathf.Asin((_leftShoulder - _rightShoulder).normalized.y);
 
       Vector3 euler = q.eulerAngles;
       Vector3 position = new Vector3(

@@ -465,7 +465,7 @@ namespace VelvoVo.ZenneLor.AR
 
                 Shader.SetGlobalTexture(FaceTexId, texture);
 
-                Texture existingBlendTexture = _meshMat.GetTexture("_FaceBlendTexture");
+                Texture existingBlendTexture = _meshMat.GetTexture(FaceBlendTextureId);
                 Shader.SetGlobalTexture(FaceBlendTexId, existingBlendTexture);
                 Shader.SetGlobalFloat(HasFaceBlendId, existingBlendTexture != null ? 1f : 0f);
 

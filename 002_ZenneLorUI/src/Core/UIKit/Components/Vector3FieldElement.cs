@@ -203,7 +203,7 @@ namespace VelvoVo.ZenneLor.UI.Components
 
             btn.RegisterCallback<PointerDownEvent>(evt =>
             {
-                if (evt.button != 0) return;
+                if (evt.button != (int)MouseButton.LeftMouse) return;
                 action();
                 repeat = btn.schedule.Execute(action).StartingIn(HOLD_DELAY_MS).Every(REPEAT_INTERVAL_MS);
             }, TrickleDown.TrickleDown);

@@ -111,7 +111,7 @@ public sealed class PopupMenu
         row.SetEnabled(item.Enabled);
         row.RegisterCallback<ClickEvent>(evt =>
         {
-            if (!item.Enabled || evt.button != 0) return;
+            if (!item.Enabled || evt.button != (int)MouseButton.LeftMouse) return;
 
             Close();
             item.Chosen?.Invoke();

@@ -219,7 +219,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
             {
                 if (!_grouped)
                 {
-                    CentreLoneCard(_cards, evt.newRect.width, 380f);
+                    CentreLoneCard(_cards, evt.newRect.width, TwoCardMinWidth);
                 }
             });
             Button downButton = new Button();
@@ -308,7 +308,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
         private void ScrollCards(int direction)
         {
             Scroller verticalScroller = _cardsScroll.verticalScroller;
-            verticalScroller.value = Mathf.Clamp(verticalScroller.value + direction * 170f, verticalScroller.lowValue, verticalScroller.highValue);
+            verticalScroller.value = Mathf.Clamp(verticalScroller.value + direction * CardRowStep, verticalScroller.lowValue, verticalScroller.highValue);
         }
 
         private void RebuildCards()

@@ -474,7 +474,7 @@ namespace VelvoVo.ZenneLor.UI.Components
         {
             _svBox.RegisterCallback<PointerDownEvent>(evt =>
             {
-                if (evt.button != 0)
+                if (evt.button != (int)MouseButton.LeftMouse)
                 {
                     return;
                 }
@@ -512,7 +512,7 @@ namespace VelvoVo.ZenneLor.UI.Components
             }
             track.RegisterCallback<PointerDownEvent>(evt =>
             {
-                if (evt.button != 0)
+                if (evt.button != (int)MouseButton.LeftMouse)
                 {
                     return;
                 }

@@ -44,10 +44,10 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
         private List<string> _cameraChoices = new List<string>();
         private string _savedCamera = string.Empty;
         private string _pendingCamera = string.Empty;
-        private int _savedSmoothingStep = 7;
-        private int _pendingSmoothingStep = 7;
-        private int _savedSegmentationLevel = 3;
-        private int _pendingSegmentationLevel = 3;
+        private int _savedSmoothingStep = SetArTuningUseCase.DefaultSmoothingStep;
+        private int _pendingSmoothingStep = SetArTuningUseCase.DefaultSmoothingStep;
+        private int _savedSegmentationLevel = SelectBodySegmentationUseCase.DefaultLevel;
+        private int _pendingSegmentationLevel = SelectBodySegmentationUseCase.DefaultLevel;
         private Dictionary<ExperimentalFeature, bool> _pendingExperimentalFeatures = new();
 
         public SettingsPresenter(
@@ -126,8 +126,8 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
             _cameraChoices = new List<string>(_selectCameraUseCase.GetAvailableInputCameraNames());
             _pendingLanguage = _languageStore.Language;
             _pendingCamera = CurrentCamera();
-            _pendingSmoothingStep = _setArTuningUseCase?.SavedSmoothingStep ?? 7;
-            _pendingSegmentationLevel = _selectBodySegmentationUseCase?.SavedLevel ?? 3;
+            _pendingSmoothingStep = _setArTuningUseCase?.SavedSmoothingStep ?? SetArTuningUseCase.DefaultSmoothingStep;
+            _pendingSegmentationLevel = _selectBodySegmentationUseCase?.SavedLevel ?? SelectBodySegmentationUseCase.DefaultLevel;
             _pendingExperimentalFeatures = ExperimentalFeatures(_setExperimentalFeaturesUseCase.IsOn);
             _view.Render(BuildState());
         }
@@ -141,7 +141,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
                 SelectedCamera = _pendingCamera,
                 SegmentationLevelCount = SelectBodySegmentationUseCase.LevelCount,
                 SegmentationLevel = _pendingSegmentationLevel,
-                SmoothingStepCount = 11,
+                SmoothingStepCount = SetArTuningUseCase.SmoothingStepCount,
                 SmoothingStep = _pendingSmoothingStep,
                 ExperimentalFeatures = _pendingExperimentalFeatures,
                 IsPasswordBusy = isPasswordBusy,
@@ -227,9 +227,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
         {
             _pendingLanguage = _languageStore.DefaultLanguage;
             if (_cameraChoices.Count > 0) PreviewCamera(_cameraChoices[0]);
-            _pendingSmoothingStep = 7;
-            _setArTuningUseCase?.PreviewSmoothingStep(7);
-            _pendingSegmentationLevel = 3;
+            _pendingSmoothingStep = SetArTuningUseCase.DefaultSmoothingStep;
+            _setArTuningUseCase?.PreviewSmoothingStep(SetArTuningUseCase.DefaultSmoothingStep);
+            _pendingSegmentationLevel = SelectBodySegmentationUseCase.DefaultLevel;
             _pendingExperimentalFeatures = ExperimentalFeatures(_ => true);
             _view.Render(BuildState());
         }

@@ -299,14 +299,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         private IReadOnlyList<IReadOnlyList<PlayHotkey>> ResolveHotbars()
         {
             return Enumerable
-                .Range(0, 8)
+                .Range(0, HotkeyStore.HotbarCount)
                 .Select(ResolveHotkeys)
                 .ToArray();
         }
 
         private IReadOnlyList<PlayHotkey> ResolveHotkeys(int hotbar)
         {
-            var hotkeys = new PlayHotkey[8];
+            var hotkeys = new PlayHotkey[HotkeyStore.Count];
             for (var index = 0; index < hotkeys.Length; index++)
             {
                 var binding = _hotkeyStore.Binding(hotbar, index);
@@ -850,7 +850,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         private void OnHotbarStepRequested(int step)
         {
             // Wraps around at either end of the eight hotbars.
-            var count = 8;
+            var count = HotkeyStore.HotbarCount;
             _selectHotbar.Execute(((_hotkeyStore.ShownHotbar + step) % count + count) % count);
         }
 
@@ -872,7 +872,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         // A narrowing binding (spec 018) loads only the picked part.
         private void OnHotkeyPressed(int hotbar, int index)
         {
-            if (hotbar < 0 || hotbar >= 8 || index < 0 || index >= 8)
+            if (hotbar < 0 || hotbar >= HotkeyStore.HotbarCount || index < 0 || index >= HotkeyStore.Count)
             {
                 return;
             }

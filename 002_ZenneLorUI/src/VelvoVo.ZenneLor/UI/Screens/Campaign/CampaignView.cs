@@ -2151,7 +2151,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 _slots.Insert(Math.Min(index, _slots.Count), slot);
                 slot.RegisterCallback<PointerDownEvent>(evt =>
                 {
-                    if (evt.button != 0 || IsWithinButton(evt.target as VisualElement)) return;
+                    if (evt.button != (int)MouseButton.LeftMouse || IsWithinButton(evt.target as VisualElement)) return;
                     _pressed = slot;
                     _pressPosition = evt.position;
                     _grabOffset = (Vector2)evt.position - slot.worldBound.position;
@@ -2293,7 +2293,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Campaign
                 var label = node.Q(className: "tree-node__label");
                 row.RegisterCallback<PointerDownEvent>(evt =>
                 {
-                    if (evt.button != 0 || IsWithinControl(evt.target as VisualElement)) return;
+                    if (evt.button != (int)MouseButton.LeftMouse || IsWithinControl(evt.target as VisualElement)) return;
                     _pressed = node;
                     _kind = kind;
                     _campaignId = campaignId;

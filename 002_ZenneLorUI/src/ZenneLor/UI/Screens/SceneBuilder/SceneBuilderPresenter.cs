@@ -566,7 +566,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             IReadOnlyList<Slot> members = SlotRegistry.CategoryMembers(aspect, primarySlot);
             foreach (Slot s in members)
             {
-                if (_equipmentStore.GetEquipped(SlotRegistry.Kebab(s)).Count < 5)
+                if (_equipmentStore.GetEquipped(SlotRegistry.Kebab(s)).Count < SlotRegistry.MaxSubslots)
                 {
                     return true;
                 }
@@ -1198,9 +1198,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
                     ? _activeCells[_selectedSubslot].Index
                     : equippedInSlot.Count)
                 : equippedInSlot.Count;
-            if (index >= equippedInSlot.Count && equippedInSlot.Count >= 5)
+            if (index >= equippedInSlot.Count && equippedInSlot.Count >= SlotRegistry.MaxSubslots)
             {
-                _logger.Log($"[SceneBuilder] Slot '{slotKey}' at cap ({5}); ignoring equip.");
+                _logger.Log($"[SceneBuilder] Slot '{slotKey}' at cap ({SlotRegistry.MaxSubslots}); ignoring equip.");
                 return;
             }
 
@@ -2019,9 +2019,9 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
             int index = _selectedSubslot < _activeCells.Count && _activeCells[_selectedSubslot].Slot == slot
                 ? _activeCells[_selectedSubslot].Index
                 : equipped.Count;
-            if (index >= equipped.Count && equipped.Count >= 5)
+            if (index >= equipped.Count && equipped.Count >= SlotRegistry.MaxSubslots)
             {
-                _logger.Log($"[SceneBuilder] Slot '{slotKey}' at cap ({5}); ignoring upload.");
+                _logger.Log($"[SceneBuilder] Slot '{slotKey}' at cap ({SlotRegistry.MaxSubslots}); ignoring upload.");
                 return;
             }
 

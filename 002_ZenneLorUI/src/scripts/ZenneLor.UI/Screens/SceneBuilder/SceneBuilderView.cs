@@ -1014,7 +1014,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.SceneBuilder
 
         // Whether a file drag at the given screen fractions is over the import button.
         public bool IsImportButtonAt(float fractionX, float fractionY) =>
-            FileDropTarget.Hits(_importBtn, fractionX, fractionY, 8f);
+            FileDropTarget.Hits(_importBtn, fractionX, fractionY, FileDropTarget.DefaultSlackPixels);
 
         // Campaign build mode: forces the library label on and hides the new-scene, post-fx and import buttons.
         public void SetCampaignBuildTheme(bool on)

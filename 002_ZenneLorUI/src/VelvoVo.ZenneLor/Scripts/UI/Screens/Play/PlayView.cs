@@ -203,14 +203,14 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                     _tooltip.Attach(row.Hotkeys[keyIndex], () => HotkeyTooltip(row.Contents[index]));
                     row.Hotkeys[keyIndex].RegisterCallback<ClickEvent>(evt =>
                     {
-                        if (evt.button == 0 && evt.clickCount == 1)
+                        if (evt.button == (int)MouseButton.LeftMouse && evt.clickCount == 1)
                         {
                             HotkeyPressed?.Invoke(row.Hotbar, index);
                         }
                     });
                     row.Hotkeys[keyIndex].RegisterCallback<PointerDownEvent>(evt =>
                     {
-                        if (evt.button != 1)
+                        if (evt.button != (int)MouseButton.RightMouse)
                         {
                             return;
                         }
@@ -315,7 +315,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
         public bool IsLoadButtonAt(float fractionX, float fractionY)
         {
-            return FileDropTarget.Hits(_loadBtn, fractionX, fractionY, 8f);
+            return FileDropTarget.Hits(_loadBtn, fractionX, fractionY, FileDropTarget.DefaultSlackPixels);
         }
 
         public void Render(PlayViewState state)
@@ -1299,7 +1299,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                 card.RegisterCallback<PointerDownEvent>(evt =>
                 {
                     // The card's buttons and rename field are clicked, never dragged
-                    if (evt.button != 0 || IsWithinControl(evt.target as VisualElement))
+                    if (evt.button != (int)MouseButton.LeftMouse || IsWithinControl(evt.target as VisualElement))
                     {
                         return;
                     }

@@ -66,10 +66,10 @@ namespace VelvoVo.ZenneLor.UI.Components
 
             switch (_remaining.Peek())
             {
-                case "eula":
+                case LegalDocuments.Eula:
                     ShowEula();
                     return;
-                case "biometric_consent":
+                case LegalDocuments.BiometricConsent:
                     ShowBiometricConsent();
                     return;
                 default:
@@ -79,8 +79,8 @@ namespace VelvoVo.ZenneLor.UI.Components
 
         private void ShowEula()
         {
-            var modal = new EulaModal(_languageStore, TextOf("eula"), _exitLabel);
-            modal.Confirmed += () => AcceptAsync("eula", modal.SetBusy, modal.ShowError);
+            var modal = new EulaModal(_languageStore, TextOf(LegalDocuments.Eula), _exitLabel);
+            modal.Confirmed += () => AcceptAsync(LegalDocuments.Eula, modal.SetBusy, modal.ShowError);
             modal.ExitClicked += Exit;
             Show(modal);
         }
@@ -88,7 +88,7 @@ namespace VelvoVo.ZenneLor.UI.Components
         private void ShowBiometricConsent()
         {
             var modal = new BiometricConsentModal(
-                _languageStore, TextOf("biometric_consent"), _exitLabel);
+                _languageStore, TextOf(LegalDocuments.BiometricConsent), _exitLabel);
             modal.Confirmed += dateOfBirth =>
             {
                 var ageResult = _checkAge(dateOfBirth);
@@ -98,7 +98,7 @@ namespace VelvoVo.ZenneLor.UI.Components
                     return;
                 }
 
-                AcceptAsync("biometric_consent", modal.SetBusy, modal.ShowError);
+                AcceptAsync(LegalDocuments.BiometricConsent, modal.SetBusy, modal.ShowError);
             };
             modal.ExitClicked += Exit;
             Show(modal);

@@ -378,8 +378,8 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
 
             var agreementTexts = new System.Collections.Generic.Dictionary<string, string>
             {
-                ["eula"] = ReadAgreementText(_eulaText, nameof(_eulaText), logger),
-                ["biometric_consent"] =
+                [LegalDocuments.Eula] = ReadAgreementText(_eulaText, nameof(_eulaText), logger),
+                [LegalDocuments.BiometricConsent] =
                     ReadAgreementText(_biometricNoticeText, nameof(_biometricNoticeText), logger),
             };
 
