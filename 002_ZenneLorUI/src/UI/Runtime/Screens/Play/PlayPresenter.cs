@@ -294,7 +294,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
         // Resolves every live hotbar to rows the view can draw: the equippable a
         // hotkey points at, and that equippable's name and icon. Narrowing bindings
-        // (spec 018) come from the campaign library. Reads whatever the stores hold
+        // come from the campaign library. Reads whatever the stores hold
         // right now, so events that change either store can re-render from the result.
         private IReadOnlyList<IReadOnlyList<PlayHotkey>> ResolveHotbars()
         {
@@ -340,7 +340,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                 return outfit;
             }
 
-            // A narrowing binding (spec 018): a scope of its campaign item's preset.
+            // A narrowing binding: a scope of its campaign item's preset.
             var item = FindCampaignItem(binding.campaign_id, binding.campaign_item_id, binding.scope);
             var preset = CampaignPresetOf(item);
             if (preset == null)
@@ -508,7 +508,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             // finishes dressing. The identity rides along only when the outfit really
             // replaces the whole scene: a narrower outfit arrives alongside whatever
             // the scene already has fixed, and renaming the scene to that partial save
-            // would be false (spec 015).
+            // would be false.
             _selectedOutfit = outfit;
             if (replacesScene)
             {
@@ -524,7 +524,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         }
 
         // Confirm before deleting a save: a one-click delete with no recovery is too
-        // easy to misfire (spec 016 US10).
+        // easy to misfire.
         private void OnOutfitDeleteRequested(EquippableGroupDto outfit)
         {
             if (outfit == null)
@@ -625,7 +625,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             RenderFromStore();
         }
 
-        // New Outfit (spec 009): a draft with no unsaved work goes straight to naming
+        // New Outfit: a draft with no unsaved work goes straight to naming
         // on a cleared slate. A draft with unsaved work asks first: Yes saves it
         // (in place, or through the Save dialog when it has no save), No keeps the
         // current items, Cancel stays here.
@@ -687,7 +687,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
                     return;
                 }
 
-                // No save for this draft (its save was deleted, spec 015): save it
+                // No save for this draft (its save was deleted): save it
                 // through the Save dialog first, then name the new outfit.
                 confirm.RemoveFromHierarchy();
                 OpenSaveModal(() => PromptNewOutfit(category, clearByDefault: true));
@@ -716,7 +716,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             _view.Add(confirm);
         }
 
-        // New Outfit (spec 009): name modal → Save dialog's overwrite check → into
+        // New Outfit: name modal → Save dialog's overwrite check → into
         // that category's builder. Cancelling the name modal stops right there,
         // nothing created.
         private void PromptNewOutfit(SlotAspect category, bool clearByDefault)
@@ -869,7 +869,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
 
         // A hot key, a keypad digit pressed in Play: the equippable the slot points
         // at loads into the current outfit, exactly as if picked from the library.
-        // A narrowing binding (spec 018) loads only the picked part.
+        // A narrowing binding loads only the picked part.
         private void OnHotkeyPressed(int hotbar, int index)
         {
             if (hotbar < 0 || hotbar >= HotkeyStore.HotbarCount || index < 0 || index >= HotkeyStore.Count)
@@ -923,7 +923,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
         private void OnHotkeyCategoryChosen(int hotbar, int index, SlotAspect scope)
         {
             // A picker with [Main Library | Campaigns] tabs, grouped for this
-            // category (spec 018).
+            // category.
             var label = _languageStore.Translate(PlayView.HotkeyCategoryLabel(scope));
             var modal = new ImportLibraryModal(_languageStore,
                 _languageStore.Translate("Hotbar {0} · Hotkey {1}", hotbar + 1, index + 1),
@@ -1300,7 +1300,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             BeginImportOfDroppedFile(drop.path);
         }
 
-        // Load from file (spec 010): nothing touches the scene until the chosen file
+        // Load from file: nothing touches the scene until the chosen file
         // is read and validated; import then commits it to the library and selects it.
         private void OnLoadFromFileRequested()
         {
@@ -1454,7 +1454,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Play
             _logger.Log($"[Play] Exported '{outfit.name}' to '{destination}'.");
         }
 
-        // Screenshot (spec 016 US8): a 1920×1080 PNG of the scene as rendered (not
+        // Screenshot: a 1920×1080 PNG of the scene as rendered (not
         // the 512×512 thumbnail a save uses), written only to a destination the user
         // confirms.
         private async void OnScreenshotRequested()

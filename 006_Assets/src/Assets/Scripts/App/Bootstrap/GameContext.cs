@@ -27,7 +27,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
 {
     /// <summary>
     /// Bag of the built services + contract screen templates, handed to each per-screen
-    /// <see cref="Screens"/> registration module (ADR-027 Tier 5.2). Init-only (ADR-014). It
+    /// <see cref="Screens"/> registration module. Init-only. It
     /// carries both UI and Core types, so it lives in App (the only assembly allowed both UI and Core
     /// types). The single cross-screen shared instances — the active AR session, the outfit
     /// library, the accordion open-state model, and the builder↔campaign handoff session —
@@ -40,7 +40,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
         public ScreenRouter? Router { get; init; }
 
         /// <summary>
-        /// Contract screen templates, registered under the stable screen key (ADR-008) so a
+        /// Contract screen templates, registered under the stable screen key so a
         /// view full-replaces on navigation and the shipped PlayMode harness can navigate by
         /// key. A dictionary (rather than the old positional array) so <see cref="Screens"/>
         /// registration modules pull only their own template off this context.
@@ -60,7 +60,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
         public PlayEntryIntent? PlayEntry { get; init; }
 
         /// <summary>
-        /// Per-screen back stack (ADR-011). Injected into every shell presenter so
+        /// Per-screen back stack. Injected into every shell presenter so
         /// <c>hardwareBack</c> dismisses sub-page / overlay stages in this screen's own
         /// head of the stack before any cross-screen forward navigation.
         /// </summary>
@@ -138,7 +138,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
         public OutfitStore? OutfitStore { get; init; }
 
         /// <summary>
-        /// Per-account campaign-draft store (ADR-009); loaded at session establishment in
+        /// Per-account campaign-draft store; loaded at session establishment in
         /// <see cref="SessionService"/> (web: the bearer-authed GET).
         /// </summary>
         public CampaignStore? CampaignStore { get; init; }
@@ -148,7 +148,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
         public IGearMounter? GearMounter { get; init; }
 
         /// <summary>
-        /// Builder icon-thumbnail loader + capture (ADR-010): per-item PNGs on disk,
+        /// Builder icon-thumbnail loader + capture: per-item PNGs on disk,
         /// generated once at upload / draft entry from one throwaway studio render. Drives
         /// the draft / outfit icons, the model icon, and the campaign hotbar thumbnail.
         /// <see cref="ImageLoader"/> is also consumed by the PlayMode slots + model-preview
@@ -224,7 +224,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
 
         /// <summary>
         /// Composes an in-memory <c>SceneSnapshot</c> — the Save Scene flow persists
-        /// <c>BuildDocument()</c> via <see cref="SaveSceneUseCase"/> (ADR-009 indeterminate).
+        /// <c>BuildDocument()</c> via <see cref="SaveSceneUseCase"/>.
         /// </summary>
         public SceneSnapshotBuilder? SceneSnapshotBuilder { get; init; }
 
@@ -253,13 +253,13 @@ namespace VelvoVo.ZenneLor.App.Bootstrap
         public DraftAutosave? DraftAutosave { get; init; }
 
         /// <summary>
-        /// Outfit library (ADR-009 draft/library split): loads on mode entry and drives
+        /// Outfit library (kept apart from the draft): loads on mode entry and drives
         /// the Outfit tab list. No draft branch.
         /// </summary>
         public LoadOutfitsUseCase? LoadOutfitsUseCase { get; init; }
 
         /// <summary>
-        /// Loads a library entry into the working scene (ADR-009 Explicit): the outfit
+        /// Loads a library entry into the working scene: the outfit
         /// tab's Load button and the library chip menu's Create.
         /// </summary>
         public LoadOutfitUseCase? LoadOutfitUseCase { get; init; }

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Campaign screen (Management-1, ADR-027 Tier 5.2): the campaign browser +
+    /// Registers the Campaign screen: the campaign browser +
     /// editor. Collapsible panel editing (the builder's editing model), max 6 collapsed, view
     /// switching on full Save / Load / Create, blank minis from Settings → Slots → Campaigns.
     /// Edit lands the builder on the ⚙️ panel via <see cref="BuilderEntryIntent.TabActive"/>

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Change Password screen (Management-1, ADR-027 Tier 5.2).
+    /// Registers the Change Password screen.
     /// </summary>
     public static class ChangePasswordScreenModule
     {
@@ -16,7 +16,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
                 var view = new ChangePasswordView(
                     ctx.Templates[ScreenId.ChangePassword],
                     ctx.LanguageStore);
-                // The presenter wires the view's viewer-model in its constructor (ADR-018).
+                // The presenter wires the view's viewer-model in its constructor.
                 new ChangePasswordPresenter(
                     view,
                     ctx.LanguageStore,

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Create Account screen (Management-1, ADR-027 Tier 5.2): the first-run
+    /// Registers the Create Account screen: the first-run
     /// confirmation tray + sign-up form.
     /// </summary>
     public static class CreateAccountScreenModule

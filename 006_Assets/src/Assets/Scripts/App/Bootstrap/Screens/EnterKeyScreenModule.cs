@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Enter Key screen (Management-1, ADR-027 Tier 5.2): the product-key
+    /// Registers the Enter Key screen: the product-key
     /// redempt-verify leg of the post-register gate. Solo — EM off, no key persisted; key
     /// expired → back to Login frame.
     /// </summary>

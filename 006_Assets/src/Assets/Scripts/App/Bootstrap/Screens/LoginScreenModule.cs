@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Login screen (Management-1, ADR-027 Tier 5.2). Launch enters here;
+    /// Registers the Login screen. Launch enters here;
     /// successful login → Agreements gate (re-ask) → main menu.
     /// </summary>
     public static class LoginScreenModule

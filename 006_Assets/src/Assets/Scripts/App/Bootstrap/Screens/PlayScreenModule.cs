@@ -6,7 +6,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Play main menu (Management-1, ADR-027 Tier 5.2): the main-menu chrome
+    /// Registers the Play main menu: the main-menu chrome
     /// tiles (OUTFITS browser / athletic builder / showcase / campaigns), OPEN SAVED FILE
     /// (JSON/7z/PNG/Character Card), and REFRESH.
     /// </summary>

@@ -5,12 +5,12 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Post Effects Builder shell screen (Management-1, ADR-027 Tier 5.2): the
+    /// Registers the Post Effects Builder shell screen: the
     /// Color-Adjustments / Bloom / Distortion / Vignette controls with slider + keypad +
     /// ±1 zero-reset on every parameter. Opens on the LAST SEEN effect per route: a main-menu
     /// tile opens on its own effect (colors→Color Adjustments, glow→Bloom, distortion→
     /// Distortion; Vignette follows the same last-seen rule). Effects apply live to the
-    /// current character (ADR-009 live-apply).
+    /// current character.
     /// </summary>
     public static class PostEffectsBuilderScreenModule
     {

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Reset Password screen (Management-1, ADR-027 Tier 5.2): the code + new
+    /// Registers the Reset Password screen: the code + new
     /// password form (Request Code calls /auth/password-request); back → Login frame.
     /// </summary>
     public static class ResetPasswordScreenModule

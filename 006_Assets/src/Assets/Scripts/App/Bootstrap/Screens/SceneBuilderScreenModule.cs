@@ -7,9 +7,9 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Scene Builder screen for one <see cref="SlotAspect"/> (Management-1,
-    /// ADR-027 Tier 5.2) — Athletic and Showcase are the same screen with a different fixed
-    /// aspect (ADR-026). The <see cref="BuilderScreenPolicy"/> mode-entry-only Upload gating
+    /// Registers the Scene Builder screen for one <see cref="SlotAspect"/> — Athletic and
+    /// Showcase are the same screen with a different fixed aspect. The
+    /// <see cref="BuilderScreenPolicy"/> mode-entry-only Upload gating
     /// (the in-session Camera-train Upload affordance) is preserved.
     /// </summary>
     public static class SceneBuilderScreenModule
@@ -23,8 +23,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
                 // before its clear removes it. (Play mode has its own same-session
                 // reentry-engine handling.)
                 var entry = ctx.BuilderEntry.Consume();
-                // SHOWCASE session-1 byproduct: the
-                // "EVERYTHING EQUIPPED" inventory click consumes this once and renders the
+                // The "EVERYTHING EQUIPPED" inventory click consumes this once and renders the
                 // screen with everything equipped. Flag-neutral — the subject keeps its carried
                 // flags + form-saved uploads; only the equipped SET changes.
                 var allGear = ctx.BuilderEntry.ConsumeEverythingEquipped();

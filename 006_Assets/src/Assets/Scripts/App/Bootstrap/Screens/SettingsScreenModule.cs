@@ -5,13 +5,13 @@ using UnityEngine.UIElements;
 namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
 {
     /// <summary>
-    /// Registers the Settings screen (Management-1, ADR-027 Tier 5.2): General (control
-    /// keypad) / Tab Guide pages; Settings → MORE TOOLS (ADR-026). Opening the screen
+    /// Registers the Settings screen: General (control
+    /// keypad) / Tab Guide pages; Settings → MORE TOOLS. Opening the screen
     /// restarts the active session with the selected detection camera — pausing camera
     /// streaming would leave the mobile preview pinned to the first frame. The EDIT MODE
-    /// switch hides/reveals the builder's full studio toolbar (ADR-012). The left-click
+    /// switch hides/reveals the builder's full studio toolbar. The left-click
     /// drag toggle inside the Control keypad makes LMB a click-drag look channel in the
-    /// builder and play mode (viewer-like orbit/pan, ADR-005) — presenter-local.
+    /// builder and play mode (viewer-like orbit/pan) — presenter-local.
     /// </summary>
     public static class SettingsScreenModule
     {
@@ -22,7 +22,7 @@ namespace VelvoVo.ZenneLor.App.Bootstrap.Screens
                 var view = new SettingsView(
                     ctx.Templates[ScreenId.Settings],
                     ctx.Chrome);
-                // The presenter wires the view's viewer-model in its constructor (ADR-018).
+                // The presenter wires the view's viewer-model in its constructor.
                 new SettingsPresenter(
                     view,
                     ctx.LanguageStore,
