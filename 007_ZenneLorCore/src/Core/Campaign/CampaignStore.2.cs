@@ -53,8 +53,8 @@ namespace VelvoVo.ZenneLor.Core.Campaign
                     name = ResolveNewName(name, campaign.locations, l => l.name, "Stage Set"),
                     icon_url = iconUrl, location = freshLocation, effects = freshEffects, preset = preset
                 };
-                var account = WithLocations(campaign, Append(campaign.locations, stageSet));
-                return WithEncounters(account, MapById(account.encounters, encounterId, e => e.id,
+                var updated = WithLocations(campaign, Append(campaign.locations, stageSet));
+                return WithEncounters(updated, MapById(updated.encounters, encounterId, e => e.id,
                     enc => WithEncounterStageSet(enc, ReplaceById(enc.stage_set, locationId, l => l.id,
                         CopyLocation(stageSet)))));
             });
@@ -78,8 +78,8 @@ namespace VelvoVo.ZenneLor.Core.Campaign
                     id = newId, name = ResolveNewName(name, campaign.post_fx, p => p.name, "Post FX"),
                     icon_url = iconUrl, settings = settings, preset = preset
                 };
-                var account = WithPostFx(campaign, Append(campaign.post_fx, postFx));
-                return WithEncounters(account, MapById(account.encounters, encounterId, e => e.id,
+                var updated = WithPostFx(campaign, Append(campaign.post_fx, postFx));
+                return WithEncounters(updated, MapById(updated.encounters, encounterId, e => e.id,
                     enc => WithEncounterPostFx(enc, ReplaceById(enc.post_fx, postFxId, p => p.id,
                         CopyPostFx(postFx)))));
             });

@@ -81,28 +81,28 @@ public static class ModelItems
 
     private static List<ModelObjectDto> Posed(List<ModelObjectDto> objects, List<ModelTrackDto> tracks)
     {
-        var posed = objects.Select(item => new ModelObjectDto
+        var posed = objects.Select(source => new ModelObjectDto
         {
-            Parent = item.Parent,
-            Position = item.Position,
-            Rotation = item.Rotation,
-            Scale = item.Scale,
+            Parent = source.Parent,
+            Position = source.Position,
+            Rotation = source.Rotation,
+            Scale = source.Scale,
         }).ToList();
         foreach (var track in tracks)
         {
-            var item = posed[track.Object];
+            var target = posed[track.Object];
             var values = track.Values;
             if (track.Target == ModelTrackTarget.Position)
             {
-                item.Position = new Vector3(values[0], values[1], values[2]);
+                target.Position = new Vector3(values[0], values[1], values[2]);
             }
             if (track.Target == ModelTrackTarget.Rotation)
             {
-                item.Rotation = Quaternion.Normalize(new Quaternion(values[0], values[1], values[2], values[3]));
+                target.Rotation = Quaternion.Normalize(new Quaternion(values[0], values[1], values[2], values[3]));
             }
             if (track.Target == ModelTrackTarget.Scale)
             {
-                item.Scale = new Vector3(values[0], values[1], values[2]);
+                target.Scale = new Vector3(values[0], values[1], values[2]);
             }
         }
         return posed;
@@ -110,14 +110,14 @@ public static class ModelItems
 
     private static ModelMeshDto Still(ModelDto model, int index, Matrix4x4[] matrices, bool keepsBlendShapes)
     {
-        var item = model.Objects[index];
-        var mesh = WithBlendShapes(model.Meshes[item.Mesh], item, keepsBlendShapes);
-        var places = PlacesOf(mesh, item, matrices, index);
+        var source = model.Objects[index];
+        var mesh = WithBlendShapes(model.Meshes[source.Mesh], source, keepsBlendShapes);
+        var places = PlacesOf(mesh, source, matrices, index);
         Vector3[] Turned(int[] vertices, Vector3[] values) =>
             values.Select((value, index) => Vector3.TransformNormal(value, places[places.Length == 1 ? 0 : vertices[index]])).ToArray();
         var result = new ModelMeshDto
         {
-            Name = item.Name,
+            Name = source.Name,
             Positions = new Vector3[mesh.Positions.Length],
             Normals = new Vector3[mesh.Positions.Length],
             Uvs = mesh.Uvs,
@@ -154,16 +154,16 @@ public static class ModelItems
         return result;
     }
 
-    private static Matrix4x4[] PlacesOf(ModelMeshDto mesh, ModelObjectDto item, Matrix4x4[] matrices, int index)
+    private static Matrix4x4[] PlacesOf(ModelMeshDto mesh, ModelObjectDto source, Matrix4x4[] matrices, int index)
     {
-        if (item.Skin is null || mesh.BoneIndices is null)
+        if (source.Skin is null || mesh.BoneIndices is null)
         {
             return new[] { matrices[index] };
         }
-        var combined = new Matrix4x4[item.Skin.Bones.Length];
+        var combined = new Matrix4x4[source.Skin.Bones.Length];
         for (var bone = 0; bone < combined.Length; bone++)
         {
-            combined[bone] = item.Skin.BindPoses[bone] * matrices[item.Skin.Bones[bone]];
+            combined[bone] = source.Skin.BindPoses[bone] * matrices[source.Skin.Bones[bone]];
         }
         var places = new Matrix4x4[mesh.Positions.Length];
         for (var v = 0; v < places.Length; v++)
@@ -182,7 +182,7 @@ public static class ModelItems
         return places;
     }
 
-    private static ModelMeshDto WithBlendShapes(ModelMeshDto mesh, ModelObjectDto item, bool isKept)
+    private static ModelMeshDto WithBlendShapes(ModelMeshDto mesh, ModelObjectDto source, bool isKept)
     {
         if (isKept || mesh.BlendShapes.Count == 0)
         {
@@ -190,9 +190,9 @@ public static class ModelItems
         }
         var positions = (Vector3[])mesh.Positions.Clone();
         var normals = (Vector3[])mesh.Normals.Clone();
-        for (var index = 0; index < Math.Min(mesh.BlendShapes.Count, item.BlendWeights?.Length ?? 0); index++)
+        for (var index = 0; index < Math.Min(mesh.BlendShapes.Count, source.BlendWeights?.Length ?? 0); index++)
         {
-            var weight = item.BlendWeights![index];
+            var weight = source.BlendWeights![index];
             var shape = mesh.BlendShapes[index];
             if (weight == 0)
             {

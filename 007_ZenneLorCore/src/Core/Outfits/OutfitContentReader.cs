@@ -49,10 +49,10 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         /// </summary>
         public static SlotAspect? GearScope(EquippableGroupDto outfit)
         {
-            var avatar = false;
-            var aura = false;
-            var props = false;
-            var effects = false;
+            var person = false;
+            var equipment = false;
+            var location = false;
+            var environment = false;
             if (outfit?.saved_auras != null)
             {
                 foreach (var branch in outfit.saved_auras)
@@ -62,14 +62,14 @@ namespace VelvoVo.ZenneLor.Core.Outfits
                     if (forSlot == null) continue;
                     switch (SlotRegistry.BaseAspectOf(forSlot.Value))
                     {
-                        case SlotAspect.Person: avatar = true; break;
-                        case SlotAspect.Equipment: aura = true; break;
-                        case SlotAspect.Location: props = true; break;
-                        case SlotAspect.Environment: effects = true; break;
+                        case SlotAspect.Person: person = true; break;
+                        case SlotAspect.Equipment: equipment = true; break;
+                        case SlotAspect.Location: location = true; break;
+                        case SlotAspect.Environment: environment = true; break;
                     }
                 }
             }
-            return SlotRegistry.GearScope(avatar, aura, props, effects);
+            return SlotRegistry.GearScope(person, equipment, location, environment);
         }
 
         /// <summary>

@@ -118,11 +118,11 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             // made URP Lit first.
             if (!BuiltInShaders.IsStandard(material.Shader)) return Assign(node, slot, materialPath);
 
-            var litPath = ConvertToLit(material, out var litMaterialPath);
-            if (litPath == null) return false;
+            var note = ConvertToLit(material, out var litMaterialPath);
+            if (note == null) return false;
 
             var assigned = Assign(Node(nodePath), slot, litMaterialPath!);
-            if (assigned) _store.Noted(litPath);
+            if (assigned) _store.Noted(note);
             return assigned;
         }
 

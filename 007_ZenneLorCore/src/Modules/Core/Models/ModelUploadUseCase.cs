@@ -162,14 +162,14 @@ public sealed class ModelUploadUseCase
         // in a container, where its bytes aren't a file of
         // their own to list here - isn't a second entry for
         // itself too.
-        var used_of_container = new HashSet<string>(
+        var embeddedNames = new HashSet<string>(
             model.Textures.Where(texture => texture.Path == null).Select(texture => texture.Name),
             StringComparer.OrdinalIgnoreCase);
 
         foreach (var image in images)
         {
             var name = ModelImages.NameOf(image);
-            if (!used_of_container.Contains(name) && used.Add(image))
+            if (!embeddedNames.Contains(name) && used.Add(image))
             {
                 model.Textures.Add(new ModelTextureDto { Name = name, Path = image });
             }
@@ -579,21 +579,21 @@ public sealed class ModelUploadUseCase
     /// </summary>
     private void HideReplaced()
     {
-        IReadOnlyList<string> slot = _equipmentStore.GetEquipped(_store.SlotKey);
-        if (_store.SubslotIndex >= slot.Count)
+        IReadOnlyList<string> equipped = _equipmentStore.GetEquipped(_store.SlotKey);
+        if (_store.SubslotIndex >= equipped.Count)
         {
             return;
         }
-        _replacedItemId = slot[_store.SubslotIndex];
+        _replacedItemId = equipped[_store.SubslotIndex];
         _mounter.SetMountActive(_store.SlotKey, _store.SubslotIndex, false);
     }
 
     private void ShowReplaced()
     {
-        IReadOnlyList<string> slot = _equipmentStore.GetEquipped(_store.SlotKey);
+        IReadOnlyList<string> equipped = _equipmentStore.GetEquipped(_store.SlotKey);
         if (_replacedItemId != null &&
-            _store.SubslotIndex < slot.Count &&
-            slot[_store.SubslotIndex] == _replacedItemId)
+            _store.SubslotIndex < equipped.Count &&
+            equipped[_store.SubslotIndex] == _replacedItemId)
         {
             _mounter.SetMountActive(_store.SlotKey, _store.SubslotIndex, true);
         }

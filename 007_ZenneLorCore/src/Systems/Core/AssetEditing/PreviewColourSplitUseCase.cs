@@ -72,15 +72,15 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                     _surfaceClone = clone;
                     _surfaceParts = parts;
                 }
-                var grouped = _surface;
+                var cachedSurface = _surface;
 
-                if (!grouped.HasColourSource)
+                if (!cachedSurface.HasColourSource)
                     return Fail(Localizable.Text("Its material has no texture or vertex colours to split by."));
 
                 var (grouping, preview) = await Task.Run(() =>
                 {
-                    var groups = ColourGroups.Group(grouped, colours, smoothing);
-                    return (groups, groups.Groups.Count < 2 ? null : PreviewOf(grouped, groups, smoothing));
+                    var groups = ColourGroups.Group(cachedSurface, colours, smoothing);
+                    return (groups, groups.Groups.Count < 2 ? null : PreviewOf(cachedSurface, groups, smoothing));
                 });
                 if (Superseded(request) || !ReferenceEquals(clone, _store.LoadedFor))
                     return Result<bool>.Ok(false);
@@ -207,9 +207,9 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             if (split.BlendSources == null) return "nothing cut";
 
             int blended = 0;
-            for (int through = 0; through < split.VertexSources.Length; through++)
+            for (int vertex = 0; vertex < split.VertexSources.Length; vertex++)
             {
-                if (split.BlendSources[through * 3 + 1] >= 0) blended++;
+                if (split.BlendSources[vertex * 3 + 1] >= 0) blended++;
             }
 
             return $"{blended} vertices made cutting along the groups' edges";

@@ -547,18 +547,18 @@ namespace VelvoVo.ZenneLor.Core.Campaign
             }
             MutateCampaign(campaignId, campaign =>
             {
-                var stragglers = new List<EncounterDto>();
+                var remaining = new List<EncounterDto>();
                 if (campaign.encounters != null)
                 {
                     foreach (EncounterDto encounter in campaign.encounters)
                     {
                         if (encounter.chapter_id != chapterId)
                         {
-                            stragglers.Add(encounter);
+                            remaining.Add(encounter);
                         }
                     }
                 }
-                return WithChapters(WithEncounters(campaign, stragglers),
+                return WithChapters(WithEncounters(campaign, remaining),
                     RemoveById(campaign.chapters, chapterId, c => c.id));
             });
         }

@@ -29,17 +29,17 @@ public static class ModelParts
         // geometry up into it, so it stays named and nested without being its own part.
         void Walk(int index, int depth)
         {
-            var dto = model.Objects[index];
+            var node = model.Objects[index];
             var drawn = children[index].Where(child => meshes[child].Count > 0).ToList();
-            if (dto.Mesh >= 0 || drawn.Count > 1)
+            if (node.Mesh >= 0 || drawn.Count > 1)
             {
                 parts.Add(new ModelPart
                 {
                     Object = index,
-                    Name = dto.Name,
+                    Name = node.Name,
                     Depth = depth,
-                    Triangles = dto.Mesh >= 0
-                        ? model.Meshes[dto.Mesh].Submeshes.Sum(triangles => triangles.Length / 3)
+                    Triangles = node.Mesh >= 0
+                        ? model.Meshes[node.Mesh].Submeshes.Sum(triangles => triangles.Length / 3)
                         : 0,
                     Meshes = meshes[index],
                 });

@@ -52,11 +52,11 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
             // Records are keyed by their normal bundle name (AssetLinks.NormalBundleName); a queued
             // name that appears twice keeps its latest request, a built one its first bundle.
             var queued = (queue.IsSuccess ? queue.Value : System.Array.Empty<BundleBuildRequestDto>())
-                .Select(request => (Name: AssetLinks.NormalBundleName(request.BundleName), Published: request))
+                .Select(request => (Name: AssetLinks.NormalBundleName(request.BundleName), Request: request))
                 .Where(pair => pair.Name != null)
                 .GroupBy(pair => pair.Name)
-                .ToDictionary(group => group.Key, group => group.Last().Published);
-            var builtNames = (built.IsSuccess ? built.Value : System.Array.Empty<BuiltBundleDto>())
+                .ToDictionary(group => group.Key, group => group.Last().Request);
+            var builtBundles = (built.IsSuccess ? built.Value : System.Array.Empty<BuiltBundleDto>())
                 .Select(bundle => (Name: AssetLinks.NormalBundleName(bundle.BundleName), Built: bundle))
                 .Where(pair => pair.Name != null)
                 .GroupBy(pair => pair.Name)
@@ -74,8 +74,8 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
 
             _store.BundlesListed(
                 queued,
-                builtNames,
-                !_store.BundlesLoaded && builtNames.Count > 0,
+                builtBundles,
+                !_store.BundlesLoaded && builtBundles.Count > 0,
                 linkedItems);
         }
     }

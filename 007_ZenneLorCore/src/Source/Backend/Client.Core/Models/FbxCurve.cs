@@ -65,26 +65,26 @@ internal sealed class FbxCurve {
         if (ticks <= _times[0]) return (float)_values[0];
         int last = _times.Length - 1;
         if (ticks >= _times[last]) return (float)_values[last];
-        int to = 0;
-        int from = last;
-        // keep to on the lower key, from on the higher - the search ends when they meet
-        while (from - to > 1) {
-            int mid = (to + from) / 2;
-            if (_times[mid] <= ticks) to = mid;
-            else from = mid;
+        int lower = 0;
+        int upper = last;
+        // lower stays on the lower key, upper on the higher - the search ends when they meet
+        while (upper - lower > 1) {
+            int mid = (lower + upper) / 2;
+            if (_times[mid] <= ticks) lower = mid;
+            else upper = mid;
         }
-        double value = _values[to];
-        double other = _values[from];
-        int flags = _flags[to];
+        double value = _values[lower];
+        double other = _values[upper];
+        int flags = _flags[lower];
         if ((flags & Constant) != 0) return (float)((flags & ConstantUntilNext) != 0 ? other : value);
-        double span = (_times[from] - _times[to]) / TicksPerSecond;
+        double span = (_times[upper] - _times[lower]) / TicksPerSecond;
         // where the moment falls between the keys, as a fraction of the span
-        double fraction = (ticks - _times[to]) / (_times[from] - _times[to]);
+        double fraction = (ticks - _times[lower]) / (_times[upper] - _times[lower]);
         if ((flags & Linear) != 0) return (float)(value + (other - value) * fraction);
         // the slopes are per second, so they are stretched onto
         // this span before the curve is read
-        double outgoing = _slopes[to * 2] * span;
-        double incoming = _slopes[to * 2 + 1] * span;
+        double outgoing = _slopes[lower * 2] * span;
+        double incoming = _slopes[lower * 2 + 1] * span;
         double d = fraction, d2 = d * d, d3 = d2 * d;
         return (float)((2 * d3 - 3 * d2 + 1) * value
             + (d3 - 2 * d2 + d) * outgoing

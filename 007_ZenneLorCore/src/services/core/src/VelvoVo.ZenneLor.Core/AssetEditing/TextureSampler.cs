@@ -63,10 +63,10 @@ public sealed class TextureSampler
         double fx = x - xFloor;
         double fy = y - yFloor;
 
-        int x0 = Column((long)xFloor, width, _texture.RepeatU);
-        int x1 = Column((long)xFloor + 1, width, _texture.RepeatU);
-        int y0 = Column((long)yFloor, height, _texture.RepeatV);
-        int y1 = Column((long)yFloor + 1, height, _texture.RepeatV);
+        int x0 = Wrap((long)xFloor, width, _texture.RepeatU);
+        int x1 = Wrap((long)xFloor + 1, width, _texture.RepeatU);
+        int y0 = Wrap((long)yFloor, height, _texture.RepeatV);
+        int y1 = Wrap((long)yFloor + 1, height, _texture.RepeatV);
 
         byte[] pixels = _texture.Pixels;
         int i00 = (y0 * width + x0) * 4;
@@ -82,7 +82,7 @@ public sealed class TextureSampler
         }
     }
 
-    private static int Column(long index, int size, bool repeat)
+    private static int Wrap(long index, int size, bool repeat)
     {
         if (repeat)
         {

@@ -103,11 +103,11 @@ public static class Tinting
 
         var sorted = used.Select(i => luminance[i]).OrderBy(v => v).ToArray();
         float luminanceScale = Math.Max(sorted[(int)(BulkPercentile * (sorted.Length - 1))], 1e-3f);
-        float toOnePointZero = Knee / luminanceScale;
+        float toKnee = Knee / luminanceScale;
 
         var greyValues = new float[count];
         for (int i = 0; i < count; i++)
-            greyValues[i] = SoftKnee(luminance[i] * toOnePointZero);
+            greyValues[i] = SoftKnee(luminance[i] * toKnee);
 
         if (fillOutside && region != null)
             FillOutside(greyValues, region, width, height,

@@ -100,11 +100,11 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                     : Result<InventoryAssetBundleDto>.Fail(bytes.Error);
                 if (!result.IsSuccess)
                 {
-                    var platform = built.BundleName;
-                    var where = PlatformName(file.Platform);
+                    var bundleName = built.BundleName;
+                    var platformName = PlatformName(file.Platform);
                     var failure = result.Error;
                     var rollback = await RollBackAsync(uploaded);
-                    var mixed = $"Uploading {platform} for {where} failed: {failure}. The old bundles are still active; upload again.{rollback}";
+                    var mixed = $"Uploading {bundleName} for {platformName} failed: {failure}. The old bundles are still active; upload again.{rollback}";
                     _logger.LogWarning($"[Bundles] {mixed}");
                     _store.Failed(mixed);
                     await RefreshAsync(uploaded.Count > 0);
