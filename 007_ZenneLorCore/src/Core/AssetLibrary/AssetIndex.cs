@@ -129,7 +129,7 @@ public static class AssetIndex
             {
                 var facts = factsOf(path);
 
-                var folder = new AssetFolder
+                return new AssetFolder
                 {
                     Path = path,
                     Name = AssetPaths.NameOf(path),
@@ -140,7 +140,6 @@ public static class AssetIndex
                     Folders = Folders(path, factsOf),
                     Assets = _entries.TryGetValue(path, out var entries) ? Sorted(entries) : [],
                 };
-                return folder;
             }).ToList();
         }
 

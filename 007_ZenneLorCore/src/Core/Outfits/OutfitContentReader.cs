@@ -19,8 +19,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         /// </summary>
         public static SlotAspect SavedCategory(EquippableGroupDto outfit)
         {
-            var category = StoredCategory(outfit);
-            return category ?? EffectiveCategory(outfit);
+            return StoredCategory(outfit) ?? EffectiveCategory(outfit);
         }
 
         /// <summary>

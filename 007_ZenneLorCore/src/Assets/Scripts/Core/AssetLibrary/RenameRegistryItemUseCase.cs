@@ -77,7 +77,7 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
             string newName = name.Trim();
             if (newName == item.Name)
             {
-                return Result<string>.Ok((string)null); // The pencil still holds the item's own name: nothing to change.
+                return Result<string>.Ok(null); // The pencil still holds the item's own name: nothing to change.
             }
 
             _store.Begin(AssetOperation.RenamingItem);

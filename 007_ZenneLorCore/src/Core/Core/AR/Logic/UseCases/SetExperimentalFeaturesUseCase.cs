@@ -20,8 +20,7 @@ public sealed class SetExperimentalFeaturesUseCase
 
     public bool IsOn(ExperimentalFeature feature)
     {
-        var saved = _preferences.Get(feature);
-        return saved ?? DefaultIsOn;
+        return _preferences.Get(feature) ?? DefaultIsOn;
     }
 
     public void ApplySaved()
