@@ -46,6 +46,6 @@ namespace VelvoVo.ZenneLor.Core.ItemReview
         public bool CanShow => InventoryItems.BundleOf(Item) != null;
 
         /// <summary>True when the CLR stamp is among the recorded flags.</summary>
-        public bool IsCleared => Flags.Any(flag => flag != null && string.Equals(flag.code?.Trim(), "CLR", System.StringComparison.OrdinalIgnoreCase));
+        public bool IsCleared => Flags.Any(flag => flag != null && string.Equals(flag.code?.Trim(), AssetAudit.AuditFlags.ClearedCode, System.StringComparison.OrdinalIgnoreCase));
     }
 }

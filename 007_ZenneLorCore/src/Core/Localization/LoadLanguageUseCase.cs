@@ -33,14 +33,14 @@ namespace VelvoVo.ZenneLor.Core.Localization
             var languages = new List<LanguageDto> { LanguageStore.English };
             foreach (var language in _source.ListLanguages())
             {
-                if (language.code != "en") languages.Add(language);
+                if (language.code != LanguageStore.SourceLanguage) languages.Add(language);
             }
 
-            string system    = Match(languages, _preferences.GetSystemLanguage()) ?? "en";
+            string system    = Match(languages, _preferences.GetSystemLanguage()) ?? LanguageStore.SourceLanguage;
             _store.SetLanguages(languages, system);
 
             string code          = Match(languages, _preferences.GetLanguage()) ?? system;
-            var    translations  = code == "en" ? null : _source.Load(code);
+            var    translations  = code == LanguageStore.SourceLanguage ? null : _source.Load(code);
             _store.SetLanguage(code, translations);
 
             _logger.Log($"[Language] Showing {code} ({(translations != null ? translations.Count : 0)} translations).");

@@ -39,7 +39,7 @@ namespace VelvoVo.ZenneLor.Core.Localization
 
             if (matched != _store.Language)
             {
-                var translations = matched == "en" ? null : _source.Load(matched);
+                var translations = matched == LanguageStore.SourceLanguage ? null : _source.Load(matched);
                 _store.SetLanguage(matched, translations);
                 _logger.Log($"[Language] Switched to {matched} ({(translations != null ? translations.Count : 0)} translations).");
             }

@@ -29,7 +29,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         public static SlotAspect? StoredCategory(EquippableGroupDto outfit)
         {
             if (outfit?.saved_auras == null) return null;
-            if (!outfit.saved_auras.TryGetValue("category", out var entries)) return null;
+            if (!outfit.saved_auras.TryGetValue(OutfitKeys.Category, out var entries)) return null;
             if (entries == null || entries.Count == 0) return null;
 
             var stored = entries[0]?.category;
@@ -120,7 +120,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
             var saved = new Dictionary<string, List<EquippableDto>>
             {
-                ["category"] = new List<EquippableDto> { new EquippableDto { category = scope.ToString() } },
+                [OutfitKeys.Category] = new List<EquippableDto> { new EquippableDto { category = scope.ToString() } },
             };
 
             foreach (var slot in SlotRegistry.SlotsFor(scope))
@@ -136,7 +136,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
             {
                 if (role == SlotAspect.PostFX && settings != null)
                 {
-                    saved["postfx"] = new List<EquippableDto> { new EquippableDto { settings = settings } };
+                    saved[OutfitKeys.PostFx] = new List<EquippableDto> { new EquippableDto { settings = settings } };
                 }
             }
 
@@ -157,7 +157,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         public static PostFxSettingsDto PostFx(EquippableGroupDto outfit)
         {
             if (outfit?.saved_auras == null) return null;
-            if (!outfit.saved_auras.TryGetValue("postfx", out var entries)) return null;
+            if (!outfit.saved_auras.TryGetValue(OutfitKeys.PostFx, out var entries)) return null;
             if (entries == null || entries.Count == 0) return null;
             return entries[0]?.settings;
         }

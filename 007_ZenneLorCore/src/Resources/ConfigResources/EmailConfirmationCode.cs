@@ -4,7 +4,7 @@ namespace VelvoVo.ZenneLor.Core.Auth
 {
     public static class EmailConfirmationCode
     {
-        public const string Placeholder = "XXXX-XXXX";
+        public const string Placeholder = PasswordResetCode.Placeholder;
 
         public static string Normalize(string raw) => PasswordResetCode.Normalize(raw);
         public static string FormatTyped(string typed) => PasswordResetCode.FormatTyped(typed);

@@ -66,7 +66,7 @@ namespace VelvoVo.ZenneLor.Core.Models
         {
             private readonly byte[] _bytes;
             private readonly bool _isWide;
-            private int _position = 27;
+            private int _position = HeaderLength;
 
             public BinaryParser(byte[] bytes, bool isWide) { _bytes = bytes; _isWide = isWide; }
             public void Read(FbxNode root) { while (_position < _bytes.Length) { var child = ReadNode(0); if (child == null) break; root.Children.Add(child); } }

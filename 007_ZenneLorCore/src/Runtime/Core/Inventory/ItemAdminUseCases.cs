@@ -108,7 +108,7 @@ namespace VelvoVo.ZenneLor.Core.Inventory
             }
 
             var language = _languageStore.Language;
-            var result = language == "en"
+            var result = language == LanguageStore.SourceLanguage
                 ? await _repository.UpdateItemDetailsAsync(itemId, name, description)
                 : await _repository.UpdateItemTranslationAsync(itemId, language, name, description);
 

@@ -651,7 +651,7 @@ public sealed class ItemReviewStore
     }
 
     private bool IsClearedTag(int flagId) =>
-        Catalog.Any(flag => flag is not null && flag.id == flagId && string.Equals(flag.code?.Trim(), "CLR", StringComparison.OrdinalIgnoreCase));
+        Catalog.Any(flag => flag is not null && flag.id == flagId && string.Equals(flag.code?.Trim(), AuditFlags.ClearedCode, StringComparison.OrdinalIgnoreCase));
 
     private int _lastShownIndex = -1;
 }

@@ -410,7 +410,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                 MeshTextureDto texture = surface.MainTexture;
                 int vertices = mesh.Positions.Length / 3;
                 if (texture == null || mesh.Uvs == null || mesh.Uvs.Length < vertices * 2) return null;
-                if (grouping.Groups.Count < 2 || surface.TriangleCount == 0) return null;
+                if (grouping.Groups.Count < ColourGroups.MinGroups || surface.TriangleCount == 0) return null;
                 if (texture.Width <= 0 || texture.Height <= 0
                     || texture.Pixels == null || texture.Pixels.Length < texture.Width * texture.Height * 4)
                     return null;
@@ -443,7 +443,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                 }
 
                 // The band is widened by two rings of triangles around every vertex between classes.
-                for (int pass = 0; pass < 2; pass++)
+                for (int pass = 0; pass < FreeRings; pass++)
                 {
                     bool[] grown = (bool[])shared.Clone();
                     for (int t = 0; t < surface.TriangleCount; t++)
@@ -713,7 +713,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                 if (right < left || top < bottom) return false;
 
                 long size = (right - left + 1) * (top - bottom + 1);
-                long step = size > MaxScannedTexels ? (long)Math.Ceiling(Math.Sqrt(size / 262_144.0)) : 1;
+                long step = size > MaxScannedTexels ? (long)Math.Ceiling(Math.Sqrt(size / (double)MaxScannedTexels)) : 1;
                 for (long row = bottom; row <= top; row += step)
                 {
                     for (long column = left; column <= right; column += step)

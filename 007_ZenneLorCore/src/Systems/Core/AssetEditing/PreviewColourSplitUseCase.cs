@@ -80,7 +80,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                 var (grouping, preview) = await Task.Run(() =>
                 {
                     var groups = ColourGroups.Group(cachedSurface, colours, smoothing);
-                    return (groups, groups.Groups.Count < 2 ? null : PreviewOf(cachedSurface, groups, smoothing));
+                    return (groups, groups.Groups.Count < ColourGroups.MinGroups ? null : PreviewOf(cachedSurface, groups, smoothing));
                 });
                 if (Superseded(request) || !ReferenceEquals(clone, _store.LoadedFor))
                     return Result<bool>.Ok(false);
@@ -118,8 +118,8 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             if (partId == null || !_store.Parts.Any(part => part.Id == partId)) partId = _store.PartId;
 
             // Values outside the slider's limits are clamped to the nearest choice rather than refused.
-            colours = Math.Max(2, Math.Min(8, colours));
-            smoothing = Math.Max(0, Math.Min(4, smoothing));
+            colours = Math.Max(ColourGroups.MinGroups, Math.Min(ColourGroups.MaxGroups, colours));
+            smoothing = Math.Max(0, Math.Min(ColourGroups.MaxSmoothing, smoothing));
 
             if (partId == _store.PartId && colours == _store.Colours && smoothing == _store.Smoothing)
                 return Task.FromResult(Result<bool>.Ok(false));
@@ -162,7 +162,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             if (!_sessionStore.IsAdmin || _store.IsBusy || !_store.IsPreviewing || _store.Grouping == null)
                 return Result<bool>.Fail(Localizable.Text("Preview the groups first."));
 
-            if (_store.Grouping.Groups.Count <= 2) return Result<bool>.Fail(Localizable.Text("A split needs at least two groups."));
+            if (_store.Grouping.Groups.Count <= ColourGroups.MinGroups) return Result<bool>.Fail(Localizable.Text("A split needs at least two groups."));
 
             if (_surface == null || _surfacePartId != _store.GroupedPartId || !ReferenceEquals(_surfaceClone, _store.LoadedFor))
                 return Result<bool>.Fail(Localizable.Text("Preview the groups first."));

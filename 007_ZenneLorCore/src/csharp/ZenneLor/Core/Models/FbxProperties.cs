@@ -35,7 +35,7 @@ internal sealed class FbxProperties
     public Vector3 Vector(string name, Vector3 otherwise = default)
     {
         var item = Find(name);
-        return item is null ? otherwise : new Vector3((float)item.Number(4), (float)item.Number(5), (float)item.Number(6));
+        return item is null ? otherwise : new Vector3((float)item.Number(FirstValue), (float)item.Number(FirstValue + 1), (float)item.Number(FirstValue + 2));
     }
 
     FbxNode? Find(string name)
