@@ -7,7 +7,7 @@ namespace VelvoVo.ZenneLor.Core.ItemReview
 {
     /// <summary>
     /// One catalogue item as the review list shows it: its metadata, the workflow stages recorded
-    /// against it, and — once a bundle is on this device — the asset folder it came from (TASK-1014).
+    /// against it, and — once a bundle is on this device — the asset folder it came from.
     /// </summary>
     public sealed class ReviewItem
     {

@@ -3,7 +3,7 @@ using System;
 namespace VelvoVo.ZenneLor.Core.Layout
 {
     /// <summary>
-    /// The adjustable camera view's size (TASK-1065). The width follows the drag and the
+    /// The adjustable camera view's size. The width follows the drag and the
     /// slider, published each change so the screen resizes, and a reset drops it back to
     /// the default.
     ///

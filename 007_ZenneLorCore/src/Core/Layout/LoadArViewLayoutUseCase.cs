@@ -3,7 +3,7 @@ using VelvoVo.ZenneLor.Contracts.Layout;
 namespace VelvoVo.ZenneLor.Core.Layout
 {
     /// <summary>
-    /// Seeds the adjustable camera view's size from the player's saved width (TASK-1065),
+    /// Seeds the adjustable camera view's size from the player's saved width,
     /// or the default when none is saved.
     /// </summary>
     public sealed class LoadArViewLayoutUseCase

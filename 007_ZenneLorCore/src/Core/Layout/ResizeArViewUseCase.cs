@@ -3,7 +3,7 @@ using VelvoVo.ZenneLor.Contracts.Layout;
 namespace VelvoVo.ZenneLor.Core.Layout
 {
     /// <summary>
-    /// Applies a change to the adjustable camera view's size (TASK-1065) — the live width
+    /// Applies a change to the adjustable camera view's size — the live width
     /// while the player drags or slides — and, when kept, saves it. A width kept at the
     /// default clears the saved one.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace VelvoVo.ZenneLor.Core.Auth;
 
 /// <summary>
-/// The emailed credential that re-enters an account when its password is forgotten (API doc §13.5):
+/// The emailed credential that re-enters an account when its password is forgotten:
 /// <c>XXXX-XXXX</c>, not a product key.
 /// </summary>
 /// <remarks>

@@ -5,7 +5,7 @@ using VelvoVo.ZenneLor.Contracts.Logging;
 namespace VelvoVo.ZenneLor.Core.Auth;
 
 /// <summary>
-/// Exchanges the stored refresh token for a fresh token pair (API doc §13.2) so the session can
+/// Exchanges the stored refresh token for a fresh token pair so the session can
 /// continue.
 /// </summary>
 /// <remarks>

@@ -5,7 +5,7 @@ using VelvoVo.ZenneLor.Contracts.Logging;
 namespace VelvoVo.ZenneLor.Core.Auth;
 
 /// <summary>
-/// Sets a new password using the emailed reset code (API doc §13.5, screen 81), validating the
+/// Sets a new password using the emailed reset code, validating the
 /// client-side rules before anything goes over the network.
 /// </summary>
 /// <remarks>
