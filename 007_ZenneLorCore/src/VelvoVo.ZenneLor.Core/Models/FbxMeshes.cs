@@ -77,13 +77,13 @@ namespace VelvoVo.ZenneLor.Core.Models
             }
             if (builder.Points.Count == 0) return null;
 
-            var contract = builder.ToMesh(FbxScene.NameOf(geometry), offset);
+            var modelMesh = builder.ToMesh(FbxScene.NameOf(geometry), offset);
             var mesh = new FbxMesh();
             mesh.MaterialSlots = builder.MaterialSlots.ToArray();
-            mesh.Skin = ReadSkin(geometry, builder.Points, contract, objects);
-            mesh.BlendWeights = ReadBlendShapes(geometry, builder.Points, contract, offset);
+            mesh.Skin = ReadSkin(geometry, builder.Points, modelMesh, objects);
+            mesh.BlendWeights = ReadBlendShapes(geometry, builder.Points, modelMesh, offset);
             mesh.Index = _model.Meshes.Count;
-            _model.Meshes.Add(contract);
+            _model.Meshes.Add(modelMesh);
             return mesh;
         }
 

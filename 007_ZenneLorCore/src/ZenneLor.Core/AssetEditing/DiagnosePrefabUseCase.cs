@@ -65,7 +65,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                 }
 
                 HashSet<string> sized = new(StringComparer.OrdinalIgnoreCase);
-                Dictionary<string, MeshTextureDto> pixels = new(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, MeshTextureDto> readTextures = new(StringComparer.OrdinalIgnoreCase);
                 foreach (PrefabMaterialDto material in used.Where(material => material.CanEdit))
                 {
                     Result<MaterialMapsDto> described = _repairer.Describe(material.Path);
@@ -88,13 +88,13 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                     }
 
                     Normals(maps, tools);
-                    Metallic(maps, tools, pixels);
+                    Metallic(maps, tools, readTextures);
 
                     if (maps.BaseMap == null)
                     {
                         continue;
                     }
-                    MeshTextureDto baseMap = Read(maps.BaseMap.Path, pixels);
+                    MeshTextureDto baseMap = Read(maps.BaseMap.Path, readTextures);
                     if (baseMap == null)
                     {
                         continue;
@@ -182,12 +182,12 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
         }
 
         private void Metallic(MaterialMapsDto maps, Dictionary<PrefabTool, List<string>> tools,
-            Dictionary<string, MeshTextureDto> pixels)
+            Dictionary<string, MeshTextureDto> readTextures)
         {
             MapTextureDto metallic = maps.MetallicMap;
             if (metallic != null && !IsNormalMap(metallic))
             {
-                MeshTextureDto read = Read(metallic.Path, pixels);
+                MeshTextureDto read = Read(metallic.Path, readTextures);
                 if (read == null)
                 {
                     return;
@@ -244,9 +244,9 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             }
             else if (metallic == null)
             {
-                (MapTextureDto MetallicMap, MapTextureDto OcclusionMap, MapTextureDto RoughnessMap) found =
+                (MapTextureDto MetallicMap, MapTextureDto SmoothnessMap, MapTextureDto OcclusionMap) found =
                     MetallicSources.Suggest(maps);
-                List<string> names = new[] { found.MetallicMap, found.OcclusionMap }
+                List<string> names = new[] { found.MetallicMap, found.SmoothnessMap }
                     .Where(texture => texture != null).Select(texture => texture.Name).ToList();
                 if (names.Count > 0)
                 {
@@ -256,15 +256,15 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             }
         }
 
-        private MeshTextureDto Read(string path, Dictionary<string, MeshTextureDto> pixels)
+        private MeshTextureDto Read(string path, Dictionary<string, MeshTextureDto> readTextures)
         {
-            if (pixels.TryGetValue(path, out MeshTextureDto texture))
+            if (readTextures.TryGetValue(path, out MeshTextureDto texture))
             {
                 return texture;
             }
             Result<MeshTextureDto> read = _repairer.ReadTexture(path);
             texture = read.IsSuccess ? read.Value : null;
-            pixels[path] = texture;
+            readTextures[path] = texture;
             return texture;
         }
 

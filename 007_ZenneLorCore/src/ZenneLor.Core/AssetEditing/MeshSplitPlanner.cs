@@ -49,7 +49,7 @@ public static class MeshSplitPlanner
         if (cut.BlendSources is not { } sources) return plan;
 
         var written = plan.VertexSources.Length;
-        var first = new int[written];
+        var vertexSources = new int[written];
         var blendSources = new int[written * 3];
         var blendWeights = new float[written * 3];
         for (var vertex = 0; vertex < written; vertex++)
@@ -57,7 +57,7 @@ public static class MeshSplitPlanner
             var origin = plan.VertexSources[vertex];
             if (origin < cut.OriginalVertices)
             {
-                first[vertex] = origin;
+                vertexSources[vertex] = origin;
                 blendSources[vertex * 3] = origin;
                 blendSources[vertex * 3 + 1] = -1;
                 blendSources[vertex * 3 + 2] = -1;
@@ -74,12 +74,12 @@ public static class MeshSplitPlanner
                     && cut.BlendWeights[source + weight] > cut.BlendWeights[source + kept])
                     kept = weight;
             }
-            first[vertex] = cut.BlendSources[source + kept];
+            vertexSources[vertex] = cut.BlendSources[source + kept];
         }
 
         return new MeshSplitDto
         {
-            VertexSources = first,
+            VertexSources = vertexSources,
             BlendSources = blendSources,
             BlendWeights = blendWeights,
             KeptVertices = plan.KeptVertices,
@@ -276,12 +276,12 @@ public static class MeshSplitPlanner
             var tiled = WithTiling(texture, main);
             // The main texture is baked at the group's size; the others in proportion to
             // their own size, never larger.
-            var size_ = ReferenceEquals(texture, main) ? size : Math.Max(
+            var textureSize = ReferenceEquals(texture, main) ? size : Math.Max(
                 32, PowerOfTwoAtLeast(
                     (int)Math.Round((double)size * Math.Max(texture.Width, texture.Height) / longer)));
-            size_ = Math.Min(size_, size);
+            textureSize = Math.Min(textureSize, size);
             baked.Add(TextureBaker.Bake(tiled, name + Suffix(texture.Property),
-                size_, size_, triangles));
+                textureSize, textureSize, triangles));
         }
         return baked;
     }

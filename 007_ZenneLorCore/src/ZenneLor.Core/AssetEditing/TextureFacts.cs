@@ -35,7 +35,7 @@ public sealed class TextureFacts
     {
         var pixels = rgba.Length / 4;
         var total = 0;
-        var blitted = 0;
+        var seeThrough = 0;
         var covered = new List<int>();
 
         for (var index = 0; index < pixels; index++)
@@ -49,7 +49,7 @@ public sealed class TextureFacts
 
             if (rgba[index * 4 + 3] < 128)
             {
-                blitted++;
+                seeThrough++;
             }
 
             if (rgba[index * 4 + 3] < 3)
@@ -68,7 +68,7 @@ public sealed class TextureFacts
 
         if (covered.Count == 0)
         {
-            return new TextureFacts { IsGreyscale = true, SeeThroughShare = total > 0 ? (double)blitted / total : 0 };
+            return new TextureFacts { IsGreyscale = true, SeeThroughShare = total > 0 ? (double)seeThrough / total : 0 };
         }
 
         var step = Math.Max(1, covered.Count / Samples);
@@ -84,21 +84,21 @@ public sealed class TextureFacts
             spread += (Math.Abs(r - g) + Math.Abs(g - b)) / 255.0;
 
             // OKLab, with lightness halved so hue and chroma weigh more
-            var lin = new double[3];
+            var lab = new double[3];
             SplitSurface.LinearToLab(
                 TextureSampler.SrgbUnitToLinear(r / 255.0),
                 TextureSampler.SrgbUnitToLinear(g / 255.0),
                 TextureSampler.SrgbUnitToLinear(b / 255.0),
-                lin, 0);
-            lin[0] *= 0.5;
-            points.Add(lin);
+                lab, 0);
+            lab[0] *= 0.5;
+            points.Add(lab);
         }
 
         return new TextureFacts
         {
             IsGreyscale = spread / points.Count < 0.04,
             ColourDistance = TwoColours(points),
-            SeeThroughShare = total > 0 ? (double)blitted / total : 0.0,
+            SeeThroughShare = total > 0 ? (double)seeThrough / total : 0.0,
         };
     }
 

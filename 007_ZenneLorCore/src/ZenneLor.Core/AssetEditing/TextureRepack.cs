@@ -116,10 +116,10 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             layout.Islands = islandCount;
 
             if (Pack(Boxes(info, meshList, kept, islands, islandCount, layout),
-                layout, out var width2, out var height2, out var moveX, out var moveY))
+                layout, out var packedWidth, out var packedHeight, out var moveX, out var moveY))
             {
-                layout.Width = width2;
-                layout.Height = height2;
+                layout.Width = packedWidth;
+                layout.Height = packedHeight;
                 layout.MoveX = moveX;
                 layout.MoveY = moveY;
             }

@@ -82,12 +82,12 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
 
             foreach (var (folder, kept) in byFolder.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase))
             {
-                var firstSeen = kept.Select(file => AssetPaths.RelativeTo(file, folder)).OrderBy(file => file, StringComparer.OrdinalIgnoreCase).ToList();
+                var relativeFiles = kept.Select(file => AssetPaths.RelativeTo(file, folder)).OrderBy(file => file, StringComparer.OrdinalIgnoreCase).ToList();
 
                 if (!restoredState.TryGetValue(folder, out var pointer))
                 {
                     //  Not restored: every file in it is new.
-                    reports.Add(new FolderDivergence { Folder = folder, State = FolderSyncState.New, Added = firstSeen });
+                    reports.Add(new FolderDivergence { Folder = folder, State = FolderSyncState.New, Added = relativeFiles });
                     continue;
                 }
 
@@ -104,7 +104,7 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                 var added = new List<string>();
                 var unchanged = 0;
 
-                foreach (var file in firstSeen)
+                foreach (var file in relativeFiles)
                 {
                     string? expected;
                     if (judgedByFiles) expected = checkoutMd5?.Invoke(AssetPaths.Join(folder, file));

@@ -94,28 +94,28 @@ public static class ModelMaps
 
         // The factors are the multipliers laid over the maps, so a map chosen here has
         // nothing held back by the value the material carried before.
-        var changed = IsSame(material, original, kind);
+        var unchanged = IsSame(material, original, kind);
         switch (kind)
         {
             case ModelMapKind.Colour:
-                material.Colour = texture < 0 | changed
+                material.Colour = texture < 0 | unchanged
                     ? original.Colour
                     : new Vector4(1, 1, 1, original.Colour.W);
                 break;
             case ModelMapKind.Metallic:
-                material.Metallic = texture < 0 | changed ? original.Metallic : 1;
+                material.Metallic = texture < 0 | unchanged ? original.Metallic : 1;
                 break;
             case ModelMapKind.Roughness:
-                material.Roughness = texture < 0 | changed ? original.Roughness : 1;
+                material.Roughness = texture < 0 | unchanged ? original.Roughness : 1;
                 break;
             case ModelMapKind.Emission:
-                material.Emission = texture < 0 | changed ? original.Emission : Vector3.One;
+                material.Emission = texture < 0 | unchanged ? original.Emission : Vector3.One;
                 break;
             case ModelMapKind.Normal:
-                material.NormalScale = changed ? original.NormalScale : 1;
+                material.NormalScale = unchanged ? original.NormalScale : 1;
                 break;
             case ModelMapKind.Occlusion:
-                material.OcclusionStrength = changed ? original.OcclusionStrength : 1;
+                material.OcclusionStrength = unchanged ? original.OcclusionStrength : 1;
                 break;
         }
     }

@@ -23,9 +23,9 @@ public static class AppVersion
     /// on either side is simply not newer — never an error.
     /// </summary>
     public static bool IsNewer(string candidate, string current) =>
-        TryParse(candidate, out var c)
-        && TryParse(current, out var u)
-        && Compare(c, u) > 0;
+        TryParse(candidate, out var candidateParts)
+        && TryParse(current, out var currentParts)
+        && Compare(candidateParts, currentParts) > 0;
 
     public static bool TryParse(string text, out int[] parts)
     {

@@ -122,10 +122,10 @@ internal sealed class GltfScene
     {
         if ((int?)node["skin"] is not int skin || item.Mesh < 0 || _model.Meshes[item.Mesh].BoneIndices == null)
             return;
-        JToken skins = _json["skins"]![skin]!;
-        int[] bones = List(skins, "joints")
+        JToken skinJson = _json["skins"]![skin]!;
+        int[] bones = List(skinJson, "joints")
             .Select(joint => _objects.TryGetValue((int)joint, out int own) ? own : 0).ToArray();
-        float[]? binds = skins["inverseBindMatrices"] != null ? _buffers.Floats((int)skins["inverseBindMatrices"]!) : null;
+        float[]? binds = skinJson["inverseBindMatrices"] != null ? _buffers.Floats((int)skinJson["inverseBindMatrices"]!) : null;
         var poses = new Matrix4x4[bones.Length];
         for (int i = 0; i < bones.Length; i++)
         {
@@ -224,35 +224,35 @@ internal sealed class GltfScene
         var attributes = (JObject)primitive["attributes"]!;
         Vector3[] positions = Vectors((int)attributes["POSITION"]!);
         int[] triangles = Triangles(primitive, positions.Length);
-        var item = new ModelMeshDto { Positions = positions };
-        item.Submeshes.Add(triangles);
-        item.Normals = attributes["NORMAL"] != null ? Vectors((int)attributes["NORMAL"]!) : ModelMath.SmoothNormals(positions, item.Submeshes);
+        var part = new ModelMeshDto { Positions = positions };
+        part.Submeshes.Add(triangles);
+        part.Normals = attributes["NORMAL"] != null ? Vectors((int)attributes["NORMAL"]!) : ModelMath.SmoothNormals(positions, part.Submeshes);
         JToken? texture = attributes[$"TEXCOORD_{uvSet}"] ?? attributes["TEXCOORD_0"];
         if (texture != null)
         {
-            float[] uVs = _buffers.Floats((int)texture);
-            item.Uvs = new Vector2[positions.Length];
-            for (int i = 0; i < item.Uvs.Length; i++)
-                item.Uvs[i] = new Vector2(uVs[i * 2], 1 - uVs[i * 2 + 1]);
+            float[] uvs = _buffers.Floats((int)texture);
+            part.Uvs = new Vector2[positions.Length];
+            for (int i = 0; i < part.Uvs.Length; i++)
+                part.Uvs[i] = new Vector2(uvs[i * 2], 1 - uvs[i * 2 + 1]);
         }
         if (attributes["COLOR_0"] != null)
         {
             float[] colours = _buffers.Floats((int)attributes["COLOR_0"]!);
             int channels = colours.Length / Math.Max(1, positions.Length);
-            item.Colours = new Vector4[positions.Length];
-            for (int i = 0; i < item.Colours.Length; i++)
-                item.Colours[i] = new Vector4(colours[i * channels], colours[i * channels + 1],
+            part.Colours = new Vector4[positions.Length];
+            for (int i = 0; i < part.Colours.Length; i++)
+                part.Colours[i] = new Vector4(colours[i * channels], colours[i * channels + 1],
                     colours[i * channels + 2], channels > 3 ? colours[i * channels + 3] : 1);
         }
         if (attributes["JOINTS_0"] != null && attributes["WEIGHTS_0"] != null)
         {
-            item.BoneIndices = Array.ConvertAll(_buffers.Floats((int)attributes["JOINTS_0"]!), value => (int)value);
-            item.BoneWeights = _buffers.Floats((int)attributes["WEIGHTS_0"]!);
-            Balance(item.BoneWeights);
+            part.BoneIndices = Array.ConvertAll(_buffers.Floats((int)attributes["JOINTS_0"]!), value => (int)value);
+            part.BoneWeights = _buffers.Floats((int)attributes["WEIGHTS_0"]!);
+            Balance(part.BoneWeights);
         }
         foreach (JToken shape in List(primitive, "targets"))
-            item.BlendShapes.Add(ReadShape(shape, positions.Length));
-        return item;
+            part.BlendShapes.Add(ReadShape(shape, positions.Length));
+        return part;
     }
 
     private static void Balance(float[] weights)
@@ -284,10 +284,10 @@ internal sealed class GltfScene
     private Vector3[] Vectors(int accessor)
     {
         float[] values = _buffers.Floats(accessor);
-        var item = new Vector3[values.Length / 3];
-        for (int i = 0; i < item.Length; i++)
-            item[i] = new Vector3(values[i * 3], values[i * 3 + 1], values[i * 3 + 2]);
-        return item;
+        var vectors = new Vector3[values.Length / 3];
+        for (int i = 0; i < vectors.Length; i++)
+            vectors[i] = new Vector3(values[i * 3], values[i * 3 + 1], values[i * 3 + 2]);
+        return vectors;
     }
 
     private int[] Triangles(JObject primitive, int vertexCount)
@@ -301,10 +301,10 @@ internal sealed class GltfScene
         var triangles = new List<int>();
         for (int i = 2; i < indices.Length; i++)
         {
-            bool side = mode == 5;
-            triangles.Add(side ? indices[i - 2] : indices[0]);
-            triangles.Add(side && i % 2 == 1 ? indices[i] : indices[i - 1]);
-            triangles.Add(side && i % 2 == 1 ? indices[i - 1] : indices[i]);
+            bool isStrip = mode == 5;
+            triangles.Add(isStrip ? indices[i - 2] : indices[0]);
+            triangles.Add(isStrip && i % 2 == 1 ? indices[i] : indices[i - 1]);
+            triangles.Add(isStrip && i % 2 == 1 ? indices[i - 1] : indices[i]);
         }
         return [.. triangles];
     }

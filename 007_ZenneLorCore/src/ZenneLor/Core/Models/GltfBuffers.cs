@@ -73,12 +73,12 @@ namespace VelvoVo.ZenneLor.Core.Models
         /// <summary>The list an indices accessor names, as whole numbers.</summary>
         public int[] Indices(int accessor)
         {
-            var whereTo = _json["accessors"][accessor];
+            var accessorJson = _json["accessors"][accessor];
             return Array.ConvertAll(Read(
-                (int?)whereTo["bufferView"],
-                (int?)whereTo["byteOffset"] ?? 0,
-                (int)whereTo["componentType"],
-                (int)whereTo["count"],
+                (int?)accessorJson["bufferView"],
+                (int?)accessorJson["byteOffset"] ?? 0,
+                (int)accessorJson["componentType"],
+                (int)accessorJson["count"],
                 1, false),
                 value => (int)value);
         }
@@ -86,31 +86,31 @@ namespace VelvoVo.ZenneLor.Core.Models
         /// <summary>The list an accessor names, read out: a vertex's place, a unit's turn…</summary>
         public float[] Floats(int accessor)
         {
-            var whereTo = _json["accessors"][accessor];
-            int size = SizeOf((string)whereTo["type"]);
-            int type = (int)whereTo["componentType"];
-            bool isFraction = (bool?)whereTo["normalized"] == true;
+            var accessorJson = _json["accessors"][accessor];
+            int size = SizeOf((string)accessorJson["type"]);
+            int type = (int)accessorJson["componentType"];
+            bool isFraction = (bool?)accessorJson["normalized"] == true;
             var numbers = Array.ConvertAll(Read(
-                (int?)whereTo["bufferView"],
-                (int?)whereTo["byteOffset"] ?? 0,
+                (int?)accessorJson["bufferView"],
+                (int?)accessorJson["byteOffset"] ?? 0,
                 type,
-                (int)whereTo["count"],
+                (int)accessorJson["count"],
                 size, isFraction), value => (float)value);
 
             // A sparse list replaces only the numbers at the places it names: the odd vertex of an
             // animation that mostly stays put.
-            if (whereTo["sparse"] is JObject sparse)
+            if (accessorJson["sparse"] is JObject sparse)
             {
                 int count = (int)sparse["count"];
-                var where = Read(
+                var places = Read(
                     (int)sparse["indices"]["bufferView"], (int?)sparse["indices"]["byteOffset"] ?? 0,
                     (int)sparse["indices"]["componentType"], count, 1, false);
-                var them = Read(
+                var values = Read(
                     (int)sparse["values"]["bufferView"], (int?)sparse["values"]["byteOffset"] ?? 0,
                     type, count, size, isFraction);
                 for (int unit = 0; unit < count; unit++)
                 {
-                    double place = where[unit];
+                    double place = places[unit];
                     if (place < 0 || place >= numbers.Length / size)
                     {
                         throw new ModelFormatException(
@@ -118,7 +118,7 @@ namespace VelvoVo.ZenneLor.Core.Models
                     }
                     for (int n = 0; n < size; n++)
                     {
-                        numbers[(int)place * size + n] = (float)them[unit * size + n];
+                        numbers[(int)place * size + n] = (float)values[unit * size + n];
                     }
                 }
             }
@@ -146,10 +146,10 @@ namespace VelvoVo.ZenneLor.Core.Models
             var view = _json["bufferViews"][viewIndex.Value];
             var bytes = Buffer((int)view["buffer"]);
             int viewOffset = (int?)view["byteOffset"] ?? 0;
-            int source = type == 5120 || type == 5121 ? 1 : type == 5122 || type == 5123 ? 2 : 4;
-            int stride = (int?)view["byteStride"] ?? source * size;   // tells where one unit's bytes end and the next's begin
+            int componentSize = type == 5120 || type == 5121 ? 1 : type == 5122 || type == 5123 ? 2 : 4;
+            int stride = (int?)view["byteStride"] ?? componentSize * size;   // tells where one unit's bytes end and the next's begin
             if (count < 0 || viewOffset < 0 || offset < 0 || stride < 0 ||
-                count > 0 && (long)viewOffset + offset + (long)(count - 1) * stride + (long)size * source > bytes.Length)
+                count > 0 && (long)viewOffset + offset + (long)(count - 1) * stride + (long)size * componentSize > bytes.Length)
             {
                 throw new ModelFormatException(
                     "The glTF file is damaged: one of its lists runs past the end of its block.");
@@ -161,7 +161,7 @@ namespace VelvoVo.ZenneLor.Core.Models
             {
                 for (int n = 0; n < size; n++)
                 {
-                    int at = start + unit * stride + n * source;
+                    int at = start + unit * stride + n * componentSize;
                     numbers[unit * size + n] = type switch
                     {
                         5120 => isFraction ? Math.Max((sbyte)bytes[at] / 127.0, -1) : (sbyte)bytes[at],

@@ -205,7 +205,7 @@ public static class ColourGroups
     private static int[] Cluster(double[] lab, double[] weights, int groups)
     {
         int triangles = weights.Length;
-        var texelOfColour = new int[triangles];
+        var colourOfTriangle = new int[triangles];
 
         var indexOf = new Dictionary<(long L, long A, long B), int>(MixedKeys.Triples);
         var values = new List<double>();
@@ -224,7 +224,7 @@ public static class ColourGroups
                 values.Add(0); values.Add(0); values.Add(0);
                 totals.Add(0);
             }
-            texelOfColour[i] = colour;
+            colourOfTriangle[i] = colour;
 
             values[colour * 3] += lab[i * 3] * weights[i];
             values[colour * 3 + 1] += lab[i * 3 + 1] * weights[i];
@@ -247,22 +247,22 @@ public static class ColourGroups
         double bestScore = double.MaxValue;
         for (int start = 1; start <= Starts; start++)
         {
-            int[] colourOfColour = new int[colourWeights.Length];
+            int[] groupOfColour = new int[colourWeights.Length];
             double score = KMeans(
                 points, colourWeights, groups,
                 new Random(start * 7919),
-                colourOfColour);
+                groupOfColour);
 
             if (score < bestScore)
             {
                 bestScore = score;
-                best = colourOfColour;
+                best = groupOfColour;
             }
         }
 
         int[] result = new int[triangles];
         for (int i = 0; i < triangles; i++)
-            result[i] = best[texelOfColour[i]];
+            result[i] = best[colourOfTriangle[i]];
         return result;
     }
 
@@ -272,13 +272,13 @@ public static class ColourGroups
     /// its own median. Lower is clearer.
     /// </summary>
     private static double KMeans(
-        double[] lab, double[] weights, int groups, Random random, int[] colourOfColour)
+        double[] lab, double[] weights, int groups, Random random, int[] groupOfColour)
     {
         int points = weights.Length;
         double[] centres = SeedCentres(lab, weights, groups, random);
         var distanceSquared = new double[points];
 
-        for (int i = 0; i < points; i++) colourOfColour[i] = -1;
+        for (int i = 0; i < points; i++) groupOfColour[i] = -1;
 
         for (int iteration = 0; iteration < MaxIterations; iteration++)
         {
@@ -295,7 +295,7 @@ public static class ColourGroups
 
                 distanceSquared[i] = closestDistance;
 
-                if (colourOfColour[i] != closest) { colourOfColour[i] = closest; moved++; }
+                if (groupOfColour[i] != closest) { groupOfColour[i] = closest; moved++; }
             }
 
             // A stable assignment ends the iteration.
@@ -305,7 +305,7 @@ public static class ColourGroups
             var counts = new double[groups];
             for (int i = 0; i < points; i++)
             {
-                int g = colourOfColour[i];
+                int g = groupOfColour[i];
                 sums[g * 3] += lab[i * 3] * weights[i];
                 sums[g * 3 + 1] += lab[i * 3 + 1] * weights[i];
                 sums[g * 3 + 2] += lab[i * 3 + 2] * weights[i];
@@ -338,7 +338,7 @@ public static class ColourGroups
 
         double score = 0;
         for (int i = 0; i < points; i++)
-            score += Distance(lab, i, centres, colourOfColour[i]) * weights[i];
+            score += Distance(lab, i, centres, groupOfColour[i]) * weights[i];
         return score;
     }
 

@@ -92,12 +92,12 @@ public static class NeckBend
 
         //  the median width of the upper half, and the first level from the top
         //  that is clearly wider than it
-        var cover = width.Skip(Levels / 2).Where(value => value >= 0f).OrderBy(value => value).ToList();
-        if (cover.Count == 0)
+        var upperWidths = width.Skip(Levels / 2).Where(value => value >= 0f).OrderBy(value => value).ToList();
+        if (upperWidths.Count == 0)
         {
             return defaults;
         }
-        var shoulder = cover[cover.Count / 2];
+        var shoulder = upperWidths[upperWidths.Count / 2];
         for (var level = Levels - 1; level >= 0; level--)
         {
             if (width[level] >= shoulder * ShoulderWidening)
