@@ -47,7 +47,7 @@ public sealed class AssetFolder
 
     public required string Name { get; init; }
 
-    /// <summary>The <c>.cr-dvc</c> pointer this folder is; null when it isn't one.</summary>
+    /// <summary>The <c>.dvc</c> pointer this folder is; null when it isn't one.</summary>
     public DvcPointer? Pointer { get; init; }
 
     /// <summary>True when the release is fetched in place, files and all.</summary>
