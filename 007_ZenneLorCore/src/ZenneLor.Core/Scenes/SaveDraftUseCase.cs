@@ -25,7 +25,6 @@ public sealed class SaveDraftUseCase
 
     public void Execute()
     {
-        var snapshot = _snapshots.Build(_draftStore.SceneName, _draftStore.SceneId, SlotAspect.All);
-        _preferences.SaveDraft(snapshot);
+        _preferences.SaveDraft(_snapshots.Build(_draftStore.SceneName, _draftStore.SceneId, SlotAspect.All));
     }
 }

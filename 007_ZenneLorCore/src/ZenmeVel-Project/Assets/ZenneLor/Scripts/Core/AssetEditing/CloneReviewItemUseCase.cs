@@ -231,7 +231,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
             if (!built.IsSuccess)
                 return built;
 
-            var value = new ItemCloneDto
+            return Result<ItemCloneDto>.Ok(new ItemCloneDto
             {
                 PrefabPath       = built.Value.PrefabPath,
                 SourcePath       = SourceAssets.Join(sourceRoot, plan.PrefabFile),
@@ -241,9 +241,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
                 FilesInProject   = inProject.Count,
                 CodeLeftOut      = plan.CodeLeftOut,
                 Warnings         = built.Value.Warnings ?? Array.Empty<string>()
-            };
-
-            return Result<ItemCloneDto>.Ok(value);
+            });
         }
 
         //! The working copy folder mirroring the source folder: its path relative to the source
