@@ -84,7 +84,7 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
                 {
                     models.Add(file);
                 }
-                else if (readPointers && string.Equals(extension, ".dvc", StringComparison.OrdinalIgnoreCase))
+                else if (readPointers && string.Equals(extension, DvcFiles.PointerExtension, StringComparison.OrdinalIgnoreCase))
                 {
                     var pointer = DvcFiles.ParsePointer(file, files.ReadText(SourceAssets.Join(root, file)));
                     if (pointer != null) pointers.Add(pointer);
@@ -119,7 +119,7 @@ namespace VelvoVo.ZenneLor.Core.AssetLibrary
         /// </summary>
         
         public static bool IsSynced(string file)
-            => !string.Equals(SourceAssets.ExtensionOf(file), ".dvc", StringComparison.OrdinalIgnoreCase)
+            => !string.Equals(SourceAssets.ExtensionOf(file), DvcFiles.PointerExtension, StringComparison.OrdinalIgnoreCase)
             && !SourceAssets.IsCode(file) && !IsRepositoryFile(file);
 
         public static bool IsRepositoryFile(string file) => RepositoryFiles.Contains(AssetPaths.NameOf(file));

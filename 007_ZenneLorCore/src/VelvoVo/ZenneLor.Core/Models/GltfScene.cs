@@ -366,7 +366,7 @@ internal sealed class GltfScene
                 material.Roughness = 1; // The level comes from the map alone.
         }
         ReadTiling(material, ColourTextureOf(file) ?? file["normalTexture"]);
-        ReadOwn(material, file["extras"]?["zennelor"] as JObject);
+        ReadOwn(material, file["extras"]?[GltfWriter.ExtrasKey] as JObject);
         return material;
     }
 

@@ -22,7 +22,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
         {
             _hotkeyStore.SetAll(_hotkeyPreferences.GetHotkeys());
             int shown = _hotkeyPreferences.GetShownHotbar();
-            _hotkeyStore.SetShownHotbar(shown >= 0 && shown < 8 ? shown : 0);
+            _hotkeyStore.SetShownHotbar(shown >= 0 && shown < HotkeyStore.HotbarCount ? shown : 0);
         }
     }
 }

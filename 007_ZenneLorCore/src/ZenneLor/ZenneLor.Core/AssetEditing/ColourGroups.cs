@@ -118,7 +118,7 @@ public static class ColourGroups
     /// </summary>
     public static ColourGrouping Join(SplitSurface surface, ColourGrouping grouping, int group)
     {
-        if (grouping.Groups.Count <= 2 || group < 0 || group >= grouping.Groups.Count)
+        if (grouping.Groups.Count <= MinGroups || group < 0 || group >= grouping.Groups.Count)
             return grouping;
 
         double[] lab = LabOf(grouping.Groups[group].Colour);

@@ -8,8 +8,6 @@ namespace VelvoVo.ZenneLor.Core.Outfits
     /// </summary>
     public sealed class SelectHotbarUseCase
     {
-        private const int HotbarCount = 8;
-
         private readonly HotkeyStore _hotkeyStore;
         private readonly IHotkeyPreferences _hotkeyPreferences;
 
@@ -21,7 +19,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
         public void Execute(int hotbar)
         {
-            if (hotbar < 0 || hotbar >= HotbarCount || hotbar == _hotkeyStore.ShownHotbar)
+            if (hotbar < 0 || hotbar >= HotkeyStore.HotbarCount || hotbar == _hotkeyStore.ShownHotbar)
             {
                 return;
             }

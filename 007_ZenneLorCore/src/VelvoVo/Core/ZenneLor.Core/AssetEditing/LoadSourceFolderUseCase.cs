@@ -52,7 +52,7 @@ public sealed class LoadSourceFolderUseCase
         ItemFolder itemFolder = this.FindItemFolder(repository);
         return itemFolder.State == ItemFolderState.Pulled
             ? itemFolder.Folder
-            : SourceAssets.InFolder(repository, "assets");
+            : SourceAssets.InFolder(repository, SourceAssets.RepositoryAssetsFolder);
     }
 
     private ItemFolder FindItemFolder(string? repository)
@@ -76,7 +76,7 @@ public sealed class LoadSourceFolderUseCase
             };
         }
 
-        string holdingFolder = SourceAssets.InFolder(repository, "assets");
+        string holdingFolder = SourceAssets.InFolder(repository, SourceAssets.RepositoryAssetsFolder);
 
         var candidates = new[]
         {

@@ -48,7 +48,7 @@ namespace VelvoVo.ZenneLor.Core.AR
         public static BodySegmentationDto ForLevel(int level)
         {
             var clamped = Clamp(level);
-            if (clamped == 0)
+            if (clamped == MaxSpeedLevel)
             {
                 return new BodySegmentationDto { Model = BodySegmentationModelDto.MediaPipe };
             }

@@ -250,7 +250,7 @@ namespace VelvoVo.ZenneLor.Core.AssetEditing
         {
             var workingRoot = _workingFolderStore.Path;
             var assetRepository = _sourceFolderStore.AssetRepository;
-            var sourceAssets = assetRepository == null ? null : SourceAssets.InFolder(assetRepository, "assets");
+            var sourceAssets = assetRepository == null ? null : SourceAssets.InFolder(assetRepository, SourceAssets.RepositoryAssetsFolder);
 
             var mirrored = SourceAssets.RelativeFolder(sourceRoot, sourceAssets);
             return string.IsNullOrEmpty(mirrored) ? workingRoot : SourceAssets.Join(workingRoot, mirrored);
