@@ -100,7 +100,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
             if (_shown == null || _shown.Host == null) { return null; }
 
             // The item goes back to its own layer once the picture's been taken
-            int worn = _shown.Host.layer;
+            int ownLayer = _shown.Host.layer;
             GameObject photographer = null;
 
             try
@@ -111,11 +111,11 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
                 Camera camera = PlaceCamera(photographer);
                 if (camera == null) { return null; }
 
-                byte[] shadows = Render(camera, Color.black);
-                byte[] background = shadows != null ? Render(camera, Color.white) : null;
+                byte[] onBlack = Render(camera, Color.black);
+                byte[] onWhite = onBlack != null ? Render(camera, Color.white) : null;
 
-                byte[] square = background != null
-                    ? Thumbnails.Compose(shadows, background, IconRenderSize, IconRenderSize, IconSize)
+                byte[] square = onWhite != null
+                    ? Thumbnails.Compose(onBlack, onWhite, IconRenderSize, IconRenderSize, IconSize)
                     : null;
 
                 return square != null ? EncodePng(square) : null;
@@ -127,7 +127,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Models
             }
             finally
             {
-                SetLayer(_shown.Host, worn);
+                SetLayer(_shown.Host, ownLayer);
                 if (photographer != null) { UnityEngine.Object.Destroy(photographer); }
             }
         }

@@ -113,11 +113,11 @@ namespace VelvoVo.ZenneLor.Runtime.Capture
                 Graphics.Blit(source, target, layout.scale, layout.offset);
 
                 RenderTexture.active = target;
-                var sprite = new Texture2D(width, height, format, false);
-                sprite.ReadPixels(new Rect(0, 0, width, height), 0, 0);
-                sprite.Apply();
-                byte[] bytes = sprite.EncodeToPNG();
-                UnityEngine.Object.Destroy(sprite);
+                var readback = new Texture2D(width, height, format, false);
+                readback.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+                readback.Apply();
+                byte[] bytes = readback.EncodeToPNG();
+                UnityEngine.Object.Destroy(readback);
                 return bytes;
             }
             finally

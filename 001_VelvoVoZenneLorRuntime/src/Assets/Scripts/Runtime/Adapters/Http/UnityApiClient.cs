@@ -23,7 +23,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Http
     {
         // A request is given up on after this (and counts as unreachable); uploads over a megabyte have no limit.
         private const int TimeoutSeconds = 30;
-        private const int UploadBytes = 1024 * 1024;
+        private const int LargeUploadBytes = 1024 * 1024;
 
         private readonly string _baseUrl;
         private readonly ISessionTokenStore _tokens;
@@ -105,7 +105,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Http
             {
                 request.uploadHandler = new UploadHandlerRaw(body) { contentType = contentType };
             }
-            request.timeout = body != null && body.Length > UploadBytes ? 0 : TimeoutSeconds;
+            request.timeout = body != null && body.Length > LargeUploadBytes ? 0 : TimeoutSeconds;
             request.SetRequestHeader("Accept", "application/json");
             if (!string.IsNullOrEmpty(bearer))
             {
