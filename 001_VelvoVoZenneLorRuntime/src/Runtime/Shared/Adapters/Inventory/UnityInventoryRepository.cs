@@ -15,8 +15,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Inventory
 
         public async Task<Result<IReadOnlyList<InventoryItemDto>>> LoadAsync()
         {
-            string platform = GetPlatformParam();
-            string endpoint = $"/v1/inventory?platform={platform}&engine=urp";
+            string endpoint = $"/v1/inventory?platform={GetPlatformParam()}&engine=urp";
 
             var response = await _apiClient.GetAsync<InventoryItemDto[]>(endpoint);
             if (!response.IsSuccess)
