@@ -154,6 +154,6 @@ public sealed class SceneSnapshotBuilder
 
     private static float PercentToMeters(float percent)
     {
-        return percent / 100f * 100f;
+        return percent / 100f * TransformDelta.MaxPositionOffsetMeters;
     }
 }

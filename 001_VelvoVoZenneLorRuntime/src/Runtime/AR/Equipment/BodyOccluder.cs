@@ -59,10 +59,10 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
         public Mesh Mesh { get; set; }
 
         /// <summary>The head's size.</summary>
-        public float HeadScale { get; set; } = 1.1f;
+        public float HeadScale { get; set; } = HairOccluderShape.FirstHead;
 
         /// <summary>The head's height.</summary>
-        public float HeadHeight { get; set; } = 1f;
+        public float HeadHeight { get; set; } = HairOccluderShape.FirstHeight;
 
         /// <summary>How far up the head the shape sits.</summary>
         public float HeadLift { get; set; }
@@ -169,8 +169,8 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
         {
             var head = HairOccluderShape.HeadCentre;
             var radii = HairOccluderShape.HeadRadii;
-            scale = Mathf.Clamp(scale, 0.7f, 1.5f);
-            var unit = 9.88f;
+            scale = Mathf.Clamp(scale, HairOccluderShape.MinHead, HairOccluderShape.MaxHead);
+            var unit = HairOccluderShape.HeadUnitsPerCentimetre;
             var up = HairOccluderShape.LiftOf(lift);
             var stretch = HairOccluderShape.HeightOf(height);
 
@@ -554,23 +554,23 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
         {
             var clear = Step(shader, "see-through hair: clear", SeeThroughHairQueue - 3, WholeAtFar, CompareFunction.LessEqual, false);
 
-            Stencil(clear, 0b100, 0, 0b100, CompareFunction.Always, StencilOp.Replace);
+            Stencil(clear, HairClearBit, 0, HairClearBit, CompareFunction.Always, StencilOp.Replace);
 
             var inside = Step(shader, "see-through hair: inside", SeeThroughHairQueue - 2, OnMesh, CompareFunction.Always, false);
 
-            Stencil(inside, 0b010, 0, 0b010, CompareFunction.Always, StencilOp.Replace);
+            Stencil(inside, HairInsideBit, 0, HairInsideBit, CompareFunction.Always, StencilOp.Replace);
 
             var shield = Step(shader, "see-through hair: shield", SeeThroughHairQueue - 1, WholeAtNear, CompareFunction.Always, true);
 
-            Stencil(shield, 0, 0b010, 0, CompareFunction.Equal, StencilOp.Keep);
+            Stencil(shield, 0, HairInsideBit, 0, CompareFunction.Equal, StencilOp.Keep);
 
             var restore = Step(shader, "see-through hair: restore", SeeThroughHairQueue + 4, WholeAtFar, CompareFunction.Always, true);
 
-            Stencil(restore, 0b100, 0b110, 0, CompareFunction.Equal, StencilOp.Keep);
+            Stencil(restore, HairClearBit, HairClearBit | HairInsideBit, 0, CompareFunction.Equal, StencilOp.Keep);
 
             var reset = Step(shader, "see-through hair: reset", SeeThroughHairQueue + 5, WholeAtFar, CompareFunction.Always, false);
 
-            Stencil(reset, 0, 0, 0b110, CompareFunction.Always, StencilOp.Zero);
+            Stencil(reset, 0, 0, HairClearBit | HairInsideBit, CompareFunction.Always, StencilOp.Zero);
 
             return new[] { clear, inside, shield, restore, reset };
         }

@@ -848,9 +848,9 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
             var initial = initials[subslotIndex];
             var t = instance.transform;
             t.localPosition = initial.LocalPosition + new Vector3(
-                delta.PositionPercent.X / 100f * 100f,
-                delta.PositionPercent.Y / 100f * 100f,
-                delta.PositionPercent.Z / 100f * 100f);
+                delta.PositionPercent.X / 100f * TransformDelta.MaxPositionOffsetMeters,
+                delta.PositionPercent.Y / 100f * TransformDelta.MaxPositionOffsetMeters,
+                delta.PositionPercent.Z / 100f * TransformDelta.MaxPositionOffsetMeters);
             t.localRotation = initial.LocalRotation
                 * Quaternion.Euler(delta.RotationDegrees.X, delta.RotationDegrees.Y, delta.RotationDegrees.Z);
             t.localScale = new Vector3(
@@ -859,9 +859,9 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
                 initial.LocalScale.z * delta.ScaleFactor.Z);
 
             HeadBodyBones.SetShoulders(instance, new Vector3(
-                delta.ShoulderPercent.X / 100f * 100f,
-                delta.ShoulderPercent.Y / 100f * 100f,
-                delta.ShoulderPercent.Z / 100f * 100f));
+                delta.ShoulderPercent.X / 100f * TransformDelta.MaxPositionOffsetMeters,
+                delta.ShoulderPercent.Y / 100f * TransformDelta.MaxPositionOffsetMeters,
+                delta.ShoulderPercent.Z / 100f * TransformDelta.MaxPositionOffsetMeters));
             HairOccluderOf(instance).Align();
         }
 

@@ -97,8 +97,8 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.PostEffects
             if (_distortion != null)
             {
                 _distortion.intensity.Override(state.Intensity);
-                _distortion.center.Override(new Vector2(0.5f + state.CenterOffsetX,
-                                                        0.5f + state.CenterOffsetY));
+                _distortion.center.Override(new Vector2(DistortionState.ViewportCenter + state.CenterOffsetX,
+                                                        DistortionState.ViewportCenter + state.CenterOffsetY));
                 _distortion.scale.Override(state.Scale);
                 _distortion.xMultiplier.Override(1f);
                 _distortion.yMultiplier.Override(1f);

@@ -440,7 +440,7 @@ namespace VelvoVo.ZenneLor.Core.Outfits
 
         private static float MetersToPercent(float meters)
         {
-            return meters / 100f * 100f;
+            return meters / TransformDelta.MaxPositionOffsetMeters * 100f;
         }
     }
 }

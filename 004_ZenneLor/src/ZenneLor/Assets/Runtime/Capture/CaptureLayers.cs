@@ -25,8 +25,8 @@ namespace VelvoVo.ZenneLor.Runtime.Capture
         /// </summary>
         private static readonly string[] Names =
         {
-            "Subject", "CameraPlane",
-            "Person", "Equipment", "Location", "Effects",
+            Subject, CameraPlane,
+            Person, Equipment, Location, Effects,
         };
 
         /// <summary>True only when all these layers exist in this project's

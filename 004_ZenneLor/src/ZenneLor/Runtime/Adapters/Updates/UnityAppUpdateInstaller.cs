@@ -72,7 +72,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
             _helperSource = Path.Combine(Application.streamingAssetsPath, "Updater");
 
             var dataPath = Path.GetFullPath(Application.dataPath);
-            if (_platform == "macos")
+            if (_platform == AppPlatform.MacOS)
             {
                 _appBundle = Path.GetDirectoryName(dataPath);
                 _appBundleName = Path.GetFileName(_appBundle);
@@ -95,7 +95,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
             {
                 if (_isEditor)
                     return "Updates install only in a built copy of ZenneLor, not in the Unity Editor.";
-                if (_platform != "windows" && _platform != "macos")
+                if (_platform != AppPlatform.Windows && _platform != AppPlatform.MacOS)
                     return "ZenneLor can't update itself on this platform yet.";
 
                 // No key means someone hand-edited the build config – verification would fail anyway,
@@ -106,7 +106,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
                 if (!File.Exists(Path.Combine(_helperSource, HelperName)))
                     return "This copy of ZenneLor is missing its updater. Reinstall it to update.";
 
-                if (_platform == "macos")
+                if (_platform == AppPlatform.MacOS)
                 {
                     if (_appBundle.Contains("/AppTranslocation/"))
                         return "Move ZenneLor into your Applications folder and open it from there to update.";
@@ -118,7 +118,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
             }
         }
 
-        string HelperName => _platform == "macos" ? MacHelperName : WindowsHelperName;
+        string HelperName => _platform == AppPlatform.MacOS ? MacHelperName : WindowsHelperName;
 
         public async Task<Result<PreparedUpdateDto>> PrepareAsync(AppReleaseDto release, Action<float> onProgress)
         {
@@ -199,7 +199,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
                 // Whatever the last attempt said describes a helper that has since gone.
                 if (File.Exists(ResultPath)) File.Delete(ResultPath);
 
-                var started = _platform == "macos"
+                var started = _platform == AppPlatform.MacOS
                     ? StartMacHelper(directory, payloadRoot, update.version)
                     : StartWindowsHelper(directory, payloadRoot, update.version);
                 if (!started.IsSuccess) return started;
@@ -330,7 +330,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
 
         async Task<Result<bool>> UnpackAsync(string packagePath, string payloadPath, string directory)
         {
-            if (_platform == "macos")
+            if (_platform == AppPlatform.MacOS)
                 // ditto, not System.IO.Compression: macOS releases carry executable bits and the
                 // signed .app bundle as symlinks, and rebuilding those from a flat .zip is fiddly to
                 // get right. ditto is what macOS itself uses to ship .apps around.
@@ -406,7 +406,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Updates
         /// <summary>The release has to be the same ZenneLor, not anything the zip happens to hold.</summary>
         string CheckIsThisApp(string payloadRoot)
         {
-            if (_platform == "macos")
+            if (_platform == AppPlatform.MacOS)
             {
                 return Directory.Exists(Path.Combine(payloadRoot, _appBundleName, "Contents", "MacOS"))
                     ? null

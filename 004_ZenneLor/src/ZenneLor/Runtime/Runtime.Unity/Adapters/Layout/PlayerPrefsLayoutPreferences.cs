@@ -13,7 +13,7 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Layout
     {
         private const string PrimaryKey = "Layout.PrimaryNavSize";
 
-        public PrimaryNavSize GetPrimaryNavSize() => PlayerPrefs.GetInt(PrimaryKey, (int)PrimaryNavSize.Full) != 0
+        public PrimaryNavSize GetPrimaryNavSize() => PlayerPrefs.GetInt(PrimaryKey, (int)PrimaryNavSize.Full) != (int)PrimaryNavSize.Full
             ? PrimaryNavSize.Minimal
             : PrimaryNavSize.Full;
 

@@ -184,13 +184,13 @@ namespace VelvoVo.ZenneLor.Runtime.Adapters.Equipment
         {
             if (instance == null) return null;
             return instance.GetComponentsInChildren<BodyOccluder>(true)
-                .FirstOrDefault(occluder => occluder.gameObject.name == "Hair Occluder" && occluder.Mesh != null);
+                .FirstOrDefault(occluder => occluder.gameObject.name == HairOccluderShape.ObjectName && occluder.Mesh != null);
         }
 
         private BodyOccluder EnsureMade()
         {
             if (_madeOccluder != null) return _madeOccluder;
-            _made = new GameObject("Hair Occluder") { layer = _instance.layer };
+            _made = new GameObject(HairOccluderShape.ObjectName) { layer = _instance.layer };
             _made.transform.SetParent(_instance.transform, false);
             _madeOccluder = _made.AddComponent<BodyOccluder>();
             BodyOccluders.Configure(_madeOccluder, _instance, _anchors, _hairSegmentation);
