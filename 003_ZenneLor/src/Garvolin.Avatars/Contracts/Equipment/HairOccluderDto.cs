@@ -59,7 +59,7 @@ public sealed class OccluderModelDto
 	/// <summary>The worn equipment has a hand-shaped occluder of its own.</summary>
 	public bool HasOccluder { get; init; }
 
-	/// <summary>The asset carries the superseded head-shaped occluder (DV item 262).</summary>
+	/// <summary>The asset carries the superseded head-shaped occluder.</summary>
 	public bool HasOldOccluder { get; init; }
 
 	/// <summary>The shape and exclusions the panel opened on, for the second-instance banner.</summary>

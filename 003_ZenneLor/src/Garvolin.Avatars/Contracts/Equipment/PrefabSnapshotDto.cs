@@ -142,7 +142,7 @@ public sealed class PrefabSnapshotDto
 
 /// <summary>
 /// What the worn avatar conversion reports — the predictor's blocked
-/// wording on item 6, and what the tools changed.
+/// wording, and what the tools changed.
 /// </summary>
 public sealed class PrefabSaveDto
 {

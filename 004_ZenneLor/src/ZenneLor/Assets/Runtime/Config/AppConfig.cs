@@ -9,7 +9,7 @@ namespace VelvoVo.ZenneLor.Runtime.Config
         public string BaseUrl => _baseUrl;
 
         /// RSA public key (PEM) that authenticates release-update archives —
-        /// the customer end of the auto-update trust chain (P3). It is PUBLIC:
+        /// the customer end of the auto-update trust chain. It is PUBLIC:
         /// shipping it in the client is correct.
         /// Wrong or empty simply means every release fails verification, never
         /// that an unsigned one is accepted.
