@@ -230,7 +230,7 @@ namespace VelvoVo.ZenneLor.UI.Screens.Settings
             _pendingSmoothingStep = SetArTuningUseCase.DefaultSmoothingStep;
             _setArTuningUseCase?.PreviewSmoothingStep(SetArTuningUseCase.DefaultSmoothingStep);
             _pendingSegmentationLevel = SelectBodySegmentationUseCase.DefaultLevel;
-            _pendingExperimentalFeatures = ExperimentalFeatures(_ => true);
+            _pendingExperimentalFeatures = ExperimentalFeatures(_ => SetExperimentalFeaturesUseCase.DefaultIsOn);
             _view.Render(BuildState());
         }
 
