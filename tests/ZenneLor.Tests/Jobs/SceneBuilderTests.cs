@@ -125,6 +125,24 @@ public class SceneBuilderTests(BackendStandIn server) : IClassFixture<BackendSta
     }
 
     [Fact]
+    public void A_draft_left_when_the_session_ended_is_worn_again_after_signing_in_on_the_next_start()
+    {
+        string email = server.CreateAccount(SceneBuilderSteps.Password);
+        string dataDir;
+        using (var app = server.OpenBuilder(email))
+        {
+            app.Wear("item-iron-helm", "Iron Helm");
+            app.Until(() => app.Prefs().Contains("item-iron-helm"), () => "the draft autosave:\n" + app.Prefs());
+            dataDir = app.DataDir;
+        }
+        Directory.Delete(Path.Combine(dataDir, "persistent", "Secure"), recursive: true); // the stored session is gone
+
+        using var again = SceneBuilderSteps.SignIn(server.BaseUrl, email, dataDir);
+        again.ShowBuilder();
+        again.Until(() => SceneBuilderSteps.Worn("hat").Length == 1, () => "the draft's helm:\n" + again.Prefs());
+    }
+
+    [Fact]
     public void A_worn_item_is_recoloured_with_the_colour_picker()
     {
         using var app = server.OpenBuilder();
@@ -452,5 +470,22 @@ public class SceneBuilderAdminTests(BuilderAdminBackend backend) : IClassFixture
         next.Click("sb-tab-hand-r");
         next.Wear("item-short-sword", "Steel Sword");
         Assert.Equal(0.25f, SceneBuilderSteps.Anchor("hand-r").GetChild(0).localPosition.x);
+    }
+
+    [Fact]
+    public void Details_typed_after_another_item_is_worn_in_the_edited_cell_are_saved_to_that_item()
+    {
+        using var app = OpenInEditMode();
+        app.Wear("item-iron-helm", "Iron Helm");
+        app.Click("sb-transform-toggle-btn");
+        app.Wear("item-crystal-crown", "Crystal Crown");
+
+        var description = app.Root.Q(className: "admin-xform").Query<TextField>(className: "admin-xform__text").ToList()[1];
+        app.Type(description, "Cut from one crystal.");
+        app.Click("admin-xform-save");
+
+        app.WaitFor("Label #admin-xform-status \"Saved to registry.\"");
+        Assert.Equal("Cut from one crystal.", (string)Server.RegistryItem(BuilderAdminBackend.Admin, "item-crystal-crown")["description"]);
+        Assert.Equal("A plain iron helmet.", (string)Server.RegistryItem(BuilderAdminBackend.Admin, "item-iron-helm")["description"]);
     }
 }

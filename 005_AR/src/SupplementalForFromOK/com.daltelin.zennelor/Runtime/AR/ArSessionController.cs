@@ -335,7 +335,8 @@ namespace VelvoVo.ZenneLor.AR
 
                 if (!_textureFramePool.TryGetTextureFrame(out var textureFrame))
                 {
-                    yield break;
+                    yield return new WaitForEndOfFrame();
+                    continue;
                 }
 
                 var isLiveStream = runningMode == Mediapipe.Tasks.Vision.Core.RunningMode.LIVE_STREAM;
@@ -357,6 +358,12 @@ namespace VelvoVo.ZenneLor.AR
                     if (isLiveStream)
                     {
                         pooledTexture = AcquireTimedTexture(imageSource.textureWidth, imageSource.textureHeight);
+                        var copyTarget = RenderTexture.GetTemporary(imageSource.textureWidth, imageSource.textureHeight, 0, RenderTextureFormat.ARGB32);
+                        Graphics.Blit(imageSource.GetCurrentTexture(), copyTarget,
+                            new Vector2(options.flipHorizontally ? -1 : 1, options.flipVertically ? -1 : 1),
+                            new Vector2(options.flipHorizontally ? 1 : 0, options.flipVertically ? 1 : 0));
+                        Graphics.CopyTexture(copyTarget, 0, 0, pooledTexture, 0, 0);
+                        RenderTexture.ReleaseTemporary(copyTarget);
                     }
                 }
                 else
