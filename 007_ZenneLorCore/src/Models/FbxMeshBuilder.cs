@@ -144,14 +144,14 @@ internal sealed class FbxMeshBuilder
             Submeshes = _triangles.Values.Select(list => list.ToArray()).ToList()
         };
 
+        // A mirroring offset turns the triangles inside out, so their winding is reversed
+        if (offset.GetDeterminant() < 0)
+            mesh.Submeshes.ForEach(Array.Reverse);
+
         // Without a normal layer the normals are smoothed from the positions
         mesh.Normals = _normalLayer.IsEmpty
             ? ModelMath.SmoothNormals(mesh.Positions, mesh.Submeshes, Points.ToArray())
             : _normals.Select(normal => ModelMath.Normalized(Vector3.TransformNormal(normal, normalOffset))).ToArray();
-
-        // A mirroring offset turns the triangles inside out, so their winding is reversed
-        if (offset.GetDeterminant() < 0)
-            mesh.Submeshes.ForEach(Array.Reverse);
         return mesh;
     }
 }
