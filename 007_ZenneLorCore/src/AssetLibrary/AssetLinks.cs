@@ -67,7 +67,10 @@ public static class AssetLinks
 
         foreach (var item in items ?? [])
         {
-            taken.UnionWith(BundleNamesOf(item.Item));
+            if (item.Id != itemId)
+            {
+                taken.UnionWith(BundleNamesOf(item.Item));
+            }
         }
 
         foreach (var (bundle, linked) in itemLinks ?? new Dictionary<string, string>())
